@@ -1,0 +1,143 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
+using Avalonia.Media;
+using Bramemex.Core.Api;
+
+namespace Bramemex.Desktop.Views;
+
+public partial class MoneyView : UserControl
+{
+    public MoneyView()
+    {
+        InitializeComponent();
+    }
+
+    /// <summary>
+    /// Builds one entry row without its data: every value comes from bindings resolved against the
+    /// row's DataContext, so the same control tree serves any item that exposes these property
+    /// names.
+    /// </summary>
+    private static Control BuildEntryRow()
+    {
+        // "*,Auto" lets the text column take the leftover width, so long titles are cut by the
+        // ellipsis instead of pushing the amount off the right edge.
+        var grid = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("*,Auto"),
+            Margin = new Thickness(6, 4, 6, 4)
+        };
+
+        var textPanel = new StackPanel { Spacing = 2 };
+
+        var title = new TextBlock
+        {
+            FontWeight = FontWeight.SemiBold,
+            TextTrimming = TextTrimming.CharacterEllipsis
+        };
+        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        textPanel.Children.Add(title);
+
+        var subtitle = new TextBlock
+        {
+            TextTrimming = TextTrimming.CharacterEllipsis
+        };
+        subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        subtitle.Classes.Add("caption");
+        textPanel.Children.Add(subtitle);
+
+        grid.Children.Add(textPanel);
+
+        var amountPanel = new StackPanel
+        {
+            Spacing = 2,
+            HorizontalAlignment = HorizontalAlignment.Right
+        };
+        Grid.SetColumn(amountPanel, 1);
+
+        var amount = new TextBlock
+        {
+            FontWeight = FontWeight.SemiBold,
+            HorizontalAlignment = HorizontalAlignment.Right
+        };
+        amount.Bind(TextBlock.TextProperty, new Binding("AmountText"));
+        amount.Classes.Add("money");
+        // The "success" class is on only while IsPositive is true and is removed again when it
+        // turns false, so restyling follows the item.
+        amount.BindClass("success", new Binding("IsPositive"), null);
+        amountPanel.Children.Add(amount);
+
+        var status = new TextBlock
+        {
+            HorizontalAlignment = HorizontalAlignment.Right
+        };
+        status.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+        status.Classes.Add("caption");
+        // Both classes can be on at once if an item is highlighted and overdue; which colour wins
+        // then depends on the order of the styles.
+        status.BindClass("brand", new Binding("IsHighlighted"), null);
+        status.BindClass("danger", new Binding("IsOverdue"), null);
+        amountPanel.Children.Add(status);
+
+        grid.Children.Add(amountPanel);
+
+        return grid;
+    }
+
+    private static Control BuildTextLine()
+    {
+        var text = new TextBlock();
+        text.Bind(TextBlock.TextProperty, new Binding("Text"));
+        return text;
+    }
+
+    private static Control BuildAmountGroup()
+    {
+        var panel = new StackPanel
+        {
+            Spacing = 4,
+            Margin = new Thickness(0, 0, 0, 12)
+        };
+
+        var heading = new TextBlock();
+        heading.Classes.Add("overline");
+        heading.Bind(TextBlock.TextProperty, new Binding("Heading"));
+        panel.Children.Add(heading);
+
+        // Each NamedAmount inside the group gets its own row from BuildNamedAmountRow; the group's
+        // DataContext supplies Items, Heading and TotalText.
+        var items = new ItemsControl
+        {
+            ItemTemplate = new FuncDataTemplate<NamedAmount>((item, scope) => BuildNamedAmountRow())
+        };
+        items.Bind(ItemsControl.ItemsSourceProperty, new Binding("Items"));
+        panel.Children.Add(items);
+
+        var totalRow = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("*,Auto")
+        };
+
+        // The "Total" label is fixed text in column 0, so it shows even when Items is empty or
+        // TotalText is null.
+        totalRow.Children.Add(new TextBlock
+        {
+            Text = "Total",
+            FontWeight = FontWeight.SemiBold
+        });
+
+        var total = new TextBlock();
+        Grid.SetColumn(total, 1);
+        total.Bind(TextBlock.TextProperty, new Binding("TotalText"));
+        total.Classes.Add("money");
+        total.FontWeight = FontWeight.SemiBold;
+        totalRow.Children.Add(total);
+
+        panel.Children.Add(totalRow);
+
+        return panel;
+    }
+}

@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace Bramemex.Desktop.Views;
+
+public partial class MoneyView : UserControl
+{
+}

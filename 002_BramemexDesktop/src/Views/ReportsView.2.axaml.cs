@@ -1,0 +1,20 @@
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Bramemex.Desktop.ViewModels;
+
+namespace Bramemex.Desktop.Views;
+
+public partial class ReportsView : UserControl
+{
+    public ReportsView()
+    {
+        InitializeComponent();
+    }
+
+    private void OnGenerateClick(object? sender, RoutedEventArgs e)
+    {
+        // Clicks do nothing until DataContext is a ReportsViewModel; the run isn't awaited here.
+        if (DataContext is ReportsViewModel vm)
+            _ = vm.RunReportCommand.ExecuteAsync(null);
+    }
+}

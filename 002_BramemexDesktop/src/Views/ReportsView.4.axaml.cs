@@ -1,0 +1,92 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
+using Avalonia.Markup.Xaml.MarkupExtensions;
+using Avalonia.Media;
+using Bramemex.Core.Models;
+using Bramemex.Desktop.ViewModels;
+
+namespace Bramemex.Desktop.Views
+{
+    public partial class ReportsView : UserControl
+    {
+        public ReportsView()
+        {
+            InitializeComponent();
+        }
+
+        /// <summary>
+        /// Builds each report line in code: a bottom rule over a four-column grid whose bindings
+        /// resolve against the row item's Name, Quantity, Amount and Total.
+        /// </summary>
+        private static IDataTemplate CreateReportRowTemplate()
+        {
+            return new FuncDataTemplate<object>((item, scope) =>
+            {
+                var border = new Border
+                {
+                    BorderThickness = new Thickness(0, 0, 0, 1),
+                    Padding = new Thickness(0, 7, 0, 7)
+                };
+                // A dynamic resource lookup keeps the rule colour following the "Line" brush when
+                // the theme changes, which a one-time lookup would not.
+                border.Bind(Border.BorderBrushProperty, new DynamicResourceExtension("Line"));
+
+                var grid = new Grid
+                {
+                    ColumnDefinitions = new ColumnDefinitions("*,80,140,120")
+                };
+
+                // The label is the only cell trimmed with an ellipsis, because its star column is
+                // the one that narrows.
+                var name = new TextBlock
+                {
+                    TextTrimming = TextTrimming.CharacterEllipsis
+                };
+                name.Bind(TextBlock.TextProperty, new Binding("Name"));
+                grid.Children.Add(name);
+
+                // The muted secondary figure binds to Quantity.
+                var quantity = new TextBlock
+                {
+                    HorizontalAlignment = HorizontalAlignment.Right
+                };
+                Grid.SetColumn(quantity, 1);
+                quantity.Bind(TextBlock.TextProperty, new Binding("Quantity"));
+                quantity.Classes.Add("money");
+                quantity.Classes.Add("muted");
+                grid.Children.Add(quantity);
+
+                var amount = new TextBlock
+                {
+                    HorizontalAlignment = HorizontalAlignment.Right
+                };
+                Grid.SetColumn(amount, 2);
+                amount.Bind(TextBlock.TextProperty, new Binding("Amount"));
+                amount.Classes.Add("money");
+                grid.Children.Add(amount);
+
+                var total = new TextBlock
+                {
+                    FontWeight = FontWeight.SemiBold,
+                    HorizontalAlignment = HorizontalAlignment.Right
+                };
+                Grid.SetColumn(total, 3);
+                total.Bind(TextBlock.TextProperty, new Binding("Total"));
+                total.Classes.Add("money");
+                grid.Children.Add(total);
+
+                border.Child = grid;
+                return border;
+            });
+        }
+
+        private void InitializeComponent()
+        {
+            AvaloniaXamlLoader.Load(this);
+        }
+    }
+}

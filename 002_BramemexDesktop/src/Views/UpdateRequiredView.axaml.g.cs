@@ -1,0 +1,32 @@
+#pragma warning disable 1591
+
+namespace Bramemex.Desktop.Views {
+    using Avalonia;
+    using Avalonia.Controls;
+    using Avalonia.Controls.Primitives;
+    using Avalonia.Data;
+    using Avalonia.Input;
+    using Avalonia.Interactivity;
+    using Avalonia.Layout;
+    using Avalonia.Media;
+    using Avalonia.Media.Imaging;
+    using Avalonia.Platform;
+    using Avalonia.Styling;
+    
+    
+    /// <summary>
+    /// UpdateRequiredView
+    /// </summary>
+    public class UpdateRequiredView : Avalonia.Controls.UserControl {
+        
+        public UpdateRequiredView() {
+            InitializeComponent(true);
+        }
+        
+        public void InitializeComponent(bool loadXaml = true) {
+            if (loadXaml) {
+                Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
+            }
+        }
+    }
+}
