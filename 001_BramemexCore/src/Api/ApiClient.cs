@@ -248,8 +248,8 @@ public sealed class ApiClient : IDisposable
         GetAsync<List<PaymentMethod>>("payment-methods", ct);
 
     /// <summary>One POST /sales — synchronous. On a connection failure the caller is asked to check and try again.</summary>
-    public Task<Sale> CreateSaleAsync(SaleCreate sale, string idempotencyKey, CancellationToken ct = default) =>
-        SendAsync<Sale>(HttpMethod.Post, "sales", sale, auth: true, ct, idempotencyKey: idempotencyKey);
+    public Task<SaleDetail> CreateSaleAsync(SaleCreate sale, string idempotencyKey, CancellationToken ct = default) =>
+        SendAsync<SaleDetail>(HttpMethod.Post, "sales", sale, auth: true, ct, idempotencyKey: idempotencyKey);
 
     /// <summary>One-shot token minted from this session, optionally with the page the browser should land on.</summary>
     public Task<WebHandoff> WebHandoffAsync(string? next = null, CancellationToken ct = default) =>
@@ -330,7 +330,7 @@ public sealed class ApiClient : IDisposable
     public async Task<Bramemex.Core.Pos.PricingRules?> PricingAsync(CancellationToken ct = default)
     {
         var p = await GetAsync<Bramemex.Core.Pos.PricingRules>("pricing/active", ct).ConfigureAwait(false);
-        var cats = await GetAsync<List<CategoryRef>>("categories", ct).ConfigureAwait(false);
+        var cats = await GetAsync<List<CategoryItem>>("categories", ct).ConfigureAwait(false);
         // Maps each category id to its parent id; ToDictionary throws if the list holds the same
         // id twice.
         p.CategoryParents = cats.ToDictionary(c => c.Id, c => c.ParentId);

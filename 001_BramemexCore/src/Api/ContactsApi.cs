@@ -179,15 +179,15 @@ public static class ContactsApi
         api.SendAsync<WalletInfo>(HttpMethod.Post, $"contacts/{Uri.EscapeDataString(contactId)}/wallet/top-up", new { amount, methodId, note }, true, ct, idempotencyKey);
 
     /// <summary>Hands an ordered sale out, with the payments collected now.</summary>
-    public static Task<Sale> HandOverOrderAsync(this ApiClient api, string id, IEnumerable<SalePaymentInput> payments, CancellationToken ct = default) =>
-        api.SendAsync<Sale>(HttpMethod.Post, $"sales/{Uri.EscapeDataString(id)}/fulfil", new { payments }, true, ct, $"deliver-{id}");
+    public static Task<SaleDetail> HandOverOrderAsync(this ApiClient api, string id, IEnumerable<SalePaymentInput> payments, CancellationToken ct = default) =>
+        api.SendAsync<SaleDetail>(HttpMethod.Post, $"sales/{Uri.EscapeDataString(id)}/fulfil", new { payments }, true, ct, $"deliver-{id}");
 
     /// <summary>
     /// No idempotency key is sent here, unlike hand-over, so a repeated call reaches the server as
     /// a separate request.
     /// </summary>
-    public static Task<Sale> CancelOrderAsync(this ApiClient api, string id, string? reason, CancellationToken ct = default) =>
-        api.SendAsync<Sale>(HttpMethod.Post, $"sales/{Uri.EscapeDataString(id)}/cancel-order", new { reason }, true, ct);
+    public static Task<SaleDetail> CancelOrderAsync(this ApiClient api, string id, string? reason, CancellationToken ct = default) =>
+        api.SendAsync<SaleDetail>(HttpMethod.Post, $"sales/{Uri.EscapeDataString(id)}/cancel-order", new { reason }, true, ct);
 
     /// <summary>Loads a sale with its lines and return history — used to pick bill lines for a return.</summary>
     public static Task<SaleDetail> SaleDetailAsync(this ApiClient api, string id, CancellationToken ct = default) =>

@@ -56,9 +56,9 @@ public sealed class ProfitLossInfo
 {
     public string From { get; set; } = "";
     public string To { get; set; } = "";
-    public List<StatementLine> Income { get; set; } = new();
-    public List<StatementLine> CostOfSales { get; set; } = new();
-    public List<StatementLine> Expenses { get; set; } = new();
+    public List<NamedAmount> Income { get; set; } = new();
+    public List<NamedAmount> CostOfSales { get; set; } = new();
+    public List<NamedAmount> Expenses { get; set; } = new();
     public string TotalIncome { get; set; } = "0";
     public string TotalCostOfSales { get; set; } = "0";
     /// <summary>
@@ -73,9 +73,9 @@ public sealed class ProfitLossInfo
 public sealed class BalanceSheetInfo
 {
     public string AsOf { get; set; } = "";
-    public List<StatementLine> Assets { get; set; } = new();
-    public List<StatementLine> Liabilities { get; set; } = new();
-    public List<StatementLine> Equity { get; set; } = new();
+    public List<NamedAmount> Assets { get; set; } = new();
+    public List<NamedAmount> Liabilities { get; set; } = new();
+    public List<NamedAmount> Equity { get; set; } = new();
     public string TotalAssets { get; set; } = "0";
     public string TotalLiabilities { get; set; } = "0";
     public string TotalEquity { get; set; } = "0";

@@ -98,13 +98,13 @@ public static class ManageApi
 
     /// <summary>POST a new product.</summary>
     public static Task<ProductDetail> CreateProductAsync(this ApiClient api, object body, CancellationToken ct = default)
-        => api.SendAsync<ProductDetail>(HttpMethod.Post, "products", body, reuseIdempotencyKey: true, ct: ct, idempotencyKey: Guid.NewGuid().ToString());
+        => api.SendAsync<ProductDetail>(HttpMethod.Post, "products", body, auth: true, ct: ct, idempotencyKey: Guid.NewGuid().ToString());
 
     /// <summary>PATCH a product; <paramref name="version"/> is echoed as If-Match so a stale edit is refused, not overwritten.</summary>
     public static Task<ProductDetail> UpdateProductAsync(this ApiClient api, string id, object patch, int version,
         CancellationToken ct = default)
         => api.SendAsync<ProductDetail>(new HttpMethod("PATCH"), "products/" + Uri.EscapeDataString(id), patch,
-            reuseIdempotencyKey: true, ct: ct, ifMatch: "\"" + version + "\"");
+            auth: true, ct: ct, ifMatch: "\"" + version + "\"");
 
     /// <summary>GET invoice-layouts — the saved receipt designs, for the sale print's layout picker.</summary>
     public static Task<List<InvoiceLayoutItem>> InvoiceLayoutsAsync(this ApiClient api, CancellationToken ct = default)
@@ -124,7 +124,7 @@ public static class ManageApi
 
     /// <summary>POST a new brand by name.</summary>
     public static Task<BrandItem> CreateBrandAsync(this ApiClient api, string name, CancellationToken ct = default)
-        => api.SendAsync<BrandItem>(HttpMethod.Post, "brands", new { Name = name }, reuseIdempotencyKey: true, ct: ct, idempotencyKey: Guid.NewGuid().ToString());
+        => api.SendAsync<BrandItem>(HttpMethod.Post, "brands", new { Name = name }, auth: true, ct: ct, idempotencyKey: Guid.NewGuid().ToString());
 
     /// <summary>GET the tax-rate list → a flat picker list.</summary>
     public static Task<List<TaxRateItem>> TaxRatesAsync(this ApiClient api, CancellationToken ct = default)
@@ -141,9 +141,9 @@ public static class ManageApi
         => api.GetAsync<StockSummaryInfo>("stock/summary" + Query(("warehouseId", warehouseId)), ct);
 
     /// <summary>POST a manual stock adjustment (± per SKU).</summary>
-    public static Task<StockAdjustmentResult> AdjustStockAsync(this ApiClient api, StockAdjustmentInput input,
+    public static Task<DocCreated> AdjustStockAsync(this ApiClient api, StockAdjustmentInput input,
         CancellationToken ct = default)
-        => api.SendAsync<StockAdjustmentResult>(HttpMethod.Post, "stock-adjustments", input, reuseIdempotencyKey: true,
+        => api.SendAsync<DocCreated>(HttpMethod.Post, "stock-adjustments", input, auth: true,
             ct: ct, idempotencyKey: Guid.NewGuid().ToString());
 }
 

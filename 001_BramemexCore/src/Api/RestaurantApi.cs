@@ -56,6 +56,8 @@ public sealed class RestaurantOrder
     /// Count of lines still "new", meaning not yet sent to the kitchen.
     /// </summary>
     public int NewCount { get; set; }
+    /// <summary>Count of lines the kitchen has marked ready.</summary>
+    public int ReadyCount { get; set; }
     /// <summary>
     /// Optimistic concurrency version for order updates.
     /// </summary>

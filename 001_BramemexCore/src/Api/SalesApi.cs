@@ -48,8 +48,11 @@ public sealed class Maintenance
 /// <summary>GET /me tenant choice.</summary>
 public sealed class TenantChoice
 {
+    public string Id { get; set; } = "";
     public string Slug { get; set; } = "";
     public string Name { get; set; } = "";
+    /// <summary>"retail", "restaurant", …; null reads as retail.</summary>
+    public string? BusinessType { get; set; }
 }
 
 /// <summary>GET /me subscription.</summary>

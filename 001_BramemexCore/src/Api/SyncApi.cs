@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Bramemex.Core.Abstractions;
 
 namespace Bramemex.Core.Api;
 

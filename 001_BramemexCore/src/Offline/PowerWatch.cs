@@ -1,3 +1,5 @@
+using Bramemex.Core.Api;
+
 namespace Bramemex.Core.Offline;
 
 /// <summary>

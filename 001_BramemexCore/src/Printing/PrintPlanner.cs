@@ -55,7 +55,7 @@ public sealed class PrintPlanner
     public PrintJob Challan(PrintableInvoice doc) =>
         new(Documents.Challan(doc,
             EscPosDoc.ColumnsFor(Paper(doc.Layout.Paper), _s.Receipt.FontSize ?? _s.FontSize),
-            bsTimeZone: "Asia/Dhaka", fontSize: _s.Receipt.FontSize ?? _s.FontSize), 1);
+            timeZone: "Asia/Dhaka", fontSize: _s.Receipt.FontSize ?? _s.FontSize), 1);
 
     /// <summary>
     /// The receipt font size falls back to the global font size. The same size feeds the column
@@ -67,7 +67,7 @@ public sealed class PrintPlanner
             // Only a PC with a till opens anything, and only for cash.
             _s.Receipt.OpenCashDrawer && pcAllowsDrawer && paidInCash,
             EscPosDoc.ColumnsFor(Paper(doc.Layout.Paper), _s.Receipt.FontSize ?? _s.FontSize),
-            bsTimeZone: "Asia/Dhaka", fontSize: _s.Receipt.FontSize ?? _s.FontSize), _s.Receipt.Copies);
+            timeZone: "Asia/Dhaka", fontSize: _s.Receipt.FontSize ?? _s.FontSize), _s.Receipt.Copies);
 
     public PrintJob? Kot(Kot k, string? stationPaper, IDictionary<string, string>? linePrices = null)
     {

@@ -2,6 +2,14 @@ namespace Bramemex.Core.Updates;
 
 using Bramemex.Core.Api;
 
+/// <summary>How much an available update matters: none, take it when convenient, or take it now.</summary>
+public enum UpdateUrgency
+{
+    None,
+    Optional,
+    Mandatory,
+}
+
 /// <summary>
 /// What to do with a finished check — kept apart from the transport so it's testable.
 /// </summary>
