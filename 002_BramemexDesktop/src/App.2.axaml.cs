@@ -1,12 +1,67 @@
+using System.Collections.Generic;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Media;
 using Avalonia.Styling;
+using Bramemex.Desktop.Services;
+using Bramemex.Desktop.ViewModels;
+using Bramemex.Desktop.Views;
 
 namespace Bramemex.Desktop
 {
     public partial class App : Application
     {
+        /// <summary>Creates the services, the shell and its window, then starts it.</summary>
+        public override void OnFrameworkInitializationCompleted()
+        {
+            if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+            {
+                var services = new AppServices();
+                ApplyTheme(services.Settings.Theme);
+                var shell = new MainWindowViewModel(services);
+                desktop.MainWindow = new MainWindow { DataContext = shell };
+                desktop.Exit += (_, _) => services.Power?.CleanExit();
+                _ = shell.StartAsync();
+            }
+            base.OnFrameworkInitializationCompleted();
+        }
+
+        /// <summary>"light", "dark", or anything else to follow the system.</summary>
+        public static void ApplyTheme(string theme)
+        {
+            if (Current is null) return;
+            Current.RequestedThemeVariant = theme switch
+            {
+                "light" => ThemeVariant.Light,
+                "dark" => ThemeVariant.Dark,
+                _ => ThemeVariant.Default,
+            };
+        }
+
+        private static readonly ResourceDictionary Palette = CreatePalette();
+
+        private static ResourceDictionary CreatePalette()
+        {
+            var palette = new ResourceDictionary();
+            AddAppResources(palette);
+            return palette;
+        }
+
+        /// <summary>The short keys the styles use, against the palette's brush names below.</summary>
+        private static readonly Dictionary<string, string> PaletteNames = new()
+        {
+            ["Bg"] = "AppBackground", ["SurfaceAlt"] = "SurfaceMuted", ["SurfaceHover"] = "BorderSubtle",
+            ["Line"] = "Border", ["LineStrong"] = "BorderStrong", ["Text"] = "TextPrimary",
+            ["Muted"] = "TextSecondary", ["Subtle"] = "TextTertiary", ["Brand"] = "Accent",
+            ["BrandHover"] = "AccentHover", ["BrandPressed"] = "AccentPressed", ["BrandSoft"] = "AccentSoft",
+            ["BrandText"] = "AccentText", ["OnBrand"] = "OnAccent", ["Scrim"] = "Overlay",
+        };
+
+        /// <summary>One brush of the light or dark palette, by its short key.</summary>
+        public static IBrush ThemeBrush(ThemeVariant variant, string key) =>
+            (IBrush)((ResourceDictionary)Palette.ThemeDictionaries[variant])[PaletteNames.GetValueOrDefault(key, key) + "Brush"]!;
+
         internal static void AddAppResources(IResourceDictionary resources)
         {
             // Colours are packed as 0xAARRGGBB, so the leading FF byte makes a brush fully opaque,

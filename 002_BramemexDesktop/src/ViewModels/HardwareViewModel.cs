@@ -206,7 +206,7 @@ public sealed partial class HardwareViewModel : ViewModelBase
     try
     {
       // drawer: false keeps a test print from also kicking the cash drawer.
-      var bytes = EscPosReceipt.Render(sample, drawer: false, columns: EscPosReceipt.ColumnsFor(paper));
+      var bytes = EscPosReceipt.Render(sample, openDrawer: false, columns: EscPosReceipt.ColumnsFor(paper));
       await printer.PrintAsync(bytes);
       return "Test page printed.";
     }

@@ -91,7 +91,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             _app.Updates.Server = config;
             _app.Updates.Start();
 
-            if (UpdatePolicy.Decide(AppServices.Version, null, config).Urgency == UpdateUrgency.Required)
+            if (UpdatePolicy.Decide(AppServices.Version, null, config).Urgency == UpdateUrgency.Mandatory)
             {
                 ShowForcedUpdate();
                 return;
@@ -361,7 +361,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         // A required update is handled before the banner text, so it replaces the page instead of
         // adding a notice.
-        if (u.Decision.Urgency == UpdateUrgency.Required)
+        if (u.Decision.Urgency == UpdateUrgency.Mandatory)
         {
             // The whole client is superseded; nothing the person is holding is worth more
             // than the client that can be supported.

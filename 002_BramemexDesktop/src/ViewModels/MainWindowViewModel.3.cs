@@ -33,6 +33,7 @@ public sealed class KpiCard
     }
 }
 
+/// <summary>One day's column in the Sales trend — height is relative to the busiest day shown.</summary>
 public sealed class BarItem
 {
     public string Label { get; }

@@ -434,7 +434,7 @@ public sealed partial class MoneyViewModel : ViewModelBase
         finally { Busy = false; }
     }
 
-    private StatementSection Block(string title, IEnumerable<StatementLine> lines, string total) =>
+    private StatementSection Block(string title, IEnumerable<NamedAmount> lines, string total) =>
         new(title, lines.Select(l => new NamedAmount { Name = l.Name, Amount = _money(Dec.Parse(l.Amount)) }), _money(Dec.Parse(total)));
 
     private void ShowStatements(ProfitLossInfo pl, BalanceSheetInfo bs)

@@ -1153,7 +1153,7 @@ public sealed partial class PosViewModel : ViewModelBase
             var input = _cart.ToSale(WarehouseId, BillCustomer?.Id, payments);
 
             // Without a connection the sale is queued on the till and sent later.
-            Sale sale;
+            SaleDetail sale;
             try
             {
                 // Thrown on purpose so an offline till takes the same queued path as a request

@@ -21,14 +21,14 @@ namespace Bramemex.Desktop.ViewModels;
 /// <summary>Reports — dashboard, a per-row breakdown, and X/Z shift readings.</summary>
 public sealed partial class ReportsViewModel : ViewModelBase
 {
-    public IReadOnlyList<GroupChoice> Groups { get; } =
+    public IReadOnlyList<Choice2> Groups { get; } =
     [
         new("day", "Day"), new("product", "Product"), new("category", "Category"),
         new("customer", "Customer"), new("staff", "Staff"),
         new("payment_method", "Payment method"),
     ];
 
-    public IReadOnlyList<GroupChoice> StockGroups { get; } =
+    public IReadOnlyList<Choice2> StockGroups { get; } =
     [
         new("category", "Category"), new("brand", "Brand"), new("item", "Product"),
     ];
@@ -80,8 +80,8 @@ public sealed partial class ReportsViewModel : ViewModelBase
     public bool ShowSections => Sections.Count > 1;
 
     [ObservableProperty] private string _period = "Today";
-    [ObservableProperty] private GroupChoice _group;
-    [ObservableProperty] private GroupChoice _stockGroup;
+    [ObservableProperty] private Choice2 _group;
+    [ObservableProperty] private Choice2 _stockGroup;
     [ObservableProperty] private bool _loading;
     [ObservableProperty] private string _rangeText = "";
     [ObservableProperty] private string? _receivable;
@@ -494,8 +494,8 @@ public sealed partial class ReportsViewModel : ViewModelBase
     /// A grouping change reloads only the breakdown under the current generation, leaving the
     /// dashboard figures for the same period untouched.
     /// </summary>
-    partial void OnGroupChanged(GroupChoice value) => _ = LoadBreakdownAsync(_gen);
-    partial void OnStockGroupChanged(GroupChoice value) => _ = LoadAsync();
+    partial void OnGroupChanged(Choice2 value) => _ = LoadBreakdownAsync(_gen);
+    partial void OnStockGroupChanged(Choice2 value) => _ = LoadAsync();
     partial void OnSelectedRegisterChanged(RegisterLine? value)
     {
         // Clearing the selection leaves the last shift's detail on screen; only picking a shift
@@ -607,9 +607,6 @@ public sealed partial class ReportsViewModel : ViewModelBase
         };
     }
 }
-
-/// <summary>One day's column in the Sales trend — height is relative to the busiest day shown.</summary>
-public sealed record BarItem(string Day, string Tip, double Height);
 
 public sealed class BreakdownRow
 {

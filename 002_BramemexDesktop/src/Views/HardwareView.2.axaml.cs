@@ -6,18 +6,12 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
-using Bramemex.Core.Services;
 using Bramemex.Desktop.ViewModels;
 
 namespace Bramemex.Desktop.Views;
 
 public partial class HardwareView : UserControl
 {
-    public HardwareView()
-    {
-        InitializeComponent();
-    }
-
     // Row layout for one device: name, details and the printer assignment buttons.
     private static Control BuildDeviceRow()
     {

@@ -23,15 +23,5 @@ namespace Bramemex.Desktop.Views{
         {
             InitializeComponent(true);
         }
-
-        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.22.0")]
-        [ExcludeFromCodeCoverage]
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-            {
-                AvaloniaXamlLoader.Load(this);
-            }
-        }
     }
 }

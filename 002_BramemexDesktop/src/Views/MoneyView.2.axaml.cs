@@ -11,11 +11,6 @@ namespace Bramemex.Desktop.Views;
 
 public partial class MoneyView : UserControl
 {
-    public MoneyView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds one entry row without its data: every value comes from bindings resolved against the
     /// row's DataContext, so the same control tree serves any item that exposes these property

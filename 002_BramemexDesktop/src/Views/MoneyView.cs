@@ -14,17 +14,4 @@ public partial class MoneyView : UserControl
     {
         InitializeComponent(true);
     }
-
-    /// <summary>
-    /// Passing false skips loading the XAML, leaving the control without its layout.
-    /// </summary>
-    [global::System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.22.0")]
-    [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if(loadXaml)
-        {
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-        }
-    }
 }

@@ -17,16 +17,10 @@ namespace Bramemex.Desktop.Views {
     /// <summary>
     /// UpdateRequiredView
     /// </summary>
-    public class UpdateRequiredView : Avalonia.Controls.UserControl {
+    public partial class UpdateRequiredView : Avalonia.Controls.UserControl {
         
         public UpdateRequiredView() {
             InitializeComponent(true);
-        }
-        
-        public void InitializeComponent(bool loadXaml = true) {
-            if (loadXaml) {
-                Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-            }
         }
     }
 }
