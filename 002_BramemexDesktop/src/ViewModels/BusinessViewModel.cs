@@ -133,7 +133,7 @@ public sealed partial class BusinessViewModel : ViewModelBase
         try
         {
             // Only the changed fields are sent, together with the version loaded last. A save that
-            // is based on an older version comes back as 409 instead of overwriting.
+            // is based on an older version comes back as 409 (412 SETTINGS_CHANGED) instead of overwriting.
             var saved = await _app.Api.UpdateSettingsAsync<BusinessProfile>("general", changes, _version);
             Show(saved.Value, saved.Version);
             MessageIsError = false;
@@ -141,7 +141,7 @@ public sealed partial class BusinessViewModel : ViewModelBase
             // Receipts and other open tills pick up the new details only through this refresh.
             _app.Live.Refresh();
         }
-        catch (ApiException ex) when (ex.Status == 409)
+        catch (ApiException ex) when (ex.Status is 409 or 412)
         {
             // Someone changed these details from another device between our
             // load and our save. Show their version and let the user decide
@@ -208,7 +208,7 @@ public sealed partial class BusinessViewModel : ViewModelBase
                 : "Saved.";
             _app.Live.Refresh();
         }
-        catch (ApiException e) when (e.Status == 409)
+        catch (ApiException e) when (e.Status is 409 or 412)
         {
             // LoadAsync reloads both groups, so any unsaved edits to the business details are also
             // replaced. Load errors go to Message, not VatMessage.

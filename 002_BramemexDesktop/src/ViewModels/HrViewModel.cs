@@ -413,7 +413,7 @@ namespace Bramemex.Desktop.ViewModels
 
         /// <summary>The body for the employee put/post: the editor's own
         /// fields, with the fields it does not touch carried back from the
-        /// person it opened. Pay is sent only by someone with hr.payroll.</summary>
+        /// person it opened. Pay is changed only by someone with hr.payroll.</summary>
         private Dictionary<string, object?> Body()
         {
             var e = _editing;
@@ -445,6 +445,11 @@ namespace Bramemex.Desktop.ViewModels
                 body["shiftId"] = e.ShiftId;
                 body["probationEnd"] = e.ProbationEnd;
                 body["emergencyContact"] = e.EmergencyContact;
+                // Pay goes back as loaded; a payroll user's own entries replace it below.
+                body["basicSalary"] = e.BasicSalary;
+                body["payAccount"] = e.PayAccount;
+                body["allowances"] = e.Allowances;
+                body["deductions"] = e.Deductions;
             }
             if (CanSeePay)
             {
@@ -452,10 +457,6 @@ namespace Bramemex.Desktop.ViewModels
                     ? "0" : decimal.Parse(BasicSalary, System.Globalization.NumberStyles.Number,
                         System.Globalization.CultureInfo.InvariantCulture).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
                 body["payAccount"] = N(PayAccount);
-                // Allowances and deductions are sent back as loaded, only for payroll users and
-                // only when present.
-                if (e?.Allowances != null) body["allowances"] = e.Allowances;
-                if (e?.Deductions != null) body["deductions"] = e.Deductions;
             }
             return body;
         }

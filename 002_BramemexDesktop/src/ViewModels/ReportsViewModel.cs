@@ -191,7 +191,7 @@ public sealed partial class ReportsViewModel : ViewModelBase
                     break;
 
                 case StockTab:
-                    var stock = await ReportsApi.StockValuationAsync(_app.Api, StockGroup.Code);
+                    var stock = await ReportsApi.StockValuationAsync(_app.Api, StockGroup.Code, null);
                     if (gen != _gen) return;
                     ShowStock(stock);
                     break;
@@ -202,6 +202,8 @@ public sealed partial class ReportsViewModel : ViewModelBase
                     _registerCursor = null;
                     Registers.Clear();
                     Register = null;
+                    RegisterDetail.Clear();
+                    RegisterTitle = RegisterNote = null;
                     await LoadRegistersAsync(gen);
                     break;
 
@@ -287,8 +289,8 @@ public sealed partial class ReportsViewModel : ViewModelBase
         Receivable = _money(Dec.Parse(d.Receivable));
         Payable = _money(Dec.Parse(d.Payable));
         CashInHand = _money(Dec.Parse(d.CashInHand));
-        // Stock value is hidden without the profit grant, in the same way as the cost column.
-        StockValue = CanSeeProfit ? _money(Dec.Parse(d.StockValue)) : "—";
+        // Stock value is hidden without the cost grant, in the same way as the cost column.
+        StockValue = CanSeeCost ? _money(Dec.Parse(d.StockValue)) : "—";
     }
 
     private async Task LoadBreakdownAsync(int gen)
@@ -465,8 +467,13 @@ public sealed partial class ReportsViewModel : ViewModelBase
                 CashierName = s.UserName,
                 Session = s,
                 PrintedAt = DateTimeOffset.UtcNow.ToString("o", CultureInfo.InvariantCulture),
-            }, singleCopy: true);
-            await AppServices.SendAsync(_app.Printer(), job);
+            }, onRequest: true);
+            if (!await AppServices.SendAsync(_app.Printer(), job))
+            {
+                MessageIsError = true;
+                Message = "Nothing was printed: set up a receipt printer in Settings.";
+                return;
+            }
             // The toast names X or Z by the same open test used for the on-screen title.
             _shell.ShowToast((s.Status == "open" ? "X" : "Z") + " report sent to the printer.");
         }
@@ -574,14 +581,14 @@ public sealed partial class ReportsViewModel : ViewModelBase
             var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Bramemex reports");
             Directory.CreateDirectory(dir);
             var path = Path.Combine(dir, table.Value.Name + ".csv");
-            // UTF-8 is written without a byte-order mark.
+            // Csv.Build already starts with the byte-order mark, so the encoding adds none.
             File.WriteAllText(
                 path,
                 Csv.Build(table.Value.Headers, table.Value.Rows),
                 new UTF8Encoding(false));
 
             LastExport = path;
-            _shell.ShowToast("Saved to Documents\\Bramemex reports\\" + Path.GetFileName(path));
+            _shell.ShowToast("Saved to " + path);
             try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(dir) { UseShellExecute = true }); }
             catch { /* the file is saved; opening the folder is a courtesy */ }
         }

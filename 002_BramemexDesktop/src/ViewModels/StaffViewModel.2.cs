@@ -190,13 +190,16 @@ public sealed partial class StaffViewModel : ViewModelBase
     {
         _cursor = null;
         People.Clear();
-        await LoadPeopleAsync();
+        // A new list takes a new generation, so a page still in flight for the old one is dropped.
+        await LoadPeopleAsync(++_listGen);
     }
 
     [RelayCommand]
-    private Task LoadMoreAsync() => LoadPeopleAsync();
+    private Task LoadMoreAsync() => LoadPeopleAsync(_listGen);
 
-    private async Task LoadPeopleAsync()
+    private int _listGen;
+
+    private async Task LoadPeopleAsync(int gen)
     {
         if (!CanManageStaff) return;
         Loading = true;
@@ -204,12 +207,13 @@ public sealed partial class StaffViewModel : ViewModelBase
         try
         {
             var page = await StaffApi.UsersAsync(_app.Api, Search, _cursor, 100);
+            if (gen != _listGen) return;
             foreach (var u in page.Data) People.Add(new StaffRow(u));
             _cursor = page.NextCursor;
             HasMore = _cursor is not null;
         }
-        catch (Exception e) { Fail(e); }
-        finally { Loading = false; OnPropertyChanged(nameof(IsEmpty)); }
+        catch (Exception e) { if (gen == _listGen) Fail(e); }
+        finally { if (gen == _listGen) { Loading = false; OnPropertyChanged(nameof(IsEmpty)); } }
     }
 
     private async Task OpenPersonAsync(string id)
@@ -346,7 +350,7 @@ public sealed partial class StaffViewModel : ViewModelBase
         if (IsNewPerson && N(Password) is not null && Password!.Length < 8) return "The password needs at least 8 characters.";
         if (N(MaxDiscount) is not null && !(decimal.TryParse(MaxDiscount, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var d) && d is >= 0 and <= 100))
             return "Max discount is a percentage from 0 to 100.";
-        if (IsNewPerson && N(Pin) is not null) return PinRules.Problem(Pin!);
+        if (IsNewPerson && N(Pin) is not null && PinRules.Problem(Pin!) is { } pinProblem) return pinProblem;
         // Anyone who can sign in and is active must hold at least one role. The owner is exempt.
         if (!PersonIsOwner && AllowLogin && Active && !RoleChoices.Any(c => c.IsChecked))
             return "Give them at least one role, so they can do something after signing in.";
