@@ -39,13 +39,13 @@ namespace Bramemex.Desktop.Views
 
                 var title = new TextBlock();
                 textPanel.Children.Add(title);
-                title.Bind(TextBlock.TextProperty, new Binding("Title"));
+                title.Bind(TextBlock.TextProperty, new Binding("Name"));
                 title.FontWeight = FontWeight.SemiBold;
                 title.TextTrimming = TextTrimming.CharacterEllipsis;
 
                 var subtitle = new TextBlock();
                 textPanel.Children.Add(subtitle);
-                subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+                subtitle.Bind(TextBlock.TextProperty, new Binding("Sub"));
                 subtitle.Classes.Add("caption");
                 subtitle.TextTrimming = TextTrimming.CharacterEllipsis;
 
@@ -54,13 +54,13 @@ namespace Bramemex.Desktop.Views
                 Grid.SetColumn(pill, 1);
                 pill.Classes.Add("pill");
                 pill.VerticalAlignment = VerticalAlignment.Center;
-                // When IsBarangayDisclaimer is false the pill is hidden, the Auto column measures
+                // When HasStatus is false the pill is hidden, the Auto column measures
                 // to zero width and the text gets the whole row.
-                pill.Bind(Visual.IsVisibleProperty, new Binding("IsBarangayDisclaimer"));
+                pill.Bind(Visual.IsVisibleProperty, new Binding("HasStatus"));
 
                 var stateLabel = new TextBlock();
                 pill.Child = stateLabel;
-                stateLabel.Bind(TextBlock.TextProperty, new Binding("StateLabel"));
+                stateLabel.Bind(TextBlock.TextProperty, new Binding("Status"));
                 stateLabel.FontSize = 11;
                 stateLabel.Classes.Add("muted");
 

@@ -39,19 +39,19 @@ namespace Bramemex.Desktop.Views
 
                 var value = new TextBlock();
                 stack.Children.Add(value);
-                value.Bind(TextBlock.TextProperty, new Binding("Value"));
+                value.Bind(TextBlock.TextProperty, new Binding("Sub"));
                 value.Classes.Add("caption");
                 value.TextTrimming = TextTrimming.CharacterEllipsis;
 
                 var subtitle = new TextBlock();
                 grid.Children.Add(subtitle);
                 Grid.SetColumn(subtitle, 1);
-                subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+                subtitle.Bind(TextBlock.TextProperty, new Binding("StatusText"));
                 subtitle.VerticalAlignment = VerticalAlignment.Center;
                 subtitle.Classes.Add("caption");
-                // Each class follows its own flag, so brand and danger can both be on at once.
-                subtitle.BindClass("brand", new Binding("IsBrand"), null);
-                subtitle.BindClass("danger", new Binding("IsDanger"), null);
+                // Each class follows its own flag: brand while waiting, danger once rejected.
+                subtitle.BindClass("brand", new Binding("Pending"), null);
+                subtitle.BindClass("danger", new Binding("Rejected"), null);
 
                 return grid;
             }

@@ -40,7 +40,7 @@ public partial class MoneyView : UserControl
         {
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        subtitle.Bind(TextBlock.TextProperty, new Binding("Sub"));
         subtitle.Classes.Add("caption");
         textPanel.Children.Add(subtitle);
 
@@ -60,9 +60,9 @@ public partial class MoneyView : UserControl
         };
         amount.Bind(TextBlock.TextProperty, new Binding("AmountText"));
         amount.Classes.Add("money");
-        // The "success" class is on only while IsPositive is true and is removed again when it
+        // The "success" class is on only while Received is true and is removed again when it
         // turns false, so restyling follows the item.
-        amount.BindClass("success", new Binding("IsPositive"), null);
+        amount.BindClass("success", new Binding("Received"), null);
         amountPanel.Children.Add(amount);
 
         var status = new TextBlock
@@ -71,10 +71,10 @@ public partial class MoneyView : UserControl
         };
         status.Bind(TextBlock.TextProperty, new Binding("StatusText"));
         status.Classes.Add("caption");
-        // Both classes can be on at once if an item is highlighted and overdue; which colour wins
+        // Both classes can be on at once if a cheque is due now and bounced; which colour wins
         // then depends on the order of the styles.
-        status.BindClass("brand", new Binding("IsHighlighted"), null);
-        status.BindClass("danger", new Binding("IsOverdue"), null);
+        status.BindClass("brand", new Binding("DueNow"), null);
+        status.BindClass("danger", new Binding("Bounced"), null);
         amountPanel.Children.Add(status);
 
         grid.Children.Add(amountPanel);
@@ -99,16 +99,16 @@ public partial class MoneyView : UserControl
 
         var heading = new TextBlock();
         heading.Classes.Add("overline");
-        heading.Bind(TextBlock.TextProperty, new Binding("Heading"));
+        heading.Bind(TextBlock.TextProperty, new Binding("Title"));
         panel.Children.Add(heading);
 
         // Each NamedAmount inside the group gets its own row from BuildNamedAmountRow; the group's
-        // DataContext supplies Items, Heading and TotalText.
+        // DataContext supplies Lines, Title and Total.
         var items = new ItemsControl
         {
             ItemTemplate = new FuncDataTemplate<NamedAmount>((item, scope) => BuildNamedAmountRow())
         };
-        items.Bind(ItemsControl.ItemsSourceProperty, new Binding("Items"));
+        items.Bind(ItemsControl.ItemsSourceProperty, new Binding("Lines"));
         panel.Children.Add(items);
 
         var totalRow = new Grid
@@ -116,8 +116,8 @@ public partial class MoneyView : UserControl
             ColumnDefinitions = new ColumnDefinitions("*,Auto")
         };
 
-        // The "Total" label is fixed text in column 0, so it shows even when Items is empty or
-        // TotalText is null.
+        // The "Total" label is fixed text in column 0, so it shows even when Lines is empty or
+        // Total is null.
         totalRow.Children.Add(new TextBlock
         {
             Text = "Total",
@@ -126,7 +126,7 @@ public partial class MoneyView : UserControl
 
         var total = new TextBlock();
         Grid.SetColumn(total, 1);
-        total.Bind(TextBlock.TextProperty, new Binding("TotalText"));
+        total.Bind(TextBlock.TextProperty, new Binding("Total"));
         total.Classes.Add("money");
         total.FontWeight = FontWeight.SemiBold;
         totalRow.Children.Add(total);

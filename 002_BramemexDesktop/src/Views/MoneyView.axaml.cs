@@ -8,6 +8,8 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings;
 using Avalonia.Media;
 using Avalonia.Media.TextFormatting;
+using Bramemex.Core.Api;
+using Bramemex.Desktop.ViewModels;
 
 namespace Bramemex.Desktop.Views;
 
@@ -27,18 +29,18 @@ public partial class MoneyView : UserControl
 
     /// <summary>
     /// Label + sublabel on the left, right-aligned bold monetary value on the
-    /// right. The label and the value get the <c>muted</c> class when the item
-    /// is muted; the value gets <c>success</c> when the item is a success.
+    /// right. The label and the value get the <c>muted</c> class when the payment
+    /// is void; the value gets <c>success</c> when the money came in.
     /// </summary>
     private static readonly FuncDataTemplate<object> LineItemTemplate = new((_, _) =>
     {
-        // Each binding casts its source to ViewModelBase, so items placed in a list using this
-        // template have to derive from it, even though the template is typed for object.
+        // Each binding casts its source to PaymentLine, so items placed in a list using this
+        // template have to be payment lines, even though the template is typed for object.
         var label = new TextBlock
         {
             [!TextBlock.TextProperty] = new CompiledBindingExtension
             {
-                Path = new CompiledBindingPathBuilder().Property(new ClrPropertyInfo(nameof(Core.Mvvm.ViewModelBase.Label), static o => ((Core.Mvvm.ViewModelBase)o).Label, null, typeof(string)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()
+                Path = new CompiledBindingPathBuilder().Property(new ClrPropertyInfo(nameof(PaymentLine.Title), static o => ((PaymentLine)o).Title, null, typeof(string)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()
             },
             FontWeight = FontWeight.SemiBold,
             TextTrimming = TextTrimming.CharacterEllipsis,
@@ -48,7 +50,7 @@ public partial class MoneyView : UserControl
         // is muted.
         label.BindClass("muted", new CompiledBindingExtension
         {
-            Path = new CompiledBindingPathBuilder().Property(new ClrPropertyInfo(nameof(Core.Mvvm.ViewModelBase.IsMuted), static o => ((Core.Mvvm.ViewModelBase)o).IsMuted, null, typeof(bool)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()
+            Path = new CompiledBindingPathBuilder().Property(new ClrPropertyInfo(nameof(PaymentLine.Void), static o => ((PaymentLine)o).Void, null, typeof(bool)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()
         }, null);
 
         // The money class is fixed here, while success and muted come and go with the item's
@@ -57,7 +59,7 @@ public partial class MoneyView : UserControl
         {
             [!TextBlock.TextProperty] = new CompiledBindingExtension
             {
-                Path = new CompiledBindingPathBuilder().Property(new ClrPropertyInfo(nameof(Bramemex.Core.Mvvm.ViewModelBase.Value), static o => ((Bramemex.Core.Mvvm.ViewModelBase)o).Value, null, typeof(string)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()
+                Path = new CompiledBindingPathBuilder().Property(new ClrPropertyInfo(nameof(PaymentLine.AmountText), static o => ((PaymentLine)o).AmountText, null, typeof(string)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()
             },
             [Grid.ColumnProperty] = 1,
             FontWeight = FontWeight.SemiBold,
@@ -69,11 +71,11 @@ public partial class MoneyView : UserControl
         // wins in the stylesheet, not on the order of these calls.
         value.BindClass("success", new CompiledBindingExtension
         {
-            Path = new CompiledBindingPathBuilder().Property(new ClrPropertyInfo(nameof(Core.Mvvm.ViewModelBase.IsSuccess), static o => ((Core.Mvvm.ViewModelBase)o).IsSuccess, null, typeof(bool)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()
+            Path = new CompiledBindingPathBuilder().Property(new ClrPropertyInfo(nameof(PaymentLine.In), static o => ((PaymentLine)o).In, null, typeof(bool)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()
         }, null);
         value.BindClass("muted", new CompiledBindingExtension
         {
-            Path = new CompiledBindingPathBuilder().Property(new ClrPropertyInfo(nameof(Core.Mvvm.ViewModelBase.IsMuted), static o => ((Core.Mvvm.ViewModelBase)o).IsMuted, null, typeof(bool)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()
+            Path = new CompiledBindingPathBuilder().Property(new ClrPropertyInfo(nameof(PaymentLine.Void), static o => ((PaymentLine)o).Void, null, typeof(bool)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()
         }, null);
 
         // The star column takes whatever width the value leaves, so a long label or sublabel is
@@ -99,7 +101,7 @@ public partial class MoneyView : UserControl
                         label,
                         new TextBlock { [!TextBlock.TextProperty] = new CompiledBindingExtension
                         {
-                            Path = new CompiledBindingPathBuilder().Property(new ClrPropertyInfo(nameof(Core.Mvvm.ViewModelBase.Sublabel), static o => ((Core.Mvvm.ViewModelBase)o).Sublabel, null, typeof(string)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()
+                            Path = new CompiledBindingPathBuilder().Property(new ClrPropertyInfo(nameof(PaymentLine.Sub), static o => ((PaymentLine)o).Sub, null, typeof(string)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()
                         }, Classes = { "caption" }, TextTrimming = TextTrimming.CharacterEllipsis },
                     },
                 },
@@ -116,7 +118,8 @@ public partial class MoneyView : UserControl
     /// </summary>
     private static readonly FuncDataTemplate<object> TileItemTemplate = new((_, _) => new Border
     {
-        Classes = { "tile" },
+        Classes = { "card" },
+        Margin = new Thickness(0, 0, 12, 0),
         Child = new StackPanel
         {
             Spacing = 4,
@@ -130,7 +133,7 @@ public partial class MoneyView : UserControl
                     Classes = { "caption" },
                     [!TextBlock.TextProperty] = new CompiledBindingExtension
                     {
-                        Path = new CompiledBindingPathBuilder().Property(new ClrPropertyInfo(nameof(Core.Mvvm.ViewModelBase.Label), static o => ((Core.Mvvm.ViewModelBase)o).Label, null, typeof(string)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()
+                        Path = new CompiledBindingPathBuilder().Property(new ClrPropertyInfo(nameof(NamedAmount.Name), static o => ((NamedAmount)o).Name, null, typeof(string)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()
                     }
                 },
                 new TextBlock
@@ -138,7 +141,7 @@ public partial class MoneyView : UserControl
                     Classes = { "h2", "money" },
                     [!TextBlock.TextProperty] = new CompiledBindingExtension
                     {
-                        Path = new CompiledBindingPathBuilder().Property(new ClrPropertyInfo(nameof(Bramemex.Core.Mvvm.ViewModelBase.Value), static o => ((Bramemex.Core.Mvvm.ViewModelBase)o).Value, null, typeof(string)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()
+                        Path = new CompiledBindingPathBuilder().Property(new ClrPropertyInfo(nameof(NamedAmount.Amount), static o => ((NamedAmount)o).Amount, null, typeof(string)), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()
                     }
                 }
             }

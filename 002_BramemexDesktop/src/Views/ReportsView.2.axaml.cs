@@ -6,15 +6,10 @@ namespace Bramemex.Desktop.Views;
 
 public partial class ReportsView : UserControl
 {
-    public ReportsView()
-    {
-        InitializeComponent();
-    }
-
     private void OnGenerateClick(object? sender, RoutedEventArgs e)
     {
         // Clicks do nothing until DataContext is a ReportsViewModel; the run isn't awaited here.
         if (DataContext is ReportsViewModel vm)
-            _ = vm.RunReportCommand.ExecuteAsync(null);
+            _ = vm.RefreshCommand.ExecuteAsync(null);
     }
 }

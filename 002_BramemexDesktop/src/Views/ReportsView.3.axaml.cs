@@ -3,9 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Bramemex.Core.Business;
-using Bramemex.Core.Data;
-using Bramemex.Core.Models;
 
 namespace Bramemex.Desktop.Views;
 
@@ -30,7 +27,7 @@ public partial class ReportsView : UserControl
         {
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        caption.Bind(TextBlock.TextProperty, new Binding("Label"));
+        caption.Bind(TextBlock.TextProperty, new Binding("Name"));
         grid.Children.Add(caption);
 
         var amount = new TextBlock
@@ -46,7 +43,7 @@ public partial class ReportsView : UserControl
         return grid;
     }
 
-    // Item line: name followed by five right-aligned figures under a divider.
+    // Breakdown line: label followed by five right-aligned figures under a divider.
     private static Control BuildItemRow()
     {
         // Only the bottom edge is drawn, so stacked rows share a single divider line between them.
@@ -80,26 +77,26 @@ public partial class ReportsView : UserControl
         {
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+        name.Bind(TextBlock.TextProperty, new Binding("Label"));
         grid.Children.Add(name);
+
+        var bills = new TextBlock
+        {
+            HorizontalAlignment = HorizontalAlignment.Right
+        };
+        Grid.SetColumn(bills, 1);
+        bills.Bind(TextBlock.TextProperty, new Binding("Invoices"));
+        bills.Classes.Add("money");
+        grid.Children.Add(bills);
 
         var quantity = new TextBlock
         {
             HorizontalAlignment = HorizontalAlignment.Right
         };
-        Grid.SetColumn(quantity, 1);
-        quantity.Bind(TextBlock.TextProperty, new Binding("Quantity"));
+        Grid.SetColumn(quantity, 2);
+        quantity.Bind(TextBlock.TextProperty, new Binding("Qty"));
         quantity.Classes.Add("money");
         grid.Children.Add(quantity);
-
-        var average = new TextBlock
-        {
-            HorizontalAlignment = HorizontalAlignment.Right
-        };
-        Grid.SetColumn(average, 2);
-        average.Bind(TextBlock.TextProperty, new Binding("AveragePrice"));
-        average.Classes.Add("money");
-        grid.Children.Add(average);
 
         var revenue = new TextBlock
         {

@@ -6,21 +6,15 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
-using Bramemex.Core.Models;
 using Bramemex.Desktop.ViewModels;
 
 namespace Bramemex.Desktop.Views
 {
     public partial class ReportsView : UserControl
     {
-        public ReportsView()
-        {
-            InitializeComponent();
-        }
-
         /// <summary>
         /// Builds each report line in code: a bottom rule over a four-column grid whose bindings
-        /// resolve against the row item's Name, Quantity, Amount and Total.
+        /// resolve against the VAT row's Name, Rate, Taxable and Tax.
         /// </summary>
         private static IDataTemplate CreateReportRowTemplate()
         {
@@ -49,13 +43,13 @@ namespace Bramemex.Desktop.Views
                 name.Bind(TextBlock.TextProperty, new Binding("Name"));
                 grid.Children.Add(name);
 
-                // The muted secondary figure binds to Quantity.
+                // The muted secondary figure binds to Rate.
                 var quantity = new TextBlock
                 {
                     HorizontalAlignment = HorizontalAlignment.Right
                 };
                 Grid.SetColumn(quantity, 1);
-                quantity.Bind(TextBlock.TextProperty, new Binding("Quantity"));
+                quantity.Bind(TextBlock.TextProperty, new Binding("Rate"));
                 quantity.Classes.Add("money");
                 quantity.Classes.Add("muted");
                 grid.Children.Add(quantity);
@@ -65,7 +59,7 @@ namespace Bramemex.Desktop.Views
                     HorizontalAlignment = HorizontalAlignment.Right
                 };
                 Grid.SetColumn(amount, 2);
-                amount.Bind(TextBlock.TextProperty, new Binding("Amount"));
+                amount.Bind(TextBlock.TextProperty, new Binding("Taxable"));
                 amount.Classes.Add("money");
                 grid.Children.Add(amount);
 
@@ -75,18 +69,12 @@ namespace Bramemex.Desktop.Views
                     HorizontalAlignment = HorizontalAlignment.Right
                 };
                 Grid.SetColumn(total, 3);
-                total.Bind(TextBlock.TextProperty, new Binding("Total"));
+                total.Bind(TextBlock.TextProperty, new Binding("Tax"));
                 total.Classes.Add("money");
                 grid.Children.Add(total);
 
                 border.Child = grid;
                 return border;
             });
-        }
-
-        private void InitializeComponent()
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-    }
+        }    }
 }
