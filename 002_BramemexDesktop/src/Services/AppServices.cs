@@ -282,9 +282,9 @@ public sealed class AppServices
     /// </summary>
     private async Task KickOwnDrawerAsync(bool paidInCash)
     {
-        // Only a cash sale with a drawer on its own serial port and the receipt setting switched
-        // on opens the drawer here.
-        if (!paidInCash || Settings.Drawer.Mode != "serial" || !Printing.Receipt.OpenCashDrawer) return;
+        // Only a cash sale with a drawer on its own serial port, the receipt setting and this PC's
+        // "open on cash sales" switched on opens the drawer here.
+        if (!paidInCash || Settings.Drawer.Mode != "serial" || !Printing.Receipt.OpenCashDrawer || !Settings.Printer.OpenDrawer) return;
         try { await OpenDrawerAsync().ConfigureAwait(false); }
         catch (Exception) { /* A sale that printed must not look failed over a drawer. */ }
     }

@@ -331,6 +331,8 @@ public sealed partial class HardwareViewModel : ViewModelBase
       }
     }
 
+    // With no port open there is nothing to wait for, so the normal scanner comes back at once.
+    if (_detecting.Count == 0) _app.RestartScanner();
     ScannerMessage = "Scan any barcode now. A scanner that types shows the code in the box above; a COM-port scanner is picked up by itself.";
     DispatcherTimer.RunOnce(() =>
     {
@@ -352,6 +354,8 @@ public sealed partial class HardwareViewModel : ViewModelBase
     // restarts the scanner on that port.
     ScannerMode = ScannerModes.First(c => c.Key == "serial");
     ScannerPort = port;
+    // Restarted here too, for a scanner found on the port that was already saved.
+    _app.RestartScanner();
     ScannerMessage = "Found a scanner on " + port + ".";
   }
 
@@ -390,6 +394,8 @@ public sealed partial class HardwareViewModel : ViewModelBase
     // Open test or detect readers would otherwise keep their ports after leaving.
     StopScanTest();
     StopDetect();
+    // The live scanner that a test or detect stopped is back before the page closes.
+    _app.RestartScanner();
     _shell.Show(_back);
   }
 
@@ -444,7 +450,7 @@ public sealed partial class HardwareViewModel : ViewModelBase
   /// <summary>
   /// A blank or non-numeric baud is saved as 9600, but the box keeps what was typed.
   /// </summary>
-  partial void OnScannerBaudChanged(string value) { S.Scanner.Baud = int.TryParse(value, out var b) ? b : 9600; Save(); }
+  partial void OnScannerBaudChanged(string value) { S.Scanner.Baud = int.TryParse(value, out var b) ? b : 9600; Save(); _app.RestartScanner(); }
   /// <summary>
   /// Customer.Apply runs only after loading, so opening this screen does not move the customer
   /// window.

@@ -22,6 +22,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// <summary>Silences the selection handler while we move the highlight between rows.</summary>
     private bool _navigating;
 
+    /// <summary>Wrong offline PINs since the last sign-in; kept here so a new PIN screen does not
+    /// start the count again.</summary>
+    internal int PinMisses;
+
     public MainWindowViewModel(AppServices app)
     {
         _app = app;
@@ -124,6 +128,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     ? "Bramemex is not answering right now. Try again in a moment."
                     : "No internet connection. Check the network and try again.";
         }
+        // Any other refusal from the server is shown, instead of escaping to the caller's command.
+        catch (ApiException e) { Banner = e.Message; }
     }
 
     /// <summary>A provisioned till has the tenant's secrets but not yet its device unit, which
@@ -139,6 +145,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     public async Task ShowPosAsync(bool offline = false)
     {
         TillProfile? profile = null;
+        PinMisses = 0;
 
         if (!offline)
         {
@@ -326,14 +333,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // An empty screen nobody was on: this is the screen the switch is for.
             Navigate(now.TablesFirst ? "tables" : "sell");
         else
-        {
-            // Same screen, re-selected so the list underneath it reloads.
-            _navigating = true;
-            // First cannot throw here, because the branch above has already made sure the key is
-            // on the rail.
-            SelectedNav = Nav.First(n => n.Key == on);
-            _navigating = false;
-        }
+            // Same screen, opened again so the list underneath it reloads with the new profile.
+            Navigate(on!);
     }
 
     /// <summary>Pull the business settings now rather than waiting for the server to push them —
@@ -385,7 +386,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // update page.
         _app.Live.Stop();
         IsSignedIn = false;
-        Page = new UpdateRequiredViewModel(_app);
+        // One update page at a time, so only one countdown restarts the program.
+        if (Page is not UpdateRequiredViewModel) Page = new UpdateRequiredViewModel(_app);
     }
 
     [RelayCommand]

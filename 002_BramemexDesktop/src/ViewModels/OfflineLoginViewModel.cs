@@ -13,7 +13,6 @@ public sealed partial class OfflineLoginViewModel : ViewModelBase
 {
     private readonly AppServices _app;
     private readonly MainWindowViewModel _shell;
-    private int _wrong;
     private readonly int _maxAttempts;
 
     public OfflineLoginViewModel(AppServices app, MainWindowViewModel shell)
@@ -30,6 +29,9 @@ public sealed partial class OfflineLoginViewModel : ViewModelBase
         SelectedUser = Users.FirstOrDefault(u => u.Id == app.Settings.LastUserId) ?? Users.FirstOrDefault();
         // Falls back to five tries when there is no roster or it gives no limit.
         _maxAttempts = app.Sync?.Roster?.MaxPinAttempts ?? 5;
+        // The misses are counted by the shell, so a new PIN screen after "try to connect again"
+        // stays locked.
+        if (shell.PinMisses >= _maxAttempts) { _locked = true; _error = LockedText; }
     }
 
     public ObservableCollection<PosRosterUser> Users { get; } = new();
@@ -56,18 +58,16 @@ public sealed partial class OfflineLoginViewModel : ViewModelBase
         Pin = null; // gone as soon as it is checked, and from the text box too.
         if (u is null)
         {
-            // The count lives only in this view model, so a new login screen starts again from
-            // zero.
-            _wrong++;
-            if (_wrong >= _maxAttempts)
+            _shell.PinMisses++;
+            if (_shell.PinMisses >= _maxAttempts)
             {
                 Locked = true;
-                Error = "Too many wrong PINs. Connect to the internet and log in with a password.";
+                Error = LockedText;
             }
             else
             {
                 // With five tries, the first miss shows "4 tries left".
-                Error = $"Wrong PIN (or the offline list expired). {_maxAttempts - _wrong} tries left.";
+                Error = $"Wrong PIN (or the offline list expired). {_maxAttempts - _shell.PinMisses} tries left.";
             }
             return;
         }
@@ -75,6 +75,8 @@ public sealed partial class OfflineLoginViewModel : ViewModelBase
         _app.ActorName = u.Name;
         await _shell.ShowPosAsync(true);
     }
+
+    private const string LockedText = "Too many wrong PINs. Connect to the internet and log in with a password.";
 
     /// Also the way out of a wrong-PIN lockout, once the computer has internet again.
     [RelayCommand]

@@ -112,7 +112,11 @@ public sealed partial class UpdateRequiredViewModel : ViewModelBase
         // Opens the download page in the default browser when the copy cannot update itself;
         // otherwise it checks again.
         if (ManualOnly && DownloadUrl is not null)
-            Process.Start(new ProcessStartInfo(DownloadUrl) { UseShellExecute = true });
+        {
+            // A PC with no browser to hand the address to gets the address to type instead.
+            try { Process.Start(new ProcessStartInfo(DownloadUrl) { UseShellExecute = true }); }
+            catch (Exception) { Status = "Open " + DownloadUrl + " in a browser to download the installer."; }
+        }
         else _ = _app.Updates.CheckAsync();
     }
 }

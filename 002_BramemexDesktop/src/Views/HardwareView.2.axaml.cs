@@ -37,7 +37,7 @@ public partial class HardwareView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
+        nameText.Bind(TextBlock.TextProperty, new Binding("Label"));
         grid.Children.Add(nameText);
 
         var detailText = new TextBlock
@@ -46,7 +46,7 @@ public partial class HardwareView : UserControl
             TextTrimming = TextTrimming.CharacterEllipsis
         };
         Grid.SetColumn(detailText, 1);
-        detailText.Bind(TextBlock.TextProperty, new Binding("Description"));
+        detailText.Bind(TextBlock.TextProperty, new Binding("Detail"));
         detailText.Classes.Add("muted");
         grid.Children.Add(detailText);
 
@@ -65,7 +65,7 @@ public partial class HardwareView : UserControl
         // Binds to the enclosing UserControl's DataContext rather than the row's own, since the
         // row's DataContext is the device item, not the view's model; the device goes in as the
         // parameter.
-        receiptsButton.Bind(Button.CommandProperty, new Binding("DataContext.SetReceiptPrinterCommand")
+        receiptsButton.Bind(Button.CommandProperty, new Binding("DataContext.UseForReceiptCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) }
         });
@@ -73,7 +73,7 @@ public partial class HardwareView : UserControl
 
         var kitchenButton = new Button { Content = "Kitchen" };
         kitchenButton.Bind(Button.CommandParameterProperty, new Binding());
-        kitchenButton.Bind(Button.CommandProperty, new Binding("DataContext.SetKitchenPrinterCommand")
+        kitchenButton.Bind(Button.CommandProperty, new Binding("DataContext.UseForKitchenCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) }
         });
