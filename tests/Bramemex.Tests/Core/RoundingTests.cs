@@ -8,6 +8,8 @@ public class RoundingTests
     [Theory]
     [InlineData("none", 12.304, 12.30)]
     [InlineData("nearest_0_5", 12.30, 12.5)]
+    [InlineData("nearest_1", 12.50, 13)]
+    [InlineData("nearest_5", 12.50, 15)]
     [InlineData("nearest_10", 14.99, 10)]
     [InlineData("up_1", 12.01, 13)]
     [InlineData("down_1", 12.99, 12)]
