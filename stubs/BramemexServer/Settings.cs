@@ -115,7 +115,12 @@ public static class SettingsRoutes
             }));
 
         api.MapGet("warehouses", (HttpContext h, ServerState s) =>
-            s.Run(h, null, c => c.Tenant.Warehouses.Where(w => Wire.Q(h, "branchId") is not { } b || w.BranchId == b).ToList()));
+            s.Run(h, null, c =>
+            {
+                // A branch of another business (a client that kept it across sign-ins) filters nothing.
+                var branch = c.Tenant.Branches.FirstOrDefault(b => b.Id == Wire.Q(h, "branchId"));
+                return c.Tenant.Warehouses.Where(w => branch is null || w.BranchId == branch.Id).ToList();
+            }));
 
         api.MapGet("payment-methods", (HttpContext h, ServerState s) =>
             s.Run(h, null, c => c.Tenant.PaymentMethods));
