@@ -7,7 +7,16 @@ using Microsoft.AspNetCore.Hosting.Server.Features;
 namespace Bramemex.Server;
 
 /// <summary>
-/// The stand-in's entry. Tests: <c>var app = StandIn.Create("http://127.0.0.1:0"); await app.StartAsync();</c>,
+/// The stand-in's entry. Adding an area (e.g. Contacts.cs): start the file with the
+/// "Part of the stand-in" comment; put its collections in <c>public sealed partial class Tenant</c>;
+/// map its routes in <c>public static class XxxRoutes { public static void MapXxx(this RouteGroupBuilder api) }</c>
+/// with handlers like <c>(HttpContext h, ServerState s, Body? body) => s.Run(h, "permission", c => ...)</c>
+/// (401/403 and problem bodies come from Run; return a Core DTO, null for 204, or throw
+/// <see cref="WireError"/>; <see cref="Check"/> gathers 422 field errors; <see cref="Wire.CheckVersion"/>
+/// gives 409 on a stale If-Match; <see cref="Wire.Paged"/> pages lists; <c>s.NewId("x")</c> makes ids and
+/// <c>t.Number("PFX")</c> document numbers; <c>s.Publish</c> tells open tills; Idempotency-Key replay is
+/// automatic); then call <c>api.MapXxx()</c> in <see cref="Create"/>.
+/// The entry itself. Tests: <c>var app = StandIn.Create("http://127.0.0.1:0"); await app.StartAsync();</c>,
 /// then <c>StandIn.ApiUrl(app)</c> is the base URL for ApiClient and <c>StandIn.State(app)</c> the held state.
 /// </summary>
 public static class StandIn
