@@ -172,7 +172,8 @@ public sealed partial class ServerState
                 r = new SyncCommandResult { Status = "rejected", Code = "BAD_PAYLOAD", Message = e.Message };
             }
             r.Id = id;
-            if (id.Length > 0) c.Tenant.Pushed[id] = r;
+            // Only what took effect is remembered; a rejected command may come back corrected.
+            if (id.Length > 0 && r.Status != "rejected") c.Tenant.Pushed[id] = r;
             res.Results.Add(r);
         }
         return res;
