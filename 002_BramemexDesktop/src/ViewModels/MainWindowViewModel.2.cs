@@ -103,7 +103,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             Banner = config.Maintenance?.Message;
 
             // The config call above succeeded, so a failed resume leaves the login page from the
-            // constructor in place.
+            // constructor in place; a stored session the server refused says so.
+            var hadSession = _app.Tokens.Load() is not null;
             if (await _app.Api.ResumeAsync())
             {
                 // Only a till that was just provisioned and holds no device id registers itself,
@@ -112,6 +113,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     await TryRegisterThisPcAsync();
                 await ShowPosAsync();
             }
+            else if (hadSession) ShowLogin("Your session ended. Please log in again.");
         }
         catch (UpgradeRequiredException) { ShowForcedUpdate(); }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
