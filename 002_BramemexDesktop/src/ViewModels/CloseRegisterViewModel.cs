@@ -164,9 +164,9 @@ public sealed partial class CloseRegisterViewModel : ViewModelBase
                 CashierName = _app.ActorName,
                 Session = closed,
                 PrintedAt = DateTimeOffset.UtcNow.ToString("o", CultureInfo.InvariantCulture),
-            }, toPdf: false);
+            }, onRequest: false);
 
-            // The report goes to the printer only; toPdf is false.
+            // Printed on closing only when the Z report's auto print is on; otherwise the job is null.
             await AppServices.SendAsync(_app.Printer(), job);
         }
         catch (Exception ex)

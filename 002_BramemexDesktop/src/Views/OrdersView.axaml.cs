@@ -1,0 +1,8 @@
+using Avalonia.Controls;
+
+namespace Bramemex.Desktop.Views;
+
+public partial class OrdersView : UserControl
+{
+    public OrdersView() { InitializeComponent(); }
+}
