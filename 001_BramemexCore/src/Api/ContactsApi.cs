@@ -91,8 +91,8 @@ public sealed class SaleDetail
 }
 
 /// <summary>
-/// Qty is net of earlier returns, so a line with 5 sold and 2 returned shows Qty 3 and ReturnedQty
-/// 2.
+/// Qty is what was sold, before any returns, so a line with 5 sold and 2 returned shows Qty 5 and
+/// ReturnedQty 2 (3 can still come back); LineTotal is the total of all Qty.
 /// </summary>
 public sealed class SaleDetailLine
 {
@@ -100,7 +100,7 @@ public sealed class SaleDetailLine
     public string ProductName { get; set; } = "";
     public string? VariationName { get; set; }
     public string? Note { get; set; }
-    /// <summary>Quantity left after earlier returns.</summary>
+    /// <summary>Quantity sold; earlier returns are in ReturnedQty.</summary>
     public string Qty { get; set; } = "0";
     public string ReturnedQty { get; set; } = "0";
     public string LineTotal { get; set; } = "0";
@@ -133,7 +133,7 @@ public sealed class PackageInfo
 public sealed class CheckinResult
 {
     public bool Ok { get; set; }
-    /// <summary>Machine reason when not Ok: not_found | inactive | expired | no_visits_left.</summary>
+    /// <summary>Machine reason when not Ok: not_found | expired | frozen | cancelled | visits_used | not_started.</summary>
     public string? Reason { get; set; }
     /// <summary>Present on a successful check-in — the package and what's left on it.</summary>
     public PackageInfo? Membership { get; set; }

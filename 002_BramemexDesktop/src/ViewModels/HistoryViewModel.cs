@@ -54,8 +54,11 @@ public sealed partial class HistoryViewModel : ViewModelBase
         Message = null;
 
         // Offline sales come first, newest first. Applied and duplicate entries are skipped
-        // because the server list below already holds those sales.
-        foreach (var entry in (_app.Sync?.Store.Outbox(null, 500) ?? new List<OutboxEntry>())
+        // because the server list below already holds those sales; they are read apart from the
+        // sent ones, which never leave the outbox and would crowd them out of the oldest 500.
+        var store = _app.Sync?.Store;
+        var customers = _app.Sync?.Customers ?? [];
+        foreach (var entry in (store is null ? new List<OutboxEntry>() : store.Outbox("pending", 500).Concat(store.Outbox("rejected", 500)))
                      .Where(x => x.Type == "sale.create" && x.Status != "applied" && x.Status != "duplicate")
                      .OrderByDescending(x => x.CreatedAt))
         {
@@ -65,9 +68,11 @@ public sealed partial class HistoryViewModel : ViewModelBase
             var total = payload.TryGetProperty("clientTotal", out var t) ? t.GetString() ?? "0" : "0";
             Rows.Add(new HistoryRow
             {
-                Number = entry.Number ?? (payload.TryGetProperty("number", out var nn) ? nn.GetString() ?? "" : ""),
+                // The slip's own number: the till's, else the one the slip printed from the queue id.
+                Number = entry.Number ?? (payload.TryGetProperty("number", out var nn) ? nn.GetString() : null)
+                         ?? "OFFLINE-" + entry.Id[^6..].ToUpperInvariant(),
                 When = Time(entry.CreatedAt),
-                Customer = "Walk-in",
+                Customer = (payload.TryGetProperty("customerId", out var cid) ? customers.FirstOrDefault(c => c.Id == cid.GetString())?.Name : null) ?? "Walk-in",
                 Total = _back.Money(Dec.Parse(total)),
                 State = entry.Status == "pending" ? "Waiting to sync" : "Refused: " + entry.Message,
                 IsError = entry.Status == "rejected",

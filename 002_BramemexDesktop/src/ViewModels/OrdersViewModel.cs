@@ -38,7 +38,7 @@ public sealed partial class OrdersViewModel : ViewModelBase
     }
 
     public ObservableCollection<OrderRow> Rows { get; } = new();
-    [ObservableProperty] private string? _message;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsEmpty))] private string? _message;
     [ObservableProperty] private SaleDetail? _open;
     [ObservableProperty] private bool _asksHandOver;
     [ObservableProperty] private string _handOverTitle = "";
@@ -76,7 +76,7 @@ public sealed partial class OrdersViewModel : ViewModelBase
                     Customer = s.CustomerName,
                     ReadyOn = s.DueDate ?? "-",
                     Total = _pos.Money(Money.Dec.Parse(s.Total)),
-                    Late = s.DueDate is not null && string.CompareOrdinal(s.DueDate, today) <= 0,
+                    Late = s.DueDate is not null && string.CompareOrdinal(s.DueDate, today) < 0,
                 });
             }
         }
@@ -154,10 +154,10 @@ public sealed partial class OrdersViewModel : ViewModelBase
         {
             payments.Add(new SalePaymentInput { MethodId = wallet.Id, Amount = _fromCredit.ToString(CultureInfo.InvariantCulture) });
         }
-        // The cash sent is whatever was typed, which may differ from the balance shown.
+        // The cash sent is what was typed, never more than the balance: the rest is change.
         if (taking > 0 && cash is not null)
         {
-            payments.Add(new SalePaymentInput { MethodId = cash.Id, Amount = taking.ToString(CultureInfo.InvariantCulture) });
+            payments.Add(new SalePaymentInput { MethodId = cash.Id, Amount = Math.Min(taking, Money.Dec.Parse(Open.Total) - _fromCredit).ToString(CultureInfo.InvariantCulture) });
         }
         // Busy blocks a second hand-over or cancel while this call is running.
         Busy = true;

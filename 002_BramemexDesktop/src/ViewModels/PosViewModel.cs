@@ -249,7 +249,7 @@ public sealed partial class PosViewModel : ViewModelBase
         Pending = Sync?.Pending ?? 0;
         SyncText = Offline
             ? "Offline" + (Pending > 0 ? $" · {Pending} to send" : "")
-            : Pending > 0 ? $"{Pending} sale(s) to send" : null;
+            : Pending > 0 ? $"{Pending} to send" : null;
     }
 
     /// <summary>
@@ -355,6 +355,7 @@ public sealed partial class PosViewModel : ViewModelBase
         // A short pause first, so a scanner or a fast typist sends one search, not one per key.
         _ = Task.Delay(220, cts.Token).ContinueWith(async _ =>
         {
+            if (cts.IsCancellationRequested) return; // a newer keystroke took over during the pause
             try
             {
                 var local = Sync?.Search(value.Trim(), 120);
@@ -1087,6 +1088,8 @@ public sealed partial class PosViewModel : ViewModelBase
     private void UpdateChange()
     {
         var got = decimal.TryParse(Received, NumberStyles.Number, CultureInfo.InvariantCulture, out var r) ? r : 0;
+        // Exchange credit counts as received once the cashier types what they collected.
+        if (!string.IsNullOrWhiteSpace(Received)) got += _exchangeCredit;
         var diff = got - TotalValue;
         // While exchange credit is held and nothing is typed, the box shows the difference against
         // the credit: a 700 bill on 1000 credit reads "Give back: 300".
@@ -1109,9 +1112,10 @@ public sealed partial class PosViewModel : ViewModelBase
     [RelayCommand(CanExecute = nameof(CanPay))]
     private async Task PayAsync()
     {
-        if (_cart is null || Lines.Count == 0) return;
-        if (WarehouseId is null) return;
-        if (SelectedMethod is null) return;
+        if (_cart is null || Lines.Count == 0) { StatusIsError = true; Status = "Add something to the bill first."; return; }
+        if (WarehouseId is null || SelectedMethod is null)
+        { StatusIsError = true; Status = "This till has no warehouse or payment method yet. Connect to the internet and sign in again."; return; }
+        if (!RegisterOpen && _settings.Pos.RequireOpenRegister) { StatusIsError = true; Status = "Open the register before selling."; return; }
         // Put the bill on a customer, or say no one is buying it, before the money is taken. Pay
         // is pressed again once there is an answer.
         if (AsksCustomer || AsksBuyer) return;
@@ -1121,6 +1125,8 @@ public sealed partial class PosViewModel : ViewModelBase
         if (!_buyerAsked && BillCustomer is null && arithTotal > BuyerRequiredAbove && _settings.IsMushak()) { _buyerAsked = true; AsksBuyer = true; return; }
 
         var received = decimal.TryParse(Received, NumberStyles.Number, CultureInfo.InvariantCulture, out var r) ? r : 0m;
+        // On an exchange the typed amount is what was collected on top of the credit.
+        if (!string.IsNullOrWhiteSpace(Received)) received += _exchangeCredit;
         // A blank cash field means paid in full, and so does 0 with nobody on the bill. A 0 with
         // a customer chosen puts the whole bill on their account.
         if (string.IsNullOrWhiteSpace(Received) || (received <= 0 && BillCustomer is null)) received = arithTotal;

@@ -20,7 +20,7 @@ public sealed class SerialRow
     {
         Title = r.ProductName;
         Serial = r.Serial;
-        StatusText = r.Status == "in_stock" ? "In stock" : "Sold";
+        StatusText = r.Status switch { "in_stock" => "In stock", "returned" => "Returned", "scrapped" => "Scrapped", _ => "Sold" };
         // An ordinal string compare orders ISO dates correctly, so "2025-03-01" against
         // "2025-02-28" counts as still covered; the last day itself counts as covered.
         Warranty = r.WarrantyUntil == null ? null
@@ -76,7 +76,7 @@ public sealed partial class SerialsViewModel : ViewModelBase
             // Cleared only after the call succeeds, so a failed search leaves the previous results
             // on screen.
             Rows.Clear();
-            var today = System.DateTime.Now.ToString("yyyy-MM-dd");
+            var today = System.DateTime.Now.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
             foreach (var r in found) Rows.Add(new SerialRow(r, today));
             if (found.Count == 0) Message = "Nothing found. Check the number.";
         }
