@@ -471,15 +471,14 @@ public sealed partial class ContactsViewModel : ViewModelBase
             Bramemex.Core.Api.RemindAllResult r;
 
             // Sends reminders in batches until nothing is left; it also stops when a batch sends
-            // none, so a run of failures cannot loop forever. Sent adds up across batches, but
-            // failed keeps only the last batch's count.
+            // none, so a run of failures cannot loop forever. Sent and failed add up across batches.
             do
             {
                 r = await Bramemex.Core.Api.ContactsApi.RemindAllAsync(_app.Api, true);
 
                 sent += r.Sent;
 
-                failed = r.Failed;
+                failed += r.Failed;
 
             } while (r.Sent != 0 && r.Remaining > 0);
 
@@ -739,9 +738,9 @@ public sealed partial class ContactsViewModel : ViewModelBase
 
         catch (ApiException e) when (e.Status == 409)
         {
-            PanelError = "Someone else changed this contact just now. It has been reloaded — make your change again.";
-
             if (_editing is not null) await OpenAsync(_editing.Id);
+
+            PanelError = "Someone else changed this contact just now. It has been reloaded — make your change again.";
         }
 
         catch (Exception e) { PanelError = Problem(e, "change contacts"); }

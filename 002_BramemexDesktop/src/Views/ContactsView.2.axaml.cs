@@ -8,10 +8,10 @@ using Avalonia.Media;
 
 namespace Bramemex.Desktop.Views;
 
-public class ContactsView : UserControl
+public partial class ContactsView : UserControl
 {
     public ContactsView() => InitializeComponent();
-    private void InitializeComponent() => AvaloniaXamlLoader.Load(this);
+    private void InitializeComponent() => Populate(this);
 
     public static FuncDataTemplate<object> ContactRowTemplate { get; } =
         new FuncDataTemplate<object>((_, _) => BuildContactRow(), true);
@@ -38,7 +38,7 @@ public class ContactsView : UserControl
             Margin = new Thickness(12, 0, 12, 0)
         };
         Grid.SetColumn(amount, 1);
-        amount.Bind(TextBlock.TextProperty, new Binding("Balance"));
+        amount.Bind(TextBlock.TextProperty, new Binding("BalanceText"));
         amount.Classes.Add("money");
         row.Children.Add(amount);
 
@@ -49,17 +49,17 @@ public class ContactsView : UserControl
             HorizontalContentAlignment = HorizontalAlignment.Center
         };
         Grid.SetColumn(whatsApp, 2);
-        whatsApp.Bind(Visual.IsVisibleProperty, new Binding("!IsSent"));
-        // The row's DataContext is the contact, so the command is looked up on the nearest
+        whatsApp.Bind(Visual.IsVisibleProperty, new Binding("!Done"));
+        // The row's DataContext is the remind row, so the command is looked up on the nearest
         // enclosing UserControl's DataContext.
-        whatsApp.Bind(Button.CommandProperty, new Binding("DataContext.SendWhatsAppCommand")
+        whatsApp.Bind(Button.CommandProperty, new Binding("DataContext.RemindOnWhatsAppCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
                 AncestorType = typeof(UserControl)
             }
         });
-        // An empty binding passes the row's own contact as the parameter.
+        // An empty binding passes the row itself as the parameter.
         whatsApp.Bind(Button.CommandParameterProperty, new Binding());
         row.Children.Add(whatsApp);
 
@@ -69,10 +69,10 @@ public class ContactsView : UserControl
             TextAlignment = TextAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center
         };
-        // This shares column 2 with the button; the IsSent and !IsSent bindings make exactly one
+        // This shares column 2 with the button; the Done and !Done bindings make exactly one
         // of the two visible.
         Grid.SetColumn(sent, 2);
-        sent.Bind(Visual.IsVisibleProperty, new Binding("IsSent"));
+        sent.Bind(Visual.IsVisibleProperty, new Binding("Done"));
         row.Children.Add(sent);
 
         return row;

@@ -22,7 +22,7 @@ public partial class ContactsView : UserControl
     /// property name, so renaming a view model property silently breaks its binding here instead of
     /// failing to compile.
     /// </summary>
-    private static void Populate(IServiceProvider serviceProvider, ContactsView rootView)
+    private static void Populate(ContactsView rootView)
     {
         // Looks a key up from this view first and falls back to the application resources, so a
         // key defined in both places takes the view's value; a key found in neither yields null.
@@ -74,9 +74,9 @@ public partial class ContactsView : UserControl
         // Added before the title stack so the button takes the right edge and the title fills the
         // rest of the header.
         DockPanel.SetDock(addButton, Dock.Right);
-        addButton.Bind(Button.CommandProperty, new Binding("AddCommand"));
-        // Adding contacts is only offered when the view model reports HasBrand.
-        addButton.Bind(Visual.IsVisibleProperty, new Binding("HasBrand"));
+        addButton.Bind(Button.CommandProperty, new Binding("NewCommand"));
+        // Adding contacts is only offered when the view model reports CanCreate.
+        addButton.Bind(Visual.IsVisibleProperty, new Binding("CanCreate"));
         header.Children.Add(addButton);
 
         header.Children.Add(new StackPanel
@@ -95,13 +95,12 @@ public partial class ContactsView : UserControl
         listPane.Children.Add(filterRow);
 
         var filterName = new TextBlock { FontSize = 12, Classes = { "brand" } };
-        filterName.Bind(TextBlock.TextProperty, new Binding("SelectedFilterName"));
+        filterName.Bind(TextBlock.TextProperty, new Binding("DueLabel"));
         var filterTotal = new TextBlock { FontSize = 12, FontWeight = FontWeight.Bold, Classes = { "brand", "money" } };
-        filterTotal.Bind(TextBlock.TextProperty, new Binding("Total"));
+        filterTotal.Bind(TextBlock.TextProperty, new Binding("DueTotal"));
         var filterTotalLabel = new TextBlock { FontSize = 12, Classes = { "brand" } };
-        // The label is wrapped in parentheses by the format, e.g. a label of "to receive" shows as
-        // "(to receive)".
-        filterTotalLabel.Bind(TextBlock.TextProperty, new Binding("TotalLabel") { StringFormat = "({0})" });
+        // The count is wrapped in parentheses by the format, e.g. a count of 3 shows as "(3)".
+        filterTotalLabel.Bind(TextBlock.TextProperty, new Binding("DueCount") { StringFormat = "({0})" });
 
         var totalPill = new Border
         {
@@ -126,13 +125,13 @@ public partial class ContactsView : UserControl
         {
             Classes = { "chips" },
             Margin = new Thickness(0, 0, 0, -8),
-            ItemsPanel = new FuncTemplate<Panel?>(() => (Panel?)XamlClosure_3.Build_1(serviceProvider)),
+            ItemsPanel = new FuncTemplate<Panel?>(() => new StackPanel { Orientation = Orientation.Horizontal }),
         };
-        filterChips.Bind(ItemsControl.ItemsSourceProperty, new Binding("Filters"));
-        // The selected chip is two-way bound, so picking a chip sets SelectedFilter and setting
-        // SelectedFilter in code moves the highlight.
-        filterChips.Bind(ListBox.SelectedItemProperty, new Binding("SelectedFilter"));
-        filterChips.Bind(Visual.IsVisibleProperty, new Binding("ShowChips"));
+        filterChips.Bind(ItemsControl.ItemsSourceProperty, new Binding("Kinds"));
+        // The selected chip is two-way bound, so picking a chip sets Kind and setting
+        // Kind in code moves the highlight.
+        filterChips.Bind(ListBox.SelectedItemProperty, new Binding("Kind"));
+        filterChips.Bind(Visual.IsVisibleProperty, new Binding("ShowKinds"));
         filterRow.Children.Add(filterChips);
 
         // Search row.
@@ -144,15 +143,15 @@ public partial class ContactsView : UserControl
         // Right-docked items stack from the right edge in the order added, so the remind button
         // sits outermost and the checkbox sits left of it.
         DockPanel.SetDock(remindButton, Dock.Right);
-        remindButton.Bind(Button.CommandProperty, new Binding("RemindCommand"));
-        // Visibility here follows HasBranded, a separate property from the HasBrand used by the
+        remindButton.Bind(Button.CommandProperty, new Binding("RemindAllCommand"));
+        // Visibility here follows CanRemindAll, a separate property from the CanCreate used by the
         // add button.
-        remindButton.Bind(Visual.IsVisibleProperty, new Binding("HasBranded"));
+        remindButton.Bind(Visual.IsVisibleProperty, new Binding("CanRemindAll"));
         searchRow.Children.Add(remindButton);
 
         var onlyWithDues = new CheckBox { Content = "Only with dues", Margin = new Thickness(12, 0, 0, 0) };
         DockPanel.SetDock(onlyWithDues, Dock.Right);
-        onlyWithDues.Bind(CheckBox.IsCheckedProperty, new Binding("OnlyWithBalance"));
+        onlyWithDues.Bind(CheckBox.IsCheckedProperty, new Binding("DueOnly"));
         searchRow.Children.Add(onlyWithDues);
 
         // The left padding of 40 leaves room for the search icon laid over the text box at a left
@@ -162,7 +161,7 @@ public partial class ContactsView : UserControl
             Watermark = "Search by name, phone or code",
             Padding = new Thickness(40, 9, 12, 9),
         };
-        searchBox.Bind(TextBox.TextProperty, new Binding("SearchText"));
+        searchBox.Bind(TextBox.TextProperty, new Binding("Search"));
         // Hit testing is off so clicks on the icon pass through to the text box underneath.
         var searchIcon = new Icon
         {
@@ -180,10 +179,10 @@ public partial class ContactsView : UserControl
 
         // Load error notice.
         var errorText = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        errorText.Bind(TextBlock.TextProperty, new Binding("Error"));
+        errorText.Bind(TextBlock.TextProperty, new Binding("Message"));
         // The danger class is toggled on both the text and its border, so both pick up error
-        // styling only while IsError is true.
-        errorText.BindClass("danger", new Binding("IsError"), null);
+        // styling only while MessageIsError is true.
+        errorText.BindClass("danger", new Binding("MessageIsError"), null);
         var errorNotice = new Border
         {
             Classes = { "notice" },
@@ -191,10 +190,10 @@ public partial class ContactsView : UserControl
             Child = errorText,
         };
         DockPanel.SetDock(errorNotice, Dock.Top);
-        errorNotice.BindClass("danger", new Binding("IsError"), null);
-        // The notice shows whenever Error is non-null, so an empty string still shows an empty
+        errorNotice.BindClass("danger", new Binding("MessageIsError"), null);
+        // The notice shows whenever Message is non-null, so an empty string still shows an empty
         // notice box.
-        errorNotice.Bind(Visual.IsVisibleProperty, new Binding("Error") { Converter = ObjectConverters.IsNotNull });
+        errorNotice.Bind(Visual.IsVisibleProperty, new Binding("Message") { Converter = ObjectConverters.IsNotNull });
         listPane.Children.Add(errorNotice);
 
         // Contact list.
@@ -256,11 +255,11 @@ public partial class ContactsView : UserControl
         var rowsList = new ListBox
         {
             Background = new ImmutableSolidColorBrush(0x00FFFFFFu),
-            ItemTemplate = new FuncDataTemplate<ContactRow>((_, _) => (Control?)XamlClosure_3.Build_2(serviceProvider)),
+            ItemTemplate = new FuncDataTemplate<ContactRow>((_, _) => ContactRowView()),
         };
         rowsList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Rows"));
-        // Selecting a row sets SelectedRow, which drives what the detail card shows.
-        rowsList.Bind(ListBox.SelectedItemProperty, new Binding("SelectedRow"));
+        // Selecting a row sets Selected, which drives what the detail card shows.
+        rowsList.Bind(ListBox.SelectedItemProperty, new Binding("Selected"));
         listBody.Children.Add(rowsList);
 
         listPane.Children.Add(new Border
@@ -276,18 +275,16 @@ public partial class ContactsView : UserControl
         closeIcon.Bind(Icon.ForegroundProperty, new DynamicResourceExtension("Muted"));
         var closeButton = new Button { Classes = { "ghost", "icon" }, Content = closeIcon };
         DockPanel.SetDock(closeButton, Dock.Right);
-        // Binds to CloseSelected by that name, unlike the other buttons that bind to members
-        // ending in Command.
-        closeButton.Bind(Button.CommandProperty, new Binding("CloseSelected"));
+        closeButton.Bind(Button.CommandProperty, new Binding("ClosePanelCommand"));
         ToolTip.SetTip(closeButton, "Close");
 
         var selectedHeader = new TextBlock { Classes = { "h2" }, TextTrimming = TextTrimming.CharacterEllipsis };
-        selectedHeader.Bind(TextBlock.TextProperty, new Binding("SelectedHeader"));
+        selectedHeader.Bind(TextBlock.TextProperty, new Binding("PanelTitle"));
         var selectedSubHeader = new TextBlock { Classes = { "caption" } };
-        selectedSubHeader.Bind(TextBlock.TextProperty, new Binding("SelectedSubHeader"));
+        selectedSubHeader.Bind(TextBlock.TextProperty, new Binding("BalanceText"));
         // The sub-header hides only when its value is null; an empty string keeps an empty line
         // visible.
-        selectedSubHeader.Bind(Visual.IsVisibleProperty, new Binding("SelectedSubHeader") { Converter = ObjectConverters.IsNotNull });
+        selectedSubHeader.Bind(Visual.IsVisibleProperty, new Binding("BalanceText") { Converter = ObjectConverters.IsNotNull });
 
         var detailHeader = new DockPanel
         {
@@ -301,7 +298,7 @@ public partial class ContactsView : UserControl
         DockPanel.SetDock(detailHeader, Dock.Top);
 
         var dialogErrorText = new TextBlock { Classes = { "danger" }, TextWrapping = TextWrapping.Wrap };
-        dialogErrorText.Bind(TextBlock.TextProperty, new Binding("DialogError"));
+        dialogErrorText.Bind(TextBlock.TextProperty, new Binding("PanelError"));
         var dialogError = new Border
         {
             Classes = { "notice", "danger" },
@@ -311,13 +308,13 @@ public partial class ContactsView : UserControl
         DockPanel.SetDock(dialogError, Dock.Bottom);
         // The dialog error is docked to the bottom of the card, outside the scroll area, so it
         // stays in view while the form scrolls.
-        dialogError.Bind(Visual.IsVisibleProperty, new Binding("DialogError") { Converter = ObjectConverters.IsNotNull });
+        dialogError.Bind(Visual.IsVisibleProperty, new Binding("PanelError") { Converter = ObjectConverters.IsNotNull });
 
         // Contact fields.
         var nameBox = new TextBox { MaxLength = 60 };
-        nameBox.Bind(TextBox.TextProperty, new Binding("DraftName"));
+        nameBox.Bind(TextBox.TextProperty, new Binding("Name"));
         var businessNameBox = new TextBox { MaxLength = 120 };
-        businessNameBox.Bind(TextBox.TextProperty, new Binding("DraftBusinessName"));
+        businessNameBox.Bind(TextBox.TextProperty, new Binding("BusinessName"));
         var businessNameField = new StackPanel
         {
             Spacing = 4,
@@ -338,13 +335,13 @@ public partial class ContactsView : UserControl
                 businessNameField,
             },
         };
-        // Name, contact and notes fields are all disabled together while NotBusy is false.
-        nameRow.Bind(InputElement.IsEnabledProperty, new Binding("NotBusy"));
+        // Name, contact and notes fields are all disabled together while Busy is true.
+        nameRow.Bind(InputElement.IsEnabledProperty, new Binding("!Busy"));
 
         var phoneBox = new TextBox { Watermark = "01XXXXXXXXX" };
-        phoneBox.Bind(TextBox.TextProperty, new Binding("DraftPhone"));
+        phoneBox.Bind(TextBox.TextProperty, new Binding("Phone"));
         var emailBox = new TextBox();
-        emailBox.Bind(TextBox.TextProperty, new Binding("DraftEmail"));
+        emailBox.Bind(TextBox.TextProperty, new Binding("Email"));
         var emailField = new StackPanel
         {
             Spacing = 4,
@@ -365,16 +362,16 @@ public partial class ContactsView : UserControl
                 emailField,
             },
         };
-        contactRow.Bind(InputElement.IsEnabledProperty, new Binding("NotBusy"));
+        contactRow.Bind(InputElement.IsEnabledProperty, new Binding("!Busy"));
 
         var notesBox = new TextBox { MaxLength = 1000 };
-        notesBox.Bind(TextBox.TextProperty, new Binding("DraftNotes"));
+        notesBox.Bind(TextBox.TextProperty, new Binding("Notes"));
         var notesField = new StackPanel
         {
             Spacing = 4,
             Children = { new TextBlock { Classes = { "label" }, Text = "Notes" }, notesBox },
         };
-        notesField.Bind(InputElement.IsEnabledProperty, new Binding("NotBusy"));
+        notesField.Bind(InputElement.IsEnabledProperty, new Binding("!Busy"));
 
         var saveButton = new Button
         {
@@ -383,30 +380,28 @@ public partial class ContactsView : UserControl
             HorizontalContentAlignment = HorizontalAlignment.Center,
             Content = "Save",
         };
-        saveButton.Bind(Button.CommandProperty, new Binding("SaveCustomerCommand"));
+        saveButton.Bind(Button.CommandProperty, new Binding("SaveCommand"));
         // Save stays visible while busy if the contact is new, and also whenever not busy; it
         // hides only for an existing contact during busy work.
         saveButton.Bind(Visual.IsVisibleProperty, new MultiBinding
         {
             Converter = BoolConverters.Or,
-            Bindings = { new Binding("NotBusy"), new Binding("IsNew") },
+            Bindings = { new Binding("!Busy"), new Binding("IsNew") },
         });
 
         // Money received or paid.
         var paymentTitle = new TextBlock { Classes = { "h3" } };
-        // The payment title and the panel's visibility are bound to PasswordTitle and
-        // IsPasswordLocked as named.
-        paymentTitle.Bind(TextBlock.TextProperty, new Binding("PasswordTitle"));
+        paymentTitle.Bind(TextBlock.TextProperty, new Binding("PayTitle"));
 
         var amountBox = new TextBox { Watermark = "0" };
-        amountBox.Bind(TextBox.TextProperty, new Binding("DraftAmount"));
+        amountBox.Bind(TextBox.TextProperty, new Binding("Amount"));
         var paymentMethodBox = new ComboBox
         {
             HorizontalAlignment = HorizontalAlignment.Stretch,
-            ItemTemplate = new FuncDataTemplate<PaymentMethod>((_, _) => (Control?)XamlClosure_3.Build_3(serviceProvider)),
+            ItemTemplate = new FuncDataTemplate<PaymentMethod>((_, _) => new TextBlock { [!TextBlock.TextProperty] = new Binding("Name") }),
         };
-        paymentMethodBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("PaymentMethods"));
-        paymentMethodBox.Bind(ComboBox.SelectedItemProperty, new Binding("DraftPaymentMethod"));
+        paymentMethodBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("Methods"));
+        paymentMethodBox.Bind(ComboBox.SelectedItemProperty, new Binding("Method"));
         var paidByField = new StackPanel
         {
             Spacing = 4,
@@ -429,7 +424,7 @@ public partial class ContactsView : UserControl
         };
 
         var referenceBox = new TextBox { Watermark = "Reference / transaction ID (optional)" };
-        referenceBox.Bind(TextBox.TextProperty, new Binding("DraftReference"));
+        referenceBox.Bind(TextBox.TextProperty, new Binding("Reference"));
 
         var savePaymentButton = new Button
         {
@@ -437,10 +432,10 @@ public partial class ContactsView : UserControl
             HorizontalAlignment = HorizontalAlignment.Stretch,
             HorizontalContentAlignment = HorizontalAlignment.Center,
         };
-        // The button text comes from SaveLabel, so one button serves both money received and money
+        // The button text comes from PayButton, so one button serves both money received and money
         // paid wording.
-        savePaymentButton.Bind(ContentControl.ContentProperty, new Binding("SaveLabel"));
-        savePaymentButton.Bind(Button.CommandProperty, new Binding("SavePaymentCommand"));
+        savePaymentButton.Bind(ContentControl.ContentProperty, new Binding("PayButton"));
+        savePaymentButton.Bind(Button.CommandProperty, new Binding("PayCommand"));
 
         var paymentPanel = new Border
         {
@@ -451,15 +446,15 @@ public partial class ContactsView : UserControl
                 Children = { paymentTitle, paymentRow, referenceBox, savePaymentButton },
             },
         };
-        paymentPanel.Bind(Visual.IsVisibleProperty, new Binding("IsPasswordLocked"));
+        paymentPanel.Bind(Visual.IsVisibleProperty, new Binding("CanPay"));
 
         // Goods given on credit.
         var creditAmountBox = new TextBox { Watermark = "Amount" };
-        creditAmountBox.Bind(TextBox.TextProperty, new Binding("DraftCreditAmount"));
+        creditAmountBox.Bind(TextBox.TextProperty, new Binding("GaveAmount"));
         var creditNotesBox = new TextBox { Watermark = "What for (optional)", MaxLength = 120 };
         // The notes box goes into the second column; the amount box stays in the first by default.
         Grid.SetColumn(creditNotesBox, 1);
-        creditNotesBox.Bind(TextBox.TextProperty, new Binding("DraftCreditNotes"));
+        creditNotesBox.Bind(TextBox.TextProperty, new Binding("GaveNote"));
 
         var addCreditButton = new Button
         {
@@ -467,7 +462,7 @@ public partial class ContactsView : UserControl
             HorizontalContentAlignment = HorizontalAlignment.Center,
             Content = "Add to baki",
         };
-        addCreditButton.Bind(Button.CommandProperty, new Binding("AddCreditCommand"));
+        addCreditButton.Bind(Button.CommandProperty, new Binding("GaveCommand"));
 
         var creditPanel = new Border
         {
@@ -488,16 +483,16 @@ public partial class ContactsView : UserControl
                 },
             },
         };
-        // The credit panel shows only while CanAddCredit is true.
-        creditPanel.Bind(Visual.IsVisibleProperty, new Binding("CanAddCredit"));
+        // The credit panel shows only while CanGave is true.
+        creditPanel.Bind(Visual.IsVisibleProperty, new Binding("CanGave"));
 
         // Statement.
         var sendWhatsApp = new Button { Content = "Send on WhatsApp" };
         DockPanel.SetDock(sendWhatsApp, Dock.Right);
-        sendWhatsApp.Bind(Button.CommandProperty, new Binding("RemindSelectedCommand"));
-        // The WhatsApp button shows only while HasQueuedReminders is true, even when the statement
+        sendWhatsApp.Bind(Button.CommandProperty, new Binding("SendStatementCommand"));
+        // The WhatsApp button shows only while CanSendStatement is true, even when the statement
         // itself is visible.
-        sendWhatsApp.Bind(Visual.IsVisibleProperty, new Binding("HasQueuedReminders"));
+        sendWhatsApp.Bind(Visual.IsVisibleProperty, new Binding("CanSendStatement"));
 
         var amountHeader = new TextBlock
         {
@@ -524,7 +519,7 @@ public partial class ContactsView : UserControl
 
         var statementList = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<StatementRow>((_, _) => (Control?)XamlClosure_3.Build_4(serviceProvider)),
+            ItemTemplate = new FuncDataTemplate<StatementRow>((_, _) => StatementRowView()),
         };
         statementList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Statement"));
 
@@ -550,8 +545,8 @@ public partial class ContactsView : UserControl
                 statementList,
             },
         };
-        // The whole statement block, including its send button, hides when CanSendBaki is false.
-        statementSection.Bind(Visual.IsVisibleProperty, new Binding("CanSendBaki"));
+        // The whole statement block, including its send button, hides when CanSeeStatement is false.
+        statementSection.Bind(Visual.IsVisibleProperty, new Binding("CanSeeStatement"));
 
         var detailForm = new StackPanel
         {
@@ -571,21 +566,20 @@ public partial class ContactsView : UserControl
             },
         };
         Grid.SetColumn(detailCard, 1);
-        // Binding a boolean visibility to Selected relies on conversion of the selected value; a
-        // null selection hides the card.
-        detailCard.Bind(Visual.IsVisibleProperty, new Binding("Selected"));
+        // The card shows while the panel is open: a selected contact or a new one.
+        detailCard.Bind(Visual.IsVisibleProperty, new Binding("PanelOpen"));
         rootGrid.Children.Add(detailCard);
 
         // Reminder confirmation dialog.
         var remindSummary = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        remindSummary.Bind(TextBlock.TextProperty, new Binding("RemindSummary"));
+        remindSummary.Bind(TextBlock.TextProperty, new Binding("RemindText"));
         var remindConfirmStatus = new TextBlock { Classes = { "muted" }, TextWrapping = TextWrapping.Wrap };
-        remindConfirmStatus.Bind(TextBlock.TextProperty, new Binding("RemindStatus"));
+        remindConfirmStatus.Bind(TextBlock.TextProperty, new Binding("RemindLeftOut"));
 
         var cancelRemind = new Button { Content = "Cancel" };
         cancelRemind.Bind(Button.CommandProperty, new Binding("CloseRemindCommand"));
         var sendSms = new Button { Classes = { "primary" }, Content = "Send SMS" };
-        sendSms.Bind(Button.CommandProperty, new Binding("SendRemindSmsCommand"));
+        sendSms.Bind(Button.CommandProperty, new Binding("SendRemindersCommand"));
 
         // Negative margins cancel the root grid's margin of 24, 20, 20, 20 so the scrim covers the
         // whole view edge to edge.
@@ -621,19 +615,19 @@ public partial class ContactsView : UserControl
         // of both.
         Grid.SetColumnSpan(remindConfirm, 2);
         remindConfirm.Bind(Border.BackgroundProperty, new DynamicResourceExtension("Scrim"));
-        remindConfirm.Bind(Visual.IsVisibleProperty, new Binding("ShowRemindConfirm"));
+        remindConfirm.Bind(Visual.IsVisibleProperty, new Binding("AsksRemindSms"));
         rootGrid.Children.Add(remindConfirm);
 
         // WhatsApp reminder list dialog.
         var remindListStatus = new TextBlock { Classes = { "muted" }, TextWrapping = TextWrapping.Wrap };
-        // Both dialogs show the same RemindStatus text.
-        remindListStatus.Bind(TextBlock.TextProperty, new Binding("RemindStatus"));
+        // Both dialogs show the same RemindLeftOut text.
+        remindListStatus.Bind(TextBlock.TextProperty, new Binding("RemindLeftOut"));
 
         var remindItems = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<ContactsViewModel.RemindRow>((_, _) => (Control?)XamlClosure_3.Build_5(serviceProvider)),
+            ItemTemplate = ContactRowTemplate,
         };
-        remindItems.Bind(ItemsControl.ItemsSourceProperty, new Binding("Remind"));
+        remindItems.Bind(ItemsControl.ItemsSourceProperty, new Binding("RemindRows"));
 
         var closeRemindList = new Button { Content = "Close", HorizontalAlignment = HorizontalAlignment.Right };
         // Both dialogs close through the same CloseRemindCommand.
@@ -671,7 +665,7 @@ public partial class ContactsView : UserControl
         // confirmation.
         Grid.SetColumnSpan(remindList, 2);
         remindList.Bind(Border.BackgroundProperty, new DynamicResourceExtension("Scrim"));
-        remindList.Bind(Visual.IsVisibleProperty, new Binding("ShowRemindList"));
+        remindList.Bind(Visual.IsVisibleProperty, new Binding("AsksRemindList"));
         rootGrid.Children.Add(remindList);
 
         ((ISupportInitialize)rootView).EndInit();
@@ -679,5 +673,81 @@ public partial class ContactsView : UserControl
         // registered in it later.
         NameScope.SetNameScope(rootView, nameScope);
         nameScope.Complete();
+    }
+
+    /// <summary>A contact in the list: name and phone on the left, the balance on the right in
+    /// the danger colour when they owe us and the success colour when we owe them.</summary>
+    private static Control ContactRowView()
+    {
+        var balance = new TextBlock
+        {
+            Classes = { "money" },
+            HorizontalAlignment = HorizontalAlignment.Right,
+            VerticalAlignment = VerticalAlignment.Center,
+            [!TextBlock.TextProperty] = new Binding("BalanceText"),
+        };
+        balance.BindClass("danger", new Binding("TheyOwe"), null);
+        balance.BindClass("success", new Binding("WeOwe"), null);
+        Grid.SetColumn(balance, 1);
+        return new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("*,160"),
+            Margin = new Thickness(6, 4, 6, 4),
+            Children =
+            {
+                new StackPanel
+                {
+                    Spacing = 2,
+                    Children =
+                    {
+                        new TextBlock { FontWeight = FontWeight.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis, [!TextBlock.TextProperty] = new Binding("Name") },
+                        new TextBlock { Classes = { "caption" }, [!TextBlock.TextProperty] = new Binding("Sub") },
+                    },
+                },
+                balance,
+            },
+        };
+    }
+
+    /// <summary>A statement line: what and when on the left, the amount and the running balance
+    /// on the right.</summary>
+    private static Control StatementRowView()
+    {
+        var amounts = new StackPanel
+        {
+            Spacing = 2,
+            HorizontalAlignment = HorizontalAlignment.Right,
+            Children =
+            {
+                new TextBlock { Classes = { "money" }, HorizontalAlignment = HorizontalAlignment.Right, [!TextBlock.TextProperty] = new Binding("Amount") },
+                new TextBlock { Classes = { "caption", "money" }, HorizontalAlignment = HorizontalAlignment.Right, [!TextBlock.TextProperty] = new Binding("Balance") },
+            },
+        };
+        Grid.SetColumn(amounts, 1);
+        var row = new Border
+        {
+            BorderThickness = new Thickness(0, 0, 0, 1),
+            Padding = new Thickness(0, 6, 0, 6),
+            Child = new Grid
+            {
+                ColumnDefinitions = new ColumnDefinitions("*,Auto"),
+                ColumnSpacing = 12,
+                Children =
+                {
+                    new StackPanel
+                    {
+                        Spacing = 2,
+                        Children =
+                        {
+                            new TextBlock { FontSize = 13, TextWrapping = TextWrapping.Wrap, [!TextBlock.TextProperty] = new Binding("Title") },
+                            new TextBlock { Classes = { "caption" }, [!TextBlock.TextProperty] = new Binding("Date") },
+                        },
+                    },
+                    amounts,
+                },
+            },
+        };
+        row.Bind(Border.BorderBrushProperty, new DynamicResourceExtension("Line"));
+        return row;
     }
 }
