@@ -289,8 +289,10 @@ public sealed partial class ProductsViewModel : ViewModelBase
             // At most one barcode is sent, trimmed. An empty array clears the barcodes on the
             // chosen variation.
             var barcodes = string.IsNullOrWhiteSpace(Barcode) ? Array.Empty<string>() : new[] { Barcode.Trim() };
-            var sell = SellPrice.Trim();
-            var cost = string.IsNullOrWhiteSpace(PurchasePrice) ? null : PurchasePrice.Trim();
+            // Validate accepted "1,250"; the amounts go out as plain invariant numbers ("1250").
+            var sell = decimal.Parse(SellPrice, NumberStyles.Number, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture);
+            var cost = string.IsNullOrWhiteSpace(PurchasePrice) ? null
+                : decimal.Parse(PurchasePrice, NumberStyles.Number, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture);
             ProductDetail saved;
             try
             {
@@ -310,7 +312,7 @@ public sealed partial class ProductsViewModel : ViewModelBase
                     // its id and version travel back so the server edits instead of replacing
                     // the row (which would orphan every sale line that points at it).
                     var p = _editing!;
-                    var v = p.Variations.First(x => x.IsActive);
+                    var v = p.Variations.FirstOrDefault(x => x.IsActive) ?? p.Variations.First(); // the one ShowDetail put in the form
                     // The other variations go back with their own prices passed through Plain. A
                     // blank cost field keeps the chosen variation's existing cost instead of
                     // zeroing it.

@@ -211,7 +211,7 @@ public sealed partial class PurchasesViewModel : ViewModelBase
         {
             // Quantity is kept as invariant-culture text, the same form that Validate parses and
             // that is sent to the server.
-            existing.Qty = (Dec.Parse(existing.Qty) + 1m).ToString(CultureInfo.InvariantCulture);
+            existing.Qty = ((decimal.TryParse(existing.Qty, NumberStyles.Number, CultureInfo.InvariantCulture, out var q) ? q : 0m) + 1m).ToString(CultureInfo.InvariantCulture);
         }
         else
         {
@@ -307,8 +307,9 @@ public sealed partial class PurchasesViewModel : ViewModelBase
                 lines = Lines.Select(l => new
                 {
                     variationId = l.Item.VariationId,
-                    qty = l.Qty.Trim(),
-                    unitCost = l.UnitCost.Trim(),
+                    // Validate accepted "1,250"; the numbers go out invariant ("1250").
+                    qty = decimal.Parse(l.Qty, NumberStyles.Number, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture),
+                    unitCost = decimal.Parse(l.UnitCost, NumberStyles.Number, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture),
                     serials = l.Tracked ? l.Serials : null,
                 }).ToArray(),
                 payments,
