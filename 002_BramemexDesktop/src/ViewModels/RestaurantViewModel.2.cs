@@ -11,6 +11,7 @@ using Bramemex.Core.Printing;
 using Bramemex.Desktop.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Money = Bramemex.Core.Money;
 
 namespace Bramemex.Desktop.ViewModels;
 
@@ -117,9 +118,9 @@ public sealed partial class RestaurantViewModel : ViewModelBase
         }
         catch (Exception e) { Fail(e); }
         // The timer starts even when the first load failed, so the floor keeps retrying every 10
-        // seconds.
+        // seconds, and stops once the shell shows another page.
         _timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(10) };
-        _timer.Tick += async (_, _) => await RefreshAsync();
+        _timer.Tick += async (_, _) => { if (_shell.Page != this) _timer?.Stop(); else await RefreshAsync(); };
         _timer.Start();
     }
 
@@ -337,7 +338,7 @@ public sealed partial class RestaurantViewModel : ViewModelBase
             // A line at quantity 1 is cancelled rather than set to 0.
             decimal q = Money.Dec.Parse(row.Line.Qty) - 1;
             Show(q <= 0
-                ? await _app.Api.CancelLineAsync(Order.Id, row.Line.Id)
+                ? await _app.Api.CancelLineAsync(Order.Id, row.Line.Id, "Removed before sending")
                 : await _app.Api.SetLineQtyAsync(Order.Id, row.Line.Id, q.ToString(System.Globalization.CultureInfo.InvariantCulture)));
         }
         catch (Exception e) { Fail(e); }
@@ -394,7 +395,7 @@ public sealed partial class RestaurantViewModel : ViewModelBase
             // A ticket goes to its station's printer only when that printer is known and active.
             // Otherwise it goes to the default kitchen printer.
             PrinterInfo? d = _printers.FirstOrDefault(p => p.Id == k.PrinterId && p.IsActive);
-            IReceiptPrinter printer = d?.Host is null
+            IReceiptPrinter? printer = d?.Host is null
                 ? _app.KitchenPrinter()
                 : new NetworkPrinter(d.Host, d.Port ?? 9100);
             await AppServices.SendAsync(printer, planner.Kot(k, d?.Paper, names));
@@ -459,19 +460,14 @@ public sealed partial class RestaurantViewModel : ViewModelBase
 
         try
         {
-            // The amount charged is the pre-bill's total, asked of the server when none was printed.
-            if (_preBill is null) await BillAsync();
-            // If fetching the bill failed, Fail has already set the status, and nothing is
-            // charged.
-            if (_preBill is null) return;
-            string amount = _preBill.GrandTotal;
+            // The amount charged is this order's total as the server has it now, so a pre-bill
+            // printed earlier (for another table, or before more lines) cannot set it.
+            string amount = (await _app.Api.PreBillAsync(Order.Id)).GrandTotal;
 
             // The pre-bill's grand total is sent for both amount arguments.
             SettleResult r = await _app.Api.SettleAsync(Order.Id, method.Id, amount, amount);
             StatusIsError = false;
             Status = $"Order #{r.Order.Number} paid ({_pos.Money(Money.Dec.Parse(amount))}).";
-            // The pre-bill is dropped so the next order cannot be charged this order's total.
-            _preBill = null;
             Order = null;
             Lines.Clear();
 

@@ -116,7 +116,7 @@ public partial class RestaurantView : UserControl
         var refresh = new Button
         {
             Classes = { "ghost", "icon" },
-            [!Button.CommandProperty] = new Binding("RefreshCommand"),
+            [!Button.CommandProperty] = new Binding(nameof(RestaurantViewModel.RefreshCommand)),
             Content = refreshIcon,
         };
         // The refresh button shows only an icon, so the tooltip is its only text label.
@@ -136,14 +136,14 @@ public partial class RestaurantView : UserControl
                 },
                 new TextBox
                 {
-                    [!TextBox.TextProperty] = new Binding("Guests"),
+                    [!TextBox.TextProperty] = new Binding(nameof(RestaurantViewModel.Guests)),
                     Width = 60,
                     HorizontalContentAlignment = HorizontalAlignment.Center,
                 },
                 new Button
                 {
                     Classes = { "soft" },
-                    [!Button.CommandProperty] = new Binding("NewTakeawayCommand"),
+                    [!Button.CommandProperty] = new Binding(nameof(RestaurantViewModel.NewTakeawayCommand)),
                     Content = new StackPanel
                     {
                         Orientation = Orientation.Horizontal,
@@ -156,6 +156,12 @@ public partial class RestaurantView : UserControl
                     },
                 },
                 refresh,
+                new Button
+                {
+                    Classes = { "ghost" },
+                    Content = "← Back",
+                    [!Button.CommandProperty] = new Binding(nameof(RestaurantViewModel.BackCommand)),
+                },
             },
         };
         DockPanel.SetDock(actions, Dock.Right);
@@ -178,23 +184,23 @@ public partial class RestaurantView : UserControl
     {
         var message = new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("Message"),
+            [!TextBlock.TextProperty] = new Binding(nameof(RestaurantViewModel.Status)),
             FontWeight = FontWeight.Medium,
             TextWrapping = TextWrapping.Wrap,
         };
         // The "danger" class follows IsError on the text and on the border. This styles both in
         // the error look together. The null anchor is passed because the binding needs no anchor
         // here.
-        message.BindClass("danger", new Binding("IsError"), null!);
+        message.BindClass("danger", new Binding(nameof(RestaurantViewModel.StatusIsError)), null!);
 
         var notice = new Border
         {
             Classes = { "notice" },
             Margin = new Thickness(24, 0, 24, 16),
-            [!Visual.IsVisibleProperty] = new Binding("Message") { Converter = ObjectConverters.IsNotNull },
+            [!Visual.IsVisibleProperty] = new Binding(nameof(RestaurantViewModel.Status)) { Converter = ObjectConverters.IsNotNull },
             Child = message,
         };
-        notice.BindClass("danger", new Binding("IsError"), null!);
+        notice.BindClass("danger", new Binding(nameof(RestaurantViewModel.StatusIsError)), null!);
         DockPanel.SetDock(notice, Dock.Bottom);
         return notice;
     }
@@ -217,8 +223,8 @@ public partial class RestaurantView : UserControl
                 {
                     new ItemsControl
                     {
-                        [!ItemsControl.ItemsSourceProperty] = new Binding("Tables"),
-                        ItemsPanel = new FuncTemplate<Panel>(CreateTablesPanel),
+                        [!ItemsControl.ItemsSourceProperty] = new Binding(nameof(RestaurantViewModel.Tables)),
+                        ItemsPanel = new FuncTemplate<Panel?>(CreateTablesPanel),
                         ItemTemplate = new FuncDataTemplate<TableTile>(CreateTableTile),
                     },
                     new TextBlock
@@ -229,8 +235,8 @@ public partial class RestaurantView : UserControl
                     },
                     new ItemsControl
                     {
-                        [!ItemsControl.ItemsSourceProperty] = new Binding("CounterOrders"),
-                        ItemsPanel = new FuncTemplate<Panel>(CreateCounterOrdersPanel),
+                        [!ItemsControl.ItemsSourceProperty] = new Binding(nameof(RestaurantViewModel.Counter)),
+                        ItemsPanel = new FuncTemplate<Panel?>(CreateCounterOrdersPanel),
                         ItemTemplate = new FuncDataTemplate<CounterOrder>(CreateCounterOrder),
                     },
                 },
@@ -268,7 +274,7 @@ public partial class RestaurantView : UserControl
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
             Spacing = 10,
-            [!Visual.IsVisibleProperty] = new Binding("!HasSelection"),
+            [!Visual.IsVisibleProperty] = new Binding("!" + nameof(RestaurantViewModel.HasOrder)),
             Children =
             {
                 icon,
@@ -286,12 +292,12 @@ public partial class RestaurantView : UserControl
     {
         var order = new DockPanel
         {
-            [!Visual.IsVisibleProperty] = new Binding("HasSelection"),
+            [!Visual.IsVisibleProperty] = new Binding(nameof(RestaurantViewModel.HasOrder)),
         };
 
         var title = new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("SelectedTitle"),
+            [!TextBlock.TextProperty] = new Binding(nameof(RestaurantViewModel.OrderTitle)),
             Classes = { "h1" },
             Margin = new Thickness(0, 0, 0, 8),
         };
@@ -305,7 +311,7 @@ public partial class RestaurantView : UserControl
 
         var search = new TextBox
         {
-            [!TextBox.TextProperty] = new Binding("SearchText"),
+            [!TextBox.TextProperty] = new Binding(nameof(RestaurantViewModel.Search)),
             Watermark = "Add an item — search the menu",
         };
         DockPanel.SetDock(search, Dock.Top);
@@ -315,7 +321,7 @@ public partial class RestaurantView : UserControl
 
         var results = new ItemsControl
         {
-            [!ItemsControl.ItemsSourceProperty] = new Binding("SearchResults"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding(nameof(RestaurantViewModel.Results)),
             Margin = new Thickness(0, 6, 0, 0),
             ItemTemplate = new FuncDataTemplate<ResultViewModel>(CreateSearchResult),
         };
@@ -335,7 +341,7 @@ public partial class RestaurantView : UserControl
             [!Border.BorderBrushProperty] = new DynamicResourceExtension("Line"),
             BorderThickness = new Thickness(0, 0, 0, 1),
             Margin = new Thickness(0, 8, 0, 0),
-            [!Visual.IsVisibleProperty] = new Binding("HasLines"),
+            [!Visual.IsVisibleProperty] = new Binding(nameof(RestaurantViewModel.HasLines)),
             Child = new Grid
             {
                 ColumnDefinitions = new ColumnDefinitions("*,Auto"),
@@ -357,7 +363,7 @@ public partial class RestaurantView : UserControl
             Margin = new Thickness(0, 4, 0, 0),
             Content = new ItemsControl
             {
-                [!ItemsControl.ItemsSourceProperty] = new Binding("Lines"),
+                [!ItemsControl.ItemsSourceProperty] = new Binding(nameof(RestaurantViewModel.Lines)),
                 ItemTemplate = new FuncDataTemplate<OrderLineRow>(CreateOrderLine),
             },
         });
@@ -369,7 +375,7 @@ public partial class RestaurantView : UserControl
     {
         var subtotal = new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("SubtotalText"),
+            [!TextBlock.TextProperty] = new Binding(nameof(RestaurantViewModel.Subtotal)),
             FontSize = 18,
             FontWeight = FontWeight.Bold,
         };
@@ -382,7 +388,7 @@ public partial class RestaurantView : UserControl
             HorizontalAlignment = HorizontalAlignment.Stretch,
             HorizontalContentAlignment = HorizontalAlignment.Center,
             Content = "Pre-bill",
-            [!Button.CommandProperty] = new Binding("PreBillCommand"),
+            [!Button.CommandProperty] = new Binding(nameof(RestaurantViewModel.BillCommand)),
         };
         // The pre-bill button goes in the second column beside "Send to kitchen", which stays in
         // the first. The two "*" columns give each the same width.
@@ -392,7 +398,7 @@ public partial class RestaurantView : UserControl
         {
             Classes = { "primary" },
             Content = "Settle",
-            [!Button.CommandProperty] = new Binding("SettleCommand"),
+            [!Button.CommandProperty] = new Binding(nameof(RestaurantViewModel.SettleCommand)),
         };
         // The settle button sits in the "Auto" column of the payment row. It keeps its natural
         // width and the payment ComboBox stretches over the rest.
@@ -419,9 +425,9 @@ public partial class RestaurantView : UserControl
                 },
                 new TextBlock
                 {
-                    [!TextBlock.TextProperty] = new Binding("StatusText"),
+                    [!TextBlock.TextProperty] = new Binding(nameof(RestaurantViewModel.BillText)),
                     TextWrapping = TextWrapping.Wrap,
-                    [!Visual.IsVisibleProperty] = new Binding("StatusText") { Converter = ObjectConverters.IsNotNull },
+                    [!Visual.IsVisibleProperty] = new Binding(nameof(RestaurantViewModel.BillText)) { Converter = ObjectConverters.IsNotNull },
                 },
                 new Grid
                 {
@@ -435,7 +441,7 @@ public partial class RestaurantView : UserControl
                             HorizontalAlignment = HorizontalAlignment.Stretch,
                             HorizontalContentAlignment = HorizontalAlignment.Center,
                             Content = "Send to kitchen",
-                            [!Button.CommandProperty] = new Binding("SendToKitchenCommand"),
+                            [!Button.CommandProperty] = new Binding(nameof(RestaurantViewModel.SendCommand)),
                         },
                         preBill,
                     },
@@ -448,10 +454,10 @@ public partial class RestaurantView : UserControl
                     {
                         new ComboBox
                         {
-                            // The ComboBox lists PaymentMethods, and the picked item is written
-                            // back through SelectedPaymentMethod.
-                            [!ItemsControl.ItemsSourceProperty] = new Binding("PaymentMethods"),
-                            [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedPaymentMethod"),
+                            // The ComboBox lists Methods, and the picked item is written back
+                            // through Method.
+                            [!ItemsControl.ItemsSourceProperty] = new Binding(nameof(RestaurantViewModel.Methods)),
+                            [!SelectingItemsControl.SelectedItemProperty] = new Binding(nameof(RestaurantViewModel.Method)),
                             HorizontalAlignment = HorizontalAlignment.Stretch,
                             ItemTemplate = new FuncDataTemplate<PaymentMethod>(CreatePaymentMethod),
                         },
@@ -472,7 +478,7 @@ public partial class RestaurantView : UserControl
             CornerRadius = new CornerRadius(12),
             Padding = new Thickness(12),
             Margin = new Thickness(0, 8, 0, 0),
-            [!Visual.IsVisibleProperty] = new Binding("IsChoosingOptions"),
+            [!Visual.IsVisibleProperty] = new Binding(nameof(RestaurantViewModel.ChoosingOptions)),
             Child = new StackPanel
             {
                 Spacing = 6,
@@ -480,12 +486,12 @@ public partial class RestaurantView : UserControl
                 {
                     new TextBlock
                     {
-                        [!TextBlock.TextProperty] = new Binding("OptionsTitle"),
+                        [!TextBlock.TextProperty] = new Binding(nameof(RestaurantViewModel.OptionsTitle)),
                         FontWeight = FontWeight.SemiBold,
                     },
                     new ItemsControl
                     {
-                        [!ItemsControl.ItemsSourceProperty] = new Binding("OptionChoices"),
+                        [!ItemsControl.ItemsSourceProperty] = new Binding(nameof(RestaurantViewModel.Options)),
                         ItemTemplate = new FuncDataTemplate<OptionChoice>(CreateOptionChoice),
                     },
                     new StackPanel
@@ -498,12 +504,12 @@ public partial class RestaurantView : UserControl
                             {
                                 Classes = { "primary" },
                                 Content = "Add",
-                                [!Button.CommandProperty] = new Binding("ConfirmOptionsCommand"),
+                                [!Button.CommandProperty] = new Binding(nameof(RestaurantViewModel.ConfirmOptionsCommand)),
                             },
                             new Button
                             {
                                 Content = "Cancel",
-                                [!Button.CommandProperty] = new Binding("CancelOptionsCommand"),
+                                [!Button.CommandProperty] = new Binding(nameof(RestaurantViewModel.CancelOptionsCommand)),
                             },
                         },
                     },
