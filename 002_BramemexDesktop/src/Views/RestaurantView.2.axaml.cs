@@ -93,7 +93,7 @@ public partial class RestaurantView : UserControl
         return new Button
         {
             HorizontalAlignment = HorizontalAlignment.Stretch,
-            HorizontalContentAlignment = HorizontalAlignment.Left,
+            HorizontalContentAlignment = HorizontalAlignment.Stretch,
             Margin = new Thickness(0, 0, 0, 4),
             [!Button.CommandProperty] = ViewModelBinding(nameof(RestaurantViewModel.PickItemCommand)),
             [!Button.CommandParameterProperty] = new Binding(nameof(ResultViewModel.Item)),
