@@ -286,17 +286,17 @@ public sealed partial class ServerState
         CustomerId = s.CustomerId,
         CustomerName = s.CustomerName,
         DueDate = s.DueDate,
-        // Qty is what is left after returns (SaleDetailLine's contract), and LineTotal is that
-        // part's value, so LineTotal / Qty stays the unit value.
+        // Qty is what was sold and ReturnedQty what came back (the client offers Qty − ReturnedQty);
+        // LineTotal is the sold total, so LineTotal / Qty stays the unit value.
         Lines = s.Lines.Select(l => new SaleDetailLine
         {
             Id = l.Id,
             ProductName = l.ProductName,
             VariationName = l.VariationName,
             Note = l.Note(l.Multiplier != 1m),
-            Qty = Wire.Qty(l.Left),
+            Qty = Wire.Qty(l.Qty),
             ReturnedQty = Wire.Qty(l.ReturnedQty),
-            LineTotal = Wire.Money(l.Qty == 0 ? 0 : l.LineTotal / l.Qty * l.Left),
+            LineTotal = Wire.Money(l.LineTotal),
         }).ToList(),
     };
 

@@ -91,8 +91,8 @@ public sealed class SaleDetail
 }
 
 /// <summary>
-/// Qty is net of earlier returns, so a line with 5 sold and 2 returned shows Qty 3 and ReturnedQty
-/// 2.
+/// Qty is the quantity sold, so a line with 5 sold and 2 returned shows Qty 5 and ReturnedQty 2;
+/// what can still come back is Qty − ReturnedQty.
 /// </summary>
 public sealed class SaleDetailLine
 {
@@ -100,7 +100,7 @@ public sealed class SaleDetailLine
     public string ProductName { get; set; } = "";
     public string? VariationName { get; set; }
     public string? Note { get; set; }
-    /// <summary>Quantity left after earlier returns.</summary>
+    /// <summary>Quantity sold (the original), before any returns.</summary>
     public string Qty { get; set; } = "0";
     public string ReturnedQty { get; set; } = "0";
     public string LineTotal { get; set; } = "0";
