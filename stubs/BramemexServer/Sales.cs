@@ -142,8 +142,9 @@ public sealed partial class ServerState
     /// Makes a sale from the till's input: lines priced from the catalogue with Core's PosCart
     /// and CartEngine (the client never sends unit prices), a generated number (or the offline
     /// device number), stock moved, payments taken, any remainder put on the customer.
+    /// <paramref name="addOns"/>: per line, an amount added to its catalogue unit price (a restaurant line's options).
     /// </summary>
-    public SaleRecord CreateSale(Caller c, SaleCreate input, string? number = null, string? saleId = null, bool offline = false)
+    public SaleRecord CreateSale(Caller c, SaleCreate input, string? number = null, string? saleId = null, bool offline = false, IReadOnlyList<decimal>? addOns = null)
     {
         var t = c.Tenant;
         var settings = t.Bootstrap();
@@ -185,7 +186,7 @@ public sealed partial class ServerState
             var item = t.Item(p, v);
             var unit = l.UnitId is { } u && u != item.UnitId ? t.Units.FirstOrDefault(x => x.Id == u && item.SubUnitIds.Contains(u)) : null;
             if (l.UnitId is { } uid && uid != item.UnitId && unit is null) throw WireError.Invalid($"lines[{i}].unitId", "This item is not sold in that unit.");
-            var line = new PosCartLine(item) { Qty = Wire.D(l.Qty), Unit = unit, UnitPrice = cart.PriceFor(item, unit), Staff = l.StaffId is null ? null : new ServiceStaffOption { Id = l.StaffId } };
+            var line = new PosCartLine(item) { Qty = Wire.D(l.Qty), Unit = unit, UnitPrice = cart.PriceFor(item, unit) + (addOns?[i] ?? 0m), Staff = l.StaffId is null ? null : new ServiceStaffOption { Id = l.StaffId } };
             line.DiscountPct = l.Discount is null ? 0m
                 : l.Discount.Type == "percent" ? Wire.D(l.Discount.Value)
                 : line.UnitPrice > 0 ? Math.Min(100m, Wire.D(l.Discount.Value) / line.UnitPrice * 100m) : 0m;

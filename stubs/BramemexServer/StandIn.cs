@@ -48,6 +48,7 @@ public static class StandIn
         api.MapCatalog();
         api.MapSales();
         api.MapRegisters();
+        api.MapRestaurant();
         api.MapDevices();
         api.MapRealtime();
         return app;
