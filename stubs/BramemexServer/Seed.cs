@@ -53,6 +53,7 @@ public sealed partial class ServerState
         Tenants[shop.Id] = shop;
         Tenants[bistro.Id] = bistro;
         SeedRestaurant(bistro);
+        SeedBuying(shop);
     }
 
     private void SeedBusiness(Tenant t, string address, string phone, bool restaurant)

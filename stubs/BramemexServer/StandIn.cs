@@ -49,6 +49,7 @@ public static class StandIn
         api.MapSales();
         api.MapRegisters();
         api.MapRestaurant();
+        api.MapBuying();
         api.MapDevices();
         api.MapRealtime();
         return app;
