@@ -134,6 +134,8 @@ public sealed class SaleReturnRecord
     public string CreatedAt { get; set; } = "";
     public decimal Value { get; set; }
     public decimal Refund { get; set; }
+    /// <summary>The serials that came back (serials area).</summary>
+    public List<string> Serials { get; } = new();
 }
 
 public sealed partial class ServerState
@@ -505,6 +507,7 @@ public static class SalesRoutes
             t.AddToBalance(sale.CustomerId, sale.Due - dueBefore);
             if (method is not null) t.OpenRegister(c)?.PayOut(method.Id, refund);
             var ret = new SaleReturnRecord { Id = s.NewId("ret"), Number = t.Number("SR"), SaleId = sale.Id, CreatedAt = Wire.Now(), Value = value, Refund = refund };
+            ret.Serials.AddRange(picked.SelectMany(p => p.Serials));
             t.SaleReturns.Add(ret);
             return new SaleReturnResult { Id = ret.Id, Number = ret.Number };
         }));

@@ -54,6 +54,7 @@ public sealed partial class ServerState
         Tenants[bistro.Id] = bistro;
         SeedRestaurant(bistro);
         SeedBuying(shop);
+        SeedMemberships(shop);
     }
 
     private void SeedBusiness(Tenant t, string address, string phone, bool restaurant)

@@ -50,6 +50,7 @@ public static class StandIn
         api.MapRegisters();
         api.MapRestaurant();
         api.MapBuying();
+        api.MapContacts();
         api.MapDevices();
         api.MapRealtime();
         return app;
