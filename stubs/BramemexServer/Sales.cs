@@ -134,6 +134,8 @@ public sealed class SaleReturnRecord
     public string CreatedAt { get; set; } = "";
     public decimal Value { get; set; }
     public decimal Refund { get; set; }
+    /// <summary>The serials that came back (serials area).</summary>
+    public List<string> Serials { get; } = new();
 }
 
 public sealed partial class ServerState
@@ -142,8 +144,9 @@ public sealed partial class ServerState
     /// Makes a sale from the till's input: lines priced from the catalogue with Core's PosCart
     /// and CartEngine (the client never sends unit prices), a generated number (or the offline
     /// device number), stock moved, payments taken, any remainder put on the customer.
+    /// <paramref name="addOns"/>: per line, an amount added to its catalogue unit price (a restaurant line's options).
     /// </summary>
-    public SaleRecord CreateSale(Caller c, SaleCreate input, string? number = null, string? saleId = null, bool offline = false)
+    public SaleRecord CreateSale(Caller c, SaleCreate input, string? number = null, string? saleId = null, bool offline = false, IReadOnlyList<decimal>? addOns = null)
     {
         var t = c.Tenant;
         var settings = t.Bootstrap();
@@ -185,7 +188,7 @@ public sealed partial class ServerState
             var item = t.Item(p, v);
             var unit = l.UnitId is { } u && u != item.UnitId ? t.Units.FirstOrDefault(x => x.Id == u && item.SubUnitIds.Contains(u)) : null;
             if (l.UnitId is { } uid && uid != item.UnitId && unit is null) throw WireError.Invalid($"lines[{i}].unitId", "This item is not sold in that unit.");
-            var line = new PosCartLine(item) { Qty = Wire.D(l.Qty), Unit = unit, UnitPrice = cart.PriceFor(item, unit), Staff = l.StaffId is null ? null : new ServiceStaffOption { Id = l.StaffId } };
+            var line = new PosCartLine(item) { Qty = Wire.D(l.Qty), Unit = unit, UnitPrice = cart.PriceFor(item, unit) + (addOns?[i] ?? 0m), Staff = l.StaffId is null ? null : new ServiceStaffOption { Id = l.StaffId } };
             line.DiscountPct = l.Discount is null ? 0m
                 : l.Discount.Type == "percent" ? Wire.D(l.Discount.Value)
                 : line.UnitPrice > 0 ? Math.Min(100m, Wire.D(l.Discount.Value) / line.UnitPrice * 100m) : 0m;
@@ -286,17 +289,17 @@ public sealed partial class ServerState
         CustomerId = s.CustomerId,
         CustomerName = s.CustomerName,
         DueDate = s.DueDate,
-        // Qty is what is left after returns (SaleDetailLine's contract), and LineTotal is that
-        // part's value, so LineTotal / Qty stays the unit value.
+        // Qty is what was sold and ReturnedQty what came back (the client offers Qty − ReturnedQty);
+        // LineTotal is the sold total, so LineTotal / Qty stays the unit value.
         Lines = s.Lines.Select(l => new SaleDetailLine
         {
             Id = l.Id,
             ProductName = l.ProductName,
             VariationName = l.VariationName,
             Note = l.Note(l.Multiplier != 1m),
-            Qty = Wire.Qty(l.Left),
+            Qty = Wire.Qty(l.Qty),
             ReturnedQty = Wire.Qty(l.ReturnedQty),
-            LineTotal = Wire.Money(l.Qty == 0 ? 0 : l.LineTotal / l.Qty * l.Left),
+            LineTotal = Wire.Money(l.LineTotal),
         }).ToList(),
     };
 
@@ -504,6 +507,7 @@ public static class SalesRoutes
             t.AddToBalance(sale.CustomerId, sale.Due - dueBefore);
             if (method is not null) t.OpenRegister(c)?.PayOut(method.Id, refund);
             var ret = new SaleReturnRecord { Id = s.NewId("ret"), Number = t.Number("SR"), SaleId = sale.Id, CreatedAt = Wire.Now(), Value = value, Refund = refund };
+            ret.Serials.AddRange(picked.SelectMany(p => p.Serials));
             t.SaleReturns.Add(ret);
             return new SaleReturnResult { Id = ret.Id, Number = ret.Number };
         }));

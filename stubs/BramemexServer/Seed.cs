@@ -52,6 +52,9 @@ public sealed partial class ServerState
 
         Tenants[shop.Id] = shop;
         Tenants[bistro.Id] = bistro;
+        SeedRestaurant(bistro);
+        SeedBuying(shop);
+        SeedMemberships(shop);
     }
 
     private void SeedBusiness(Tenant t, string address, string phone, bool restaurant)

@@ -48,6 +48,9 @@ public static class StandIn
         api.MapCatalog();
         api.MapSales();
         api.MapRegisters();
+        api.MapRestaurant();
+        api.MapBuying();
+        api.MapContacts();
         api.MapDevices();
         api.MapRealtime();
         return app;

@@ -95,7 +95,7 @@ public sealed class ContactItem
     public string? TaxNumber { get; set; }
     public ContactAddress? Address { get; set; }
     public string? Notes { get; set; }
-    /// <summary>Decimal string; positive means they owe the shop (customer) or the shop owes them (supplier).</summary>
+    /// <summary>Decimal string; positive means they owe the shop, negative that the shop owes them.</summary>
     public string Balance { get; set; } = "0";
     public string? CreditLimit { get; set; }
     public string? CustomerGroupId { get; set; }
