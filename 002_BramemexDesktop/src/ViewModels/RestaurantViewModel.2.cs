@@ -174,6 +174,7 @@ public sealed partial class RestaurantViewModel : ViewModelBase
 
     private void Show(RestaurantOrder o)
     {
+        RestaurantOrder? before = Order;
         // A paid or void order no longer needs a bill, so the till goes back to the floor.
         if (o.Status != "open")
         {
@@ -193,9 +194,9 @@ public sealed partial class RestaurantViewModel : ViewModelBase
                 State = l.Status == "new" ? "not sent" : l.Status,
             });
         Subtotal = _pos.Money(Money.Dec.Parse(o.Subtotal));
-        // The previous bill summary is cleared because the lines it was built from may have
-        // changed.
-        BillText = null;
+        // The previous bill summary is cleared when the lines it was built from may have
+        // changed: another order, or a new version of this one.
+        if (before?.Id != o.Id || before.Version != o.Version) BillText = null;
     }
 
     // ----- Floor ------------------------------------------------------- //
