@@ -251,7 +251,9 @@ public sealed partial class ServerState
             t.MoveStock(input.WarehouseId, l.VariationId, Wire.D(l.Qty));
             value += Wire.D(l.Qty) * Wire.D(t.Variation(l.VariationId)!.Value.V.PurchasePrice);
         }
-        return new DocCreated { Id = NewId("adj"), Number = t.Number("ADJ"), Total = Wire.Money(value), DueTotal = Wire.Money(0) };
+        var doc = new DocCreated { Id = NewId("adj"), Number = t.Number("ADJ"), Total = Wire.Money(value), DueTotal = Wire.Money(0) };
+        t.Adjustments.Add(new AdjustmentRecord(doc.Number, Wire.Now(), input.Reason, value));
+        return doc;
     }
 }
 

@@ -134,6 +134,9 @@ public sealed class SaleReturnRecord
     public string CreatedAt { get; set; } = "";
     public decimal Value { get; set; }
     public decimal Refund { get; set; }
+    public string? MethodId { get; set; }
+    /// <summary>What came back: sale line id and qty in the line's unit.</summary>
+    public List<(string LineId, decimal Qty)> Lines { get; } = new();
 }
 
 public sealed partial class ServerState
@@ -503,7 +506,8 @@ public static class SalesRoutes
             sale.Paid -= refund;
             t.AddToBalance(sale.CustomerId, sale.Due - dueBefore);
             if (method is not null) t.OpenRegister(c)?.PayOut(method.Id, refund);
-            var ret = new SaleReturnRecord { Id = s.NewId("ret"), Number = t.Number("SR"), SaleId = sale.Id, CreatedAt = Wire.Now(), Value = value, Refund = refund };
+            var ret = new SaleReturnRecord { Id = s.NewId("ret"), Number = t.Number("SR"), SaleId = sale.Id, CreatedAt = Wire.Now(), Value = value, Refund = refund, MethodId = method?.Id };
+            ret.Lines.AddRange(picked.Select(p => (p.Line!.Id, p.Qty)));
             t.SaleReturns.Add(ret);
             return new SaleReturnResult { Id = ret.Id, Number = ret.Number };
         }));

@@ -52,6 +52,7 @@ public sealed partial class ServerState
 
         Tenants[shop.Id] = shop;
         Tenants[bistro.Id] = bistro;
+        foreach (var t in Tenants.Values) SeedOffice(t);
     }
 
     private void SeedBusiness(Tenant t, string address, string phone, bool restaurant)

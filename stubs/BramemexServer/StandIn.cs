@@ -50,6 +50,7 @@ public static class StandIn
         api.MapRegisters();
         api.MapDevices();
         api.MapRealtime();
+        api.MapMoney();
         return app;
     }
 
