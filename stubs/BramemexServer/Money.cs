@@ -155,9 +155,18 @@ public sealed class Books
         return l.NetTotal * rate / (100m + rate);
     }).ToList(), 2);
 
-    private decimal Cost(string variationId) => Wire.D(_t.Variation(variationId)?.V.PurchasePrice);
+    /// <summary>The VAT and the cost (at today's cost price) of what a return brought back.</summary>
+    public static (decimal Tax, decimal Cost) Back(Tenant t, SaleRecord s, SaleReturnRecord r)
+    {
+        var taxes = LineTaxes(t, s);
+        var back = r.Lines.Select(x => s.Lines.FindIndex(l => l.Id == x.LineId) is var i and >= 0 && s.Lines[i].Qty != 0m
+            ? (Tax: taxes[i] * x.Qty / s.Lines[i].Qty, Cost: Cost(t, s.Lines[i], x.Qty)) : (Tax: 0m, Cost: 0m)).ToList();
+        return (Dec.Round(back.Sum(x => x.Tax), 2), back.Sum(x => x.Cost));
+    }
 
-    private decimal Cost(SaleLineRecord l, decimal qty) => l.ManageStock ? qty * l.Multiplier * Cost(l.VariationId) : 0m;
+    /// <summary>What <paramref name="qty"/> of a sold line cost, at today's cost price; nothing for items not kept in stock.</summary>
+    public static decimal Cost(Tenant t, SaleLineRecord l, decimal qty) =>
+        l.ManageStock ? qty * l.Multiplier * Wire.D(t.Variation(l.VariationId)?.V.PurchasePrice) : 0m;
 
     /// <summary>Sales: a finished bill is income, VAT and goods out at cost; an open order's payments are advances.</summary>
     private void SaleEntries()
@@ -170,7 +179,7 @@ public sealed class Books
             {
                 Post(s.IssuedAt, s.Number, who, "Sale", Receivable, SalesIncome, s.Total - s.Tax);
                 Post(s.IssuedAt, s.Number, who, "VAT on sale", Receivable, Vat, s.Tax);
-                Post(s.IssuedAt, s.Number, who, "Goods sold, at cost", Cogs, Stock, s.Lines.Sum(l => Cost(l, l.Qty)));
+                Post(s.IssuedAt, s.Number, who, "Goods sold, at cost", Cogs, Stock, s.Lines.Sum(l => Cost(_t, l, l.Qty)));
             }
             foreach (var (p, i) in s.Payments.Select((p, i) => (p, i)))
             {
@@ -193,13 +202,10 @@ public sealed class Books
         {
             if (_t.Sales.FirstOrDefault(x => x.Id == r.SaleId) is not { } s) continue;
             var who = s.IsWalkIn ? null : s.CustomerName;
-            var taxes = LineTaxes(_t, s);
-            var back = r.Lines.Select(x => s.Lines.FindIndex(l => l.Id == x.LineId) is var i and >= 0 && s.Lines[i].Qty != 0m
-                ? (Tax: taxes[i] * x.Qty / s.Lines[i].Qty, Cost: Cost(s.Lines[i], x.Qty)) : (Tax: 0m, Cost: 0m)).ToList();
-            var tax = Dec.Round(back.Sum(x => x.Tax), 2);
+            var (tax, cost) = Back(_t, s, r);
             Post(r.CreatedAt, r.Number, who, "Goods returned", SalesReturns, Receivable, r.Value - tax);
             Post(r.CreatedAt, r.Number, who, "VAT on returned goods", Vat, Receivable, tax);
-            Post(r.CreatedAt, r.Number, who, "Returned goods, at cost", Stock, Cogs, back.Sum(x => x.Cost));
+            Post(r.CreatedAt, r.Number, who, "Returned goods, at cost", Stock, Cogs, cost);
             if (r.Refund <= 0m) continue;
             var method = _t.PaymentMethods.FirstOrDefault(m => m.Id == r.MethodId) ?? _t.PaymentMethods.First(m => m.Type == "cash");
             Moves.Add(new MoneyMove(r.Id + "-r", r.Number, "out", method, r.Refund, r.CreatedAt, who, null, "refund", Receivable, _ =>

@@ -51,6 +51,7 @@ public static class StandIn
         api.MapDevices();
         api.MapRealtime();
         api.MapMoney();
+        api.MapReports();
         return app;
     }
 
