@@ -52,6 +52,7 @@ public static class StandIn
         api.MapRealtime();
         api.MapMoney();
         api.MapReports();
+        api.MapHr();
         return app;
     }
 
