@@ -45,7 +45,7 @@ public sealed partial class ServerState
         if (!_access.TryGetValue(header[7..].Trim(), out var s) || s.Expires < DateTimeOffset.UtcNow) return null;
         var tenant = Tenants[s.TenantId];
         var user = Users.First(u => u.Id == s.UserId);
-        if (!tenant.Members.TryGetValue(user.Id, out var member)) return null;
+        if (!tenant.Members.TryGetValue(user.Id, out var member) || !member.CanSignIn) return null;
         var device = h.Request.Headers["X-Device-Id"].ToString();
         var branch = h.Request.Headers["X-Branch-Id"].ToString();
         return new Caller(tenant, user, member, device.Length == 0 ? null : device, branch.Length == 0 ? null : branch);
@@ -109,7 +109,7 @@ public sealed partial class ServerState
         if (u is null || u.Password != req.Password)
             throw new WireError(401, "INVALID_CREDENTIALS", "Wrong mobile number, email, username or password.");
         if (u.TwoFactor) return new LoginResponse { Kind = "two_factor" };
-        var mine = Tenants.Values.Where(t => t.Members.ContainsKey(u.Id)).ToList();
+        var mine = Tenants.Values.Where(t => t.Members.TryGetValue(u.Id, out var m) && m.CanSignIn).ToList();
         if (mine.Count == 0) throw new WireError(403, "NO_BUSINESS", "This login belongs to no business.");
         if (!string.IsNullOrWhiteSpace(req.TenantSlug))
         {
@@ -130,7 +130,7 @@ public sealed partial class ServerState
     internal LoginResponse Refresh(string? token)
     {
         if (string.IsNullOrEmpty(token) || !_refresh.TryGetValue(token, out var g) || g.Revoked
-            || !Tenants.TryGetValue(g.TenantId, out var t) || !t.Members.ContainsKey(g.UserId))
+            || !Tenants.TryGetValue(g.TenantId, out var t) || !(t.Members.TryGetValue(g.UserId, out var m) && m.CanSignIn))
             throw new WireError(401, "INVALID_REFRESH_TOKEN", "Your session ended. Please sign in again.");
         g.Revoked = true;
         return Issue(t, Users.First(u => u.Id == g.UserId));

@@ -334,6 +334,7 @@ public sealed partial class ServerState
     private void SeedOffice(Tenant t)
     {
         t.PaymentMethods.Add(new PaymentMethod { Id = NewId("pm"), Name = "Cheque", Type = "cheque" });
+        SeedStaff(t);
         SeedHr(t);
     }
 }

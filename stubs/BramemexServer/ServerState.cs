@@ -100,7 +100,7 @@ public sealed class User
 }
 
 /// <summary>A user's place in one business.</summary>
-public sealed class Member
+public sealed partial class Member
 {
     public string UserId { get; set; } = "";
     public bool IsOwner { get; set; }

@@ -53,6 +53,7 @@ public static class StandIn
         api.MapMoney();
         api.MapReports();
         api.MapHr();
+        api.MapStaff();
         return app;
     }
 
