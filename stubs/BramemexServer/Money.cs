@@ -120,7 +120,8 @@ public sealed class Books
 
     private readonly Tenant _t;
     public List<Account> Chart { get; }
-    public List<Posting> Postings { get; } = new();
+    /// <summary>Both sides of every entry, oldest first.</summary>
+    public List<Posting> Postings { get; private set; } = new();
     public List<MoneyMove> Moves { get; } = new();
 
     public Books(Tenant t)
@@ -135,7 +136,7 @@ public sealed class Books
         // WalletTopUpEntries() go here, each posting its document and adding its MoneyMoves.
         PaymentEntries();
         OpeningStock();
-        Postings.Sort((a, b) => string.CompareOrdinal(a.Stamp, b.Stamp));
+        Postings = Postings.OrderBy(p => p.Stamp, StringComparer.Ordinal).ToList();
     }
 
     /// <summary>A balanced entry: debit <paramref name="dr"/>, credit <paramref name="cr"/> (swapped when negative).</summary>
@@ -376,7 +377,8 @@ public static class MoneyRoutes
             var m = books.Moves.FirstOrDefault(x => x.Id == id) ?? throw WireError.NotFound("Payment " + id);
             var st = c.Tenant.PaymentStates.TryGetValue(id, out var found) ? found : c.Tenant.PaymentStates[id] = new PaymentState();
             if (st.VoidedAt is not null) throw WireError.Conflict("This payment is already void.");
-            if (m.Method.Type == "cheque" && st.Cheque != "pending") throw WireError.Conflict("This cheque is already " + st.Cheque + "; bounce it instead.");
+            if (m.Method.Type == "cheque" && st.Cheque != "pending")
+                throw WireError.Conflict(st.Cheque == "deposited" ? "This cheque is at the bank; mark it bounced instead." : "This cheque is already " + st.Cheque + ".");
             st.VoidedAt = Wire.Now();
             st.VoidReason = body!.Reason!.Trim();
             st.Version++;
