@@ -136,6 +136,9 @@ public sealed class SaleReturnRecord
     public decimal Refund { get; set; }
     /// <summary>The serials that came back (serials area).</summary>
     public List<string> Serials { get; } = new();
+    public string? MethodId { get; set; }
+    /// <summary>What came back: sale line id and qty in the line's unit.</summary>
+    public List<(string LineId, decimal Qty)> Lines { get; } = new();
 }
 
 public sealed partial class ServerState
@@ -506,8 +509,9 @@ public static class SalesRoutes
             sale.Paid -= refund;
             t.AddToBalance(sale.CustomerId, sale.Due - dueBefore);
             if (method is not null) t.OpenRegister(c)?.PayOut(method.Id, refund);
-            var ret = new SaleReturnRecord { Id = s.NewId("ret"), Number = t.Number("SR"), SaleId = sale.Id, CreatedAt = Wire.Now(), Value = value, Refund = refund };
+            var ret = new SaleReturnRecord { Id = s.NewId("ret"), Number = t.Number("SR"), SaleId = sale.Id, CreatedAt = Wire.Now(), Value = value, Refund = refund, MethodId = method?.Id };
             ret.Serials.AddRange(picked.SelectMany(p => p.Serials));
+            ret.Lines.AddRange(picked.Select(p => (p.Line!.Id, p.Qty)));
             t.SaleReturns.Add(ret);
             return new SaleReturnResult { Id = ret.Id, Number = ret.Number };
         }));

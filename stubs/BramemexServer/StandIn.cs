@@ -53,6 +53,10 @@ public static class StandIn
         api.MapContacts();
         api.MapDevices();
         api.MapRealtime();
+        api.MapMoney();
+        api.MapReports();
+        api.MapHr();
+        api.MapStaff();
         return app;
     }
 
