@@ -70,7 +70,8 @@ public sealed partial class ServerState
         t.Settings["tax"] = Node(new TaxSettings { TaxNumber1 = "", TaxNumber1Label = "TIN" });
         t.Settings["sales"] = Node(new SalesSettings { EnableSalesOrder = !restaurant });
         t.Settings["pos"] = Node(new PosSettings { DefaultView = restaurant ? "restaurant" : "retail" });
-        t.Settings["printing"] = Node(new PrintingSettings());
+        // The shop prints its Z report when the register closes.
+        t.Settings["printing"] = Node(new PrintingSettings { RegisterReport = { AutoPrint = true } });
         t.Settings["vat"] = Node(new VatBillSettings { Registration = "vat", MushakOnReceipt = false });
         t.Settings["product"] = Node(new ProductSettings { EnableSerials = !restaurant });
 
