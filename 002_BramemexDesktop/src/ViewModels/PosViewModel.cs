@@ -187,6 +187,7 @@ public sealed partial class PosViewModel : ViewModelBase
         {
             var s = await _app.Api.SettingsAsync();
             _settings = s;
+            OnPropertyChanged(nameof(TakesOrders));
             Sync?.SaveSettings(s);
             _app.Printing = s.Printing;
             if (!string.IsNullOrEmpty(s.General.BusinessName)) BusinessName = s.General.BusinessName;
