@@ -39,6 +39,9 @@ public static class StandIn
 
         var app = builder.Build();
         var state = app.Services.GetRequiredService<ServerState>();
+        // Settings of the stand-in, e.g. --MinVersion=9.0.0 --MaintenanceMessage="Back at 22:00".
+        state.MinVersion = app.Configuration["MinVersion"];
+        state.MaintenanceMessage = app.Configuration["MaintenanceMessage"];
         app.Use((h, next) => RefuseOldApp(h, next, state));
         app.Use((h, next) => state.ReplayAsync(h, next));
 
