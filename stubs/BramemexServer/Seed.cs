@@ -55,6 +55,7 @@ public sealed partial class ServerState
         SeedRestaurant(bistro);
         SeedBuying(shop);
         SeedMemberships(shop);
+        foreach (var t in Tenants.Values) SeedOffice(t);
     }
 
     private void SeedBusiness(Tenant t, string address, string phone, bool restaurant)
