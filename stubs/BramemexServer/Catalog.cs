@@ -252,7 +252,7 @@ public sealed partial class ServerState
             value += Wire.D(l.Qty) * Wire.D(t.Variation(l.VariationId)!.Value.V.PurchasePrice);
         }
         var doc = new DocCreated { Id = NewId("adj"), Number = t.Number("ADJ"), Total = Wire.Money(value), DueTotal = Wire.Money(0) };
-        t.Adjustments.Add(new AdjustmentRecord(doc.Number, Wire.Now(), input.Reason, value));
+        t.Adjustments.Add(new AdjustmentRecord(doc.Number, Wire.Now(), input.Reason, value, input.Note));
         return doc;
     }
 }

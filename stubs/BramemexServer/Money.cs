@@ -48,7 +48,7 @@ public sealed class PaymentState
 }
 
 /// <summary>A stock adjustment as made (the catalogue area records it).</summary>
-public sealed record AdjustmentRecord(string Number, string At, string Reason, decimal Value);
+public sealed record AdjustmentRecord(string Number, string At, string Reason, decimal Value, string? Note = null);
 
 public sealed partial class Tenant
 {
