@@ -1,6 +1,10 @@
+using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using Bramemex.Core.Api;
 using Bramemex.Desktop.ViewModels;
+using Bramemex.Desktop.Views;
 using Bramemex.Server;
 using Xunit;
 
@@ -221,7 +225,12 @@ public class ProductsTests
     {
         await Till.Until(() => !stock.Loading && stock.Rows.Any(r => r.Name == name));
         stock.Selected = stock.Rows.Single(r => r.Name == name);
-        Assert.True(stock.AdjustOpen);
+        var window = new Window { Width = 1366, Height = 768, Content = new StockView { DataContext = stock } };
+        window.Show();
+        var card = window.GetVisualDescendants().OfType<Border>().Single(b => b.Width == 380);
+        Assert.True(card.IsEffectivelyVisible);
+        Assert.InRange(card.TranslatePoint(new Point(card.Bounds.Width, 0), window)!.Value.X, 400, 1366); // beside the list, not cut off
+        window.Close();
         (add ? stock.SetAddingCommand : stock.SetRemovingCommand).Execute(null);
         (stock.AdjustQty, stock.Reason, stock.Note) = (qty, stock.Reasons.Single(r => r.Code == reason), note);
         await stock.AdjustCommand.ExecuteAsync(null);
