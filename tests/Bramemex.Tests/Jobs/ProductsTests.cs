@@ -230,7 +230,6 @@ public class ProductsTests
         var card = window.GetVisualDescendants().OfType<Border>().Single(b => b.Width == 380);
         Assert.True(card.IsEffectivelyVisible);
         Assert.InRange(card.TranslatePoint(new Point(card.Bounds.Width, 0), window)!.Value.X, 400, 1366); // beside the list, not cut off
-        window.Close();
         (add ? stock.SetAddingCommand : stock.SetRemovingCommand).Execute(null);
         (stock.AdjustQty, stock.Reason, stock.Note) = (qty, stock.Reasons.Single(r => r.Code == reason), note);
         await stock.AdjustCommand.ExecuteAsync(null);
