@@ -90,7 +90,7 @@ public static class Documents
     // ---------------------------------------------------------------- receipt
 
     public static byte[] Receipt(PrintableInvoice d, bool openDrawer = false, int? columns = null,
-                                 string timeZone = "Asia/Dhaka", string? fontSize = null)
+                                 string timeZone = "Asia/Dhaka", string? fontSize = null, int drawerPin = 2)
     {
         var layout = d.Layout.Config;
         var sale = d.Sale;
@@ -213,7 +213,7 @@ public static class Documents
         doc.Line("Powered by Bramemex");
         p.Feed(3).Cut();
         // The drawer kick is sent after the cut, so the drawer opens once the receipt is complete.
-        if (openDrawer) p.Drawer();
+        if (openDrawer) p.Drawer(drawerPin);
         return p.Bytes();
     }
 
@@ -247,7 +247,8 @@ public static class Documents
 
     public static byte[] Refund(string businessName, string returnNumber, string invoiceNumber,
                                 IEnumerable<string> items, decimal value, decimal refund, RefundPrint s,
-                                string paper = "thermal_80", string? fontSize = null, bool openDrawer = false)
+                                string paper = "thermal_80", string? fontSize = null, bool openDrawer = false,
+                                int drawerPin = 2)
     {
         var doc = new EscPosDoc(paper, fontSize);
         var p = doc.P;
@@ -268,7 +269,7 @@ public static class Documents
         if (s.ShowSignatureLine) doc.Line("").Line("Signature: ____________");
         if (!string.IsNullOrWhiteSpace(s.Footer)) doc.Align("center").Line(s.Footer!);
         p.Feed(3).Cut();
-        if (openDrawer) p.Drawer();
+        if (openDrawer) p.Drawer(drawerPin);
         return p.Bytes();
     }
 

@@ -17,9 +17,12 @@ public sealed class PrintPlanner
 {
     private readonly PrintingSettings _s;
     private readonly string _pcPaper;
+    // The pin (2 or 5) this PC's drawer hangs on, for the kick a receipt or refund ends with.
+    private readonly int _drawerPin;
 
-    public PrintPlanner(PrintingSettings settings, string pcPaper)
+    public PrintPlanner(PrintingSettings settings, string pcPaper, int drawerPin = 2)
     {
+        _drawerPin = drawerPin;
         // A null settings object is replaced by defaults, so every rule below reads a value and
         // never dereferences null.
         _s = settings ?? new PrintingSettings();
@@ -48,7 +51,7 @@ public sealed class PrintPlanner
         _s.Refund.AutoPrint
             ? new(Documents.Refund(businessName, returnNumber, invoiceNumber, items, value, refund,
                 _s.Refund, Paper(), _s.FontSize,
-                (refund > 0m && _s.Receipt.OpenCashDrawer) && pcAllowsDrawer), _s.Refund.Copies)
+                (refund > 0m && _s.Receipt.OpenCashDrawer) && pcAllowsDrawer, _drawerPin), _s.Refund.Copies)
             : null;
 
     // The CHALLAN. No drawer, and there is no on/off setting — it always prints.
@@ -67,7 +70,7 @@ public sealed class PrintPlanner
             // Only a PC with a till opens anything, and only for cash.
             _s.Receipt.OpenCashDrawer && pcAllowsDrawer && paidInCash,
             EscPosDoc.ColumnsFor(Paper(doc.Layout.Paper), _s.Receipt.FontSize ?? _s.FontSize),
-            timeZone: "Asia/Dhaka", fontSize: _s.Receipt.FontSize ?? _s.FontSize), _s.Receipt.Copies);
+            timeZone: "Asia/Dhaka", fontSize: _s.Receipt.FontSize ?? _s.FontSize, drawerPin: _drawerPin), _s.Receipt.Copies);
 
     public PrintJob? Kot(Kot k, string? stationPaper, IDictionary<string, string>? linePrices = null)
     {

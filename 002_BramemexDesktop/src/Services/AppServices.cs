@@ -217,7 +217,7 @@ public sealed class AppServices
     }
 
     /// <summary>How many copies of what, for this shop's printer.</summary>
-    public PrintPlanner Planner() => new(Printing, Settings.Printer.Paper);
+    public PrintPlanner Planner() => new(Printing, Settings.Printer.Paper, Settings.Drawer.Pin == 1 ? 5 : 2);
 
     /// <summary>Sends each copy of a job to the printer; false when there was nothing to send.</summary>
     public static async Task<bool> SendAsync(IReceiptPrinter? printer, PrintJob? job)
