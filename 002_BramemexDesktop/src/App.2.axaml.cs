@@ -17,6 +17,8 @@ namespace Bramemex.Desktop
         {
             if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
             {
+                // The program ends with its main window, even while the customer screen is open.
+                desktop.ShutdownMode = ShutdownMode.OnMainWindowClose;
                 var services = new AppServices();
                 ApplyTheme(services.Settings.Theme);
                 var shell = new MainWindowViewModel(services);

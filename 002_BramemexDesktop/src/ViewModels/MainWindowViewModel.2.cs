@@ -204,6 +204,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // it ready.
         await pos.LoadAsync();
 
+        // The customer screen opens with the till when it is switched on for this PC.
+        _app.Customer.Apply();
+
         // A "tables" business opens on its floor plan; everyone else opens on the counter.
         Navigate(profile is { TablesFirst: true } && !offline ? "tables" : "sell");
     }
