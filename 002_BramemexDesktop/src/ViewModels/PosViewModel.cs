@@ -878,7 +878,7 @@ public sealed partial class PosViewModel : ViewModelBase
         _staffAnswered = true;
         AddItem(item);
     }
-    [RelayCommand] private void CancelUnit() { AsksUnit = false; _unitFor = null; _servedBy = null; }
+    [RelayCommand] private void CancelUnit() { AsksUnit = false; _unitFor = null; _servedBy = null; _staffAnswered = false; }
 
     [RelayCommand]
     private void AddItem(PosItem? item)
