@@ -67,7 +67,8 @@ public sealed class CustomerDisplay(LocalSettings settings)
         foreach (var l in lines) _vm.Lines.Add(l);
         _vm.BusinessName = businessName ?? "";
         _vm.Total = total;
-        _vm.ItemsText = _vm.Lines.Count == 1 ? "1 item" : $"{_vm.Lines.Count} items";
+        // The bill emptied by Pay keeps its count for the paid screen that follows; the welcome shows none.
+        if (_vm.Lines.Count > 0) _vm.ItemsText = _vm.Lines.Count == 1 ? "1 item" : $"{_vm.Lines.Count} items";
         // Nothing in the sale yet shows the welcome again.
         _vm.State = _vm.Lines.Count == 0 ? "welcome" : "bill";
         var last = _vm.Lines.LastOrDefault();

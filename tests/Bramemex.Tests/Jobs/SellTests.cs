@@ -323,7 +323,7 @@ public class SellTests
         Assert.Equal(("bill", "৳95", "Rice 1kg"), (shown.State, shown.Total, shown.Lines.Single().Name));
         pos.Received = "100";
         await Pay(pos);
-        Assert.Equal(("paid", "৳100", "৳5"), (shown.State, shown.PaidText, shown.ChangeText));
+        Assert.Equal(("paid", "1 item", "৳100", "৳5"), (shown.State, shown.ItemsText, shown.PaidText, shown.ChangeText));
     }
 
     [Fact]
