@@ -103,7 +103,8 @@ public class SellTests
     {
         await using var till = await SellAsync(s => s.SetSetting("shop", "pos", "serviceStaffRequired", true));
         var pos = till.Shell.Pos!;
-        await Till.Until(() => { Code(till, "RICE-1KG"); return pos.AsksStaff; });
+        await Till.Until(() => till.App.Sync!.CachedServiceStaff.Count > 0);
+        Code(till, "RICE-1KG");
         pos.PickStaffCommand.Execute(Assert.Single(pos.StaffChoices));
         Assert.Equal("Bina Das", pos.Lines[0].StaffName);
         await Pay(pos);
@@ -120,7 +121,8 @@ public class SellTests
     {
         await using var till = await SellAsync();
         var pos = till.Shell.Pos!;
-        await Till.Until(() => { Code(till, "SOAP"); return pos.AsksUnit; });
+        await Till.Until(() => till.App.Sync!.CachedUnits.Count > 0);
+        Code(till, "SOAP");
         Assert.Equal(["Piece ৳45", "Box ৳540"], pos.UnitChoices.Select(u => u.Name + " " + u.PriceText));
         pos.PickUnitCommand.Execute(pos.UnitChoices[1]);
         await Pay(pos);
