@@ -88,8 +88,6 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // A provision file carried this till to a new tenant, and replaced the vault that
         // held the old one's secrets. Read it before trying to resume anything.
         var provisioned = _app.ImportProvision();
-        // The customer's screen opens with the program when this PC has one switched on.
-        _app.Customer.Apply();
 
         try
         {

@@ -102,6 +102,9 @@ public sealed class Till : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         App.Live.Stop();
+        // The app outlives each test: a customer screen this till opened closes with it.
+        App.Settings.CustomerDisplay.Enabled = false;
+        App.Customer.Apply();
         App.Sync?.Store.Dispose();
         await Server.StopAsync();
         await Server.DisposeAsync();
