@@ -21,6 +21,8 @@ public sealed class ContactPaymentRecord
     public string? Reference { get; set; }
     public string? Note { get; set; }
     public string At { get; set; } = "";
+    /// <summary>What it settled of each bill, by sale or purchase id (a void takes it back).</summary>
+    public Dictionary<string, decimal> Settled { get; } = new();
 }
 
 /// <summary>A prepaid package on a card code.</summary>
@@ -186,22 +188,23 @@ public sealed partial class ServerState
         }
         else if (into) t.OpenRegister(c)?.Receive(m.Id, amount);
 
-        var left = amount;
-        var bills = into
-            ? t.Sales.Where(x => x.CustomerId == contact.Id && x.Status == "final" && x.Due > 0).Select(x => (Due: x.Due, Pay: (Action<decimal>)(v => x.Paid += v)))
-            : t.Purchases.Where(x => x.SupplierId == contact.Id && x.Due > 0).Select(x => (Due: x.Due, Pay: (Action<decimal>)(v => x.Paid += v)));
-        foreach (var (due, pay) in bills.ToList())
-        {
-            if (left <= 0) break;
-            pay(Math.Min(due, left));
-            left -= Math.Min(due, left);
-        }
-        t.AddToBalance(contact.Id, into ? -amount : amount);
         var rec = new ContactPaymentRecord
         {
             Id = NewId("pay"), Number = t.Number("PAY"), ContactId = contact.Id, Direction = body.Direction!, Purpose = into ? "receipt" : "payment",
             MethodId = m.Id, MethodName = m.Name, Amount = amount, Reference = body.Reference, Note = body.Note, At = Wire.Now(),
         };
+        var left = amount;
+        var bills = into
+            ? t.Sales.Where(x => x.CustomerId == contact.Id && x.Status == "final" && x.Due > 0).Select(x => (x.Id, Due: x.Due, Pay: (Action<decimal>)(v => x.Paid += v)))
+            : t.Purchases.Where(x => x.SupplierId == contact.Id && x.Due > 0).Select(x => (x.Id, Due: x.Due, Pay: (Action<decimal>)(v => x.Paid += v)));
+        foreach (var (id, due, pay) in bills.ToList())
+        {
+            if (left <= 0) break;
+            pay(Math.Min(due, left));
+            rec.Settled[id] = Math.Min(due, left);
+            left -= Math.Min(due, left);
+        }
+        t.AddToBalance(contact.Id, into ? -amount : amount);
         t.ContactPayments.Add(rec);
         return new PaymentResult { Id = rec.Id, Number = rec.Number, Amount = Wire.Money(amount) };
     }

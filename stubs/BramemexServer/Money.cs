@@ -58,7 +58,7 @@ public sealed partial class Tenant
     public Dictionary<string, PaymentState> PaymentStates { get; } = new();
     public List<AdjustmentRecord> Adjustments { get; } = new();
 
-    /// <summary>The chart of accounts: fixed accounts, one per mobile-wallet payment method.</summary>
+    /// <summary>The chart of accounts: fixed accounts, one per mobile-wallet payment method and one per expense category.</summary>
     public List<Account> Chart()
     {
         var chart = new List<Account>
@@ -88,10 +88,14 @@ public sealed partial class Tenant
             new("6200", "Cash short and over", "expense", "6000"),
         };
         chart.AddRange(PaymentMethods.Where(m => m.Type == "mfs").Select((m, i) => new Account(MfsCode(i), m.Name, "asset", "1300")));
+        chart.AddRange(ExpenseCategories.Select((x, i) => new Account(ExpenseCode(i), x.Name, "expense", "6000")));
         return chart.OrderBy(a => a.Code, StringComparer.Ordinal).ToList();
     }
 
     private static string MfsCode(int i) => "13" + (i + 1).ToString("00");
+
+    /// <summary>The expense account of a category: one per category, under Expenses.</summary>
+    public string ExpenseCode(int i) => "63" + (i + 1).ToString("00");
 
     /// <summary>Where a payment method's money sits: cash, bank, its own wallet account, advances (customer wallet), cheques.</summary>
     public string MoneyAccount(PaymentMethod m, string direction) => m switch
@@ -132,8 +136,10 @@ public sealed class Books
         ReturnEntries();
         AdjustmentEntries();
         RegisterEntries();
-        // After the merge: PurchaseEntries(), ExpenseEntries(), ContactPaymentEntries() and
-        // WalletTopUpEntries() go here, each posting its document and adding its MoneyMoves.
+        PurchaseEntries();
+        ExpenseEntries();
+        ContactPaymentEntries();
+        WalletTopUpEntries();
         PaymentEntries();
         OpeningStock();
         Postings = Postings.OrderBy(p => p.Stamp, StringComparer.Ordinal).ToList();
@@ -230,6 +236,81 @@ public sealed class Books
         foreach (var r in _t.Registers.Where(r => r.Status == "closed" && r.ClosedAt is not null))
             Post(r.ClosedAt!, null, r.UserName, "Drawer counted over / short at close", Cash, CashOverShort, Wire.D(_t.Session(r).CashDifference));
     }
+
+    /// <summary>Purchases: goods into stock at cost once received, owed to the supplier; what was paid with it paid out.</summary>
+    private void PurchaseEntries()
+    {
+        foreach (var p in _t.Purchases)
+        {
+            if (p.ReceivedAt is not null) Post(p.ReceivedAt, p.Number, p.SupplierName, "Goods bought", Stock, Payable, p.Total);
+            foreach (var (pay, i) in p.Payments.Select((x, i) => (x, i)))
+            {
+                var amount = Wire.D(pay.Amount);
+                Moves.Add(new MoneyMove($"{p.Id}-{i + 1}", $"{p.Number}/{i + 1}", "out", _t.MethodNamed(pay.MethodName), amount, p.CreatedAt, p.SupplierName,
+                    pay.Reference, "purchase", Payable, status =>
+                    {
+                        pay.Status = status;
+                        p.Paid -= amount;
+                        _t.AddToBalance(p.SupplierId, -amount);
+                    }));
+            }
+        }
+    }
+
+    /// <summary>Expenses: each item on its category's account, the unpaid part owed; what was paid with it paid out.</summary>
+    private void ExpenseEntries()
+    {
+        foreach (var e in _t.Expenses)
+        {
+            foreach (var (category, text, amount) in e.Items)
+            {
+                var i = _t.ExpenseCategories.FindIndex(x => x.Id == category);
+                Post(e.CreatedAt, e.Number, null, text ?? e.Note ?? _t.ExpenseCategories[i].Name, _t.ExpenseCode(i), Payable, amount);
+            }
+            foreach (var (pay, i) in e.Payments.Select((x, i) => (x, i)))
+            {
+                var amount = Wire.D(pay.Amount);
+                Moves.Add(new MoneyMove($"{e.Id}-{i + 1}", $"{e.Number}/{i + 1}", "out", _t.MethodNamed(pay.MethodName), amount, e.CreatedAt, null,
+                    pay.Reference, "expense", Payable, status =>
+                    {
+                        pay.Status = status;
+                        e.Paid -= amount;
+                    }));
+            }
+        }
+    }
+
+    /// <summary>Receipts from customers (off what they owe) and payments to suppliers (off what is owed them).</summary>
+    private void ContactPaymentEntries()
+    {
+        foreach (var r in _t.ContactPayments.Where(x => x.Purpose != "advance"))
+        {
+            var into = r.Direction == "in";
+            Moves.Add(new MoneyMove(r.Id, r.Number, r.Direction, Method(r), r.Amount, r.At, Name(r.ContactId), r.Reference, r.Purpose,
+                into ? Receivable : Payable, _ =>
+                {
+                    if (Method(r).Code == "wallet") _t.Wallets[r.ContactId] = _t.Wallets.GetValueOrDefault(r.ContactId) + r.Amount;
+                    foreach (var (doc, settled) in r.Settled)
+                    {
+                        if (_t.Sales.FirstOrDefault(x => x.Id == doc) is { } s) s.Paid -= settled;
+                        if (_t.Purchases.FirstOrDefault(x => x.Id == doc) is { } p) p.Paid -= settled;
+                    }
+                    _t.AddToBalance(r.ContactId, into ? r.Amount : -r.Amount);
+                }));
+        }
+    }
+
+    /// <summary>Wallet top-ups: money in, held for the customer as an advance.</summary>
+    private void WalletTopUpEntries()
+    {
+        foreach (var r in _t.ContactPayments.Where(x => x.Purpose == "advance"))
+            Moves.Add(new MoneyMove(r.Id, r.Number, "in", Method(r), r.Amount, r.At, Name(r.ContactId), r.Reference, "advance", Advances,
+                _ => _t.Wallets[r.ContactId] = _t.Wallets.GetValueOrDefault(r.ContactId) - r.Amount));
+    }
+
+    private PaymentMethod Method(ContactPaymentRecord r) => _t.PaymentMethods.FirstOrDefault(m => m.Id == r.MethodId) ?? _t.MethodNamed(r.MethodName);
+
+    private string? Name(string contactId) => _t.Contacts.FirstOrDefault(c => c.Id == contactId)?.Name;
 
     /// <summary>Every payment into (or out of) its money account; then its void, or its cheque clearing or bouncing.</summary>
     private void PaymentEntries()

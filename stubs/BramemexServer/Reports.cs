@@ -94,8 +94,9 @@ public static class Reports
         };
     }
 
-    /// <summary>After the merge: Σ purchases dated within [from, to] (and their VAT for the tax report).</summary>
-    private static decimal Purchases(Tenant t, string from, string to) => 0m;
+    /// <summary>Σ purchases received within [from, to], as the books post them.</summary>
+    private static decimal Purchases(Tenant t, string from, string to) =>
+        t.Purchases.Where(p => p.ReceivedAt is not null && Books.In(p.ReceivedAt[..10], from, to)).Sum(p => p.Total);
 
     public static DashboardInfo Dashboard(Tenant t, string from, string to)
     {
@@ -150,7 +151,10 @@ public static class Reports
         DateOnly.TryParseExact(value, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d)
             ? d : throw WireError.Invalid(path, "Use a date like 2026-01-31.");
 
-    /// <summary>Output VAT by rate on what was sold; returns (and, after the merge, purchases and expenses) as input.</summary>
+    /// <summary>
+    /// Output VAT by rate on what was sold; returns as input. Purchases and expenses are input too,
+    /// but the program sends them without VAT, so theirs is nil.
+    /// </summary>
     public static TaxReportInfo Tax(Tenant t, string from, string to)
     {
         var output = Facts(t, from, to, net: false).GroupBy(f => f.TaxId ?? "").Select(g =>
