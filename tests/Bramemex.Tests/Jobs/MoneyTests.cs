@@ -124,6 +124,33 @@ public class MoneyTests
         }
     }
 
+    [AvaloniaFact]
+    public async Task A_void_or_bounce_without_a_reason_and_a_void_of_a_banked_cheque_are_refused()
+    {
+        await using var till = await Till.OpenAsync();
+        await till.SignInOwnerAsync();
+        await SellAsync(till, "Cheque", "CHQ-1");
+        var page = till.Open<MoneyViewModel>("money");
+        page.Section = MoneyViewModel.ChequesTab;
+        await Till.Until(() => !page.Loading && page.Cheques.Count == 1);
+        page.SelectedCheque = page.Cheques[0];
+        await page.BounceChequeCommand.ExecuteAsync(null);
+        Assert.StartsWith("Say why it bounced", page.ChequeError);
+        await page.DepositChequeCommand.ExecuteAsync(null);
+
+        page.Section = MoneyViewModel.PaymentsTab;
+        await Till.Until(() => !page.Loading && page.Payments.Count == 1);
+        page.SelectedPayment = page.Payments[0];
+        page.VoidReason = " x ";
+        await page.VoidPaymentCommand.ExecuteAsync(null);
+        Assert.StartsWith("Say why it is being voided", page.PaymentError);
+        page.VoidReason = "Entered twice";
+        await page.VoidPaymentCommand.ExecuteAsync(null);
+        Assert.Equal("This cheque is at the bank; mark it bounced instead.", page.PaymentError);
+        lock (till.State.Gate)
+            Assert.Equal(("deposited", null), (till.State.Shop.PaymentStates.Values.Single().Cheque, till.State.Shop.PaymentStates.Values.Single().VoidedAt));
+    }
+
     private static string M(Till till, decimal v) => till.Shell.Pos.Money(v);
 
     private static string Id(Till till, string contact)
