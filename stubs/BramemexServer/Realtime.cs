@@ -33,7 +33,10 @@ public sealed partial class ServerState
     {
         var sub = new Subscriber(c.Tenant.Id, c.User.Id, Channel.CreateUnbounded<string>());
         lock (Gate) _subscribers.Add(sub);
-        var ct = h.RequestAborted;
+        // A stopping server ends its streams, as the tills would see when it goes down.
+        using var end = CancellationTokenSource.CreateLinkedTokenSource(h.RequestAborted,
+            h.RequestServices.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping);
+        var ct = end.Token;
         try
         {
             h.Response.ContentType = "text/event-stream";

@@ -23,13 +23,17 @@ public static class StandIn
 {
     public const string DefaultUrl = "http://127.0.0.1:5080";
 
-    /// <summary>Builds the app listening on <paramref name="url"/> (a <c>--urls</c> argument wins).</summary>
-    public static WebApplication Create(string url = DefaultUrl, string[]? args = null)
+    /// <summary>
+    /// Builds the app listening on <paramref name="url"/> (a <c>--urls</c> argument wins); with
+    /// <paramref name="state"/> it serves what an earlier app held, as a server back from an outage.
+    /// </summary>
+    public static WebApplication Create(string url = DefaultUrl, string[]? args = null, ServerState? state = null)
     {
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args ?? [] });
         if (string.IsNullOrEmpty(builder.Configuration["urls"])) builder.WebHost.UseUrls(url);
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
-        builder.Services.AddSingleton<ServerState>();
+        if (state is null) builder.Services.AddSingleton<ServerState>();
+        else builder.Services.AddSingleton(state);
         builder.Services.ConfigureHttpJsonOptions(o =>
         {
             o.SerializerOptions.PropertyNamingPolicy = Wire.Json.PropertyNamingPolicy;
@@ -38,7 +42,7 @@ public static class StandIn
         });
 
         var app = builder.Build();
-        var state = app.Services.GetRequiredService<ServerState>();
+        state = app.Services.GetRequiredService<ServerState>();
         app.Use((h, next) => RefuseOldApp(h, next, state));
         app.Use((h, next) => state.ReplayAsync(h, next));
 
