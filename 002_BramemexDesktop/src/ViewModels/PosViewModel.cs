@@ -303,8 +303,9 @@ public sealed partial class PosViewModel : ViewModelBase
                 catch (ApiException) { /* a slightly old roster or numbering is not a reason to stop the till */ }
             }
 
-            // The recovery message shows only when the till was flagged offline before this pass.
-            if (Offline) { Offline = false; StatusIsError = false; Status = "Back online."; }
+            // The recovery message shows only when the till was flagged offline before this pass,
+            // and never over the warning about refused sales.
+            if (Offline) { Offline = false; if (result.Rejected == 0) { StatusIsError = false; Status = "Back online."; } }
         }
         catch (Exception ex) when (SyncEngine.IsOffline(ex))
         {
