@@ -109,7 +109,14 @@ public sealed class AppServices
             if (session.TryGetProperty("me", out var me) && me.TryGetProperty("tenant", out var tenant))
             {
                 if (tenant.TryGetProperty("slug", out var slug)) Settings.LastBusiness = slug.GetString();
-                if (tenant.TryGetProperty("id", out var id)) Settings.LastTenantId = id.GetString();
+                if (tenant.TryGetProperty("id", out var id) && id.GetString() != Settings.LastTenantId)
+                {
+                    // Another shop: the device, warehouse and cashier remembered here were the old
+                    // shop's, so this PC registers afresh with the new one.
+                    Settings.LastTenantId = id.GetString();
+                    Settings.DeviceId = Settings.WarehouseId = Settings.LastUserId = null;
+                    Api.DeviceId = null;
+                }
             }
             Settings.Save();
             return true;
