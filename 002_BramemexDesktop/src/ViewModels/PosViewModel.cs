@@ -269,17 +269,18 @@ public sealed partial class PosViewModel : ViewModelBase
             // Every sale waiting here is a sale the server has not heard of, and the slip in the
             // cashier's hand says otherwise. Sending is what makes the numbers real.
             var result = await sync.FlushAsync();
-            _app.Power?.Network(!result.Offline);
             // Nothing further is tried while offline; the next tick starts again from the flush.
-            if (result.Offline) { Offline = true; return; }
+            if (result.Offline) { Offline = true; _app.Power?.Network(false); return; }
             if (result.Rejected > 0)
             {
                 StatusIsError = true;
                 Status = result.Rejected + " offline sale(s) could not be saved. See Sales → Sync report in the back office.";
             }
 
-            // The catalogue comes down once the waiting sales have gone up.
+            // The catalogue comes down once the waiting sales have gone up. An empty queue sends
+            // nothing, so only this answer shows the server is reachable.
             await sync.RefreshCatalogAsync();
+            _app.Power?.Network(true);
 
             // Prices update off the server; the open cart takes the new rules and is recalculated.
             try

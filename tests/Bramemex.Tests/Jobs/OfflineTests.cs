@@ -166,23 +166,25 @@ public class OfflineTests
     }
 
     [AvaloniaFact]
-    public async Task The_power_watchs_device_status_is_pushed_and_kept_by_the_server()
+    public async Task A_network_outage_seen_by_the_power_watch_is_pushed_as_device_status_when_back()
     {
         await using var till = await Till.OpenAsync();
-        await RegisterAsync(till);
-        await till.RestartAsync();
+        var pos = await UnlockAsync(await OfflineStartAsync(till), "1234", till);
         var store = till.App.Sync!.Store;
-        Assert.NotNull(till.App.Power);
-        // Three minutes ago the network went.
-        var state = store.Get<PowerWatchState>("powerWatch")!;
-        state.OfflineSince = DateTimeOffset.UtcNow.AddMinutes(-3).ToString("o");
-        store.Set("powerWatch", state);
-
-        await Till.Until(() =>
+        await Till.Until(() => store.Get<PowerWatchState>("powerWatch")?.OfflineSince is not null);
+        // Three minutes pass offline, the till syncing in vain on its timer.
+        for (var i = 0; i < 2; i++)
         {
-            _ = till.Shell.Pos!.BackgroundSyncAsync();
-            return store.Outbox().Count(e => e.Type == "device.status" && e.Status == "applied") == 2;
-        });
+            var state = store.Get<PowerWatchState>("powerWatch")!;
+            state.OfflineSince = DateTimeOffset.Parse(state.OfflineSince!).AddSeconds(-90).ToString("o");
+            store.Set("powerWatch", state);
+            await pos.BackgroundSyncAsync();
+        }
+
+        await using var back = await BackOnlineAsync(till);
+        await pos.BackgroundSyncAsync();
+        await pos.BackgroundSyncAsync();
+        Assert.Equal(2, store.Outbox().Count(e => e.Type == "device.status" && e.Status == "applied"));
         lock (till.State.Gate) Assert.Equal("online", till.State.Shop.Devices[0].LastStatus!.Value.GetProperty("kind").GetString());
     }
 
