@@ -18,7 +18,13 @@ public class OfflineTests
     public async Task Registering_this_pc_trusts_it_and_fetches_the_pin_roster_and_receipt_numbers()
     {
         await using var till = await Till.OpenAsync();
-        lock (till.State.Gate) till.State.Owner.Pin = "4321";
+        await till.SignInOwnerAsync();
+        var staff = till.Open<StaffViewModel>("staff");
+        await Till.Until(() => staff.People.Any(p => p.Name == "Bina Das"));
+        staff.SelectedPerson = staff.People.First(p => p.Name == "Bina Das");
+        await Till.Until(() => staff.PersonTitle == "Bina Das");
+        staff.Pin = "5830";
+        await staff.SetPinCommand.ExecuteAsync(null);
         var settings = await RegisterAsync(till);
 
         Assert.True(settings.IsRegistered);
@@ -30,8 +36,9 @@ public class OfflineTests
             Assert.Equal(device.Id, till.App.Settings.DeviceId);
         }
         var sync = till.App.Sync!;
-        Assert.NotNull(sync.VerifyPin(till.State.Owner.Id, "4321", DateTimeOffset.UtcNow));
-        Assert.Null(sync.VerifyPin(till.State.Owner.Id, "1234", DateTimeOffset.UtcNow));
+        Assert.Equal(["Omar Faruk", "Bina Das"], sync.Roster!.Users.Select(u => u.Name));
+        Assert.NotNull(sync.VerifyPin(till.State.Both.Id, "5830", DateTimeOffset.UtcNow));
+        Assert.Null(sync.VerifyPin(till.State.Both.Id, "2468", DateTimeOffset.UtcNow));
         Assert.Equal(100, sync.Store.NumbersLeft());
     }
 
@@ -191,7 +198,7 @@ public class OfflineTests
     /// <summary>Signs the owner in, opens Settings and registers this PC.</summary>
     private static async Task<SettingsViewModel> RegisterAsync(Till till)
     {
-        await till.SignInOwnerAsync();
+        if (!till.Shell.IsSignedIn) await till.SignInOwnerAsync();
         await Till.Until(() => till.App.Sync?.Items.Count > 0 && till.App.Settings.WarehouseId is not null);
         var settings = till.Open<SettingsViewModel>("settings");
         await settings.RegisterDeviceCommand.ExecuteAsync(null);
