@@ -438,10 +438,10 @@ public sealed partial class StaffViewModel : ViewModelBase
         }
         catch (ApiException e) when (e.Status == 409)
         {
-            PanelError = "Someone else changed this person just now. It has been reloaded — make your change again.";
             // After a conflict the person is reopened, so the form shows the server's current data
-            // and the user has to redo their edit.
+            // and the user has to redo their edit. The message is set after it, as showing clears it.
             if (_user is not null) await OpenPersonAsync(_user.Id);
+            PanelError = "Someone else changed this person just now. It has been reloaded — make your change again.";
         }
         catch (Exception e) { PanelError = Problem(e, "manage staff"); }
         finally { Busy = false; }
@@ -637,12 +637,12 @@ public sealed partial class StaffViewModel : ViewModelBase
         }
         catch (ApiException e) when (e.Status == 409)
         {
-            PanelError = "Someone else changed this role just now. It has been reloaded — make your change again.";
             await RefreshRolesAsync();
             // _role still points at the stale role. The refreshed copy with the same id is shown,
             // and if the role is gone the panel keeps its contents.
             var found = _roles.FirstOrDefault(r => r.Id == _role?.Id);
             if (found is not null) ShowRole(found);
+            PanelError = "Someone else changed this role just now. It has been reloaded — make your change again.";
         }
         catch (Exception e) { PanelError = Problem(e, "manage roles"); }
         finally { Busy = false; }
