@@ -578,7 +578,7 @@ public sealed partial class ReportsViewModel : ViewModelBase
         try
         {
             // A same-named export overwrites the earlier file in this folder.
-            var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Bramemex reports");
+            var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.Create), "Bramemex reports");
             Directory.CreateDirectory(dir);
             var path = Path.Combine(dir, table.Value.Name + ".csv");
             // Csv.Build already starts with the byte-order mark, so the encoding adds none.
