@@ -227,12 +227,6 @@ public class ReportsTests
         Assert.Equal("৳95", page.Kpis[0].Value);
     }
 
-    private static (string, string) Kpi(ReportsViewModel page, string title)
-    {
-        var k = page.Kpis.Single(x => x.Title == title);
-        return (k.Value, k.Change);
-    }
-
     /// <summary>Sells the scanned codes at the counter; returns the bill number.</summary>
     private static async Task<string> SellAsync(Till till, string[] codes, string method = "Cash", string? customer = null)
     {
@@ -253,6 +247,12 @@ public class ReportsTests
         await pos.PayCommand.ExecuteAsync(null);
         Assert.False(pos.StatusIsError, pos.Status);
         return pos.Status!.Split(' ')[0];
+    }
+
+    private static (string, string) Kpi(ReportsViewModel page, string title)
+    {
+        var k = page.Kpis.Single(x => x.Title == title);
+        return (k.Value, k.Change);
     }
 
     private static string Day(int offset) => DateTime.Now.AddDays(offset).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
