@@ -270,17 +270,18 @@ public sealed partial class PosViewModel : ViewModelBase
             // Every sale waiting here is a sale the server has not heard of, and the slip in the
             // cashier's hand says otherwise. Sending is what makes the numbers real.
             var result = await sync.FlushAsync();
-            _app.Power?.Network(!result.Offline);
             // Nothing further is tried while offline; the next tick starts again from the flush.
-            if (result.Offline) { Offline = true; return; }
+            if (result.Offline) { Offline = true; _app.Power?.Network(false); return; }
             if (result.Rejected > 0)
             {
                 StatusIsError = true;
                 Status = result.Rejected + " offline sale(s) could not be saved. See Sales → Sync report in the back office.";
             }
 
-            // The catalogue comes down once the waiting sales have gone up.
+            // The catalogue comes down once the waiting sales have gone up. An empty queue sends
+            // nothing, so only this answer shows the server is reachable.
             await sync.RefreshCatalogAsync();
+            _app.Power?.Network(true);
 
             // Prices update off the server; the open cart takes the new rules and is recalculated.
             try
@@ -304,8 +305,9 @@ public sealed partial class PosViewModel : ViewModelBase
                 catch (ApiException) { /* a slightly old roster or numbering is not a reason to stop the till */ }
             }
 
-            // The recovery message shows only when the till was flagged offline before this pass.
-            if (Offline) { Offline = false; StatusIsError = false; Status = "Back online."; }
+            // The recovery message shows only when the till was flagged offline before this pass,
+            // and never over the warning about refused sales.
+            if (Offline) { Offline = false; if (result.Rejected == 0) { StatusIsError = false; Status = "Back online."; } }
         }
         catch (Exception ex) when (SyncEngine.IsOffline(ex))
         {
@@ -879,7 +881,7 @@ public sealed partial class PosViewModel : ViewModelBase
         _staffAnswered = true;
         AddItem(item);
     }
-    [RelayCommand] private void CancelUnit() { AsksUnit = false; _unitFor = null; _servedBy = null; }
+    [RelayCommand] private void CancelUnit() { AsksUnit = false; _unitFor = null; _servedBy = null; _staffAnswered = false; }
 
     [RelayCommand]
     private void AddItem(PosItem? item)
