@@ -109,7 +109,14 @@ public sealed class AppServices
             if (session.TryGetProperty("me", out var me) && me.TryGetProperty("tenant", out var tenant))
             {
                 if (tenant.TryGetProperty("slug", out var slug)) Settings.LastBusiness = slug.GetString();
-                if (tenant.TryGetProperty("id", out var id)) Settings.LastTenantId = id.GetString();
+                if (tenant.TryGetProperty("id", out var id) && id.GetString() != Settings.LastTenantId)
+                {
+                    // Another shop: the device, warehouse and cashier remembered here were the old
+                    // shop's, so this PC registers afresh with the new one.
+                    Settings.LastTenantId = id.GetString();
+                    Settings.DeviceId = Settings.WarehouseId = Settings.LastUserId = null;
+                    Api.DeviceId = null;
+                }
             }
             Settings.Save();
             return true;
@@ -217,7 +224,7 @@ public sealed class AppServices
     }
 
     /// <summary>How many copies of what, for this shop's printer.</summary>
-    public PrintPlanner Planner() => new(Printing, Settings.Printer.Paper);
+    public PrintPlanner Planner() => new(Printing, Settings.Printer.Paper, Settings.Drawer.Pin == 1 ? 5 : 2);
 
     /// <summary>Sends each copy of a job to the printer; false when there was nothing to send.</summary>
     public static async Task<bool> SendAsync(IReceiptPrinter? printer, PrintJob? job)
