@@ -56,6 +56,8 @@ public sealed partial class ServerState
     public bool SmsReady { get; set; } = true;
     /// <summary>How many reminders one remind-all send gets out.</summary>
     public int SmsBatch { get; set; } = 20;
+    /// <summary>Numbers the SMS gateway turns down: remind-all counts them as failed.</summary>
+    public HashSet<string> SmsRefused { get; } = new();
 
     internal sealed record NewContact(string? Type, string? Kind, string? FirstName, string? BusinessName, string? Phone, string? Email, string? Notes);
     internal sealed record ContactPaymentBody(string? Direction, string? ContactId, string? MethodId, string? Amount, string? Reference, string? Note);
@@ -221,10 +223,11 @@ public sealed partial class ServerState
             ready = ready.Take(SmsBatch).ToList();
             foreach (var x in ready)
             {
-                t.SmsOutbox.Add(new SentSms(x.Id, x.Phone!, ReminderText(t, x), Wire.Now()));
+                if (!SmsRefused.Contains(x.Phone!)) t.SmsOutbox.Add(new SentSms(x.Id, x.Phone!, ReminderText(t, x), Wire.Now()));
                 t.LastReminded[x.Id] = DateTimeOffset.UtcNow;
             }
-            result.Sent = ready.Count;
+            result.Failed = ready.Count(x => SmsRefused.Contains(x.Phone!));
+            result.Sent = ready.Count - result.Failed;
             result.Remaining -= ready.Count;
         }
         result.TotalDue = Wire.Money(ready.Sum(x => Wire.D(x.Balance)));
