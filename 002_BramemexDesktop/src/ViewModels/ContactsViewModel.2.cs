@@ -639,6 +639,8 @@ public sealed partial class ContactsViewModel : ViewModelBase
 
         Statement.Clear();
 
+        _statementShown = null;
+
         PanelError = null;
 
         PanelOpen = true;
@@ -646,6 +648,8 @@ public sealed partial class ContactsViewModel : ViewModelBase
         OnPropertyChanged(nameof(CanPay));
 
         OnPropertyChanged(nameof(CanGave));
+
+        OnPropertyChanged(nameof(CanSendStatement));
     }
 
     [RelayCommand]

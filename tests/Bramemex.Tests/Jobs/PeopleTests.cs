@@ -66,10 +66,10 @@ public class PeopleTests
     {
         await using var till = await Till.OpenAsync();
         await till.SignInOwnerAsync();
-        var people = till.Open<ContactsViewModel>("contacts");
+        await till.App.Api.GaveOnCreditAsync(Id(till, "Rina Akter"), "300", null, "gave-1");
+        var people = await OpenAsync(till, "Rina Akter");
         var window = new Window { Content = people };
         window.Show();
-        await Till.Until(() => people.Rows.Count == 1);
 
         people.NewCommand.Execute(null);
         var card = window.GetVisualDescendants().OfType<TextBlock>().Single(t => t.Text == "New customer"); // the detail card's title
@@ -77,7 +77,7 @@ public class PeopleTests
         (people.Name, people.Phone) = ("Sumi", "01712 345678");
         await people.SaveCommand.ExecuteAsync(null);
         Assert.Null(people.PanelError);
-        Assert.Equal(("Sumi", false), (people.PanelTitle, people.IsNew));
+        Assert.Equal(("Sumi", false, false), (people.PanelTitle, people.IsNew, people.CanSendStatement)); // Rina's statement is not hers
         Assert.Contains(people.Rows, r => r.Name == "Sumi");
         ContactItem sumi;
         lock (till.State.Gate) sumi = till.State.Shop.Contacts.Single(c => c.Name == "Sumi");
@@ -165,8 +165,12 @@ public class PeopleTests
             Assert.True(people.AsksRemindList);
             Assert.Equal("Left out, no phone number: 1.", people.RemindLeftOut);
             Assert.Equal([("Rina Akter", Money(till, 300)), ("Sumi", Money(till, 80))], people.RemindRows.Select(r => (r.Name, r.BalanceText)));
-            await people.RemindOnWhatsAppCommand.ExecuteAsync(people.RemindRows[1]);
-            Assert.Equal([false, true], people.RemindRows.Select(r => r.Done));
+            var window = new Window { Content = people };
+            window.Show();
+            var whatsApp = window.GetVisualDescendants().OfType<Button>().Where(b => b.IsEffectivelyVisible && Equals(b.Content, "WhatsApp")).ToList();
+            whatsApp[1].Command!.Execute(whatsApp[1].CommandParameter); // Sumi's row
+            await Till.Until(() => people.RemindRows[1].Done);
+            Assert.False(people.RemindRows[0].Done);
             await Till.Until(() => File.ReadAllLines(opened).Length == 2);
             Assert.StartsWith("https://wa.me/01800000002?text=Dear%20Sumi", File.ReadAllLines(opened)[1]);
             lock (till.State.Gate) Assert.Equal([sumi], till.State.Shop.LastReminded.Keys);
