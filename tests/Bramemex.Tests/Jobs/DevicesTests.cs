@@ -235,18 +235,13 @@ public class DevicesTests
     /// <summary>The address the program handed to the system's browser opener while <paramref name="act"/> ran.</summary>
     private static async Task<string> OpenedAsync(Func<Task> act)
     {
-        var dir = Directory.CreateTempSubdirectory("opener-").FullName;
-        var log = Path.Combine(dir, "opened");
-        var opener = Path.Combine(dir, "xdg-open");
-        File.WriteAllText(opener, $"#!/bin/sh\necho \"$1\" > '{log}.tmp' && mv '{log}.tmp' '{log}'\n");
-        File.SetUnixFileMode(opener, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         var path = Environment.GetEnvironmentVariable("PATH");
-        Environment.SetEnvironmentVariable("PATH", dir + ":" + path);
+        var opened = Till.FakeBrowser();
         try
         {
             await act();
-            await Till.Until(() => File.Exists(log));
-            return File.ReadAllText(log).Trim();
+            await Till.Until(() => File.Exists(opened));
+            return File.ReadAllLines(opened).Single();
         }
         finally { Environment.SetEnvironmentVariable("PATH", path); }
     }

@@ -15,9 +15,9 @@ public class HistoryTests
     {
         await using var till = await Till.OpenAsync();
         await till.SignInOwnerAsync();
-        var sent = await SellAsync(till, ["2000000000015"]);
-        await SellAsync(till, ["2000000000022"], offline: true);
-        await SellAsync(till, ["2000000000022"]);
+        var sent = await till.SellAsync(["2000000000015"]);
+        await till.SellAsync(["2000000000022"], offline: true);
+        await till.SellAsync(["2000000000022"]);
 
         var page = till.Open<HistoryViewModel>("sales");
         await Till.Until(() => page.Rows.Count == 3);
@@ -35,7 +35,7 @@ public class HistoryTests
     {
         await using var till = await Till.OpenAsync();
         await till.SignInOwnerAsync();
-        var number = await SellAsync(till, ["2000000000015"]);
+        var number = await till.SellAsync(["2000000000015"]);
         var page = till.Open<HistoryViewModel>("sales");
         await Till.Until(() => page.Rows.Count == 1);
 
@@ -53,7 +53,7 @@ public class HistoryTests
         await using var till = await Till.OpenAsync();
         await till.SignInOwnerAsync();
         await OpenRegisterAsync(till, "0");
-        var number = await SellAsync(till, ["2000000000046", "2000000000015", "2000000000015"]);
+        var number = await till.SellAsync(["2000000000046", "2000000000015", "2000000000015"]);
         var page = till.Open<HistoryViewModel>("sales");
         await Till.Until(() => page.Rows.Count == 1);
 
@@ -88,7 +88,7 @@ public class HistoryTests
         await using var till = await Till.OpenAsync();
         await till.SignInOwnerAsync();
         await OpenRegisterAsync(till, "0");
-        await SellAsync(till, ["2000000000015", "2000000000015"], customer: "Rina Akter");
+        await till.SellAsync(["2000000000015", "2000000000015"], customer: "Rina Akter");
         var page = till.Open<HistoryViewModel>("sales");
         await Till.Until(() => page.Rows.Count == 1);
         await page.StartReturnCommand.ExecuteAsync(page.Rows[0]);
@@ -110,7 +110,7 @@ public class HistoryTests
     {
         await using var till = await Till.OpenAsync();
         await till.SignInOwnerAsync();
-        await SellAsync(till, ["2000000000015"]);
+        await till.SellAsync(["2000000000015"]);
         var page = till.Open<HistoryViewModel>("sales");
         await Till.Until(() => page.Rows.Count == 1);
         await page.StartReturnCommand.ExecuteAsync(page.Rows[0]);
@@ -132,8 +132,8 @@ public class HistoryTests
         till.State.SetSetting("shop", "printing", "registerReport", new RegisterReportPrint { AutoPrint = true });
         await till.SignInOwnerAsync();
         await OpenRegisterAsync(till, "500");
-        await SellAsync(till, ["2000000000015", "2000000000015"]);
-        await SellAsync(till, ["2000000000022"], method: "Card");
+        await till.SellAsync(["2000000000015", "2000000000015"]);
+        await till.SellAsync(["2000000000022"], method: "Card");
         var sales = till.Open<HistoryViewModel>("sales");
         await Till.Until(() => sales.Rows.Count == 2);
         await sales.StartReturnCommand.ExecuteAsync(sales.Rows.Single(r => r.Total.EndsWith("190")));
@@ -169,44 +169,19 @@ public class HistoryTests
         page.Rows[0].Counted = "100";
 
         // Sent on pressing Close: it refuses and shows the new expectation.
-        await SellAsync(till, ["2000000000015"], offline: true);
+        await till.SellAsync(["2000000000015"], offline: true);
         await page.CloseCommand.ExecuteAsync(null);
         Assert.Contains("just uploaded", page.Message);
         Assert.Equal(195m, page.Rows[0].Expected);
 
         // Not sendable: it refuses and the drawer stays open.
-        await SellAsync(till, ["2000000000015"], offline: true);
+        await till.SellAsync(["2000000000015"], offline: true);
         await till.Server.StopAsync();
         page.Rows[0].Counted = "290";
         await page.CloseCommand.ExecuteAsync(null);
         Assert.Contains("not uploaded yet: 1", page.Message);
         Assert.False(page.Closed);
         lock (till.State.Gate) Assert.Equal("open", till.State.Shop.Registers.Single().Status);
-    }
-
-    /// <summary>Sells the scanned codes at the counter (a tracked phone gets IMEI-1); returns the number.</summary>
-    private static async Task<string> SellAsync(Till till, string[] codes, bool offline = false, string method = "Cash", string? customer = null)
-    {
-        var pos = till.Open<PosViewModel>("sell");
-        await Till.Until(() => pos.Methods.Count > 0);
-        foreach (var code in codes)
-        {
-            pos.Search = code;
-            await pos.SubmitSearchCommand.ExecuteAsync(null);
-            if (pos.AsksSerial) { pos.SerialText = "IMEI-1"; pos.ConfirmSerialCommand.Execute(null); }
-        }
-        pos.SelectedMethod = pos.Methods.First(m => m.Name == method);
-        if (customer is not null)
-        {
-            await Till.Until(() => { pos.OpenCustomersCommand.Execute(null); return pos.CustomerResults.Any(c => c.Name == customer); });
-            pos.PickCustomerCommand.Execute(pos.CustomerResults.First(c => c.Name == customer));
-            pos.PutOnDueCommand.Execute(null);
-        }
-        pos.Offline = offline;
-        await pos.PayCommand.ExecuteAsync(null);
-        pos.Offline = false;
-        Assert.False(pos.StatusIsError, pos.Status);
-        return pos.Status!.Split(' ')[0];
     }
 
     private static async Task OpenRegisterAsync(Till till, string cash)

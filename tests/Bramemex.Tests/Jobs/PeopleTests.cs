@@ -143,7 +143,7 @@ public class PeopleTests
     public async Task The_statement_and_reminders_open_on_WhatsApp_one_by_one()
     {
         var path = Environment.GetEnvironmentVariable("PATH");
-        var opened = FakeBrowser();
+        var opened = Till.FakeBrowser();
         try
         {
             await using var till = await Till.OpenAsync();
@@ -237,17 +237,6 @@ public class PeopleTests
         lock (till.State.Gate) till.State.Shop.Contacts.Add(new ContactItem { Id = id, Type = "customer", Code = name, Name = name, Phone = phone, Balance = "0.00", Version = 1 });
         await till.App.Api.GaveOnCreditAsync(id, owes, null, "gave-" + id);
         return id;
-    }
-
-    /// <summary>An xdg-open first on PATH that writes each address it is asked to open to the returned file.</summary>
-    private static string FakeBrowser()
-    {
-        var dir = Directory.CreateTempSubdirectory("browser-").FullName;
-        var script = Path.Combine(dir, "xdg-open");
-        File.WriteAllText(script, $"#!/bin/sh\necho \"$1\" >> {dir}/opened\n");
-        File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        Environment.SetEnvironmentVariable("PATH", dir + ":" + Environment.GetEnvironmentVariable("PATH"));
-        return Path.Combine(dir, "opened");
     }
 
     /// <summary>People, with <paramref name="name"/> picked from the customer list and loaded.</summary>

@@ -36,9 +36,9 @@ public class ReportsTests
     {
         await using var till = await Till.OpenAsync();
         await till.SignInOwnerAsync();
-        await SellAsync(till, ["2000000000015", "2000000000015"]);
-        await SellAsync(till, ["2000000000015"], customer: "Rina Akter");
-        var before = await SellAsync(till, ["2000000000022"], method: "Card");
+        await till.SellAsync(["2000000000015", "2000000000015"]);
+        await till.SellAsync(["2000000000015"], customer: "Rina Akter");
+        var before = await till.SellAsync(["2000000000022"], method: "Card");
         lock (till.State.Gate)
         {
             var s = till.State.Shop.Sales.Single(x => x.Number == before);
@@ -63,8 +63,8 @@ public class ReportsTests
     {
         await using var till = await Till.OpenAsync();
         await till.SignInOwnerAsync();
-        await SellAsync(till, ["2000000000015", "2000000000022"]);
-        await SellAsync(till, ["2000000000022"], method: "Card");
+        await till.SellAsync(["2000000000015", "2000000000022"]);
+        await till.SellAsync(["2000000000022"], method: "Card");
         var page = till.Open<ReportsViewModel>("reports");
         await Till.Until(() => page.Rows.Count == 1);
         Assert.Equal(("2", "3", "৳447.38"), (page.Rows[0].Invoices, page.Rows[0].Qty, page.Rows[0].Revenue));
@@ -84,7 +84,7 @@ public class ReportsTests
     {
         await using var till = await Till.OpenAsync();
         await till.SignInOwnerAsync();
-        await SellAsync(till, ["2000000000015", "2000000000022", "2000000000022"]);
+        await till.SellAsync(["2000000000015", "2000000000022", "2000000000022"]);
         var sales = till.Open<HistoryViewModel>("sales");
         await Till.Until(() => sales.Rows.Count == 1);
         await sales.StartReturnCommand.ExecuteAsync(sales.Rows[0]);
@@ -105,7 +105,7 @@ public class ReportsTests
     {
         await using var till = await Till.OpenAsync();
         await till.SignInOwnerAsync();
-        await SellAsync(till, ["2000000000015", "2000000000015", "2000000000015"]);
+        await till.SellAsync(["2000000000015", "2000000000015", "2000000000015"]);
         var page = till.Open<ReportsViewModel>("reports");
         page.Section = ReportsViewModel.StockTab;
         await Till.Until(() => page.StockRows.Count == 1);
@@ -201,7 +201,7 @@ public class ReportsTests
         try
         {
             await till.SignInOwnerAsync();
-            await SellAsync(till, ["2000000000015"]);
+            await till.SellAsync(["2000000000015"]);
             var page = till.Open<ReportsViewModel>("reports");
             await Till.Until(() => page.Rows.Count == 1);
             page.ExportCommand.Execute(null);
@@ -222,31 +222,9 @@ public class ReportsTests
         await Till.Until(() => page.Kpis.Count > 0);
         Assert.Equal("৳0", page.Kpis[0].Value);
         // A sale made meanwhile shows on Refresh.
-        await SellAsync(till, ["2000000000015"]);
+        await till.SellAsync(["2000000000015"]);
         await page.RefreshCommand.ExecuteAsync(null);
         Assert.Equal("৳95", page.Kpis[0].Value);
-    }
-
-    /// <summary>Sells the scanned codes at the counter; returns the bill number.</summary>
-    private static async Task<string> SellAsync(Till till, string[] codes, string method = "Cash", string? customer = null)
-    {
-        var pos = till.Open<PosViewModel>("sell");
-        await Till.Until(() => pos.Methods.Count > 0);
-        foreach (var code in codes)
-        {
-            pos.Search = code;
-            await pos.SubmitSearchCommand.ExecuteAsync(null);
-        }
-        pos.SelectedMethod = pos.Methods.First(m => m.Name == method);
-        if (customer is not null)
-        {
-            await Till.Until(() => { pos.OpenCustomersCommand.Execute(null); return pos.CustomerResults.Any(c => c.Name == customer); });
-            pos.PickCustomerCommand.Execute(pos.CustomerResults.First(c => c.Name == customer));
-            pos.PutOnDueCommand.Execute(null);
-        }
-        await pos.PayCommand.ExecuteAsync(null);
-        Assert.False(pos.StatusIsError, pos.Status);
-        return pos.Status!.Split(' ')[0];
     }
 
     private static (string, string) Kpi(ReportsViewModel page, string title)

@@ -96,6 +96,43 @@ public sealed class Till : IAsyncDisposable
         Assert.True(done());
     }
 
+    /// <summary>Sells the scanned codes at the counter (a tracked phone gets IMEI-1); returns the number.</summary>
+    public async Task<string> SellAsync(string[] codes, bool offline = false, string method = "Cash", string? customer = null)
+    {
+        var pos = Open<PosViewModel>("sell");
+        await Till.Until(() => pos.Methods.Count > 0);
+        foreach (var code in codes)
+        {
+            pos.Search = code;
+            await pos.SubmitSearchCommand.ExecuteAsync(null);
+            if (pos.AsksSerial) { pos.SerialText = "IMEI-1"; pos.ConfirmSerialCommand.Execute(null); }
+        }
+        pos.SelectedMethod = pos.Methods.First(m => m.Name == method);
+        if (customer is not null)
+        {
+            await Till.Until(() => { pos.OpenCustomersCommand.Execute(null); return pos.CustomerResults.Any(c => c.Name == customer); });
+            pos.PickCustomerCommand.Execute(pos.CustomerResults.First(c => c.Name == customer));
+            pos.PutOnDueCommand.Execute(null);
+        }
+        pos.Offline = offline;
+        await pos.PayCommand.ExecuteAsync(null);
+        pos.Offline = false;
+        Assert.False(pos.StatusIsError, pos.Status);
+        return pos.Status!.Split(' ')[0];
+    }
+
+    /// <summary>An xdg-open first on PATH that adds each address it is asked to open to the returned file.</summary>
+    public static string FakeBrowser()
+    {
+        var dir = Directory.CreateTempSubdirectory("browser-").FullName;
+        var log = Path.Combine(dir, "opened");
+        var script = Path.Combine(dir, "xdg-open");
+        File.WriteAllText(script, $"#!/bin/sh\n{{ cat '{log}' 2>/dev/null; echo \"$1\"; }} > '{log}.tmp' && mv '{log}.tmp' '{log}'\n");
+        File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        Environment.SetEnvironmentVariable("PATH", dir + ":" + Environment.GetEnvironmentVariable("PATH"));
+        return log;
+    }
+
     /// <summary>What the file printer last received.</summary>
     public byte[] Printed() => File.ReadAllBytes(Path.Combine(Folder, "last-receipt.bin"));
 
