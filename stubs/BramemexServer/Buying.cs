@@ -77,10 +77,17 @@ public sealed partial class Tenant
             .Select(x => new PrintPayment { MethodName = x.Second!.Name, Amount = Wire.Money(Wire.D(x.First.Amount)), Reference = x.First.Reference, Status = "posted" }).ToList();
     }
 
-    /// <summary>Goods in: stock up in the purchase's warehouse.</summary>
+    /// <summary>Goods in: stock up in the purchase's warehouse, and each line's unit cost (before VAT) the item's new cost price.</summary>
     public void Receive(PurchaseRecord p)
     {
-        foreach (var l in p.Lines) MoveStock(p.WarehouseId, l.VariationId, l.Qty);
+        foreach (var l in p.Lines)
+        {
+            MoveStock(p.WarehouseId, l.VariationId, l.Qty);
+            var (product, v) = Variation(l.VariationId)!.Value;
+            v.PurchasePrice = Wire.Money(l.UnitCost);
+            v.PurchasePriceIncTax = Wire.Money(l.UnitCost * (1m + TaxRate(product.Detail.TaxId) / 100m));
+            Touch(product.Id);
+        }
         p.Status = "received";
         p.ReceivedAt = Wire.Now();
     }

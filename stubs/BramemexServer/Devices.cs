@@ -157,7 +157,7 @@ public sealed partial class ServerState
             {
                 r = cmd.Type switch
                 {
-                    "sale.create" => PushSale(c, cmd.Payload.Deserialize<OfflineSale>(Wire.Json)!),
+                    "sale.create" => PushSale(c, cmd.Payload.Deserialize<OfflineSale>(Wire.Json)!, cmd),
                     "customer.create" => PushCustomer(c, cmd.Payload),
                     "device.status" => PushStatus(c, cmd.Payload),
                     _ => throw new WireError(422, "UNKNOWN_COMMAND", "Unknown command type " + cmd.Type + "."),

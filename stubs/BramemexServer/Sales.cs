@@ -269,12 +269,17 @@ public sealed partial class ServerState
         return sale;
     }
 
-    /// <summary>A queued offline sale from sync/push; the sale id makes a resend a duplicate.</summary>
-    internal SyncCommandResult PushSale(Caller c, OfflineSale sale)
+    /// <summary>
+    /// A queued offline sale from sync/push; the sale id makes a resend a duplicate. It keeps the
+    /// cashier who made it (when a member here) and when it was made.
+    /// </summary>
+    internal SyncCommandResult PushSale(Caller c, OfflineSale sale, PushCommand cmd)
     {
         if (!string.IsNullOrEmpty(sale.SaleId) && c.Tenant.Sales.FirstOrDefault(s => s.Id == sale.SaleId) is { } done)
             return new SyncCommandResult { Status = "duplicate", EntityId = done.Id, Number = done.Number };
         var rec = CreateSale(c, sale, sale.Number, string.IsNullOrEmpty(sale.SaleId) ? null : sale.SaleId, offline: true);
+        if (cmd.ActorUserId is { } actor && c.Tenant.Members.ContainsKey(actor)) rec.UserId = actor;
+        if (DateTimeOffset.TryParse(cmd.CreatedAt, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var at)) rec.IssuedAt = Wire.Stamp(at);
         var r = new SyncCommandResult { Status = "applied", EntityId = rec.Id, Number = rec.Number };
         if (sale.ClientTotal is { } ct && Wire.TryDec(ct, out var total) && Math.Abs(total - rec.Total) > 0.005m) r.Flags.Add("TOTAL_MISMATCH");
         return r;
@@ -493,7 +498,11 @@ public static class SalesRoutes
                 return (Line: line, Qty: Wire.D(l.Qty), Serials: l.Serials ?? []);
             }).ToList();
             check.ThrowIfAny();
-            var value = Dec.Round(picked.Sum(p => p.Line!.Qty == 0 ? 0 : p.Line.NetTotal / p.Line.Qty * p.Qty), 2);
+            // Worked out as the program shows it: the bill's amounts as sent, each line's total ÷ qty
+            // × the share kept after the bill discount, × qty back, rounded once to cents.
+            var subtotal = Wire.D(Wire.Money(sale.Subtotal));
+            var kept = subtotal > 0 ? 1m - Wire.D(Wire.Money(sale.Discount)) / subtotal : 1m;
+            var value = Dec.Round(picked.Sum(p => p.Line!.Qty == 0 ? 0 : p.Qty * (Wire.D(Wire.Money(p.Line.LineTotal)) / p.Line.Qty * kept)), 2);
             var refund = body.Refund is { } r ? Wire.D(r.Amount) : 0m;
             var method = refund > 0 ? t.Method(body.Refund!.MethodId ?? "") : null;
             if (refund < 0 || refund > value + 0.01m * picked.Count) throw WireError.Invalid("refund.amount", $"Give back at most {Wire.Money(value)}.");

@@ -42,7 +42,7 @@ public sealed partial class ServerState
         shop.Members[both.Id] = new Member { UserId = both.Id, Permissions = CashierPermissions.ToList(), IsServiceStaff = true };
         shop.Members[twofa.Id] = new Member { UserId = twofa.Id, Permissions = CashierPermissions.ToList() };
         SeedBusiness(shop, "12 Lake Road, Dhaka", "01800000001", restaurant: false);
-        var rina = new ContactItem { Id = NewId("con"), Type = "customer", Code = shop.Number("C"), Name = "Rina Akter", FirstName = "Rina", Phone = "01711000001", Balance = "0.00", Version = 1 };
+        var rina = new ContactItem { Id = NewId("con"), Type = "customer", Code = shop.Number("C"), Name = "Rina Akter", FirstName = "Rina Akter", Phone = "01711000001", Balance = "0.00", Version = 1 };
         shop.Contacts.Add(rina);
         shop.Touch(rina.Id);
 

@@ -43,8 +43,9 @@ public static class StandIn
 
         var app = builder.Build();
         state = app.Services.GetRequiredService<ServerState>();
-        // Settings of the stand-in, e.g. --MinVersion=9.0.0 --MaintenanceMessage="Back at 22:00".
+        // Settings of the stand-in, e.g. --MinVersion=9.0.0 --MaintenanceMessage="Back at 22:00" --UpdateUrl=http://127.0.0.1:5080/download.
         state.MinVersion = app.Configuration["MinVersion"];
+        state.UpdateUrl = app.Configuration["UpdateUrl"];
         state.MaintenanceMessage = app.Configuration["MaintenanceMessage"];
         app.Use((h, next) => RefuseOldApp(h, next, state));
         app.Use((h, next) => state.ReplayAsync(h, next));

@@ -61,6 +61,7 @@ public class BuyingTests
             Assert.Equal(("received", "B-77", 24800m, "bKash"), (p.Status, p.RefNo, p.Total, p.Payments.Single().MethodName));
             Assert.Equal(["IMEI-A", "IMEI-B"], p.Lines[0].Serials);
             Assert.Equal((5m, 50m), (StockOf(t, "PHONE-X1"), StockOf(t, "RICE-1KG")));
+            Assert.Equal("12000.00", t.Products.SelectMany(x => x.Detail.Variations).Single(v => v.Sku == "PHONE-X1").PurchasePrice); // the new cost price
             Assert.Equal("-20800.00", t.Contacts.Single(c => c.Name == "Dhaka Traders").Balance);
         }
     }

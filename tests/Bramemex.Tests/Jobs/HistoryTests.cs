@@ -53,7 +53,8 @@ public class HistoryTests
         await using var till = await Till.OpenAsync();
         await till.SignInOwnerAsync();
         await OpenRegisterAsync(till, "0");
-        var number = await till.SellAsync(["2000000000046", "2000000000015", "2000000000015"]);
+        await Till.Until(() => till.App.Sync!.CachedUnits.Count > 0);
+        var number = await till.SellAsync(["2000000000015", "2000000000015", "2000000000022", "2000000000039", "2000000000046"], discount: "500");
         var page = till.Open<HistoryViewModel>("sales");
         await Till.Until(() => page.Rows.Count == 1);
 
@@ -70,16 +71,17 @@ public class HistoryTests
         lock (s.Gate)
         {
             var sale = s.Shop.Sales.Single(x => x.Number == number);
-            Assert.Equal([1m, 1m], sale.Lines.Select(l => l.ReturnedQty));
-            Assert.Equal(15095m, sale.Returned);
-            Assert.Equal(15095m, s.Shop.Registers[0].PaidOut.Values.Single());
+            Assert.Equal([1m, 0m, 0m, 1m], sale.Lines.Select(l => l.ReturnedQty));
+            // The bill discount's share taken off, as the program refunds it: no stray cent left due.
+            Assert.Equal((14620.76m, 14620.76m), (sale.Returned, s.Shop.Registers[0].PaidOut.Values.Single()));
+            Assert.Equal(0m, sale.Due);
             Assert.Equal(3m, StockOf(s, "PHONE-X1"));
             Assert.Equal(39m, StockOf(s, "RICE-1KG"));
         }
 
         // The sold quantity on the wire less what came back is what can still come back.
         await page.StartReturnCommand.ExecuteAsync(page.Rows.Single(r => r.Number == number));
-        Assert.Equal("of 1", page.ReturnLines.Single().LeftText);
+        Assert.Equal("of 1", page.ReturnLines.Single(l => l.Name == "Rice 1kg").LeftText);
     }
 
     [AvaloniaFact]

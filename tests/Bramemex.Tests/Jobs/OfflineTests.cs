@@ -84,7 +84,9 @@ public class OfflineTests
     public async Task An_offline_sale_is_queued_with_a_till_number_printed_and_sent_when_the_server_is_back()
     {
         await using var till = await Till.OpenAsync();
-        var pos = await UnlockAsync(await OfflineStartAsync(till), "1234", till);
+        var pin = await OfflineStartAsync(till);
+        pin.SelectedUser = pin.Users.Single(u => u.Name == "Bina Das");
+        var pos = await UnlockAsync(pin, "2468", till);
 
         pos.Search = "rice";
         await Till.Until(() => pos.Results.Count > 0);
@@ -111,6 +113,8 @@ public class OfflineTests
             var sale = Assert.Single(till.State.Shop.Sales);
             Assert.Equal("D1-000001", sale.Number);
             Assert.Equal(95m, sale.Total);
+            // Booked to the PIN cashier at the hour of the sale, not to the PC's user at the sync.
+            Assert.Equal((till.State.Both.Id, queued.CreatedAt), (sale.UserId, sale.IssuedAt));
         }
         sales = till.Open<HistoryViewModel>("sales");
         await Till.Until(() => sales.Rows.Count == 1 && sales.Rows[0].SaleId is not null);

@@ -97,7 +97,7 @@ public sealed class Till : IAsyncDisposable
     }
 
     /// <summary>Sells the scanned codes at the counter (a tracked phone gets IMEI-1); returns the number.</summary>
-    public async Task<string> SellAsync(string[] codes, bool offline = false, string method = "Cash", string? customer = null)
+    public async Task<string> SellAsync(string[] codes, bool offline = false, string method = "Cash", string? customer = null, string? discount = null)
     {
         var pos = Open<PosViewModel>("sell");
         await Till.Until(() => pos.Methods.Count > 0);
@@ -106,7 +106,9 @@ public sealed class Till : IAsyncDisposable
             pos.Search = code;
             await pos.SubmitSearchCommand.ExecuteAsync(null);
             if (pos.AsksSerial) { pos.SerialText = "IMEI-1"; pos.ConfirmSerialCommand.Execute(null); }
+            if (pos.AsksUnit) pos.PickUnitCommand.Execute(pos.UnitChoices[^1]);
         }
+        pos.OrderDiscountText = discount;
         pos.SelectedMethod = pos.Methods.First(m => m.Name == method);
         if (customer is not null)
         {
