@@ -84,8 +84,7 @@ public sealed partial class Tenant
         {
             MoveStock(p.WarehouseId, l.VariationId, l.Qty);
             var (product, v) = Variation(l.VariationId)!.Value;
-            v.PurchasePrice = Wire.Money(l.UnitCost);
-            v.PurchasePriceIncTax = Wire.Money(l.UnitCost * (1m + TaxRate(product.Detail.TaxId) / 100m));
+            Cost(product, v, l.UnitCost, includesTax: false);
             Touch(product.Id);
         }
         p.Status = "received";

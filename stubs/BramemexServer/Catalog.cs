@@ -90,11 +90,18 @@ public sealed partial class Tenant
     public void Price(Product p, ProductVariation v, string sell, string purchase, bool includesTax)
     {
         var factor = 1m + TaxRate(p.Detail.TaxId) / 100m;
-        decimal s = Wire.D(sell), b = Wire.D(purchase);
+        var s = Wire.D(sell);
         v.SellPriceIncTax = Wire.Money(includesTax ? s : s * factor);
         v.SellPrice = Wire.Money(includesTax ? s / factor : s);
-        v.PurchasePriceIncTax = Wire.Money(includesTax ? b : b * factor);
-        v.PurchasePrice = Wire.Money(includesTax ? b / factor : b);
+        Cost(p, v, Wire.D(purchase), includesTax);
+    }
+
+    /// <summary>Fills the pre-tax and tax-inclusive purchase (cost) prices from the one given.</summary>
+    public void Cost(Product p, ProductVariation v, decimal cost, bool includesTax)
+    {
+        var factor = 1m + TaxRate(p.Detail.TaxId) / 100m;
+        v.PurchasePriceIncTax = Wire.Money(includesTax ? cost : cost * factor);
+        v.PurchasePrice = Wire.Money(includesTax ? cost / factor : cost);
     }
 }
 

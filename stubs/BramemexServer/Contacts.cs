@@ -226,10 +226,10 @@ public sealed partial class ServerState
             ready = ready.Take(SmsBatch).ToList();
             foreach (var x in ready)
             {
-                if (!SmsRefused.Contains(x.Phone!)) t.SmsOutbox.Add(new SentSms(x.Id, x.Phone!, ReminderText(t, x), Wire.Now()));
+                if (SmsRefused.Contains(x.Phone!)) result.Failed++;
+                else t.SmsOutbox.Add(new SentSms(x.Id, x.Phone!, ReminderText(t, x), Wire.Now()));
                 t.LastReminded[x.Id] = DateTimeOffset.UtcNow;
             }
-            result.Failed = ready.Count(x => SmsRefused.Contains(x.Phone!));
             result.Sent = ready.Count - result.Failed;
             result.Remaining -= ready.Count;
         }

@@ -500,9 +500,9 @@ public static class SalesRoutes
             check.ThrowIfAny();
             // Worked out as the program shows it: the bill's amounts as sent, each line's total ÷ qty
             // × the share kept after the bill discount, × qty back, rounded once to cents.
-            var subtotal = Wire.D(Wire.Money(sale.Subtotal));
-            var kept = subtotal > 0 ? 1m - Wire.D(Wire.Money(sale.Discount)) / subtotal : 1m;
-            var value = Dec.Round(picked.Sum(p => p.Line!.Qty == 0 ? 0 : p.Qty * (Wire.D(Wire.Money(p.Line.LineTotal)) / p.Line.Qty * kept)), 2);
+            var subtotal = Dec.Round(sale.Subtotal, 2);
+            var kept = subtotal > 0 ? 1m - Dec.Round(sale.Discount, 2) / subtotal : 1m;
+            var value = Dec.Round(picked.Sum(p => p.Line!.Qty == 0 ? 0 : p.Qty * (Dec.Round(p.Line.LineTotal, 2) / p.Line.Qty * kept)), 2);
             var refund = body.Refund is { } r ? Wire.D(r.Amount) : 0m;
             var method = refund > 0 ? t.Method(body.Refund!.MethodId ?? "") : null;
             if (refund < 0 || refund > value + 0.01m * picked.Count) throw WireError.Invalid("refund.amount", $"Give back at most {Wire.Money(value)}.");
