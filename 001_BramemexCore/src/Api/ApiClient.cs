@@ -126,10 +126,10 @@ public sealed class ApiClient : IDisposable
 
     public async Task LogoutAsync(CancellationToken ct = default)
     {
-        // The server is told only when an access token exists; a failed call does not stop the
-        // local sign-out below.
+        // The server is told only when an access token exists; a failed call (an API error, no
+        // network, a timeout) does not stop the local sign-out below.
         try { if (_accessToken is not null) await SendAsync<object?>(HttpMethod.Post, "auth/logout", new { scope = false }, auth: true, ct).ConfigureAwait(false); }
-        catch (ApiException) { /* logging out locally matters more */ }
+        catch (Exception e) when (e is ApiException or HttpRequestException or OperationCanceledException) { /* logging out locally matters more */ }
         _accessToken = null;
         Me = null;
         // Clearing the store deletes the refresh token so the next ResumeAsync returns false.

@@ -124,6 +124,8 @@ namespace Bramemex.Core.Live
             finally
             {
                 _gate.Release();
+                // A poke that found the gate shut after the loop's last look asks for one more read.
+                if (Volatile.Read(ref _again)) _ = CheckNowAsync();
             }
         }
 

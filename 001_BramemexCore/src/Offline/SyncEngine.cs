@@ -38,11 +38,12 @@ namespace Bramemex.Core.Offline
 
         /// <summary>
         /// Treats transport failures, timeouts and gateway errors (502/503/504) as offline. A
-        /// TaskCanceledException whose inner token was actually cancelled is a caller cancel, not
-        /// offline, so it is not caught here.
+        /// TaskCanceledException whose own token (with no inner exception) or inner token was
+        /// actually cancelled is a caller cancel, not offline, so it is not caught here.
         /// </summary>
         public static bool IsOffline(Exception e) =>
             e is HttpRequestException || (e is TaskCanceledException tc
+                                          && !(tc.InnerException is null && tc.CancellationToken.IsCancellationRequested)
                                           && !(tc.InnerException is OperationCanceledException oc
                                                && oc.CancellationToken.IsCancellationRequested)) ||
             (e is ApiException api && (api.Status is 502 or 503 or 504));
@@ -175,7 +176,7 @@ namespace Bramemex.Core.Offline
             string last = digits.Length > 10 ? digits[^10..] : digits;
 
             var existing = all.FirstOrDefault(c =>
-                !c.IsDefault && last.Length > 0 && (c.Phone ?? "").EndsWith(last, StringComparison.Ordinal));
+                !c.IsDefault && last.Length > 0 && new string((c.Phone ?? "").Where(char.IsDigit).ToArray()).EndsWith(last, StringComparison.Ordinal));
             if (existing is not null) return existing; // one customer per real person
 
             // The contact id goes into the queued command too, so the server record and the local

@@ -64,8 +64,9 @@ public sealed class SerialScanner : IDisposable
                     {
                         var code = _buffer.ToString().Trim();
                         _buffer.Clear();
-                        // Scanned is raised inside the lock, on the serial thread.
-                        if (code.Length > 0) Scanned?.Invoke(code);
+                        // Scanned is raised inside the lock, on the serial thread; a handler that
+                        // throws costs its own code only, not the rest of the chunk.
+                        try { if (code.Length > 0) Scanned?.Invoke(code); } catch (Exception) { }
                         continue;
                     }
                     // Other control characters are dropped, not kept in the code.

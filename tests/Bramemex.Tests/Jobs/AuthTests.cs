@@ -85,6 +85,14 @@ public class AuthTests
         Assert.Null(login.Error);
         Assert.Null(till.App.Tokens.Load());
         Assert.Equal(HttpStatusCode.Unauthorized, (await Refresh(till, token)).StatusCode);
+
+        // With the server out of reach, the till's session still ends.
+        await till.SignInOwnerAsync();
+        await till.Server.StopAsync();
+        till.Shell.Pos!.Offline = false; // before the till has noticed
+        await till.Shell.LogoutCommand.ExecuteAsync(null);
+        Assert.IsType<LoginViewModel>(till.Shell.Page);
+        Assert.Null(till.App.Tokens.Load());
     }
 
     [AvaloniaFact]
