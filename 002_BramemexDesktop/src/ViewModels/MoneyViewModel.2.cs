@@ -25,7 +25,7 @@ public sealed partial class MoneyViewModel : ViewModelBase
     private readonly TillProfile _access;
     private readonly Func<decimal, string> _money;
     private string? _cursor;
-    private int _gen;
+    private int _gen, _ledgerGen;
 
     [ObservableProperty] private string _section;
     [ObservableProperty] private string _period = "This month";
@@ -160,9 +160,11 @@ public sealed partial class MoneyViewModel : ViewModelBase
                     break;
                 }
                 default:
-                    // A fresh payments load resets the cursor and the list. Paging with "more"
-                    // keeps both and appends.
+                    // A fresh payments load resets the cursor and the list, and hides "more" until
+                    // its first page is back, so "more" cannot fetch that first page a second time.
+                    // Paging with "more" keeps both and appends.
                     _cursor = null;
+                    HasMore = false;
                     Payments.Clear();
                     SelectedPayment = null;
                     await LoadPaymentsAsync(gen);
@@ -315,6 +317,9 @@ public sealed partial class MoneyViewModel : ViewModelBase
 
     private async Task LoadLedgerAsync(LedgerAccount a)
     {
+        // Each ledger load also takes its own number, so an earlier account's ledger that comes
+        // back late does not replace the one picked after it.
+        var mine = ++_ledgerGen;
         if (a.IsGroup)
         {
             LedgerTitle = a.Name;
@@ -329,7 +334,7 @@ public sealed partial class MoneyViewModel : ViewModelBase
         try
         {
             var led = await MoneyApi.AccountLedgerAsync(_app.Api, a.Id, from, to);
-            if (gen != _gen) return;
+            if (gen != _gen || mine != _ledgerGen) return;
             LedgerTitle = $"{a.Code} · {a.Name}";
             LedgerSummary = $"Opening {_money(Dec.Parse(led.OpeningBalance))} · closing {_money(Dec.Parse(led.ClosingBalance))}";
             Ledger.Clear();
@@ -350,7 +355,7 @@ public sealed partial class MoneyViewModel : ViewModelBase
         }
         catch (Exception e)
         {
-            if (gen == _gen) Fail(e);
+            if (gen == _gen && mine == _ledgerGen) Fail(e);
         }
     }
 

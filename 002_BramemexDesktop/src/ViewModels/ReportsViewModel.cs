@@ -59,7 +59,7 @@ public sealed partial class ReportsViewModel : ViewModelBase
     private TaxReportInfo? _tax;
     private StockValuationInfo? _stock;
     private string? _registerCursor;
-    private int _gen;
+    private int _gen, _breakdownGen;
 
     /// <summary>What a shop owner reaches for first sits first. Accountants start where they always
     /// have, on the VAT return.</summary>
@@ -296,13 +296,16 @@ public sealed partial class ReportsViewModel : ViewModelBase
     private async Task LoadBreakdownAsync(int gen)
     {
         if (!CanSeeBreakdown || !OnSales) return;
+        // Each breakdown read also takes its own number, so after two quick grouping changes a
+        // late reply for the older grouping is dropped rather than drawn over the newer one.
+        var mine = ++_breakdownGen;
         // The range is read again here rather than passed in, so a grouping change uses the period
         // chosen now.
         var (from, to) = Range();
         try
         {
             var r = await ReportsApi.SalesReportAsync(_app.Api, from, to, Group.Code);
-            if (gen != _gen) return;
+            if (gen != _gen || mine != _breakdownGen) return;
             _report = r;
             Rows.Clear();
             foreach (var row in r.Rows) Rows.Add(Map(row));
@@ -310,7 +313,7 @@ public sealed partial class ReportsViewModel : ViewModelBase
             TotalsText = $"{t.Invoices} bills · {_money(Dec.Parse(t.Revenue))}"
                        + (CanSeeProfit ? $" · profit {_money(Dec.Parse(t.Profit))}" : "");
         }
-        catch (Exception ex) { if (gen == _gen) Fail(ex); }
+        catch (Exception ex) { if (gen == _gen && mine == _breakdownGen) Fail(ex); }
     }
 
     private BreakdownRow Map(SalesReportRow x) => new()

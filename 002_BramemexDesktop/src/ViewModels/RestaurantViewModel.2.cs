@@ -155,8 +155,8 @@ public sealed partial class RestaurantViewModel : ViewModelBase
                             + (t.Order.ReadyCount > 0 ? $" · {t.Order.ReadyCount} ready" : ""),
                 });
 
-            Counter.Clear();
             var open = await _app.Api.OpenOrdersAsync();
+            Counter.Clear();
             foreach (RestaurantOrder o in open.Where(o => o.OrderType != "dine_in"))
                 Counter.Add(new CounterOrder
                 {

@@ -42,6 +42,24 @@ public class MoneyTests
     }
 
     [AvaloniaFact]
+    public async Task More_pressed_while_a_new_direction_loads_does_not_add_the_first_page_twice()
+    {
+        await using var till = await Till.OpenAsync();
+        await till.SignInOwnerAsync();
+        for (var i = 0; i < 51; i++)
+            await till.App.Api.ContactPaymentAsync("out", Id(till, "Dhaka Traders"), MethodId(till, "Cash"), "1", null, null);
+        var page = till.Open<MoneyViewModel>("money");
+        await Till.Until(() => !page.Loading && page.HasMore);
+
+        page.Direction = "Money out";
+        // The More button, while it shows.
+        if (page.HasMore) await page.MorePaymentsCommand.ExecuteAsync(null);
+        await Till.Until(() => !page.Loading);
+        Assert.Equal(50, page.Payments.Count);
+        Assert.Equal(M(till, 50), page.TotalOut);
+    }
+
+    [AvaloniaFact]
     public async Task Accounts_show_money_cards_the_chart_with_balances_and_an_account_ledger()
     {
         await using var till = await Till.OpenAsync();
