@@ -189,6 +189,8 @@ public sealed partial class StaffViewModel : ViewModelBase
     private async Task ReloadPeopleAsync()
     {
         _cursor = null;
+        // "More" hides until the new list's first page is back, so it cannot fetch that page twice.
+        HasMore = false;
         People.Clear();
         // A new list takes a new generation, so a page still in flight for the old one is dropped.
         await LoadPeopleAsync(++_listGen);
