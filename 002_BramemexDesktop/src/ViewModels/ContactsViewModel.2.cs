@@ -50,6 +50,10 @@ public sealed partial class ContactsViewModel : ViewModelBase
 
     int _gen;
 
+    // The list has its own generation: a reload takes a new one, so a page still on its way for
+    // the old kind, search or due filter is dropped.
+    int _listGen;
+
 
 
     public ContactsViewModel(AppServices app, MainWindowViewModel shell, TillProfile access, Func<decimal, string> money)
@@ -161,6 +165,8 @@ public sealed partial class ContactsViewModel : ViewModelBase
 
         Rows.Clear();
 
+        _listGen++;
+
         await LoadPageAsync();
     }
 
@@ -178,6 +184,8 @@ public sealed partial class ContactsViewModel : ViewModelBase
     /// </summary>
     async Task LoadPageAsync()
     {
+        var gen = _listGen;
+
         Loading = true;
 
         OnPropertyChanged(nameof(IsEmpty));
@@ -185,6 +193,8 @@ public sealed partial class ContactsViewModel : ViewModelBase
         try
         {
             var page = await Bramemex.Core.Api.ContactsApi.ContactsAsync(_app.Api, Type, Search, DueOnly, _cursor, 50);
+
+            if (gen != _listGen) return;
 
             foreach (var c in page.Data) Rows.Add(Row(c));
 
@@ -194,13 +204,16 @@ public sealed partial class ContactsViewModel : ViewModelBase
             HasMore = _cursor is not null;
         }
 
-        catch (Exception e) { Fail(e); }
+        catch (Exception e) { if (gen == _listGen) Fail(e); }
 
         finally
         {
-            Loading = false;
+            if (gen == _listGen)
+            {
+                Loading = false;
 
-            OnPropertyChanged(nameof(IsEmpty));
+                OnPropertyChanged(nameof(IsEmpty));
+            }
         }
     }
 

@@ -24,6 +24,8 @@ public sealed partial class ProductsViewModel : ViewModelBase
 
     private CancellationTokenSource? _searchCts;
     private string? _cursor;
+    // A reload takes a new generation, so a page still on its way for the old search is dropped.
+    private int _listGeneration;
 
     [ObservableProperty] private string? _search;
     [ObservableProperty] private bool _hasMore;
@@ -82,6 +84,7 @@ public sealed partial class ProductsViewModel : ViewModelBase
         // current search.
         _cursor = null;
         Rows.Clear();
+        _listGeneration++;
         await LoadPageAsync();
     }
 
@@ -89,6 +92,7 @@ public sealed partial class ProductsViewModel : ViewModelBase
 
     private async Task LoadPageAsync()
     {
+        var gen = _listGeneration;
         Loading = true;
         // IsEmpty is computed from Loading and Rows, so it has to be raised by hand whenever
         // either changes.
@@ -97,6 +101,7 @@ public sealed partial class ProductsViewModel : ViewModelBase
         {
             var page = await ManageApi.ProductsAsync(_app.Api,
                 string.IsNullOrWhiteSpace(Search) ? null : Search.Trim(), _cursor, 50);
+            if (gen != _listGeneration) return;
             foreach (var p in page.Data)
             {
                 // The row shows a range when variations differ. For example, lo 100 and hi 120
@@ -109,8 +114,8 @@ public sealed partial class ProductsViewModel : ViewModelBase
             _cursor = page.NextCursor;
             HasMore = _cursor != null;
         }
-        catch (Exception e) { Fail(e); }
-        finally { Loading = false; OnPropertyChanged(nameof(IsEmpty)); }
+        catch (Exception e) { if (gen == _listGeneration) Fail(e); }
+        finally { if (gen == _listGeneration) { Loading = false; OnPropertyChanged(nameof(IsEmpty)); } }
     }
 
     partial void OnSearchChanged(string value)
@@ -313,12 +318,12 @@ public sealed partial class ProductsViewModel : ViewModelBase
                     // the row (which would orphan every sale line that points at it).
                     var p = _editing!;
                     var v = p.Variations.FirstOrDefault(x => x.IsActive) ?? p.Variations.First(); // the one ShowDetail put in the form
-                    // The other variations go back with their own prices passed through Plain. A
-                    // blank cost field keeps the chosen variation's existing cost instead of
-                    // zeroing it.
+                    // The other variations go back with their own prices as stored. A blank or
+                    // hidden cost field keeps the chosen variation's existing cost, unrounded,
+                    // instead of zeroing it.
                     var vars = p.Variations.Select(x => x.Id == v.Id
-                        ? x.ToInput(sell, cost ?? Plain(x.PurchasePriceIncTax), barcodes, true)
-                        : x.ToInput(Plain(x.SellPriceIncTax), Plain(x.PurchasePriceIncTax))).ToArray();
+                        ? x.ToInput(sell, cost, barcodes, true)
+                        : x.ToInput()).ToArray();
                     saved = await ManageApi.UpdateProductAsync(_app.Api, p.Id, new System.Collections.Generic.Dictionary<string, object?>
                     {
                         ["name"] = Name.Trim(),

@@ -25,6 +25,8 @@ public sealed partial class PurchasesViewModel : ViewModelBase
     private CancellationTokenSource? _searchCts;
     private CancellationTokenSource? _itemCts;
     private string? _cursor;
+    // A reload takes a new generation, so a page still on its way for the old search or filter is dropped.
+    private int _listGen;
 
     public ObservableCollection<PurchaseListRow> Rows { get; } = new();
     public ObservableCollection<ContactItem> Suppliers { get; } = new();
@@ -139,6 +141,7 @@ public sealed partial class PurchasesViewModel : ViewModelBase
         // would append a later page to an empty list.
         _cursor = null;
         Rows.Clear();
+        _listGen++;
         await LoadPageAsync();
     }
 
@@ -147,6 +150,7 @@ public sealed partial class PurchasesViewModel : ViewModelBase
 
     private async Task LoadPageAsync()
     {
+        var gen = _listGen;
         Loading = true;
         // IsEmpty is computed from Loading and Rows, so it is raised by hand whenever either
         // changes.
@@ -154,17 +158,21 @@ public sealed partial class PurchasesViewModel : ViewModelBase
         try
         {
             var page = await BuyingApi.PurchasesAsync(_app.Api, Search, DueOnly, _cursor);
+            if (gen != _listGen) return;
             foreach (var r in page.Data) Rows.Add(new PurchaseListRow(r, _money, CanChangeStatus));
             // A null cursor from the server means the last page was reached, which hides Load
             // more.
             _cursor = page.NextCursor;
             HasMore = _cursor is not null;
         }
-        catch (Exception e) { Fail(e); }
+        catch (Exception e) { if (gen == _listGen) Fail(e); }
         finally
         {
-            Loading = false;
-            OnPropertyChanged(nameof(IsEmpty));
+            if (gen == _listGen)
+            {
+                Loading = false;
+                OnPropertyChanged(nameof(IsEmpty));
+            }
         }
     }
 

@@ -58,6 +58,8 @@ public sealed partial class StockViewModel : ViewModelBase
     private readonly Func<decimal, string> _money;
     private CancellationTokenSource? _searchCts;
     private string? _cursor;
+    // A reload takes a new generation, so a page still on its way for the old search or filter is dropped.
+    private int _listGen;
 
     [ObservableProperty] private string? _search;
     [ObservableProperty] private bool _hasMore;
@@ -145,6 +147,7 @@ public sealed partial class StockViewModel : ViewModelBase
         // result under the current search and filter.
         _cursor = null;
         Rows.Clear();
+        _listGen++;
         await LoadPageAsync();
     }
 
@@ -152,7 +155,10 @@ public sealed partial class StockViewModel : ViewModelBase
 
     private async Task LoadPageAsync()
     {
+        var gen = _listGen;
         Loading = true;
+        // A load that succeeds leaves no earlier error on screen; one that fails sets it again.
+        Message = null;
         // IsEmpty is computed, so it has to be raised by hand whenever Loading or Rows changes, or
         // the empty state stays stale.
         OnPropertyChanged(nameof(IsEmpty));
@@ -163,17 +169,21 @@ public sealed partial class StockViewModel : ViewModelBase
                 Status,
                 _app.Settings.WarehouseId,
                 _cursor);
+            if (gen != _listGen) return;
             foreach (var r in page.Data)
                 Rows.Add(new StockRow(r, CanSeeValue ? _money(Dec.Parse(r.StockValue)) : ""));
             _cursor = page.NextCursor;
             // A null cursor means the last page has arrived and hides the load-more button.
             HasMore = _cursor != null;
         }
-        catch (Exception ex) { Fail(ex); }
+        catch (Exception ex) { if (gen == _listGen) Fail(ex); }
         finally
         {
-            Loading = false;
-            OnPropertyChanged(nameof(IsEmpty));
+            if (gen == _listGen)
+            {
+                Loading = false;
+                OnPropertyChanged(nameof(IsEmpty));
+            }
         }
     }
 

@@ -25,6 +25,11 @@ public class BuyingTests
         Assert.Equal(51, page.Rows.Count);
         Assert.False(page.HasMore);
 
+        page.DueOnly = true; // its page is still on its way when the filter goes back off
+        page.DueOnly = false;
+        await Till.Until(() => !page.Loading && page.Rows.Count > 0);
+        Assert.Equal((50, true), (page.Rows.Count, page.HasMore));
+
         page.DueOnly = true;
         await Till.Until(() => page.Rows.Count == 6 && !page.Loading);
         Assert.All(page.Rows, r => Assert.Equal("due " + till.Shell.Pos!.Money(60m), r.DueText));

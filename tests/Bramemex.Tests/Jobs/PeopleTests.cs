@@ -42,6 +42,11 @@ public class PeopleTests
         await Till.Until(() => people.DueCount == "1" && people.Rows.Count == 1);
         Assert.Equal(("We owe suppliers", Money(till, 200)), (people.DueLabel, people.DueTotal));
         Assert.Equal(("Dhaka Traders", "we owe " + Money(till, 200)), (people.Rows[0].Name, people.Rows[0].BalanceText));
+
+        people.DueOnly = false; // its page is still on its way when the kind changes back
+        people.Kind = "Customers";
+        await Till.Until(() => !people.Loading && people.Rows.Count > 0);
+        Assert.Equal((50, 50), (people.Rows.Count, people.Rows.Count(r => r.Item.Type == "customer")));
     }
 
     [AvaloniaFact]

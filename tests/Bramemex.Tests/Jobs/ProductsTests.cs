@@ -30,6 +30,21 @@ public class ProductsTests
         products.Search = "2000000000039"; // the soap's barcode
         await Till.Until(() => products.Rows.Count == 1 && !products.Loading);
         Assert.Equal(("Soap Bar", till.Shell.Pos!.Money(45m)), (products.Rows[0].Name, products.Rows[0].PriceText));
+
+        // A search typed while the last one's page is still on its way shows only its own rows:
+        // the stand-in answers neither until both have cleared the list.
+        var clears = 0;
+        products.Rows.CollectionChanged += (_, e) => clears += e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Reset ? 1 : 0;
+        using var answer = new ManualResetEventSlim();
+        var held = Task.Run(() => { lock (till.State.Gate) answer.Wait(); });
+        products.Search = "rice";
+        await Till.Until(() => clears == 1);
+        products.Search = "biscuit";
+        await Till.Until(() => clears == 2);
+        answer.Set();
+        await held;
+        await Till.Until(() => products.Rows.Count > 0 && !products.Loading);
+        Assert.Equal((50, 50), (products.Rows.Count, products.Rows.Count(r => r.Name.StartsWith("Biscuit"))));
     }
 
     [AvaloniaFact]
@@ -191,6 +206,10 @@ public class ProductsTests
         stock.Filter = "Out of stock";
         await Till.Until(() => !stock.Loading && stock.Rows.Count == 1 && stock.Rows[0].IsOut);
         Assert.Equal("Soybean Oil 1L", stock.Rows[0].Name);
+        stock.Filter = "Low"; // its page is still on its way when the next filter is picked
+        stock.Filter = "Out of stock";
+        await Till.Until(() => !stock.Loading && stock.Rows.Count > 0);
+        Assert.Equal("Soybean Oil 1L", Assert.Single(stock.Rows).Name);
         stock.Filter = "All";
         stock.Search = "tshirt-m";
         await Till.Until(() => !stock.Loading && stock.Rows.Count == 1 && stock.Rows[0].Sku == "TSHIRT-M");
