@@ -163,6 +163,9 @@ public sealed partial class ContactsViewModel : ViewModelBase
     {
         _cursor = null;
 
+        // "Load more" hides until the new first page is back, so it cannot fetch that page twice.
+        HasMore = false;
+
         Rows.Clear();
 
         _listGen++;

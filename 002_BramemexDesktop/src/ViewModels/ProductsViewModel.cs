@@ -83,6 +83,8 @@ public sealed partial class ProductsViewModel : ViewModelBase
         // The cursor is reset before clearing, so the next fetch starts from the first page of the
         // current search.
         _cursor = null;
+        // "Load more" hides until the new first page is back, so it cannot fetch that page twice.
+        HasMore = false;
         Rows.Clear();
         _listGeneration++;
         await LoadPageAsync();

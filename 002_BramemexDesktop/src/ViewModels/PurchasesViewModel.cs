@@ -140,6 +140,8 @@ public sealed partial class PurchasesViewModel : ViewModelBase
         // The cursor is cleared with the rows so the next page starts from the top; a stale cursor
         // would append a later page to an empty list.
         _cursor = null;
+        // "Load more" hides until the new first page is back, so it cannot fetch that page twice.
+        HasMore = false;
         Rows.Clear();
         _listGen++;
         await LoadPageAsync();

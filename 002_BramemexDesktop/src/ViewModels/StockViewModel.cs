@@ -146,6 +146,8 @@ public sealed partial class StockViewModel : ViewModelBase
         // Clearing the cursor and the rows together makes the next page start again from the first
         // result under the current search and filter.
         _cursor = null;
+        // "Load more" hides until the new first page is back, so it cannot fetch that page twice.
+        HasMore = false;
         Rows.Clear();
         _listGen++;
         await LoadPageAsync();
