@@ -149,6 +149,9 @@ public sealed class AppServices
         // The comparison ignores case, so the same server typed in different case keeps the
         // current client.
         if (string.Equals(url, _apiUrl, StringComparison.OrdinalIgnoreCase)) return;
+        // Parsed first, so an address that is not a valid URL throws before it is kept or the old
+        // client is disposed.
+        _ = new Uri(url);
         Settings.ApiUrl = url;
         Api.Dispose();
         Api = CreateApi();

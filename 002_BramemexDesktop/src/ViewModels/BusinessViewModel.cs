@@ -148,6 +148,9 @@ public sealed partial class BusinessViewModel : ViewModelBase
             // again — never overwrite.
             var mine2 = mine;
             await LoadAsync();
+            // A reload that failed has put its own error in Message (a good one clears it); that
+            // error stays, since the other version is not shown.
+            if (Message is not null) return;
             MessageIsError = true;
             Message = "Someone else changed these details just now. Their version is shown — make your change again and save.";
             // Compares the text that was typed before the reload with the details just reloaded.
@@ -215,7 +218,12 @@ public sealed partial class BusinessViewModel : ViewModelBase
             await LoadAsync();
             VatMessage = "Someone else changed the VAT settings just now. Their version is shown.";
         }
-        catch (Exception e) { VatMessage = e.Message; }
+        catch (Exception e)
+        {
+            // As in Fail: an expired session or a required upgrade goes to the shell.
+            if (e is SessionExpiredException or UpgradeRequiredException) { _shell.HandleFatal(e); return; }
+            VatMessage = e.Message;
+        }
     }
 
     [RelayCommand]

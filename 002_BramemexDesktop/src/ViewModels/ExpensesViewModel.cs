@@ -61,7 +61,8 @@ public partial class ExpensesViewModel : ViewModelBase
             // told here.
             Set(nameof(IsEmpty), IsEmpty);
         }
-        catch (ApiException ex) { ErrorMessage = ex.Message; }
+        // A failed Load more steps Page back, so the next one asks for the same page again.
+        catch (ApiException ex) { if (!reset) Page--; ErrorMessage = ex.Message; }
         finally { IsBusy = false; }
     }
 

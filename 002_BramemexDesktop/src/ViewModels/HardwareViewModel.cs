@@ -282,8 +282,9 @@ public sealed partial class HardwareViewModel : ViewModelBase
       scanner.Open();
       _scanTest = scanner;
       ScannerMessage = "Scan a barcode now…";
-      // After 30 seconds the test port is released and the normal scanner comes back.
-      DispatcherTimer.RunOnce(() => { StopScanTest(); ScannerMessage = "Test finished."; _app.RestartScanner(); }, TimeSpan.FromSeconds(30));
+      // After 30 seconds the test port is released and the normal scanner comes back, unless a
+      // later test (or Back) has already replaced or closed this reader.
+      DispatcherTimer.RunOnce(() => { if (_scanTest != scanner) return; StopScanTest(); ScannerMessage = "Test finished."; _app.RestartScanner(); }, TimeSpan.FromSeconds(30));
     }
     catch (Exception x)
     {

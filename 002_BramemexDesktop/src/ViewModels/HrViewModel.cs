@@ -210,6 +210,7 @@ namespace Bramemex.Desktop.ViewModels
             MarkDate = Today;
             LeaveFrom = Today;
             LeaveTo = Today;
+            Exception? failed = null;
             try
             {
                 var deps = HrApi.DepartmentsAsync(_app.Api);
@@ -218,9 +219,17 @@ namespace Bramemex.Desktop.ViewModels
                 foreach (var d in deps.Result.OrderBy(x => x.Name, StringComparer.CurrentCultureIgnoreCase)) Departments.Add(d);
                 foreach (var d in desig.Result.OrderBy(x => x.Name, StringComparer.CurrentCultureIgnoreCase)) Designations.Add(d);
             }
-            catch (Exception) { }
+            catch (Exception e) { failed = e; _namesFailed = true; }
             await ReloadAsync();
+            // Shown after the reload, which clears Message as it starts.
+            if (failed != null) Fail(failed);
         }
+
+        /// <summary>
+        /// True when the departments and job titles failed to load: the pickers then cannot show a
+        /// person's own, so saving sends back the stored ids rather than clearing them.
+        /// </summary>
+        private bool _namesFailed;
 
         private int _gen;
 
@@ -262,8 +271,10 @@ namespace Bramemex.Desktop.ViewModels
         private async Task OpenAsync(string id)
         {
             // Opening a person also bumps the generation, which makes any list reload still in
-            // flight discard its rows and leave Loading as it was.
+            // flight discard its rows; that reload then no longer ends Loading, so it is ended here.
             var gen = ++_gen;
+            Loading = false;
+            OnPropertyChanged(nameof(IsEmpty));
             try
             {
                 var e = await HrApi.EmployeeAsync(_app.Api, id);
@@ -285,7 +296,7 @@ namespace Bramemex.Desktop.ViewModels
             Email = e.Email;
             Nid = e.Nid;
             // Null when the id is not among the loaded departments, for example if they failed to
-            // load.
+            // load (Body then sends back the stored ids).
             Department = Departments.FirstOrDefault(d => d.Id == e.DepartmentId);
             Designation = Designations.FirstOrDefault(d => d.Id == e.DesignationId);
             // A code this screen does not list falls back to the first choice rather than leaving
@@ -424,8 +435,8 @@ namespace Bramemex.Desktop.ViewModels
                 ["phone"] = N(Phone),
                 ["email"] = N(Email)?.ToLowerInvariant(),
                 ["nid"] = N(Nid),
-                ["departmentId"] = Department?.Id,
-                ["designationId"] = Designation?.Id,
+                ["departmentId"] = Department?.Id ?? (_namesFailed ? e?.DepartmentId : null),
+                ["designationId"] = Designation?.Id ?? (_namesFailed ? e?.DesignationId : null),
                 ["employmentType"] = EmploymentType.Code,
                 ["joiningDate"] = JoiningDate.Trim(),
                 ["status"] = Status.Code,
@@ -556,8 +567,10 @@ namespace Bramemex.Desktop.ViewModels
             // Loaded once and reused; anything that changes who is active must clear the list
             // first.
             if (ActiveEmployees.Count > 0) return;
-            foreach (var e in (await HrApi.EmployeesAsync(_app.Api, null, "active"))
-                .OrderBy(e => e.Name, StringComparer.CurrentCultureIgnoreCase))
+            var all = await HrApi.EmployeesAsync(_app.Api, null, "active");
+            // Checked again: a reload that overlapped this one may have filled the list meanwhile.
+            if (ActiveEmployees.Count > 0) return;
+            foreach (var e in all.OrderBy(e => e.Name, StringComparer.CurrentCultureIgnoreCase))
                 ActiveEmployees.Add(e);
             // Keeps the person already chosen in either picker; only fills a blank one.
             MarkEmployee ??= ActiveEmployees.FirstOrDefault();

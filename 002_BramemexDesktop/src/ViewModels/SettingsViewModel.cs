@@ -100,10 +100,12 @@ public sealed partial class SettingsViewModel : ViewModelBase
             return;
         }
         UpdateStatus = "Checking…";
-        // Runs outside any try, so a failing check leaves "Checking…" shown and the exception goes
-        // to the command.
+        // CheckAsync catches a failed check (an unreachable server or an error) and reports it only
+        // through Stage; the decision it returns is then the last good one, so Stage is read first.
         var d = await _app.Updates.CheckAsync();
-        UpdateStatus = d.Urgency == Bramemex.Core.Updates.UpdateUrgency.None
+        UpdateStatus = _app.Updates.Stage == UpdateStage.Failed
+            ? "Could not check for updates. Check the internet connection and try again."
+            : d.Urgency == Bramemex.Core.Updates.UpdateUrgency.None
             ? "Bramemex is up to date."
             : $"Version {d.Version} is " + (_app.Updates.Stage == UpdateStage.Ready ? "ready — restart to install." : "downloading in the background.");
     }

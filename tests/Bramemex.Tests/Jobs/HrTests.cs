@@ -86,6 +86,30 @@ public class HrTests
     }
 
     [AvaloniaFact]
+    public async Task When_departments_fail_to_load_an_edit_keeps_them()
+    {
+        await using var till = await Till.OpenAsync();
+        await till.SignInOwnerAsync();
+        await till.Server.StopAsync();
+        var hr = till.Open<HrViewModel>("hr");
+        await Till.Until(() => !hr.Loading && hr.Message != null);
+        var back = StandIn.Create(new Uri(till.App.Settings.ApiUrl).GetLeftPart(UriPartial.Authority), state: till.State);
+        await back.StartAsync();
+        try
+        {
+            await hr.RefreshCommand.ExecuteAsync(null);
+            hr.SelectedPerson = hr.People.Single(p => p.Name == "Karim Hossain");
+            await Till.Until(() => hr.EditorOpen);
+            hr.Phone = "01999000000";
+            await hr.SaveEmployeeCommand.ExecuteAsync(null);
+
+            Assert.Null(hr.EditorError);
+            lock (till.State.Gate) Assert.Equal(("01999000000", "Shop floor", "Cashier"), (Karim(till).Phone, Karim(till).DepartmentName, Karim(till).DesignationName));
+        }
+        finally { await back.StopAsync(); await back.DisposeAsync(); }
+    }
+
+    [AvaloniaFact]
     public async Task A_department_and_a_designation_are_added_inline()
     {
         await using var till = await Till.OpenAsync();

@@ -233,6 +233,19 @@ public class StaffTests
     }
 
     [AvaloniaFact]
+    public async Task A_vat_save_after_the_session_ended_goes_to_sign_in()
+    {
+        await using var till = await Till.OpenAsync();
+        var page = await BusinessAsync(till);
+        till.State.ExpireAccessTokens();
+        till.State.RevokeRefreshTokens();
+        page.MushakOnReceipt = true;
+        await page.SaveVatCommand.ExecuteAsync(null);
+        await Till.Until(() => till.Shell.Page is LoginViewModel);
+        Assert.StartsWith("Your session ended", ((LoginViewModel)till.Shell.Page).Error);
+    }
+
+    [AvaloniaFact]
     public async Task A_saved_business_name_reaches_the_open_till_with_a_toast()
     {
         await using var till = await Till.OpenAsync();
