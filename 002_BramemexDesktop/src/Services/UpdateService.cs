@@ -62,6 +62,8 @@ public sealed class UpdateService(string currentVersion)
             return Decision;
         }
         if (Stage is UpdateStage.Downloading or UpdateStage.Ready) return Decision;
+        // A new check starts afresh, so a failure of an earlier one is not reported for this one.
+        Stage = UpdateStage.Idle;
         try
         {
             var info = await manager.CheckForUpdatesAsync().ConfigureAwait(false);

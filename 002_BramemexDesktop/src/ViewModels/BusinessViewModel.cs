@@ -216,7 +216,8 @@ public sealed partial class BusinessViewModel : ViewModelBase
             // LoadAsync reloads both groups, so any unsaved edits to the business details are also
             // replaced. Load errors go to Message, not VatMessage.
             await LoadAsync();
-            VatMessage = "Someone else changed the VAT settings just now. Their version is shown.";
+            // A reload that failed has put its error in Message, and their version is not shown.
+            VatMessage = Message is null ? "Someone else changed the VAT settings just now. Their version is shown." : null;
         }
         catch (Exception e)
         {

@@ -301,6 +301,8 @@ public sealed partial class HardwareViewModel : ViewModelBase
     _scanTest = null;
   }
 
+  private int _detectRun;
+
   /// <summary>
   /// Nobody should have to know which port the scanner is on: listen on
   /// every port that is not already taken, and pick up whatever is scanned
@@ -335,10 +337,12 @@ public sealed partial class HardwareViewModel : ViewModelBase
     // With no port open there is nothing to wait for, so the normal scanner comes back at once.
     if (_detecting.Count == 0) _app.RestartScanner();
     ScannerMessage = "Scan any barcode now. A scanner that types shows the code in the box above; a COM-port scanner is picked up by itself.";
+    var run = ++_detectRun;
     DispatcherTimer.RunOnce(() =>
     {
-      // If a scan already ended detection, or Back closed it, the timeout does nothing.
-      if (_detecting.Count == 0) return;
+      // If a scan already ended detection, Back closed it, or a later detect replaced it, the
+      // timeout does nothing.
+      if (_detecting.Count == 0 || run != _detectRun) return;
       StopDetect();
       ScannerMessage = "No COM-port scanner answered. If the code showed in the box, the scanner is ready as it is.";
       _app.RestartScanner();

@@ -322,8 +322,11 @@ namespace Bramemex.Desktop.ViewModels
         {
             if (!CanEditPeople) return;
             // Bumped so that an open still in flight for a previously clicked person cannot
-            // replace this blank form when it answers.
+            // replace this blank form when it answers; a list reload it cuts off no longer ends
+            // Loading, so it is ended here.
             _gen++;
+            Loading = false;
+            OnPropertyChanged(nameof(IsEmpty));
             _editing = null;
             SelectedPerson = null;
             IsNew = true;
