@@ -364,7 +364,7 @@ public sealed class ApiClient : IDisposable
     public Task<SyncPull> PullAsync(long cursor, CancellationToken ct = default) =>
         GetAsync<SyncPull>("sync/pull?limit=500&cursor=" + cursor, ct);
 
-    /// <summary>The shop's device roster, for the connected-devices page.</summary>
+    /// <summary>The offline roster: the cashiers with their till PIN verifiers, for signing in without the server.</summary>
     public Task<PosRoster> PosRosterAsync(CancellationToken ct = default) =>
         GetAsync<PosRoster>("sync/pos-roster", ct);
 

@@ -18,8 +18,7 @@ public sealed class PaymentItem
     public string Id { get; set; } = "";
     public string Number { get; set; } = "";
     /// <summary>
-    /// Default "in" marks money received; the same field drives VoidPaymentAsync results and cheque
-    /// direction.
+    /// "in" marks money received (the default), "out" money paid.
     /// </summary>
     public string Direction { get; set; } = "in";
     public string MethodId { get; set; } = "";

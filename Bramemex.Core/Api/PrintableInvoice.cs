@@ -12,8 +12,8 @@ public sealed class PrintableInvoice
     public PrintLayout Layout { get; set; } = new();
     public string? PublicUrl { get; set; }
     /// <summary>
-    /// Mushak63 and Turnover69 are separate flags taken as sent; the code here does not tie them to
-    /// each other.
+    /// Mushak63 and Turnover69 are separate flags taken as sent; when both are set the receipt is
+    /// headed as Mushak-6.3.
     /// </summary>
     public bool Mushak63 { get; set; }
     public bool Turnover69 { get; set; }
