@@ -268,7 +268,7 @@ public sealed class ApiClient : IDisposable
     }
 
     public Task<RegisterSession> OpenRegisterAsync(string openingCash, CancellationToken ct = default) =>
-        SendAsync<RegisterSession>(HttpMethod.Post, "registers/open", new { openingCash = openingCash }, auth: true, ct, idempotencyKey: Guid.NewGuid().ToString());
+        SendAsync<RegisterSession>(HttpMethod.Post, "registers/open", new { openingCash }, auth: true, ct, idempotencyKey: Guid.NewGuid().ToString());
 
     public Task<RegisterSession> CloseRegisterAsync(IEnumerable<(string Method, string Counted)> counted, string? note, CancellationToken ct = default) =>
         SendAsync<RegisterSession>(HttpMethod.Post, "registers/current/close", new
@@ -296,7 +296,7 @@ public sealed class ApiClient : IDisposable
 
     public Task<RestaurantOrder> OpenOrderAsync(string orderType, string? tableId, int guests, CancellationToken ct = default) =>
         SendAsync<RestaurantOrder>(HttpMethod.Post, "restaurant/orders",
-            new { orderType, tableId = tableId, guests }, auth: true, ct, idempotencyKey: Guid.NewGuid().ToString());
+            new { orderType, tableId, guests }, auth: true, ct, idempotencyKey: Guid.NewGuid().ToString());
 
     public Task<RestaurantOrder> AddLinesAsync(string orderId, IEnumerable<OrderLineInput> lines, CancellationToken ct = default) =>
         SendAsync<RestaurantOrder>(HttpMethod.Post, "restaurant/orders/" + orderId + "/lines",
@@ -340,7 +340,7 @@ public sealed class ApiClient : IDisposable
     // ---------- devices ----------
 
     public Task<Device> RegisterDeviceAsync(string name, string? branchId, string? warehouseId, string appVersion, CancellationToken ct = default) =>
-        SendAsync<Device>(HttpMethod.Post, "devices", new { name, type = "desktop", branchId = branchId, warehouseId = warehouseId, appVersion = appVersion }, auth: true, ct, idempotencyKey: Guid.NewGuid().ToString());
+        SendAsync<Device>(HttpMethod.Post, "devices", new { name, type = "desktop", branchId, warehouseId, appVersion }, auth: true, ct, idempotencyKey: Guid.NewGuid().ToString());
 
     public Task<Device> TrustDeviceAsync(string deviceId, CancellationToken ct = default) =>
         SendAsync<Device>(new HttpMethod("PATCH"), "devices/" + deviceId, new { trusted = true }, auth: true, ct);
