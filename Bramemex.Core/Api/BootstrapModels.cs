@@ -19,7 +19,7 @@ public sealed class WebHandoff
     public string ExpiresAt { get; set; } = "";
 }
 
-/// <summary>GET /config result.</summary>
+/// <summary>GET /app/config result.</summary>
 public sealed class AppConfig
 {
     public string Platform { get; set; } = "desktop";
@@ -86,7 +86,7 @@ public sealed class MeBranch
     public string Name { get; set; } = "";
 }
 
-/// <summary>GET /me till stock.</summary>
+/// <summary>GET /sync/stock: a product's stock at the till's warehouse.</summary>
 public sealed class TillStock
 {
     public List<TillStockLevel> Levels { get; set; } = [];
@@ -111,9 +111,9 @@ public sealed class PosItem
     public string Name { get; set; } = "";
     public string Sku { get; set; } = "";
     public List<string> Barcodes { get; set; } = [];
-    /// <summary>minor units.</summary>
+    /// <summary>Decimal string.</summary>
     public string SellPriceIncTax { get; set; } = "0";
-    /// <summary>minor units — the pre-tax unit price.</summary>
+    /// <summary>Decimal string — the pre-tax unit price.</summary>
     public string SellPrice { get; set; } = "0";
     /// <summary>Decimal string, e.g. "7.5000".</summary>
     public string TaxRatePct { get; set; } = "0";
@@ -177,8 +177,8 @@ public sealed class GeneralSettings
     public string Currency { get; set; } = "BDT";
     public string CurrencySymbol { get; set; } = "৳";
     /// <summary>
-    /// The number of decimal places used to turn minor units into display money, e.g. 2 means 12050
-    /// shows as 120.50.
+    /// The number of decimal places money is rounded to and shown with, e.g. 2 shows 12.5 as
+    /// 12.50.
     /// </summary>
     public int CurrencyPrecision { get; set; } = 2;
     public string Timezone { get; set; } = "Asia/Dhaka";

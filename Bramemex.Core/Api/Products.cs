@@ -34,7 +34,7 @@ public sealed class ProductDetail
     public int Version { get; set; }
 }
 
-/// <summary>A category or brand, as a picker option.</summary>
+/// <summary>A product category, as a picker option.</summary>
 public sealed class CategoryItem
 {
     public string Id { get; set; } = "";

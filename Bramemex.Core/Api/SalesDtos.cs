@@ -4,7 +4,7 @@ using Bramemex.Core.Money;
 
 namespace Bramemex.Core.Api;
 
-/// <summary>Sale line input — qty 4dp string, unit price minor.</summary>
+/// <summary>Sale line input — qty and unit price as decimal strings.</summary>
 public sealed class SaleLineInput
 {
     public string VariationId { get; set; } = "";
@@ -12,7 +12,7 @@ public sealed class SaleLineInput
     /// <summary>Decimal string, 4dp.</summary>
     public string Qty { get; set; } = "1";
 
-    /// <summary>minor units, string; null ⇒ server uses the cached price.</summary>
+    /// <summary>Decimal string; null ⇒ server uses the cached price.</summary>
     public string? UnitPrice { get; set; }
 
     /// <summary>Service staff for this line.</summary>
@@ -38,7 +38,7 @@ public sealed class SalePaymentInput
 {
     public string MethodId { get; set; } = "";
 
-    /// <summary>minor units.</summary>
+    /// <summary>Decimal string.</summary>
     public string Amount { get; set; } = "0";
 
     /// <summary>Optional transaction reference.</summary>
