@@ -9,8 +9,8 @@ namespace Bramemex.Core.Money
     {
         public string Qty { get; set; } = "0";
         /// <summary>
-        /// Multiplier probably converts the purchase unit to base units, matching BaseQty in the
-        /// result, but no code here uses it.
+        /// Converts the purchase unit to base units: the result's BaseQty is Qty times Multiplier,
+        /// so 2 cases with a multiplier of 12 give 24.
         /// </summary>
         public string Multiplier { get; set; } = "1";
         public string UnitCost { get; set; } = "0";
@@ -26,7 +26,8 @@ namespace Bramemex.Core.Money
         public string Shipping { get; set; }
         public List<string> Expenses { get; set; }
         /// <summary>
-        /// Allocation is a free-form string and is not interpreted in these files.
+        /// The basis for spreading shipping and expenses over the lines: "quantity" spreads by base
+        /// quantity, "weight" by weight times base quantity, anything else by line net value.
         /// </summary>
         public string Allocation { get; set; }
     }
@@ -41,8 +42,8 @@ namespace Bramemex.Core.Money
         public string LineTax { get; set; } = "";
         public string LineTotal { get; set; } = "";
         /// <summary>
-        /// The landed cost and final unit cost are result strings, and no computation for them
-        /// appears in these files.
+        /// The landed cost is the line's share of shipping and expenses less its share of the bill
+        /// discount; the final unit cost is line net plus landed cost, per base unit, never below 0.
         /// </summary>
         public string LandedCost { get; set; } = "";
         public string FinalUnitCost { get; set; } = "";
