@@ -9,7 +9,7 @@ using Bramemex.Core.Money;
 namespace Bramemex.Core.Pos;
 
 /// <summary>The POS sale being built: items, qty, optional line discount, an
-/// order-level discount. Totals come from the shared engine (mushak §4 math)
+/// order-level discount. Totals come from the shared engine (CartEngine)
 /// using the settings' rounding rules; checkout sends the line DISCOUNTS and
 /// the server recomputes — `ExpectedTotal` guards any divergence.</summary>
 public sealed class PosCart
@@ -21,7 +21,7 @@ public sealed class PosCart
         Pricing = pricing;
     }
 
-    /// <summary>Promos/discount-rules/tiers master data (null in mock mode →
+    /// <summary>Promos/discount-rules/tiers master data (null when there is none →
     /// static selling prices, no promos).</summary>
     public PricingRules? Pricing { get; set; }
     /// <summary>Acting branch (tier/promo eligibility).</summary>

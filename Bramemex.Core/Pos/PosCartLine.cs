@@ -97,7 +97,7 @@ public sealed class PriceLists
     }
 }
 
-// Everything DiscountEngine reads that is not the cart or the wall clock.
+// Everything PosCart and PricingEngine read that is not the cart or the wall clock.
 public sealed class PricingRules
 {
     public List<DiscountRule> DiscountRules { get; set; } = new();

@@ -283,8 +283,8 @@ public static class Documents
         var sale = d.Sale;
         var doc = new EscPosDoc(columns ?? EscPosDoc.ColumnsFor(d.Layout.Paper, fontSize), fontSize);
         var p = doc.P;
-        // This slip calls Init directly rather than Start, and builds its columns from the paper
-        // without the font size passed to the constructor's width choice.
+        // This slip calls Init directly rather than Start, so no font command is sent, though the
+        // column count above follows the font size.
         p.Init();
         doc.Align("center").Bold(true).Size(2).Line(d.Business.Name).Size(1).Bold(false);
         if (!string.IsNullOrEmpty(d.Branch.Name) && d.Branch.Name != d.Business.Name) doc.Line(d.Branch.Name);

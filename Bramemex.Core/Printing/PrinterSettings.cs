@@ -36,11 +36,11 @@ public sealed class PrinterSettings
 /// </summary>
 public sealed class PrintingSettings
 {
-    /// <summary>58 | 80</summary>
+    /// <summary>thermal_58 | thermal_80</summary>
     public string Paper { get; set; } = "thermal_80";
 
     /// <summary>
-    /// How much detail a printed line carries. "small" fits more characters in the same width.
+    /// normal | small | large. "small" fits more characters in the same width.
     /// </summary>
     public string FontSize { get; set; } = "normal";
     /// <summary>Receipt language: business | bn</summary>
