@@ -13,7 +13,7 @@ namespace Bramemex.Core.Money
     {
         private sealed class Computed
         {
-            public CartLineInput L;
+            public CartLineInput Line;
             public decimal Qty, Price, DiscUnit, UnitExc, UnitInc,
                 LineDiscountTotal, LineTotal, LineExc, LineTax, Rate;
         }
@@ -67,7 +67,7 @@ namespace Bramemex.Core.Money
 
                 return new Computed
                 {
-                    L = l, Qty = qty, Price = price,
+                    Line = l, Qty = qty, Price = price,
                     DiscUnit = discUnit,
                     UnitExc = l.PriceIncludesTax ? afterUnit / factor : afterUnit,
                     UnitInc = l.PriceIncludesTax ? afterUnit : afterUnit * factor,
@@ -130,7 +130,7 @@ namespace Bramemex.Core.Money
 
                 result.Lines.Add(new CartLineResult
                 {
-                    Id = c.L.Id,
+                    Id = c.Line.Id,
                     Qty = Dec.ToMoney(c.Qty, Dec.InternalDp),
                     UnitPrice = Dec.ToMoney(c.Price, Dec.InternalDp),
                     DiscountPerUnit = Dec.ToMoney(c.DiscUnit, Dec.InternalDp),
@@ -144,7 +144,7 @@ namespace Bramemex.Core.Money
                     NetExcTax = Dec.ToMoney(netExc, Dec.InternalDp),
                     NetTax = Dec.ToMoney(netTax, Dec.InternalDp),
                     TaxRatePct = Dec.ToMoney(c.Rate, Dec.InternalDp),
-                    TaxId = c.L.TaxId,
+                    TaxId = c.Line.TaxId,
                 });
             }
 

@@ -123,16 +123,16 @@ namespace Bramemex.Core.Money
         /// <summary>
         /// Timestamps without an offset are read as UTC.
         /// </summary>
-        private static DateTimeOffset T(string iso) =>
+        private static DateTimeOffset ParseInstant(string iso) =>
             DateTimeOffset.Parse(iso, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal);
 
         private static bool Scheduled(PricingScope s, RuleContext ctx)
         {
             if (!s.IsActive) return false;
-            var at = T(ctx.At);
-            if (s.StartsAt != null && at < T(s.StartsAt)) return false;
+            var at = ParseInstant(ctx.At);
+            if (s.StartsAt != null && at < ParseInstant(s.StartsAt)) return false;
             // EndsAt is exclusive, matching the [from, to) time window.
-            if (s.EndsAt != null && at >= T(s.EndsAt)) return false;
+            if (s.EndsAt != null && at >= ParseInstant(s.EndsAt)) return false;
             if (!InList(s.BranchIds, ctx.BranchId)) return false;
             if (!InList(s.CustomerGroupIds, ctx.CustomerGroupId)) return false;
             if (s.DaysOfWeek != null && s.DaysOfWeek.Count > 0

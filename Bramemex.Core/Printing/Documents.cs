@@ -84,7 +84,7 @@ public static class Documents
     /// Both helpers go through EscPosDoc.Parse, so amount text is compared as a parsed number, not
     /// as a string.
     /// </summary>
-    static bool Pos(string v) => EscPosDoc.Parse(v) > 0;
+    static bool Positive(string v) => EscPosDoc.Parse(v) > 0;
     static bool NonZero(string v) => EscPosDoc.Parse(v) != 0;
 
     // ---------------------------------------------------------------- receipt
@@ -147,7 +147,7 @@ public static class Documents
         {
             doc.Line(string.IsNullOrEmpty(l.VariationName) ? l.ProductName : $"{l.ProductName} ({l.VariationName})");
             var qty = $"  {EscPosDoc.Qty(l.Qty)}" + (layout.ShowUnit ? $" {l.UnitName}" : "") + $" x {EscPosDoc.Money(l.UnitPriceIncTax)}";
-            if (layout.ShowDiscount && Pos(l.DiscountPerUnit)) qty += $" (-{EscPosDoc.Money(l.DiscountPerUnit)})";
+            if (layout.ShowDiscount && Positive(l.DiscountPerUnit)) qty += $" (-{EscPosDoc.Money(l.DiscountPerUnit)})";
             doc.Pair(qty, EscPosDoc.Money(l.LineTotal));
             if (!string.IsNullOrEmpty(l.Note))
                 foreach (var line in EscPosDoc.Wrap(l.Note!, doc.Cols - 4)) doc.Line($"    {line}");
@@ -155,7 +155,7 @@ public static class Documents
         doc.Rule();
 
         doc.Pair("Subtotal", EscPosDoc.Money(sale.Subtotal));
-        if (layout.ShowDiscount && Pos(sale.DiscountAmount)) doc.Pair("Discount", $"-{EscPosDoc.Money(sale.DiscountAmount)}");
+        if (layout.ShowDiscount && Positive(sale.DiscountAmount)) doc.Pair("Discount", $"-{EscPosDoc.Money(sale.DiscountAmount)}");
         if (d.Mushak63)
         {
             // Value before VAT is derived as total minus tax, e.g. 1150.00 - 150.00 gives
@@ -190,13 +190,13 @@ public static class Documents
 
             // Cash received and change print only when change is positive; an exact cash payment
             // prints neither line.
-            if (d.Cash is not null && Pos(d.Cash.Change))
+            if (d.Cash is not null && Positive(d.Cash.Change))
             {
                 doc.Pair("Cash received", EscPosDoc.Money(d.Cash.Received));
                 doc.Bold(true).Pair("CHANGE", EscPosDoc.Money(d.Cash.Change)).Bold(false);
             }
-            if (layout.ShowDue && Pos(sale.DueTotal)) doc.Bold(true).Pair("DUE", EscPosDoc.Money(sale.DueTotal)).Bold(false);
-            if (layout.ShowCustomerTotalDue && Pos(d.Customer.TotalDue)) doc.Pair("Total due (all bills)", EscPosDoc.Money(d.Customer.TotalDue));
+            if (layout.ShowDue && Positive(sale.DueTotal)) doc.Bold(true).Pair("DUE", EscPosDoc.Money(sale.DueTotal)).Bold(false);
+            if (layout.ShowCustomerTotalDue && Positive(d.Customer.TotalDue)) doc.Pair("Total due (all bills)", EscPosDoc.Money(d.Customer.TotalDue));
         }
 
         if (!string.IsNullOrEmpty(sale.Notes)) doc.Line(sale.Notes!);
