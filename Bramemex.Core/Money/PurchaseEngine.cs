@@ -84,10 +84,10 @@ namespace Bramemex.Core.Money
 
             // The discount is always spread by net value, whatever basis the charges use.
             var extra = lines.Count > 0
-                ? Dec.Allocate(shipping + expTotal, basisW, 4)
+                ? Dec.Allocate(shipping + expTotal, basisW, Dec.InternalDp)
                 : Array.Empty<decimal>();
             var less  = lines.Count > 0
-                ? Dec.Allocate(discountAmount, weights, 4)
+                ? Dec.Allocate(discountAmount, weights, Dec.InternalDp)
                 : Array.Empty<decimal>();
 
             // 5. Assemble.
@@ -105,24 +105,24 @@ namespace Bramemex.Core.Money
 
                     return new PurchaseLineResult
                     {
-                        BaseQty          = Dec.ToMoney(l.baseQty, 4),
-                        DiscountPerUnit  = Dec.ToMoney(l.disc, 4),
-                        NetUnitCost      = Dec.ToMoney(l.net, 4),
-                        TaxPerUnit       = Dec.ToMoney(l.tax, 4),
-                        LineNet          = Dec.ToMoney(l.lineNet, 4),
-                        LineTax          = Dec.ToMoney(l.lineTax, 4),
-                        LineTotal        = Dec.ToMoney(l.lineNet + l.lineTax, 4),
-                        LandedCost       = Dec.ToMoney(landed, 4),
-                        FinalUnitCost    = Dec.ToMoney(final, 4),
+                        BaseQty          = Dec.ToMoney(l.baseQty, Dec.InternalDp),
+                        DiscountPerUnit  = Dec.ToMoney(l.disc, Dec.InternalDp),
+                        NetUnitCost      = Dec.ToMoney(l.net, Dec.InternalDp),
+                        TaxPerUnit       = Dec.ToMoney(l.tax, Dec.InternalDp),
+                        LineNet          = Dec.ToMoney(l.lineNet, Dec.InternalDp),
+                        LineTax          = Dec.ToMoney(l.lineTax, Dec.InternalDp),
+                        LineTotal        = Dec.ToMoney(l.lineNet + l.lineTax, Dec.InternalDp),
+                        LandedCost       = Dec.ToMoney(landed, Dec.InternalDp),
+                        FinalUnitCost    = Dec.ToMoney(final, Dec.InternalDp),
                     };
                 }).ToList(),
 
-                Subtotal       = Dec.ToMoney(subtotal, 4),
-                TaxTotal       = Dec.ToMoney(Dec.Sum(lines.Select(l => l.lineTax)), 4),
-                DiscountAmount = Dec.ToMoney(discountAmount, 4),
-                Shipping       = Dec.ToMoney(shipping, 4),
-                ExpensesTotal  = Dec.ToMoney(expTotal, 4),
-                Total          = Dec.ToMoney(total, 4),
+                Subtotal       = Dec.ToMoney(subtotal, Dec.InternalDp),
+                TaxTotal       = Dec.ToMoney(Dec.Sum(lines.Select(l => l.lineTax)), Dec.InternalDp),
+                DiscountAmount = Dec.ToMoney(discountAmount, Dec.InternalDp),
+                Shipping       = Dec.ToMoney(shipping, Dec.InternalDp),
+                ExpensesTotal  = Dec.ToMoney(expTotal, Dec.InternalDp),
+                Total          = Dec.ToMoney(total, Dec.InternalDp),
             };
         }
     }
