@@ -112,8 +112,8 @@ namespace Bramemex.Core.Offline
                     // A deleted product removes all of its variations, which are keyed by
                     // variation id.
                     foreach (var pid in delta.Deleted.Products)
-                        foreach (var dp in map.Where(x => x.Value.ProductId == pid).Select(x => x.Key).ToList())
-                            map.Remove(dp);
+                        foreach (var variationId in map.Where(x => x.Value.ProductId == pid).Select(x => x.Key).ToList())
+                            map.Remove(variationId);
                     cursor = delta.NextCursor;
                 } while (delta.HasMore);
             }

@@ -328,7 +328,7 @@ public sealed class PosCart
                 RoundOff = totals.RoundOff,
                 Total = totals.Total,
                 PaidTotal = paid.ToString(CultureInfo.InvariantCulture),
-                DueTotal = ((due > 0m ? due : 0m)).ToString(CultureInfo.InvariantCulture),
+                DueTotal = (due > 0m ? due : 0m).ToString(CultureInfo.InvariantCulture),
                 Payments = pays.Select(p => new PrintPayment { MethodName = p.Method, Amount = p.Amount.ToString(CultureInfo.InvariantCulture) }).ToList()
             }
         };

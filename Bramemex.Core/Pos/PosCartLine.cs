@@ -46,7 +46,7 @@ public sealed class PosCartLine
     public bool PriceIncludesTax => Item.TaxType != "exclusive";
 
     // The shelf price: the tax-inclusive sell price unless the item's tax is exclusive.
-    public decimal ShelfPrice => Money.Dec.Parse(PriceIncludesTax ? Item.SellPriceIncTax : Item.SellPrice);
+    public decimal ShelfPrice => Dec.Parse(PriceIncludesTax ? Item.SellPriceIncTax : Item.SellPrice);
 }
 
 public sealed class CustomerGroupPricing
