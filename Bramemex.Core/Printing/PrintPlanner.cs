@@ -7,7 +7,7 @@ namespace Bramemex.Core.Printing;
 // The ONE rule for what prints, when and where.
 //
 // The settings handed here are already resolved for THIS PC, including the
-// receipt paper width (58/80mm). The PC's own `pcPaper` (config.json) wins over
+// receipt paper width (58/80mm). The PC's own `pcPaper` (settings.json) wins over
 // everything else; "business" or blank defers to the document and the settings:
 //
 //   pcPaper  >  document paper  >  settings.Paper
