@@ -8,15 +8,15 @@ namespace Bramemex.Desktop.Views
 {
     public partial class HrView : UserControl
     {
-        private static class WidgetTemplates
+        private static class LeaveTemplates
         {
             /// <summary>
             /// Bindings name no source, so they resolve against the row's DataContext.
             /// </summary>
-            public static Control BuildWidgetRow()
+            public static Control BuildLeaveRow()
             {
-                // The Auto column is sized to the subtitle first and the star column takes what is
-                // left, so the title and value are the ones that get trimmed.
+                // The Auto column is sized to the status first and the star column takes what is
+                // left, so the title and detail are the ones that get trimmed.
                 var grid = new Grid
                 {
                     ColumnDefinitions = new ColumnDefinitions
@@ -37,21 +37,21 @@ namespace Bramemex.Desktop.Views
                 title.FontWeight = FontWeight.SemiBold;
                 title.TextTrimming = TextTrimming.CharacterEllipsis;
 
-                var value = new TextBlock();
-                stack.Children.Add(value);
-                value.Bind(TextBlock.TextProperty, new Binding("Sub"));
-                value.Classes.Add("caption");
-                value.TextTrimming = TextTrimming.CharacterEllipsis;
+                var detail = new TextBlock();
+                stack.Children.Add(detail);
+                detail.Bind(TextBlock.TextProperty, new Binding("Sub"));
+                detail.Classes.Add("caption");
+                detail.TextTrimming = TextTrimming.CharacterEllipsis;
 
-                var subtitle = new TextBlock();
-                grid.Children.Add(subtitle);
-                Grid.SetColumn(subtitle, 1);
-                subtitle.Bind(TextBlock.TextProperty, new Binding("StatusText"));
-                subtitle.VerticalAlignment = VerticalAlignment.Center;
-                subtitle.Classes.Add("caption");
+                var status = new TextBlock();
+                grid.Children.Add(status);
+                Grid.SetColumn(status, 1);
+                status.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+                status.VerticalAlignment = VerticalAlignment.Center;
+                status.Classes.Add("caption");
                 // Each class follows its own flag: brand while waiting, danger once rejected.
-                subtitle.BindClass("brand", new Binding("Pending"), null);
-                subtitle.BindClass("danger", new Binding("Rejected"), null);
+                status.BindClass("brand", new Binding("Pending"), null);
+                status.BindClass("danger", new Binding("Rejected"), null);
 
                 return grid;
             }

@@ -9,9 +9,9 @@ namespace Bramemex.Desktop.Views
 
     public partial class HrView : global::Avalonia.Controls.UserControl
     {
-        private partial class XamlClosure_8
+        private static class RosterTemplates
         {
-            public static object Build_1(global::System.IServiceProvider prov)
+            public static Panel BuildDayHeaderPanel()
             {
                 var panel = new StackPanel();
                 // Template priority lets a local value set on the panel later override this
@@ -20,7 +20,7 @@ namespace Bramemex.Desktop.Views
                 return panel;
             }
 
-            public static object Build_2(global::System.IServiceProvider prov)
+            public static Control BuildEmployeeRow()
             {
                 var grid = new Grid();
                 // The Star column gets only what the Auto pill column leaves, so the text width is
@@ -67,15 +67,15 @@ namespace Bramemex.Desktop.Views
                 return grid;
             }
 
-            public static object Build_3(global::System.IServiceProvider prov)
+            public static Panel BuildDaysPanel()
             {
                 var panel = new StackPanel();
-                // Same horizontal panel as Build_1.
+                // Same horizontal panel as BuildDayHeaderPanel.
                 panel.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal, BindingPriority.Template);
                 return panel;
             }
 
-            public static object Build_4(global::System.IServiceProvider prov)
+            public static Control BuildDayHeading()
             {
                 var label = new TextBlock();
                 // The fixed 24-unit width keeps every heading cell the same size, however long its
