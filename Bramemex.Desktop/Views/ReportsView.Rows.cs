@@ -44,7 +44,7 @@ public partial class ReportsView : UserControl
     }
 
     // Breakdown line: label followed by five right-aligned figures under a divider.
-    private static Control BuildItemRow()
+    private static Control BuildBreakdownRow()
     {
         // Only the bottom edge is drawn, so stacked rows share a single divider line between them.
         var border = new Border

@@ -16,7 +16,7 @@ namespace Bramemex.Desktop.Views
         /// Builds each report line in code: a bottom rule over a four-column grid whose bindings
         /// resolve against the VAT row's Name, Rate, Taxable and Tax.
         /// </summary>
-        private static IDataTemplate CreateReportRowTemplate()
+        private static IDataTemplate CreateTaxRowTemplate()
         {
             return new FuncDataTemplate<object>((item, scope) =>
             {
@@ -43,16 +43,15 @@ namespace Bramemex.Desktop.Views
                 name.Bind(TextBlock.TextProperty, new Binding("Name"));
                 grid.Children.Add(name);
 
-                // The muted secondary figure binds to Rate.
-                var quantity = new TextBlock
+                var rate = new TextBlock
                 {
                     HorizontalAlignment = HorizontalAlignment.Right
                 };
-                Grid.SetColumn(quantity, 1);
-                quantity.Bind(TextBlock.TextProperty, new Binding("Rate"));
-                quantity.Classes.Add("money");
-                quantity.Classes.Add("muted");
-                grid.Children.Add(quantity);
+                Grid.SetColumn(rate, 1);
+                rate.Bind(TextBlock.TextProperty, new Binding("Rate"));
+                rate.Classes.Add("money");
+                rate.Classes.Add("muted");
+                grid.Children.Add(rate);
 
                 var amount = new TextBlock
                 {
@@ -76,5 +75,6 @@ namespace Bramemex.Desktop.Views
                 border.Child = grid;
                 return border;
             });
-        }    }
+        }
+    }
 }

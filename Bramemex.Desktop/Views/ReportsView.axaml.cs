@@ -9,7 +9,7 @@ namespace Bramemex.Desktop.Views
     {
         /// <summary>
         /// InitializeComponent loads the XAML layout; controls exist only after it. The lists
-        /// below are drawn by the row builders of the other pieces of this class.
+        /// below are drawn by row templates built in code.
         /// </summary>
         public ReportsView()
         {
@@ -18,8 +18,8 @@ namespace Bramemex.Desktop.Views
             MethodsList.ItemTemplate = summary;
             TopProductsList.ItemTemplate = summary;
             RegisterDetailList.ItemTemplate = summary;
-            BreakdownList.ItemTemplate = new FuncDataTemplate<BreakdownRow>((_, _) => BuildItemRow());
-            TaxList.ItemTemplate = CreateReportRowTemplate();
+            BreakdownList.ItemTemplate = new FuncDataTemplate<BreakdownRow>((_, _) => BuildBreakdownRow());
+            TaxList.ItemTemplate = CreateTaxRowTemplate();
         }
     }
 }
