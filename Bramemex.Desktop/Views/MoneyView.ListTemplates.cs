@@ -45,7 +45,7 @@ public partial class MoneyView : UserControl
             FontWeight = FontWeight.SemiBold,
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
-        // The same IsMuted path is bound again on the value below, so label and amount grey out
+        // The same Void path is bound again on the value below, so label and amount grey out
         // together; dropping either binding leaves one half of the row highlighted while the other
         // is muted.
         label.BindClass("muted", new CompiledBindingExtension

@@ -12,11 +12,11 @@ namespace Bramemex.Desktop.Views;
 public partial class MoneyView : UserControl
 {
     /// <summary>
-    /// Builds one entry row without its data: every value comes from bindings resolved against the
+    /// Builds one cheque row without its data: every value comes from bindings resolved against the
     /// row's DataContext, so the same control tree serves any item that exposes these property
     /// names.
     /// </summary>
-    private static Control BuildEntryRow()
+    private static Control BuildChequeRow()
     {
         // "*,Auto" lets the text column take the leftover width, so long titles are cut by the
         // ellipsis instead of pushing the amount off the right edge.
@@ -89,7 +89,7 @@ public partial class MoneyView : UserControl
         return text;
     }
 
-    private static Control BuildAmountGroup()
+    private static Control BuildStatementSection()
     {
         var panel = new StackPanel
         {

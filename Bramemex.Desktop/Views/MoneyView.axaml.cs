@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Markup.Xaml;
 using Bramemex.Desktop.ViewModels;
-using System.Diagnostics.CodeAnalysis;
 
 namespace Bramemex.Desktop.Views;
 
@@ -10,7 +9,7 @@ public partial class MoneyView : UserControl
 {
     /// <summary>
     /// Loads the MoneyView layout from its XAML when the view is constructed; child controls exist
-    /// only after this call. The lists are then given the templates built by the other pieces.
+    /// only after this call. The lists are then given the item panels and templates built in code.
     /// </summary>
     public MoneyView()
     {
@@ -20,8 +19,8 @@ public partial class MoneyView : UserControl
         PaymentsList.ItemTemplate = LineItemTemplate;
         CardsList.ItemsPanel = TilesItemsPanel;
         CardsList.ItemTemplate = TileItemTemplate;
-        ChequesList.ItemTemplate = new FuncDataTemplate<ChequeLine>((_, _) => BuildEntryRow());
-        var section = new FuncDataTemplate<StatementSection>((_, _) => BuildAmountGroup());
+        ChequesList.ItemTemplate = new FuncDataTemplate<ChequeLine>((_, _) => BuildChequeRow());
+        var section = new FuncDataTemplate<StatementSection>((_, _) => BuildStatementSection());
         ProfitLossList.ItemTemplate = section;
         BalanceSheetList.ItemTemplate = section;
     }
