@@ -13,10 +13,10 @@ public partial class ContactsView : UserControl
     public ContactsView() => InitializeComponent();
     private void InitializeComponent() => Populate(this);
 
-    public static FuncDataTemplate<object> ContactRowTemplate { get; } =
-        new FuncDataTemplate<object>((_, _) => BuildContactRow(), true);
+    public static FuncDataTemplate<object> RemindRowTemplate { get; } =
+        new FuncDataTemplate<object>((_, _) => BuildRemindRow(), true);
 
-    private static Control BuildContactRow()
+    private static Control BuildRemindRow()
     {
         var row = new Grid
         {

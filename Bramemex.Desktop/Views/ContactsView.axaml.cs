@@ -98,9 +98,9 @@ public partial class ContactsView : UserControl
         filterName.Bind(TextBlock.TextProperty, new Binding("DueLabel"));
         var filterTotal = new TextBlock { FontSize = 12, FontWeight = FontWeight.Bold, Classes = { "brand", "money" } };
         filterTotal.Bind(TextBlock.TextProperty, new Binding("DueTotal"));
-        var filterTotalLabel = new TextBlock { FontSize = 12, Classes = { "brand" } };
+        var filterCount = new TextBlock { FontSize = 12, Classes = { "brand" } };
         // The count is wrapped in parentheses by the format, e.g. a count of 3 shows as "(3)".
-        filterTotalLabel.Bind(TextBlock.TextProperty, new Binding("DueCount") { StringFormat = "({0})" });
+        filterCount.Bind(TextBlock.TextProperty, new Binding("DueCount") { StringFormat = "({0})" });
 
         var totalPill = new Border
         {
@@ -111,7 +111,7 @@ public partial class ContactsView : UserControl
             {
                 Orientation = Orientation.Horizontal,
                 Spacing = 6,
-                Children = { filterName, filterTotal, filterTotalLabel },
+                Children = { filterName, filterTotal, filterCount },
             },
         };
         // Docked right and added before the chips so the total keeps its place and the chips take
@@ -625,7 +625,7 @@ public partial class ContactsView : UserControl
 
         var remindItems = new ItemsControl
         {
-            ItemTemplate = ContactRowTemplate,
+            ItemTemplate = RemindRowTemplate,
         };
         remindItems.Bind(ItemsControl.ItemsSourceProperty, new Binding("RemindRows"));
 
