@@ -77,10 +77,10 @@ public partial class RestaurantView : UserControl
         name.Bind(TextBlock.TextProperty, new Binding(nameof(CounterOrder.Title)));
         content.Children.Add(name);
 
-        var description = new TextBlock();
-        description.Bind(TextBlock.TextProperty, new Binding(nameof(CounterOrder.Total)));
-        description.Classes.Add("muted");
-        content.Children.Add(description);
+        var total = new TextBlock();
+        total.Bind(TextBlock.TextProperty, new Binding(nameof(CounterOrder.Total)));
+        total.Classes.Add("muted");
+        content.Children.Add(total);
 
         button.Content = content;
         return button;
