@@ -157,7 +157,7 @@ namespace Bramemex.Desktop
             resources["IconTrash"] = StreamGeometry.Parse("M3 6h18 M19 6v14a2 2 0 0 1-2 2H7a2 2 0 0 1-2-2V6 M8 6V4a2 2 0 0 1 2-2h4a2 2 0 0 1 2 2v2");
             resources["IconExternalLink"] = StreamGeometry.Parse("M15 3h6v6 M10 14L21 3 M18 13v6a2 2 0 0 1-2 2H5a2 2 0 0 1-2-2V8a2 2 0 0 1 2-2h6");
             resources["IconPrinter"] = StreamGeometry.Parse("M6 9V2h12v7 M6 18H4a2 2 0 0 1-2-2v-5a2 2 0 0 1 2-2h16a2 2 0 0 1 2 2v5a2 2 0 0 1-2 2h-2 M6 14h12v8H6z");
-            // Icons appear to be open strokes on a 24-unit grid, so they only show when drawn with
+            // These icons are open strokes on a 24-unit grid, so they only show when drawn with
             // a stroke brush rather than a fill.
             resources["IconCheck"] = StreamGeometry.Parse("M20 6L9 17l-5-5");
             resources["IconSparkle"] = StreamGeometry.Parse("M12 3l1.9 5.8L20 11l-6.1 2.2L12 19l-1.9-5.8L4 11l6.1-2.2z");
