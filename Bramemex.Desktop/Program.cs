@@ -18,10 +18,9 @@ namespace Bramemex.Desktop
             VelopackApp.Build().Run();
 
             // используем стандартный жизненный цикл классического десктопа Avalonia
-            var builder = BuildAvaloniaApp();
             // This call blocks until the last window closes, so any code placed after it runs only
             // on shutdown.
-            builder.StartWithClassicDesktopLifetime(args);
+            BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
         }
 
         /// <summary>

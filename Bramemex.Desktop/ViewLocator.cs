@@ -15,7 +15,7 @@ public sealed class ViewLocator : IDataTemplate
         // Each call creates a new view instance, so state held only in a view does not survive
         // rebuilding; a null param falls to the default arm and shows "Not found: " with an empty
         // name.
-        Control view = param switch
+        return param switch
         {
             LoginViewModel => new LoginView(),
             PosViewModel => new PosView(),
@@ -41,8 +41,6 @@ public sealed class ViewLocator : IDataTemplate
             ReportsViewModel => new ReportsView(),
             _ => new TextBlock { Text = "Not found: " + param?.GetType().Name }
         };
-
-        return view;
     }
 
     /// <summary>
