@@ -1,8 +1,3 @@
-#nullable disable
-#pragma warning disable 169
-#pragma warning disable 414
-#pragma warning disable 649
-
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
@@ -14,8 +9,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Styling;
-using System.CodeDom.Compiler;
-using System.Diagnostics.CodeAnalysis;
 namespace Bramemex.Desktop.Views{
     public partial class HardwareView : global::Avalonia.Controls.UserControl
     {

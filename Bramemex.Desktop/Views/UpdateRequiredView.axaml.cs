@@ -1,5 +1,3 @@
-#pragma warning disable 1591
-
 namespace Bramemex.Desktop.Views {
     using Avalonia;
     using Avalonia.Controls;
@@ -14,9 +12,6 @@ namespace Bramemex.Desktop.Views {
     using Avalonia.Styling;
     
     
-    /// <summary>
-    /// UpdateRequiredView
-    /// </summary>
     public partial class UpdateRequiredView : Avalonia.Controls.UserControl {
         
         public UpdateRequiredView() {
