@@ -1,20 +1,11 @@
-namespace Bramemex.Desktop.Views {
-    using Avalonia;
-    using Avalonia.Controls;
-    using Avalonia.Controls.Primitives;
-    using Avalonia.Data;
-    using Avalonia.Input;
-    using Avalonia.Interactivity;
-    using Avalonia.Layout;
-    using Avalonia.Media;
-    using Avalonia.Media.Imaging;
-    using Avalonia.Platform;
-    using Avalonia.Styling;
-    
-    
-    public partial class UpdateRequiredView : Avalonia.Controls.UserControl {
-        
-        public UpdateRequiredView() {
+using Avalonia.Controls;
+
+namespace Bramemex.Desktop.Views
+{
+    public partial class UpdateRequiredView : UserControl
+    {
+        public UpdateRequiredView()
+        {
             InitializeComponent(true);
         }
     }
