@@ -297,18 +297,18 @@ public partial class ContactsView : UserControl
         };
         DockPanel.SetDock(detailHeader, Dock.Top);
 
-        var dialogErrorText = new TextBlock { Classes = { "danger" }, TextWrapping = TextWrapping.Wrap };
-        dialogErrorText.Bind(TextBlock.TextProperty, new Binding("PanelError"));
-        var dialogError = new Border
+        var panelErrorText = new TextBlock { Classes = { "danger" }, TextWrapping = TextWrapping.Wrap };
+        panelErrorText.Bind(TextBlock.TextProperty, new Binding("PanelError"));
+        var panelError = new Border
         {
             Classes = { "notice", "danger" },
             Margin = new Thickness(0, 10, 0, 0),
-            Child = dialogErrorText,
+            Child = panelErrorText,
         };
-        DockPanel.SetDock(dialogError, Dock.Bottom);
-        // The dialog error is docked to the bottom of the card, outside the scroll area, so it
+        DockPanel.SetDock(panelError, Dock.Bottom);
+        // The panel error is docked to the bottom of the card, outside the scroll area, so it
         // stays in view while the form scrolls.
-        dialogError.Bind(Visual.IsVisibleProperty, new Binding("PanelError") { Converter = ObjectConverters.IsNotNull });
+        panelError.Bind(Visual.IsVisibleProperty, new Binding("PanelError") { Converter = ObjectConverters.IsNotNull });
 
         // Contact fields.
         var nameBox = new TextBox { MaxLength = 60 };
@@ -562,7 +562,7 @@ public partial class ContactsView : UserControl
             Margin = new Thickness(20, 0, 0, 0),
             Child = new DockPanel
             {
-                Children = { detailHeader, dialogError, new ScrollViewer { Content = detailForm } },
+                Children = { detailHeader, panelError, new ScrollViewer { Content = detailForm } },
             },
         };
         Grid.SetColumn(detailCard, 1);
