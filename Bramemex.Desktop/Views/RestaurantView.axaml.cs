@@ -188,7 +188,7 @@ public partial class RestaurantView : UserControl
             FontWeight = FontWeight.Medium,
             TextWrapping = TextWrapping.Wrap,
         };
-        // The "danger" class follows IsError on the text and on the border. This styles both in
+        // The "danger" class follows StatusIsError on the text and on the border. This styles both in
         // the error look together. The null anchor is passed because the binding needs no anchor
         // here.
         message.BindClass("danger", new Binding(nameof(RestaurantViewModel.StatusIsError)), null!);
