@@ -460,13 +460,13 @@ public partial class App : Application
                 new Setter(Visual.OpacityProperty, 0.85)
             }
         });
-        // 0x00FFFFFF has zero alpha, so it is fully transparent. A transparent brush is still a
-        // brush, unlike no background at all, so the whole button area stays hit-testable.
+        // A transparent brush is still a brush, unlike no background at all, so the whole button
+        // area stays hit-testable.
         Styles.Add(new Style(x => x.OfType<Button>().Class("ghost"))
         {
             Setters =
             {
-                new Setter(Button.BackgroundProperty, new Avalonia.Media.Immutable.ImmutableSolidColorBrush(0x00FFFFFF)),
+                new Setter(Button.BackgroundProperty, Brushes.Transparent),
                 new Setter(Button.BorderThicknessProperty, new Avalonia.Thickness(0))
             }
         });
@@ -537,7 +537,7 @@ public partial class App : Application
         {
             Setters =
             {
-                new Setter(ToggleButton.BackgroundProperty, new Avalonia.Media.Immutable.ImmutableSolidColorBrush(0x00FFFFFF)),
+                new Setter(ToggleButton.BackgroundProperty, Brushes.Transparent),
                 new Setter(ToggleButton.BorderThicknessProperty, new Avalonia.Thickness(0)),
                 new Setter(ToggleButton.PaddingProperty, new Avalonia.Thickness(0, 4)),
                 new Setter(ToggleButton.ForegroundProperty, new DynamicResourceExtension("Muted")),
@@ -548,7 +548,7 @@ public partial class App : Application
         {
             Setters =
             {
-                new Setter(Avalonia.Controls.Presenters.ContentPresenter.BackgroundProperty, new Avalonia.Media.Immutable.ImmutableSolidColorBrush(0x00FFFFFF)),
+                new Setter(Avalonia.Controls.Presenters.ContentPresenter.BackgroundProperty, Brushes.Transparent),
                 new Setter(Avalonia.Controls.Presenters.ContentPresenter.ForegroundProperty, new DynamicResourceExtension("BrandText"))
             }
         });
@@ -558,7 +558,7 @@ public partial class App : Application
         {
             Setters =
             {
-                new Setter(Avalonia.Controls.Presenters.ContentPresenter.BackgroundProperty, new Avalonia.Media.Immutable.ImmutableSolidColorBrush(0x00FFFFFF)),
+                new Setter(Avalonia.Controls.Presenters.ContentPresenter.BackgroundProperty, Brushes.Transparent),
                 new Setter(Avalonia.Controls.Presenters.ContentPresenter.ForegroundProperty, new DynamicResourceExtension("BrandText"))
             }
         });
@@ -659,7 +659,7 @@ public partial class App : Application
         {
             Setters =
             {
-                new Setter(ListBox.BackgroundProperty, new Avalonia.Media.Immutable.ImmutableSolidColorBrush(0x00FFFFFF)),
+                new Setter(ListBox.BackgroundProperty, Brushes.Transparent),
                 new Setter(ListBox.PaddingProperty, new Avalonia.Thickness(0))
             }
         });
@@ -735,7 +735,7 @@ public partial class App : Application
         {
             Setters =
             {
-                new Setter(ListBox.BackgroundProperty, new Avalonia.Media.Immutable.ImmutableSolidColorBrush(0x00FFFFFF)),
+                new Setter(ListBox.BackgroundProperty, Brushes.Transparent),
                 new Setter(ListBox.PaddingProperty, new Avalonia.Thickness(0))
             }
         });

@@ -254,7 +254,7 @@ public partial class ContactsView : UserControl
 
         var rowsList = new ListBox
         {
-            Background = new ImmutableSolidColorBrush(0x00FFFFFFu),
+            Background = Brushes.Transparent,
             ItemTemplate = new FuncDataTemplate<ContactRow>((_, _) => ContactRowView()),
         };
         rowsList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Rows"));
