@@ -14,10 +14,10 @@ namespace Bramemex.Desktop
         [STAThread]
         public static void Main(string[] args)
         {
-            // Velopack: должно быть первым в Main — обрабатывает стартовые аргументы Velopack.
+            // Velopack must run first in Main: it handles Velopack's own start-up arguments.
             VelopackApp.Build().Run();
 
-            // используем стандартный жизненный цикл классического десктопа Avalonia
+            // Uses Avalonia's standard classic desktop lifetime.
             // This call blocks until the last window closes, so any code placed after it runs only
             // on shutdown.
             BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
