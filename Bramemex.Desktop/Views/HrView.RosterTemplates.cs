@@ -7,7 +7,7 @@ namespace Bramemex.Desktop.Views
     using Avalonia.Layout;
     using Avalonia.Media;
 
-    public partial class HrView : global::Avalonia.Controls.UserControl
+    public partial class HrView : UserControl
     {
         private static class RosterTemplates
         {
