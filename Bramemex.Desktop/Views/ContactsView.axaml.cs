@@ -98,9 +98,9 @@ public partial class ContactsView : UserControl
         filterName.Bind(TextBlock.TextProperty, new Binding("DueLabel"));
         var filterTotal = new TextBlock { FontSize = 12, FontWeight = FontWeight.Bold, Classes = { "brand", "money" } };
         filterTotal.Bind(TextBlock.TextProperty, new Binding("DueTotal"));
-        var filterTotalLabel = new TextBlock { FontSize = 12, Classes = { "brand" } };
+        var filterCount = new TextBlock { FontSize = 12, Classes = { "brand" } };
         // The count is wrapped in parentheses by the format, e.g. a count of 3 shows as "(3)".
-        filterTotalLabel.Bind(TextBlock.TextProperty, new Binding("DueCount") { StringFormat = "({0})" });
+        filterCount.Bind(TextBlock.TextProperty, new Binding("DueCount") { StringFormat = "({0})" });
 
         var totalPill = new Border
         {
@@ -111,7 +111,7 @@ public partial class ContactsView : UserControl
             {
                 Orientation = Orientation.Horizontal,
                 Spacing = 6,
-                Children = { filterName, filterTotal, filterTotalLabel },
+                Children = { filterName, filterTotal, filterCount },
             },
         };
         // Docked right and added before the chips so the total keeps its place and the chips take
@@ -254,7 +254,7 @@ public partial class ContactsView : UserControl
 
         var rowsList = new ListBox
         {
-            Background = new ImmutableSolidColorBrush(0x00FFFFFFu),
+            Background = Brushes.Transparent,
             ItemTemplate = new FuncDataTemplate<ContactRow>((_, _) => ContactRowView()),
         };
         rowsList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Rows"));
@@ -297,18 +297,18 @@ public partial class ContactsView : UserControl
         };
         DockPanel.SetDock(detailHeader, Dock.Top);
 
-        var dialogErrorText = new TextBlock { Classes = { "danger" }, TextWrapping = TextWrapping.Wrap };
-        dialogErrorText.Bind(TextBlock.TextProperty, new Binding("PanelError"));
-        var dialogError = new Border
+        var panelErrorText = new TextBlock { Classes = { "danger" }, TextWrapping = TextWrapping.Wrap };
+        panelErrorText.Bind(TextBlock.TextProperty, new Binding("PanelError"));
+        var panelError = new Border
         {
             Classes = { "notice", "danger" },
             Margin = new Thickness(0, 10, 0, 0),
-            Child = dialogErrorText,
+            Child = panelErrorText,
         };
-        DockPanel.SetDock(dialogError, Dock.Bottom);
-        // The dialog error is docked to the bottom of the card, outside the scroll area, so it
+        DockPanel.SetDock(panelError, Dock.Bottom);
+        // The panel error is docked to the bottom of the card, outside the scroll area, so it
         // stays in view while the form scrolls.
-        dialogError.Bind(Visual.IsVisibleProperty, new Binding("PanelError") { Converter = ObjectConverters.IsNotNull });
+        panelError.Bind(Visual.IsVisibleProperty, new Binding("PanelError") { Converter = ObjectConverters.IsNotNull });
 
         // Contact fields.
         var nameBox = new TextBox { MaxLength = 60 };
@@ -562,7 +562,7 @@ public partial class ContactsView : UserControl
             Margin = new Thickness(20, 0, 0, 0),
             Child = new DockPanel
             {
-                Children = { detailHeader, dialogError, new ScrollViewer { Content = detailForm } },
+                Children = { detailHeader, panelError, new ScrollViewer { Content = detailForm } },
             },
         };
         Grid.SetColumn(detailCard, 1);
@@ -625,7 +625,7 @@ public partial class ContactsView : UserControl
 
         var remindItems = new ItemsControl
         {
-            ItemTemplate = ContactRowTemplate,
+            ItemTemplate = RemindRowTemplate,
         };
         remindItems.Bind(ItemsControl.ItemsSourceProperty, new Binding("RemindRows"));
 

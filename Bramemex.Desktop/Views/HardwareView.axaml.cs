@@ -1,23 +1,8 @@
-#nullable disable
-#pragma warning disable 169
-#pragma warning disable 414
-#pragma warning disable 649
-
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
-using Avalonia.Controls.Shapes;
-using Avalonia.Data;
-using Avalonia.Interactivity;
-using Avalonia.Markup.Xaml;
-using Avalonia.Media;
-using Avalonia.Media.Imaging;
-using Avalonia.Platform;
-using Avalonia.Styling;
-using System.CodeDom.Compiler;
-using System.Diagnostics.CodeAnalysis;
-namespace Bramemex.Desktop.Views{
-    public partial class HardwareView : global::Avalonia.Controls.UserControl
+
+namespace Bramemex.Desktop.Views
+{
+    public partial class HardwareView : UserControl
     {
         public HardwareView()
         {
