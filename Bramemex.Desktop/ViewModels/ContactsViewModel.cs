@@ -9,6 +9,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Bramemex.Core.Live;
 using Bramemex.Core.Api;
+using Bramemex.Core.Money;
 using Bramemex.Desktop.Services;
 
 namespace Bramemex.Desktop.ViewModels;
@@ -25,7 +26,7 @@ public sealed partial class ContactsViewModel : ViewModelBase
     readonly Func<decimal, string> _money;
     CancellationTokenSource? _searchCts;
     string? _cursor;
-    Bramemex.Core.Api.ContactItem? _editing;
+    ContactItem? _editing;
     int _gen;
 
     // The list has its own generation: a reload takes a new one, so a page still on its way for
@@ -52,7 +53,7 @@ public sealed partial class ContactsViewModel : ViewModelBase
     public bool ShowKinds => Kinds.Count > 1;
     public ObservableCollection<ContactRow> Rows { get; } = new();
     public ObservableCollection<StatementRow> Statement { get; } = new();
-    public ObservableCollection<Bramemex.Core.Api.PaymentMethod> Methods { get; } = new();
+    public ObservableCollection<PaymentMethod> Methods { get; } = new();
 
     bool Suppliers => Kind == "Suppliers";
     string Type => Suppliers ? "supplier" : "customer";
@@ -87,8 +88,8 @@ public sealed partial class ContactsViewModel : ViewModelBase
     {
         try
         {
-            var t = await Bramemex.Core.Api.ContactsApi.DueTotalsAsync(_app.Api);
-            DueTotal = _money(Bramemex.Core.Money.Dec.Parse(Suppliers ? t.Payable : t.Receivable));
+            var t = await ContactsApi.DueTotalsAsync(_app.Api);
+            DueTotal = _money(Dec.Parse(Suppliers ? t.Payable : t.Receivable));
             DueCount = (Suppliers ? t.SuppliersWithDue : t.CustomersWithDue).ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
         catch (Exception) { DueTotal = DueCount = "–"; }
@@ -118,7 +119,7 @@ public sealed partial class ContactsViewModel : ViewModelBase
         OnPropertyChanged(nameof(IsEmpty));
         try
         {
-            var page = await Bramemex.Core.Api.ContactsApi.ContactsAsync(_app.Api, Type, Search, DueOnly, _cursor, 50);
+            var page = await ContactsApi.ContactsAsync(_app.Api, Type, Search, DueOnly, _cursor, 50);
             if (gen != _listGen) return;
             foreach (var c in page.Data) Rows.Add(Row(c));
             // A null cursor means this was the last page.
@@ -136,9 +137,9 @@ public sealed partial class ContactsViewModel : ViewModelBase
         }
     }
 
-    ContactRow Row(Bramemex.Core.Api.ContactItem c)
+    ContactRow Row(ContactItem c)
     {
-        var due = Bramemex.Core.Money.Dec.Parse(c.Balance);
+        var due = Dec.Parse(c.Balance);
         // A positive balance means the contact owes us, a negative one means we owe them; for
         // example, -300 reads "we owe" plus 300 formatted.
         var note = due == 0 ? "" : due > 0 ? "owes " + _money(due) : "we owe " + _money(-due);
@@ -154,7 +155,7 @@ public sealed partial class ContactsViewModel : ViewModelBase
         DetailLoading = true;
         try
         {
-            var c = await Bramemex.Core.Api.ContactsApi.ContactAsync(_app.Api, id);
+            var c = await ContactsApi.ContactAsync(_app.Api, id);
             if (gen != _gen) return;
             Show(c);
             Statement.Clear();
@@ -164,7 +165,7 @@ public sealed partial class ContactsViewModel : ViewModelBase
             OnPropertyChanged(nameof(CanSendStatement));
             if (CanSeeStatement)
             {
-                var s = await Bramemex.Core.Api.ContactsApi.StatementAsync(_app.Api, id);
+                var s = await ContactsApi.StatementAsync(_app.Api, id);
                 if (gen != _gen) return;
                 _statementShown = s;
                 OnPropertyChanged(nameof(CanSendStatement));
@@ -177,7 +178,7 @@ public sealed partial class ContactsViewModel : ViewModelBase
         finally { if (gen == _gen) DetailLoading = false; }
     }
 
-    void Show(Bramemex.Core.Api.ContactItem c)
+    void Show(ContactItem c)
     {
         _editing = c;
         IsNew = false;
@@ -189,7 +190,7 @@ public sealed partial class ContactsViewModel : ViewModelBase
         Phone = c.Phone;
         Email = c.Email;
         Notes = c.Notes;
-        var due = Bramemex.Core.Money.Dec.Parse(c.Balance);
+        var due = Dec.Parse(c.Balance);
         BalanceText = due == 0 ? "Nothing due" : due > 0 ? "Owes " + _money(due) : "We owe " + _money(-due);
         // Fills the payment amount with what is owed either way, as plain invariant text; for
         // example, a balance of -1250.5 gives "1250.5".
@@ -201,7 +202,7 @@ public sealed partial class ContactsViewModel : ViewModelBase
         OnPropertyChanged(nameof(CanGave));
     }
 
-    Bramemex.Core.Api.ContactStatement? _statementShown;
+    ContactStatement? _statementShown;
     public bool CanSendStatement => !Suppliers && _statementShown?.Entries.Count > 0 && !string.IsNullOrWhiteSpace(_editing?.Phone);
 
     [RelayCommand]
@@ -235,7 +236,7 @@ public sealed partial class ContactsViewModel : ViewModelBase
         Busy = true;
         try
         {
-            await Bramemex.Core.Api.ContactsApi.GaveOnCreditAsync(_app.Api, c.Id, amount.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture), GaveNote, _gaveKey);
+            await ContactsApi.GaveOnCreditAsync(_app.Api, c.Id, amount.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture), GaveNote, _gaveKey);
             _shell.ShowToast("Added " + _money(amount) + " to " + c.Name + "'s baki");
             // A new key is made only after the credit entry succeeds; if the call fails, a retry
             // sends the same key, so the same entry can be recognised as one.
@@ -260,9 +261,9 @@ public sealed partial class ContactsViewModel : ViewModelBase
     [ObservableProperty] string? _remindLeftOut = "";
     public ObservableCollection<RemindRow> RemindRows { get; } = new();
 
-    public sealed partial class RemindRow(Bramemex.Core.Api.RemindAllTarget target, string balanceText) : ObservableObject
+    public sealed partial class RemindRow(RemindAllTarget target, string balanceText) : ObservableObject
     {
-        public Bramemex.Core.Api.RemindAllTarget Target { get; } = target;
+        public RemindAllTarget Target { get; } = target;
         public string BalanceText { get; } = balanceText;
         public string Name => Target.Name;
         [ObservableProperty] bool _done;
@@ -275,7 +276,7 @@ public sealed partial class ContactsViewModel : ViewModelBase
     {
         try
         {
-            var r = await Bramemex.Core.Api.ContactsApi.RemindAllAsync(_app.Api, false);
+            var r = await ContactsApi.RemindAllAsync(_app.Api, false);
             var kept = new List<string>();
             if (r.Recent > 0) kept.Add("Left out, reminded in the last 3 days: " + r.Recent + ".");
             if (r.NoPhone > 0) kept.Add("Left out, no phone number: " + r.NoPhone + ".");
@@ -287,13 +288,13 @@ public sealed partial class ContactsViewModel : ViewModelBase
             }
             if (r.SmsReady)
             {
-                RemindText = $"Customers to remind: {r.Targets.Count}. Total owed: {_money(Bramemex.Core.Money.Dec.Parse(r.TotalDue))}. Send the SMS now?";
+                RemindText = $"Customers to remind: {r.Targets.Count}. Total owed: {_money(Dec.Parse(r.TotalDue))}. Send the SMS now?";
                 AsksRemindSms = true;
             }
             else
             {
                 RemindRows.Clear();
-                foreach (var t in r.Targets) RemindRows.Add(new RemindRow(t, _money(Bramemex.Core.Money.Dec.Parse(t.Balance))));
+                foreach (var t in r.Targets) RemindRows.Add(new RemindRow(t, _money(Dec.Parse(t.Balance))));
                 AsksRemindList = true;
             }
         }
@@ -308,12 +309,12 @@ public sealed partial class ContactsViewModel : ViewModelBase
         {
             var sent = 0;
             var failed = 0;
-            Bramemex.Core.Api.RemindAllResult r;
+            RemindAllResult r;
             // Sends reminders in batches until nothing is left; it also stops when a batch sends
             // none, so a run of failures cannot loop forever. Sent and failed add up across batches.
             do
             {
-                r = await Bramemex.Core.Api.ContactsApi.RemindAllAsync(_app.Api, true);
+                r = await ContactsApi.RemindAllAsync(_app.Api, true);
                 sent += r.Sent;
                 failed += r.Failed;
             } while (r.Sent != 0 && r.Remaining > 0);
@@ -329,7 +330,7 @@ public sealed partial class ContactsViewModel : ViewModelBase
         if (row is null) return;
         try
         {
-            var r = await Bramemex.Core.Api.ContactsApi.RemindAsync(_app.Api, row.Target.Id);
+            var r = await ContactsApi.RemindAsync(_app.Api, row.Target.Id);
             if (r.WhatsappUrl is not null)
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(r.WhatsappUrl) { UseShellExecute = true });
             row.Done = true;
@@ -372,7 +373,7 @@ public sealed partial class ContactsViewModel : ViewModelBase
     [ObservableProperty] string? _balanceText;
     [ObservableProperty] string? _panelError;
     [ObservableProperty] [NotifyCanExecuteChangedFor(nameof(SaveCommand), nameof(PayCommand))] bool _busy;
-    [ObservableProperty] Bramemex.Core.Api.PaymentMethod? _method;
+    [ObservableProperty] PaymentMethod? _method;
     [ObservableProperty] string? _amount;
     [ObservableProperty] string? _reference;
     [ObservableProperty] string? _gaveAmount;
@@ -479,8 +480,8 @@ public sealed partial class ContactsViewModel : ViewModelBase
             var fPhone = Sg(Phone);
             var fEmail = Sg(Email)?.ToLowerInvariant();
             var fNotes = Sg(Notes);
-            Bramemex.Core.Api.ContactItem saved = IsNew
-                ? await Bramemex.Core.Api.ContactsApi.CreateContactAsync(_app.Api, new
+            ContactItem saved = IsNew
+                ? await ContactsApi.CreateContactAsync(_app.Api, new
                     {
                         type = Type,
                         kind = fName is not null ? "individual" : "business",
@@ -490,7 +491,7 @@ public sealed partial class ContactsViewModel : ViewModelBase
                         email = fEmail,
                         notes = fNotes
                     })
-                : await Bramemex.Core.Api.ContactsApi.UpdateContactAsync(_app.Api, _editing!.Id, new Dictionary<string, object?>
+                : await ContactsApi.UpdateContactAsync(_app.Api, _editing!.Id, new Dictionary<string, object?>
                     {
                         ["firstName"] = fName,
                         ["businessName"] = fBiz,
@@ -531,7 +532,7 @@ public sealed partial class ContactsViewModel : ViewModelBase
         try
         {
             // The direction follows the kind: "out" for suppliers, "in" for customers.
-            await Bramemex.Core.Api.ContactsApi.ContactPaymentAsync(_app.Api, Suppliers ? "out" : "in", c.Id, Method.Id, amount.ToString(System.Globalization.CultureInfo.InvariantCulture), Reference, null);
+            await ContactsApi.ContactPaymentAsync(_app.Api, Suppliers ? "out" : "in", c.Id, Method.Id, amount.ToString(System.Globalization.CultureInfo.InvariantCulture), Reference, null);
             _shell.ShowToast((Suppliers ? "Paid " : "Received ") + _money(amount) + (Suppliers ? " to " : " from ") + c.Name + ".");
             await OpenAsync(c.Id);
             await Task.WhenAll(LoadTotalsAsync(), ReloadAsync());
@@ -552,8 +553,8 @@ public sealed partial class ContactsViewModel : ViewModelBase
     /// </summary>
     static string Problem(Exception e, string what) => e switch
     {
-        Bramemex.Core.Api.ApiException a when a.Status == 403 => "Your role does not allow you to " + what + ".",
-        Bramemex.Core.Api.ApiException a => a.Plain,
+        ApiException a when a.Status == 403 => "Your role does not allow you to " + what + ".",
+        ApiException a => a.Plain,
         HttpRequestException => "No internet connection.",
         TaskCanceledException => "Bramemex did not answer in time. Try again.",
         _ => e.Message
@@ -563,7 +564,7 @@ public sealed partial class ContactsViewModel : ViewModelBase
     {
         // An expired session or a required upgrade goes to the shell instead of a message on this
         // screen.
-        if (e is Bramemex.Core.Api.SessionExpiredException or Bramemex.Core.Api.UpgradeRequiredException) { _shell.HandleFatal(e); return; }
+        if (e is SessionExpiredException or UpgradeRequiredException) { _shell.HandleFatal(e); return; }
         MessageIsError = true;
         Message = Problem(e, "view contacts");
     }
