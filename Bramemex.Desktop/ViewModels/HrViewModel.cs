@@ -82,25 +82,25 @@ namespace Bramemex.Desktop.ViewModels
         public bool CanMarkAttendance => Can("hr.attendance");
         public bool CanReviewLeave => Can("hr.leave");
 
-        public IReadOnlyList<Choice2> EmploymentTypes { get; } = new[]
+        public IReadOnlyList<CodeChoice> EmploymentTypes { get; } = new[]
         {
-            new Choice2("full_time", "Full time"),
-            new Choice2("part_time", "Part time"),
-            new Choice2("contract", "Contract"),
+            new CodeChoice("full_time", "Full time"),
+            new CodeChoice("part_time", "Part time"),
+            new CodeChoice("contract", "Contract"),
         };
 
-        public IReadOnlyList<Choice2> Statuses { get; } = new[]
+        public IReadOnlyList<CodeChoice> Statuses { get; } = new[]
         {
-            new Choice2("active", "Working"),
-            new Choice2("resigned", "Resigned"),
-            new Choice2("terminated", "Let go"),
+            new CodeChoice("active", "Working"),
+            new CodeChoice("resigned", "Resigned"),
+            new CodeChoice("terminated", "Let go"),
         };
 
-        public IReadOnlyList<Choice2> PayMethods { get; } = new[]
+        public IReadOnlyList<CodeChoice> PayMethods { get; } = new[]
         {
-            new Choice2("cash", "Cash"),
-            new Choice2("bank", "Bank"),
-            new Choice2("mfs", "bKash / Nagad"),
+            new CodeChoice("cash", "Cash"),
+            new CodeChoice("bank", "Bank"),
+            new CodeChoice("mfs", "bKash / Nagad"),
         };
 
         public IReadOnlyList<string> LeaveFilters { get; } = new[] { "Waiting", "All" };
@@ -151,12 +151,12 @@ namespace Bramemex.Desktop.ViewModels
         [ObservableProperty] private string? _nid;
         [ObservableProperty] private NamedRef? _department;
         [ObservableProperty] private NamedRef? _designation;
-        [ObservableProperty] private Choice2 _employmentType;
+        [ObservableProperty] private CodeChoice _employmentType;
         [ObservableProperty] private string _joiningDate = "";
-        [ObservableProperty] private Choice2 _status;
+        [ObservableProperty] private CodeChoice _status;
         [ObservableProperty] private string? _exitDate;
         [ObservableProperty] private string? _basicSalary;
-        [ObservableProperty] private Choice2 _payMethod;
+        [ObservableProperty] private CodeChoice _payMethod;
         [ObservableProperty] private string? _payAccount;
         [ObservableProperty] private string? _notes;
 
@@ -174,7 +174,7 @@ namespace Bramemex.Desktop.ViewModels
 
         partial void OnEditorOpenChanged(bool value) => OnPropertyChanged(nameof(ShowSide));
 
-        partial void OnStatusChanged(Choice2 value) => OnPropertyChanged(nameof(Leaving));
+        partial void OnStatusChanged(CodeChoice value) => OnPropertyChanged(nameof(Leaving));
 
         public bool IsEmpty => !Loading && OnPeople && People.Count == 0;
 

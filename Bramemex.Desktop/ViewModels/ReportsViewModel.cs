@@ -21,14 +21,14 @@ namespace Bramemex.Desktop.ViewModels;
 /// <summary>Reports — dashboard, a per-row breakdown, and X/Z shift readings.</summary>
 public sealed partial class ReportsViewModel : ViewModelBase
 {
-    public IReadOnlyList<Choice2> Groups { get; } =
+    public IReadOnlyList<CodeChoice> Groups { get; } =
     [
         new("day", "Day"), new("product", "Product"), new("category", "Category"),
         new("customer", "Customer"), new("staff", "Staff"),
         new("payment_method", "Payment method"),
     ];
 
-    public IReadOnlyList<Choice2> StockGroups { get; } =
+    public IReadOnlyList<CodeChoice> StockGroups { get; } =
     [
         new("category", "Category"), new("brand", "Brand"), new("item", "Product"),
     ];
@@ -80,8 +80,8 @@ public sealed partial class ReportsViewModel : ViewModelBase
     public bool ShowSections => Sections.Count > 1;
 
     [ObservableProperty] private string _period = "Today";
-    [ObservableProperty] private Choice2 _group;
-    [ObservableProperty] private Choice2 _stockGroup;
+    [ObservableProperty] private CodeChoice _group;
+    [ObservableProperty] private CodeChoice _stockGroup;
     [ObservableProperty] private bool _loading;
     [ObservableProperty] private string _rangeText = "";
     [ObservableProperty] private string? _receivable;
@@ -504,8 +504,8 @@ public sealed partial class ReportsViewModel : ViewModelBase
     /// A grouping change reloads only the breakdown under the current generation, leaving the
     /// dashboard figures for the same period untouched.
     /// </summary>
-    partial void OnGroupChanged(Choice2 value) => _ = LoadBreakdownAsync(_gen);
-    partial void OnStockGroupChanged(Choice2 value) => _ = LoadAsync();
+    partial void OnGroupChanged(CodeChoice value) => _ = LoadBreakdownAsync(_gen);
+    partial void OnStockGroupChanged(CodeChoice value) => _ = LoadAsync();
     partial void OnSelectedRegisterChanged(RegisterLine? value)
     {
         // Clearing the selection leaves the last shift's detail on screen; only picking a shift

@@ -124,9 +124,9 @@ public sealed class LeaveLine
 }
 
 /// <summary>One option in a picker that the web app writes in a select — code + label.</summary>
-public sealed class Choice2
+public sealed class CodeChoice
 {
-    public Choice2(string code, string label)
+    public CodeChoice(string code, string label)
     {
         Code = code;
         Label = label;
