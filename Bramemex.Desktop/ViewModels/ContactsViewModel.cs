@@ -475,11 +475,11 @@ public sealed partial class ContactsViewModel : ViewModelBase
         Busy = true;
         try
         {
-            var fName = Sg(Name);
-            var fBiz = Sg(BusinessName);
-            var fPhone = Sg(Phone);
-            var fEmail = Sg(Email)?.ToLowerInvariant();
-            var fNotes = Sg(Notes);
+            var fName = TrimOrNull(Name);
+            var fBiz = TrimOrNull(BusinessName);
+            var fPhone = TrimOrNull(Phone);
+            var fEmail = TrimOrNull(Email)?.ToLowerInvariant();
+            var fNotes = TrimOrNull(Notes);
             ContactItem saved = IsNew
                 ? await ContactsApi.CreateContactAsync(_app.Api, new
                     {
@@ -545,7 +545,7 @@ public sealed partial class ContactsViewModel : ViewModelBase
     /// Blank or whitespace becomes null, and anything else is trimmed, so empty fields are sent as
     /// null.
     /// </summary>
-    internal static string? Sg(string? v) => string.IsNullOrWhiteSpace(v) ? null : v.Trim();
+    internal static string? TrimOrNull(string? v) => string.IsNullOrWhiteSpace(v) ? null : v.Trim();
 
     /// <summary>
     /// 403 is turned into a message about the role, naming the action; other API errors show the

@@ -403,7 +403,7 @@ namespace Bramemex.Desktop.ViewModels
             s, "HH:mm", System.Globalization.CultureInfo.InvariantCulture,
             System.Globalization.DateTimeStyles.None, out _);
 
-        private static string? N(string? v) => string.IsNullOrWhiteSpace(v) ? null : v.Trim();
+        private static string? TrimOrNull(string? v) => string.IsNullOrWhiteSpace(v) ? null : v.Trim();
 
         /// <summary>The checks that do not need the server: a name, a valid
         /// joining date, a sane email and pay figure, refused here so the
@@ -412,11 +412,11 @@ namespace Bramemex.Desktop.ViewModels
         {
             if (string.IsNullOrWhiteSpace(FirstName)) return "Enter the first name.";
             if (!IsDate(JoiningDate)) return $"Joining date: use YYYY-MM-DD, e.g. {Today}.";
-            if (Leaving && N(ExitDate) != null && !IsDate(ExitDate)) return "Leaving date: use YYYY-MM-DD.";
-            var email = N(Email);
+            if (Leaving && TrimOrNull(ExitDate) != null && !IsDate(ExitDate)) return "Leaving date: use YYYY-MM-DD.";
+            var email = TrimOrNull(Email);
             if (email != null && (email.IndexOf('@') < 1 || email.IndexOf('.', email.IndexOf('@')) < 0))
                 return "Enter an email like name@example.com.";
-            if (CanSeePay && N(BasicSalary) != null)
+            if (CanSeePay && TrimOrNull(BasicSalary) != null)
                 if (!decimal.TryParse(BasicSalary, System.Globalization.NumberStyles.Number,
                         System.Globalization.CultureInfo.InvariantCulture, out var s) || s < 0)
                     return "Basic salary: enter an amount.";
@@ -434,18 +434,18 @@ namespace Bramemex.Desktop.ViewModels
             var body = new Dictionary<string, object?>
             {
                 ["firstName"] = FirstName.Trim(),
-                ["lastName"] = N(LastName),
-                ["phone"] = N(Phone),
-                ["email"] = N(Email)?.ToLowerInvariant(),
-                ["nid"] = N(Nid),
+                ["lastName"] = TrimOrNull(LastName),
+                ["phone"] = TrimOrNull(Phone),
+                ["email"] = TrimOrNull(Email)?.ToLowerInvariant(),
+                ["nid"] = TrimOrNull(Nid),
                 ["departmentId"] = Department?.Id ?? (_namesFailed ? e?.DepartmentId : null),
                 ["designationId"] = Designation?.Id ?? (_namesFailed ? e?.DesignationId : null),
                 ["employmentType"] = EmploymentType.Code,
                 ["joiningDate"] = JoiningDate.Trim(),
                 ["status"] = Status.Code,
-                ["exitDate"] = Leaving ? (N(ExitDate) ?? Today) : null,
+                ["exitDate"] = Leaving ? (TrimOrNull(ExitDate) ?? Today) : null,
                 ["payMethod"] = PayMethod.Code,
-                ["notes"] = N(Notes),
+                ["notes"] = TrimOrNull(Notes),
             };
             // Fields the editor has no controls for are copied from the loaded record so that a
             // full put does not clear them; a new employee has none to carry.
@@ -467,10 +467,10 @@ namespace Bramemex.Desktop.ViewModels
             }
             if (CanSeePay)
             {
-                body["basicSalary"] = N(BasicSalary) == null
+                body["basicSalary"] = TrimOrNull(BasicSalary) == null
                     ? "0" : decimal.Parse(BasicSalary, System.Globalization.NumberStyles.Number,
                         System.Globalization.CultureInfo.InvariantCulture).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
-                body["payAccount"] = N(PayAccount);
+                body["payAccount"] = TrimOrNull(PayAccount);
             }
             return body;
         }
@@ -587,15 +587,15 @@ namespace Bramemex.Desktop.ViewModels
                 : !IsDate(MarkDate) ? "Date: use YYYY-MM-DD."
                 : string.CompareOrdinal(MarkDate.Trim(), Today) > 0 ? "That day has not come yet."
                 : !IsTime(MarkIn) ? "In: use HH:MM, e.g. 09:00."
-                : N(MarkOut) != null && !IsTime(MarkOut) ? "Out: use HH:MM, e.g. 18:00."
-                : (N(MarkNote) ?? "").Length < 3 ? "Add a short note, e.g. forgot to clock in."
+                : TrimOrNull(MarkOut) != null && !IsTime(MarkOut) ? "Out: use HH:MM, e.g. 18:00."
+                : (TrimOrNull(MarkNote) ?? "").Length < 3 ? "Add a short note, e.g. forgot to clock in."
                 : null;
             if (MarkError != null) return;
             Busy = true;
             try
             {
                 await HrApi.ManualAttendanceAsync(_app.Api, MarkEmployee!.Id,
-                    MarkDate.Trim(), MarkIn.Trim(), N(MarkOut), MarkNote!.Trim());
+                    MarkDate.Trim(), MarkIn.Trim(), TrimOrNull(MarkOut), MarkNote!.Trim());
                 _shell.ShowToast($"Attendance saved for {MarkEmployee.Name}.");
                 MarkNote = null;
                 // The sheet is the month the day fell into, which may be a
@@ -683,7 +683,7 @@ namespace Bramemex.Desktop.ViewModels
             LeaveError = null;
             try
             {
-                await HrApi.ReviewLeaveAsync(_app.Api, line.Item.Id, status, N(ReviewNote));
+                await HrApi.ReviewLeaveAsync(_app.Api, line.Item.Id, status, TrimOrNull(ReviewNote));
                 _shell.ShowToast($"Leave {status} for {line.Item.EmployeeName}.");
                 await ReloadAsync();
             }
@@ -724,7 +724,7 @@ namespace Bramemex.Desktop.ViewModels
             try
             {
                 var made = await HrApi.FileLeaveAsync(_app.Api, LeaveEmployee!.Id, LeaveType!.Id,
-                    LeaveFrom.Trim(), LeaveTo.Trim(), N(LeaveReason));
+                    LeaveFrom.Trim(), LeaveTo.Trim(), TrimOrNull(LeaveReason));
                 _shell.ShowToast($"Leave filed for {made.EmployeeName} ({made.Days} day{(made.Days == 1 ? "" : "s")}).");
                 LeaveReason = null;
                 await ReloadAsync();

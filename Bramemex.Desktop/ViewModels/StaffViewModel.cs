@@ -337,22 +337,22 @@ public sealed partial class StaffViewModel : ViewModelBase
     public string? ValidatePerson()
     {
         if (string.IsNullOrWhiteSpace(FirstName)) return "Enter the first name.";
-        var u = N(Username);
+        var u = TrimOrNull(Username);
         // The letter check runs on the lower-cased text, so capital letters are accepted. The name
         // is sent lower-cased as well.
         if (u is not null && (u.Length < 3 || u.Length > 60 || !u.ToLowerInvariant().All(c => c is >= 'a' and <= 'z' or >= '0' and <= '9' or '.' or '_' or '-')))
             return "Username: at least 3 English letters, digits, dots, dashes or underscores.";
-        var ph = N(Phone);
+        var ph = TrimOrNull(Phone);
         if (ph is not null && (ph.Count(char.IsDigit) < 6 || ph.Any(ch => !char.IsDigit(ch) && ch is not '+' and not ' ' and not '-')))
             return "Enter a phone number, e.g. 01712 345678.";
-        var em = N(Email);
+        var em = TrimOrNull(Email);
         if (em is not null && (em.IndexOf('@') < 1 || em.IndexOf('.', em.IndexOf('@')) < 0)) return "Enter an email like name@example.com.";
         // The password length is checked only for a new person. When no password is given, the
         // server makes an invite instead.
-        if (IsNewPerson && N(Password) is not null && Password!.Length < 8) return "The password needs at least 8 characters.";
-        if (N(MaxDiscount) is not null && !(decimal.TryParse(MaxDiscount, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var d) && d is >= 0 and <= 100))
+        if (IsNewPerson && TrimOrNull(Password) is not null && Password!.Length < 8) return "The password needs at least 8 characters.";
+        if (TrimOrNull(MaxDiscount) is not null && !(decimal.TryParse(MaxDiscount, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var d) && d is >= 0 and <= 100))
             return "Max discount is a percentage from 0 to 100.";
-        if (IsNewPerson && N(Pin) is not null && PinRules.Problem(Pin!) is { } pinProblem) return pinProblem;
+        if (IsNewPerson && TrimOrNull(Pin) is not null && PinRules.Problem(Pin!) is { } pinProblem) return pinProblem;
         // Anyone who can sign in and is active must hold at least one role. The owner is exempt.
         if (!PersonIsOwner && AllowLogin && Active && !RoleChoices.Any(c => c.IsChecked))
             return "Give them at least one role, so they can do something after signing in.";
@@ -374,22 +374,22 @@ public sealed partial class StaffViewModel : ViewModelBase
         // The discount is normalised through decimal with the invariant culture. For example,
         // "12.50" is sent as "12.5" and "7.00" as "7". ValidatePerson has already proved the text
         // parses and lies between 0 and 100.
-        var max = N(MaxDiscount) is null ? null : decimal.Parse(MaxDiscount!, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
+        var max = TrimOrNull(MaxDiscount) is null ? null : decimal.Parse(MaxDiscount!, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
         try
         {
             if (IsNewPerson)
             {
                 var body = new Dictionary<string, object?>
                 {
-                    ["firstName"] = FirstName.Trim(), ["lastName"] = N(LastName), ["phone"] = N(Phone), ["email"] = N(Email)?.ToLowerInvariant(),
+                    ["firstName"] = FirstName.Trim(), ["lastName"] = TrimOrNull(LastName), ["phone"] = TrimOrNull(Phone), ["email"] = TrimOrNull(Email)?.ToLowerInvariant(),
                     ["allowLogin"] = AllowLogin, ["isWaiter"] = IsWaiter, ["isServiceStaff"] = IsServiceStaff, ["maxDiscountPct"] = max,
                     ["roleIds"] = roleIds, ["branchIds"] = branchIds,
                 };
-                if (N(Username) is not null) body["username"] = N(Username)!.ToLowerInvariant();
+                if (TrimOrNull(Username) is not null) body["username"] = TrimOrNull(Username)!.ToLowerInvariant();
                 // The password is sent only when login is allowed. If AllowLogin is off, any typed
                 // password is ignored.
-                if (N(Password) is not null && AllowLogin) body["password"] = Password;
-                if (N(Pin) is not null) body["pin"] = Pin!.Trim();
+                if (TrimOrNull(Password) is not null && AllowLogin) body["password"] = Password;
+                if (TrimOrNull(Pin) is not null) body["pin"] = Pin!.Trim();
                 var created = await StaffApi.CreateUserAsync(_app.Api, body);
                 ShowPerson(created.User);
                 if (created.Invite is not null)
@@ -406,11 +406,11 @@ public sealed partial class StaffViewModel : ViewModelBase
                 var u = _user!;
                 var body = new Dictionary<string, object?>
                 {
-                    ["firstName"] = FirstName.Trim(), ["lastName"] = N(LastName), ["phone"] = N(Phone), ["email"] = N(Email)?.ToLowerInvariant(),
+                    ["firstName"] = FirstName.Trim(), ["lastName"] = TrimOrNull(LastName), ["phone"] = TrimOrNull(Phone), ["email"] = TrimOrNull(Email)?.ToLowerInvariant(),
                 };
                 // The username is sent only when it differs from the stored one. Clearing the box
                 // leaves the username as it was.
-                if (N(Username) is not null && N(Username)!.ToLowerInvariant() != u.Username) body["username"] = N(Username)!.ToLowerInvariant();
+                if (TrimOrNull(Username) is not null && TrimOrNull(Username)!.ToLowerInvariant() != u.Username) body["username"] = TrimOrNull(Username)!.ToLowerInvariant();
                 // For the owner, only the name and contact fields are sent. Access, status, roles
                 // and branches are never changed on the owner.
                 if (!u.IsOwner)
@@ -606,7 +606,7 @@ public sealed partial class StaffViewModel : ViewModelBase
         // The length is counted after trimming, so "  A " counts as one character and fails.
         if (name.Length is < 2 or > 60) return "Give the role a name (2–60 characters).";
         foreach (var i in PermissionGroups.SelectMany(g => g.Items))
-            if (i.IsChecked && i.HasValue && N(i.Value) is not null &&
+            if (i.IsChecked && i.HasValue && TrimOrNull(i.Value) is not null &&
                 !(decimal.TryParse(i.Value, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var d) && d >= 0))
                 return $"{i.Label}: enter a number.";
         // ChosenPermissions includes stored permissions that are hidden on this screen, so those
@@ -622,11 +622,11 @@ public sealed partial class StaffViewModel : ViewModelBase
         if (PanelError is not null) return;
         Busy = true;
         var chosen = ChosenPermissions();
-        var amounts = PermissionGroups.SelectMany(g => g.Items).Where(i => i.IsChecked && i.HasValue && N(i.Value) is not null)
+        var amounts = PermissionGroups.SelectMany(g => g.Items).Where(i => i.IsChecked && i.HasValue && TrimOrNull(i.Value) is not null)
             .ToDictionary(i => i.Key, i => decimal.Parse(i.Value!, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture));
         try
         {
-            var body = new { name = RoleName.Trim(), description = N(RoleDescription), trustedDevicesOnly = TrustedDevicesOnly, permissions = chosen, permissionValues = amounts };
+            var body = new { name = RoleName.Trim(), description = TrimOrNull(RoleDescription), trustedDevicesOnly = TrustedDevicesOnly, permissions = chosen, permissionValues = amounts };
             RoleItem saved = IsNewRole
                 ? await StaffApi.CreateRoleAsync(_app.Api, body)
                 : await StaffApi.UpdateRoleAsync(_app.Api, _role!.Id, body, _role.Version);
@@ -678,7 +678,7 @@ public sealed partial class StaffViewModel : ViewModelBase
     /// <summary>
     /// Blank or whitespace-only text counts as absent, and anything else is trimmed.
     /// </summary>
-    private static string? N(string? v) => string.IsNullOrWhiteSpace(v) ? null : v.Trim();
+    private static string? TrimOrNull(string? v) => string.IsNullOrWhiteSpace(v) ? null : v.Trim();
 
     private static string Problem(Exception e, string what) => e switch
     {
