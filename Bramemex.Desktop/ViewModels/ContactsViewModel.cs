@@ -450,10 +450,10 @@ public sealed partial class ContactsViewModel : ViewModelBase
     public string? Validate()
     {
         if (string.IsNullOrWhiteSpace(Name) && string.IsNullOrWhiteSpace(BusinessName)) return "Enter a name or a business name.";
-        var digits = (Phone ?? "").Trim();
+        var phone = (Phone ?? "").Trim();
         // A phone number needs at least six digits and may also hold only '+', spaces and '-'. An
         // empty number is allowed.
-        if (digits.Length > 0 && (digits.Count(char.IsDigit) < 6 || digits.Any(ch => !char.IsDigit(ch) && ch != '+' && ch != ' ' && ch != '-')))
+        if (phone.Length > 0 && (phone.Count(char.IsDigit) < 6 || phone.Any(ch => !char.IsDigit(ch) && ch != '+' && ch != ' ' && ch != '-')))
             return "Enter a phone number, e.g. 01712 345678.";
         var mail = (Email ?? "").Trim();
         // Checks only that '@' is not the first character and that a '.' comes somewhere after it.

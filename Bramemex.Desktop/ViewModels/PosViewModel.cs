@@ -639,9 +639,9 @@ public sealed partial class PosViewModel : ViewModelBase
         var typed = CustomerSearch?.Trim() ?? "";
         // Digits with +, space or - read as a phone number and fill the phone field; anything else
         // fills the name.
-        var digits = typed.Length > 0 && typed.All(ch => char.IsDigit(ch) || ch is '+' or ' ' or '-');
-        NewCustomerName = digits ? null : typed;
-        NewCustomerPhone = digits ? typed : null;
+        var isPhone = typed.Length > 0 && typed.All(ch => char.IsDigit(ch) || ch is '+' or ' ' or '-');
+        NewCustomerName = isPhone ? null : typed;
+        NewCustomerPhone = isPhone ? typed : null;
         NewCustomerAddress = null;
         NewCustomerBin = null;
         CustomerError = null;
@@ -1104,8 +1104,8 @@ public sealed partial class PosViewModel : ViewModelBase
         }
         // With a buyer picked, a typed 0 puts the whole bill on them and shows as due. A blank
         // field reads as "cash not counted yet".
-        var wholesTo = got <= 0 && BillCustomer is not null && !string.IsNullOrWhiteSpace(Received);
-        Change = got <= 0 && !wholesTo ? "" : diff >= 0 ? "Change: " + Money(diff) : "Due: " + Money(-diff);
+        var allOnDue = got <= 0 && BillCustomer is not null && !string.IsNullOrWhiteSpace(Received);
+        Change = got <= 0 && !allOnDue ? "" : diff >= 0 ? "Change: " + Money(diff) : "Due: " + Money(-diff);
     }
 
     private bool CanPay() => !Busy;
@@ -1122,22 +1122,22 @@ public sealed partial class PosViewModel : ViewModelBase
         // Put the bill on a customer, or say no one is buying it, before the money is taken. Pay
         // is pressed again once there is an answer.
         if (AsksCustomer || AsksBuyer) return;
-        var arithTotal = TotalValue;
+        var total = TotalValue;
         // Asked once per bill: _buyerAsked stays set until the cart is cleared, so pressing Pay
         // again after skipping goes straight on.
-        if (!_buyerAsked && BillCustomer is null && arithTotal > BuyerRequiredAbove && _settings.IsMushak()) { _buyerAsked = true; AsksBuyer = true; return; }
+        if (!_buyerAsked && BillCustomer is null && total > BuyerRequiredAbove && _settings.IsMushak()) { _buyerAsked = true; AsksBuyer = true; return; }
 
         var received = decimal.TryParse(Received, NumberStyles.Number, CultureInfo.InvariantCulture, out var r) ? r : 0m;
         // On an exchange the typed amount is what was collected on top of the credit.
         if (!string.IsNullOrWhiteSpace(Received)) received += _exchangeCredit;
         // A blank cash field means paid in full, and so does 0 with nobody on the bill. A 0 with
         // a customer chosen puts the whole bill on their account.
-        if (string.IsNullOrWhiteSpace(Received) || (received <= 0 && BillCustomer is null)) received = arithTotal;
+        if (string.IsNullOrWhiteSpace(Received) || (received <= 0 && BillCustomer is null)) received = total;
         // Anything over the total is change, not payment: 1200 received on a 1000 bill records
         // 1000 paid and 200 change.
-        var amount = Math.Min(received, arithTotal);
+        var amount = Math.Min(received, total);
         // Due is what is left unpaid: 600 received on a 1000 bill leaves 400 on the customer.
-        var due = arithTotal - amount;
+        var due = total - amount;
         // The 0.01 margin keeps a rounding remainder from counting as a credit sale.
         if (due > 0.01m
             && BillCustomer is null && _settings.Sales.CreditSaleRequiresCustomer)
@@ -1172,17 +1172,17 @@ public sealed partial class PosViewModel : ViewModelBase
             }
             catch (Exception ex) when (SyncEngine.IsOffline(ex) && Sync is not null)
             {
-                await SaveOfflineAsync(input, arithTotal, received, amount, dueNote);
+                await SaveOfflineAsync(input, total, received, amount, dueNote);
                 return;
             }
 
-            var change = received - arithTotal;
+            var change = received - total;
             StatusIsError = false;
             Status = sale.Number + " saved" + (change > 0 ? $" — give change {Money(change)}" : "") + dueNote;
             // Printed from the printable the server returns, so a browser, a phone and the till showed,
             // printed and emailed the same figures.
             ClearCart();
-            _app.Customer.ShowPaid(Money(arithTotal), Money(received), change > 0 ? Money(change) : null);
+            _app.Customer.ShowPaid(Money(total), Money(received), change > 0 ? Money(change) : null);
             if (_app.Settings.Printer.AutoPrint)
             {
                 // Whether the method is cash is decided before printing; ClearCart does not reset
