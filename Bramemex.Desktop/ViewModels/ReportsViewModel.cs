@@ -535,7 +535,7 @@ public sealed partial class ReportsViewModel : ViewModelBase
             rows.Add(new[] { "Input: returns", null, null, t.Input.Returns });
             rows.Add(new[] { "Net payable", null, null, t.NetPayable });
             table = ($"vat-{t.From}-to-{t.To}",
-                ["Line", "Rate %", "Taxable", VatTab], rows);
+                ["Line", "Rate %", "Taxable", "VAT"], rows);
         }
         else if (OnStock && _stock is { Rows.Count: > 0 } s)
         {
@@ -560,7 +560,7 @@ public sealed partial class ReportsViewModel : ViewModelBase
         }
         else if (OnSales && _report is { Rows.Count: > 0 } r)
         {
-            var headers = new List<string> { Group.Label, "Bills", "Qty", "Revenue", VatTab };
+            var headers = new List<string> { Group.Label, "Bills", "Qty", "Revenue", "VAT" };
             if (CanSeeProfit) headers.AddRange(["Cost", "Profit", "Margin %"]);
             var rows = r.Rows.Select(x =>
             {
