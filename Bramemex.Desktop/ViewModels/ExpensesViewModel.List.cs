@@ -18,7 +18,7 @@ public sealed class ExpenseListRow
     {
         Row = e;
         TotalText = money(Dec.Parse(e.Total));
-        Decimal due = Dec.Parse(e.DueTotal);
+        decimal due = Dec.Parse(e.DueTotal);
         // A voided expense shows "void" whatever it still owes, and a due total of zero or less
         // shows nothing.
         DueText = e.Status == "void" ? "void" : due > 0 ? "due " + money(due) : "";

@@ -741,8 +741,8 @@ namespace Bramemex.Desktop.ViewModels
         {
             ApiException a when a.Status == 403 => $"Your role does not allow you to {what}.",
             ApiException a => a.Plain,
-            {} when e is System.Net.Http.HttpRequestException => "No internet connection.",
-            {} when e is TaskCanceledException => "Bramemex did not answer in time. Try again.",
+            System.Net.Http.HttpRequestException => "No internet connection.",
+            TaskCanceledException => "Bramemex did not answer in time. Try again.",
             _ => e.Message,
         };
 

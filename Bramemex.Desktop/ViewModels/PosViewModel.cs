@@ -91,7 +91,7 @@ public sealed partial class PosViewModel : ViewModelBase
         // shows 12.50.
         return _settings.General.CurrencySymbol + v.ToString("N" + (v == decimal.Truncate(v) ? 0 : precision), CultureInfo.InvariantCulture);
     }
-    private string Money(string v) => Money(Dec.Parse(v)); // a rate from the rules is a wire string now
+    private string Money(string v) => Money(Dec.Parse(v)); // cart totals and balances come as wire strings
 
     public async Task LoadAsync()
     {
@@ -342,7 +342,7 @@ public sealed partial class PosViewModel : ViewModelBase
         Status = e switch
         {
             ApiException a => a.Message + (a.Errors.Count > 0 ? " — " + string.Join("; ", a.Errors.Select(x => x.Message)) : ""),
-            System.Net.Http.HttpRequestException => "No internet connection.",
+            HttpRequestException => "No internet connection.",
             _ => e.Message,
         };
     }
@@ -419,7 +419,6 @@ public sealed partial class PosViewModel : ViewModelBase
         // none is kept locally, since the shelf capped that list.
         var productId = result.Item.ProductId;
         var all = Sync?.Items.Where(i => i.ProductId == productId).ToList();
-        // The row's Matches are used only when the till keeps no variants for this product.
         var candidates = all is { Count: > 0 } ? (IReadOnlyList<PosItem>)all : result.Row.Matches;
         var matrix = VariantMatrix.Of(candidates);
         var variants = matrix.Rows.SelectMany(r => matrix.Columns.Select(c => matrix.At(r, c))).Where(v => v is not null).ToList();
@@ -1206,7 +1205,7 @@ public sealed partial class PosViewModel : ViewModelBase
         var cmd = Sync!.QueueSale(input, total.ToString(CultureInfo.InvariantCulture), _app.ActorId, when);
         // A queued sale with no number from the till's own range gets one from the last six
         // characters of the queue id, upper-cased.
-        var number = (((OfflineSale)cmd.Payload).Number) ?? ("OFFLINE-" + cmd.Id[^6..].ToUpperInvariant());
+        var number = ((OfflineSale)cmd.Payload).Number ?? ("OFFLINE-" + cmd.Id[^6..].ToUpperInvariant());
         // Built here from the cart, so the slip in the cashier's hand is the one this sale will
         // carry when it is sent.
         var slip = _cart!.ToPrintable(number, when, [(SelectedMethod?.Name ?? "Cash", amount)],
