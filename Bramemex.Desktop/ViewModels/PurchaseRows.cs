@@ -1,4 +1,3 @@
-#pragma warning disable IL2026, IL3050
 using System;
 using System.Collections.Generic;
 using System.Linq;

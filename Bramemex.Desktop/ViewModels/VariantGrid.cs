@@ -1,10 +1,11 @@
 using System.Collections.Generic;
 using Bramemex.Core.Api;
+using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace Bramemex.Desktop.ViewModels;
 
 /// <summary>One cell of the colour x size grid.</summary>
-public sealed partial class VariantCell : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
+public sealed partial class VariantCell : ObservableObject
 {
     public VariantCell(PosItem? item) => Item = item;
 
@@ -16,12 +17,12 @@ public sealed partial class VariantCell : CommunityToolkit.Mvvm.ComponentModel.O
     /// </summary>
     public bool Exists => Item is not null;
 
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] private string _text = "";
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] private string _detail = "";
+    [ObservableProperty] private string _text = "";
+    [ObservableProperty] private string _detail = "";
     /// <summary>
     /// Starts at 1, the full value.
     /// </summary>
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] private double _shade = 1d;
+    [ObservableProperty] private double _shade = 1d;
 }
 
 /// <summary>One size row of the grid: its label and its cells, one per colour column.</summary>
