@@ -91,7 +91,7 @@ public sealed partial class PosViewModel : ViewModelBase
         // shows 12.50.
         return _settings.General.CurrencySymbol + v.ToString("N" + (v == decimal.Truncate(v) ? 0 : precision), CultureInfo.InvariantCulture);
     }
-    private string Money(string v) => Money(Dec.Parse(v)); // a rate from the rules is a wire string now
+    private string Money(string v) => Money(Dec.Parse(v)); // cart totals and balances come as wire strings
 
     public async Task LoadAsync()
     {
@@ -342,7 +342,7 @@ public sealed partial class PosViewModel : ViewModelBase
         Status = e switch
         {
             ApiException a => a.Message + (a.Errors.Count > 0 ? " — " + string.Join("; ", a.Errors.Select(x => x.Message)) : ""),
-            System.Net.Http.HttpRequestException => "No internet connection.",
+            HttpRequestException => "No internet connection.",
             _ => e.Message,
         };
     }
@@ -419,7 +419,6 @@ public sealed partial class PosViewModel : ViewModelBase
         // none is kept locally, since the shelf capped that list.
         var productId = result.Item.ProductId;
         var all = Sync?.Items.Where(i => i.ProductId == productId).ToList();
-        // The row's Matches are used only when the till keeps no variants for this product.
         var candidates = all is { Count: > 0 } ? (IReadOnlyList<PosItem>)all : result.Row.Matches;
         var matrix = VariantMatrix.Of(candidates);
         var variants = matrix.Rows.SelectMany(r => matrix.Columns.Select(c => matrix.At(r, c))).Where(v => v is not null).ToList();
@@ -639,9 +638,9 @@ public sealed partial class PosViewModel : ViewModelBase
         var typed = CustomerSearch?.Trim() ?? "";
         // Digits with +, space or - read as a phone number and fill the phone field; anything else
         // fills the name.
-        var digits = typed.Length > 0 && typed.All(ch => char.IsDigit(ch) || ch is '+' or ' ' or '-');
-        NewCustomerName = digits ? null : typed;
-        NewCustomerPhone = digits ? typed : null;
+        var isPhone = typed.Length > 0 && typed.All(ch => char.IsDigit(ch) || ch is '+' or ' ' or '-');
+        NewCustomerName = isPhone ? null : typed;
+        NewCustomerPhone = isPhone ? typed : null;
         NewCustomerAddress = null;
         NewCustomerBin = null;
         CustomerError = null;
@@ -1104,8 +1103,8 @@ public sealed partial class PosViewModel : ViewModelBase
         }
         // With a buyer picked, a typed 0 puts the whole bill on them and shows as due. A blank
         // field reads as "cash not counted yet".
-        var wholesTo = got <= 0 && BillCustomer is not null && !string.IsNullOrWhiteSpace(Received);
-        Change = got <= 0 && !wholesTo ? "" : diff >= 0 ? "Change: " + Money(diff) : "Due: " + Money(-diff);
+        var allOnDue = got <= 0 && BillCustomer is not null && !string.IsNullOrWhiteSpace(Received);
+        Change = got <= 0 && !allOnDue ? "" : diff >= 0 ? "Change: " + Money(diff) : "Due: " + Money(-diff);
     }
 
     private bool CanPay() => !Busy;
@@ -1122,22 +1121,22 @@ public sealed partial class PosViewModel : ViewModelBase
         // Put the bill on a customer, or say no one is buying it, before the money is taken. Pay
         // is pressed again once there is an answer.
         if (AsksCustomer || AsksBuyer) return;
-        var arithTotal = TotalValue;
+        var total = TotalValue;
         // Asked once per bill: _buyerAsked stays set until the cart is cleared, so pressing Pay
         // again after skipping goes straight on.
-        if (!_buyerAsked && BillCustomer is null && arithTotal > BuyerRequiredAbove && _settings.IsMushak()) { _buyerAsked = true; AsksBuyer = true; return; }
+        if (!_buyerAsked && BillCustomer is null && total > BuyerRequiredAbove && _settings.IsMushak()) { _buyerAsked = true; AsksBuyer = true; return; }
 
         var received = decimal.TryParse(Received, NumberStyles.Number, CultureInfo.InvariantCulture, out var r) ? r : 0m;
         // On an exchange the typed amount is what was collected on top of the credit.
         if (!string.IsNullOrWhiteSpace(Received)) received += _exchangeCredit;
         // A blank cash field means paid in full, and so does 0 with nobody on the bill. A 0 with
         // a customer chosen puts the whole bill on their account.
-        if (string.IsNullOrWhiteSpace(Received) || (received <= 0 && BillCustomer is null)) received = arithTotal;
+        if (string.IsNullOrWhiteSpace(Received) || (received <= 0 && BillCustomer is null)) received = total;
         // Anything over the total is change, not payment: 1200 received on a 1000 bill records
         // 1000 paid and 200 change.
-        var amount = Math.Min(received, arithTotal);
+        var amount = Math.Min(received, total);
         // Due is what is left unpaid: 600 received on a 1000 bill leaves 400 on the customer.
-        var due = arithTotal - amount;
+        var due = total - amount;
         // The 0.01 margin keeps a rounding remainder from counting as a credit sale.
         if (due > 0.01m
             && BillCustomer is null && _settings.Sales.CreditSaleRequiresCustomer)
@@ -1172,17 +1171,17 @@ public sealed partial class PosViewModel : ViewModelBase
             }
             catch (Exception ex) when (SyncEngine.IsOffline(ex) && Sync is not null)
             {
-                await SaveOfflineAsync(input, arithTotal, received, amount, dueNote);
+                await SaveOfflineAsync(input, total, received, amount, dueNote);
                 return;
             }
 
-            var change = received - arithTotal;
+            var change = received - total;
             StatusIsError = false;
             Status = sale.Number + " saved" + (change > 0 ? $" — give change {Money(change)}" : "") + dueNote;
             // Printed from the printable the server returns, so a browser, a phone and the till showed,
             // printed and emailed the same figures.
             ClearCart();
-            _app.Customer.ShowPaid(Money(arithTotal), Money(received), change > 0 ? Money(change) : null);
+            _app.Customer.ShowPaid(Money(total), Money(received), change > 0 ? Money(change) : null);
             if (_app.Settings.Printer.AutoPrint)
             {
                 // Whether the method is cash is decided before printing; ClearCart does not reset
@@ -1206,7 +1205,7 @@ public sealed partial class PosViewModel : ViewModelBase
         var cmd = Sync!.QueueSale(input, total.ToString(CultureInfo.InvariantCulture), _app.ActorId, when);
         // A queued sale with no number from the till's own range gets one from the last six
         // characters of the queue id, upper-cased.
-        var number = (((OfflineSale)cmd.Payload).Number) ?? ("OFFLINE-" + cmd.Id[^6..].ToUpperInvariant());
+        var number = ((OfflineSale)cmd.Payload).Number ?? ("OFFLINE-" + cmd.Id[^6..].ToUpperInvariant());
         // Built here from the cart, so the slip in the cashier's hand is the one this sale will
         // carry when it is sent.
         var slip = _cart!.ToPrintable(number, when, [(SelectedMethod?.Name ?? "Cash", amount)],
