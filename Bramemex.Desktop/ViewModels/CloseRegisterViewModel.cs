@@ -36,7 +36,7 @@ public sealed partial class CloseRegisterViewModel : ViewModelBase
 {
     private readonly AppServices _app;
     private readonly MainWindowViewModel _shell;
-    private readonly PosViewModel _back;
+    private readonly PosViewModel _pos;
 
     public ObservableCollection<CountRow> Rows { get; } = [];
 
@@ -46,15 +46,15 @@ public sealed partial class CloseRegisterViewModel : ViewModelBase
     [ObservableProperty] private string? _result;
     [ObservableProperty] private bool _closed;
 
-    public CloseRegisterViewModel(AppServices app, MainWindowViewModel shell, PosViewModel back)
+    public CloseRegisterViewModel(AppServices app, MainWindowViewModel shell, PosViewModel pos)
     {
-        _app = app; _shell = shell; _back = back;
+        _app = app; _shell = shell; _pos = pos;
     }
 
     /// <summary>
     /// True while the sale screen this view returns to still has lines on it.
     /// </summary>
-    public bool BillStillOpen => _back.HasLines;
+    public bool BillStillOpen => _pos.HasLines;
 
     public async Task LoadAsync()
     {
@@ -71,7 +71,7 @@ public sealed partial class CloseRegisterViewModel : ViewModelBase
             // failing the load.
             Opened = "Opened " + (DateTimeOffset.TryParse(session.OpenedAt, CultureInfo.InvariantCulture, DateTimeStyles.None, out var o)
                              ? o.ToLocalTime().ToString("dd MMM, hh:mm tt", CultureInfo.InvariantCulture) : session.OpenedAt)
-                   + " with " + _back.Money(Dec.Parse(session.OpeningCash));
+                   + " with " + _pos.Money(Dec.Parse(session.OpeningCash));
 
             // Cleared before refilling so that reloading after a flush replaces the rows instead
             // of adding a second copy of each method.
@@ -84,7 +84,7 @@ public sealed partial class CloseRegisterViewModel : ViewModelBase
                     MethodId = t.MethodId,
                     Method = t.MethodName,
                     Expected = expected,
-                    ExpectedText = _back.Money(expected),
+                    ExpectedText = _pos.Money(expected),
                     // Cash starts empty so the cashier counts it; non-cash starts at the expected amount.
                     Counted = t.MethodType == "cash" ? null : expected.ToString(CultureInfo.InvariantCulture),
                 });
@@ -133,12 +133,12 @@ public sealed partial class CloseRegisterViewModel : ViewModelBase
             // A missing difference or counted cash is read as zero. A negative difference means a
             // shortage and is shown as a positive amount, for example -5 becomes "short by 5".
             var diff = Dec.Parse(closed.CashDifference ?? "0");
-            Result = $"Register closed. Expected cash {_back.Money(Dec.Parse(closed.ExpectedCash))}, counted {_back.Money(Dec.Parse(closed.CountedCash ?? "0"))}"
-                   + (diff == 0 ? " — no difference." : diff < 0 ? $" — short by {_back.Money(-diff)}." : $" — over by {_back.Money(diff)}.");
+            Result = $"Register closed. Expected cash {_pos.Money(Dec.Parse(closed.ExpectedCash))}, counted {_pos.Money(Dec.Parse(closed.CountedCash ?? "0"))}"
+                   + (diff == 0 ? " — no difference." : diff < 0 ? $" — short by {_pos.Money(-diff)}." : $" — over by {_pos.Money(diff)}.");
             Closed = true;
             // Set only after the server confirms the close, so a failed close leaves the sale
             // screen still able to sell.
-            _back.RegisterOpen = false;
+            _pos.RegisterOpen = false;
 
             // A print failure is caught inside and only changes Message; the register stays
             // closed.
@@ -160,7 +160,7 @@ public sealed partial class CloseRegisterViewModel : ViewModelBase
         {
             var job = _app.Planner().RegisterReport(new RegisterReportDoc
             {
-                BusinessName = _back.BusinessName,
+                BusinessName = _pos.BusinessName,
                 CashierName = _app.ActorName,
                 Session = closed,
                 PrintedAt = DateTimeOffset.UtcNow.ToString("o", CultureInfo.InvariantCulture),
@@ -176,5 +176,5 @@ public sealed partial class CloseRegisterViewModel : ViewModelBase
     }
 
     [RelayCommand]
-    private void Back() => _shell.Show(_back);
+    private void Back() => _shell.Show(_pos);
 }

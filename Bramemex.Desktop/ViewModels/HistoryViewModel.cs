@@ -24,7 +24,7 @@ public sealed partial class HistoryViewModel : ViewModelBase
 {
     private readonly AppServices _app;
     private readonly MainWindowViewModel _shell;
-    private readonly PosViewModel _back;
+    private readonly PosViewModel _pos;
 
     public ObservableCollection<HistoryRow> Rows { get; } = new();
 
@@ -33,11 +33,11 @@ public sealed partial class HistoryViewModel : ViewModelBase
     [ObservableProperty] private string? _query;
     [ObservableProperty] private string? _message;
 
-    public HistoryViewModel(AppServices app, MainWindowViewModel shell, PosViewModel back)
+    public HistoryViewModel(AppServices app, MainWindowViewModel shell, PosViewModel pos)
     {
         _app = app;
         _shell = shell;
-        _back = back;
+        _pos = pos;
     }
 
     /// <summary>
@@ -73,7 +73,7 @@ public sealed partial class HistoryViewModel : ViewModelBase
                          ?? "OFFLINE-" + entry.Id[^6..].ToUpperInvariant(),
                 When = Time(entry.CreatedAt),
                 Customer = (payload.TryGetProperty("customerId", out var cid) ? customers.FirstOrDefault(c => c.Id == cid.GetString())?.Name : null) ?? "Walk-in",
-                Total = _back.Money(Dec.Parse(total)),
+                Total = _pos.Money(Dec.Parse(total)),
                 State = entry.Status == "pending" ? "Waiting to sync" : "Refused: " + entry.Message,
                 IsError = entry.Status == "rejected",
             });
@@ -93,7 +93,7 @@ public sealed partial class HistoryViewModel : ViewModelBase
                     Number = s.Number,
                     When = Time(s.IssuedAt),
                     Customer = s.CustomerName,
-                    Total = _back.Money(Dec.Parse(s.Total)),
+                    Total = _pos.Money(Dec.Parse(s.Total)),
                     State = s.Status == "void" ? "Void" : (s.PaymentStatus == "paid" ? "Paid" : "Due"),
                     IsError = s.Status == "void",
                     CanReturn = s.Status != "void" && _shell.Profile?.Can("sales.return") == true,
@@ -194,8 +194,8 @@ public sealed partial class HistoryViewModel : ViewModelBase
         CanConfirmReturn = value > 0;
         CanExchange = back > 0;
         RefundText = value <= 0 ? "Choose what came back."
-            : back > 0 ? "Give back " + _back.Money(back)
-            : "Takes " + _back.Money(value) + " off their due. No cash changes hands.";
+            : back > 0 ? "Give back " + _pos.Money(back)
+            : "Takes " + _pos.Money(value) + " off their due. No cash changes hands.";
     }
 
     /// <summary>Brings a sale onto the return screen.</summary>
@@ -266,7 +266,7 @@ public sealed partial class HistoryViewModel : ViewModelBase
         // still in flight.
         if (_returning == null || ReturnBusy) return;
 
-        var cash = _back.Methods.FirstOrDefault(m => m.Type == "cash");
+        var cash = _pos.Methods.FirstOrDefault(m => m.Type == "cash");
         // Worked out before the busy flag and the request, so the amount checked against the cash
         // method is the same one sent and printed.
         var refund = RefundDue();
@@ -297,7 +297,7 @@ public sealed partial class HistoryViewModel : ViewModelBase
             };
             // Warehouse is added only when the sale screen has one, so the server can choose
             // otherwise.
-            if (!string.IsNullOrEmpty(_back.WarehouseId)) outcome["warehouseId"] = _back.WarehouseId;
+            if (!string.IsNullOrEmpty(_pos.WarehouseId)) outcome["warehouseId"] = _pos.WarehouseId;
             if (refund > 0)
                 outcome["refund"] = new Dictionary<string, object?>
                 {
@@ -328,14 +328,14 @@ public sealed partial class HistoryViewModel : ViewModelBase
             // the list is not reloaded and the print note is not shown.
             if (exchange)
             {
-                _back.StartExchange(refund, _returning.Number);
-                _shell.Show(_back);
+                _pos.StartExchange(refund, _returning.Number);
+                _shell.Show(_pos);
                 return;
             }
 
             // Reloaded before setting the message, because loading clears it.
             await LoadAsync();
-            Message = done.Number + " saved." + (refund > 0 ? " Give back " + _back.Money(refund) + "." : "") + printProblem;
+            Message = done.Number + " saved." + (refund > 0 ? " Give back " + _pos.Money(refund) + "." : "") + printProblem;
         }
         catch (ApiException ex)
         {
@@ -352,5 +352,5 @@ public sealed partial class HistoryViewModel : ViewModelBase
     }
 
     [RelayCommand]
-    private void Back() => _shell.Show(_back);
+    private void Back() => _shell.Show(_pos);
 }

@@ -111,7 +111,7 @@ public sealed partial class OrdersViewModel : ViewModelBase
             var still = unpaid - _fromCredit;
             Open = sale;
             HandOverTitle = sale.CustomerName + " · " + sale.Number;
-            HandOverLines = string.Join("\n", sale.Lines.Select(l => EscQty(l.Qty) + " x " + l.ProductName + (string.IsNullOrEmpty(l.Note) ? "" : " (" + l.Note + ")")));
+            HandOverLines = string.Join("\n", sale.Lines.Select(l => FormatQty(l.Qty) + " x " + l.ProductName + (string.IsNullOrEmpty(l.Note) ? "" : " (" + l.Note + ")")));
             HandOverMoney = "Total " + _pos.Money(unpaid)
                             + (_fromCredit > 0 ? "\nAdvance paid " + _pos.Money(_fromCredit) : "")
                             + "\nBalance " + _pos.Money(still);
@@ -131,7 +131,7 @@ public sealed partial class OrdersViewModel : ViewModelBase
     }
 
     // A line can be 2.5 kg, and someone reading the bill should not see 2.5000.
-    private static string EscQty(string qty) => Money.Dec.Parse(qty).ToString("0.###", CultureInfo.InvariantCulture);
+    private static string FormatQty(string qty) => Money.Dec.Parse(qty).ToString("0.###", CultureInfo.InvariantCulture);
 
     [RelayCommand]
     private void CloseOrder() => AsksHandOver = false;

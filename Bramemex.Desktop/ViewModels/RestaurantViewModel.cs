@@ -387,7 +387,7 @@ public sealed partial class RestaurantViewModel : ViewModelBase
         // This gives a unit price per line id, worked out as LineTotal / Qty. For example, 9.00
         // over 3 gives 3. Lines with a zero quantity are skipped so the division never divides by
         // zero. ToDictionary throws if two lines share an id.
-        var names = o?.Lines.Where(l => Money.Dec.Parse(l.Qty) != 0)
+        var linePrices = o?.Lines.Where(l => Money.Dec.Parse(l.Qty) != 0)
             .ToDictionary(l => l.Id, l => (Money.Dec.Parse(l.LineTotal) / Money.Dec.Parse(l.Qty))
                 .ToString(System.Globalization.CultureInfo.InvariantCulture));
         PrintPlanner planner = _app.Planner();
@@ -399,7 +399,7 @@ public sealed partial class RestaurantViewModel : ViewModelBase
             IReceiptPrinter? printer = d?.Host is null
                 ? _app.KitchenPrinter()
                 : new NetworkPrinter(d.Host, d.Port ?? 9100);
-            await AppServices.SendAsync(printer, planner.Kot(k, d?.Paper, names));
+            await AppServices.SendAsync(printer, planner.Kot(k, d?.Paper, linePrices));
         }
     }
 

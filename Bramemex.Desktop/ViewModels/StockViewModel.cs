@@ -274,7 +274,7 @@ public sealed partial class StockViewModel : ViewModelBase
             // followed by each field error, joined with "; ".
             AdjustError = ap.Status == 403
                 ? "Your role does not allow stock adjustments."
-                : ap.Message + (ap.Errors.Count > 0 ? " — " + string.Join("; ", Enumerable(ap)) : "");
+                : ap.Message + (ap.Errors.Count > 0 ? " — " + string.Join("; ", ErrorMessages(ap)) : "");
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
@@ -282,7 +282,7 @@ public sealed partial class StockViewModel : ViewModelBase
         }
         finally { Busy = false; }
 
-        static IEnumerable<string> Enumerable(ApiException e) { foreach (var x in e.Errors) yield return x.Message; }
+        static IEnumerable<string> ErrorMessages(ApiException e) { foreach (var x in e.Errors) yield return x.Message; }
     }
 
     // ——— plumbing ———
