@@ -146,7 +146,6 @@ public sealed partial class BusinessViewModel : ViewModelBase
             // Someone changed these details from another device between our
             // load and our save. Show their version and let the user decide
             // again — never overwrite.
-            var mine2 = mine;
             await LoadAsync();
             // A reload that failed has put its own error in Message (a good one clears it); that
             // error stays, since the other version is not shown.
@@ -156,7 +155,7 @@ public sealed partial class BusinessViewModel : ViewModelBase
             // Compares the text that was typed before the reload with the details just reloaded.
             // If none of those edits differ, the other device saved the same values, so the
             // warning is replaced with a softer note.
-            if (mine2.ChangesFrom(_saved).Count == 0) Message = "These details were already saved by someone else.";
+            if (mine.ChangesFrom(_saved).Count == 0) Message = "These details were already saved by someone else.";
         }
         catch (Exception e) { Fail(e); }
         finally { Busy = false; }

@@ -194,7 +194,7 @@ public sealed partial class HardwareViewModel : ViewModelBase
       Sale = new PrintSale
       {
         Number = "TEST",
-        IssuedAt = System.DateTimeOffset.Now.ToString("o"),
+        IssuedAt = DateTimeOffset.Now.ToString("o"),
         IsWalkIn = true,
         Lines =
         [

@@ -81,7 +81,7 @@ public sealed partial class LoginViewModel : ViewModelBase
             Password = null;
             await _shell.ShowPosAsync(false);
         }
-        catch (UpgradeRequiredException) { _shell.HandleFatal(new UpgradeRequiredException("")); }
+        catch (UpgradeRequiredException ex) { _shell.HandleFatal(ex); }
         catch (ApiException ex)
         {
             // A server error on tenantSlug also reveals the business field.

@@ -67,7 +67,7 @@ public sealed partial class OrdersViewModel : ViewModelBase
             // shown.
             Rows.Clear();
             // Most overdue first; no ready-date is last.
-            foreach (var s in page.Data.OrderBy(x => x.DueDate ?? "9", System.StringComparer.Ordinal))
+            foreach (var s in page.Data.OrderBy(x => x.DueDate ?? "9", StringComparer.Ordinal))
             {
                 Rows.Add(new OrderRow
                 {

@@ -131,7 +131,7 @@ public sealed partial class RestaurantViewModel : ViewModelBase
         StatusIsError = true;
         // Only a server refusal shows the server's message. Any other failure is reported as a
         // lost connection.
-        if (e is ApiException api)
+        if (e is ApiException)
             Status = e.Message;
         else
             Status = "No internet connection. Restaurant orders need the internet.";
@@ -409,8 +409,7 @@ public sealed partial class RestaurantViewModel : ViewModelBase
         if (Order is null) return;
         try
         {
-            PreBill bill = await _app.Api.PreBillAsync(Order.Id);
-            _preBill = bill;
+            _preBill = await _app.Api.PreBillAsync(Order.Id);
             // Only the first bill of the pre-bill is shown and printed.
             BillPreview b = _preBill.Bills[0];
             await PrintPreBillAsync(Order, _preBill);
@@ -428,7 +427,7 @@ public sealed partial class RestaurantViewModel : ViewModelBase
         try
         {
             BillPreview b = bill.Bills[0];
-            var doc = new Bramemex.Core.Printing.PreBillDoc
+            var doc = new PreBillDoc
             {
                 BusinessName = _pos.BusinessName,
                 TableName = order.TableName,
@@ -437,7 +436,7 @@ public sealed partial class RestaurantViewModel : ViewModelBase
                     System.Globalization.CultureInfo.InvariantCulture),
                 Lines = [.. order.Lines
                     .Where(l => l.Status != "cancelled")
-                    .Select(l => new Bramemex.Core.Printing.PreBillLine
+                    .Select(l => new PreBillLine
                     {
                         Name = l.Name, Qty = l.Qty, Total = l.LineTotal,
                     })],

@@ -28,7 +28,7 @@ public sealed class StockRow
     /// <summary>"Product (Variation)", or just the product name when it has no variation.</summary>
     public string Name => string.IsNullOrEmpty(Row.VariationName) ? Row.ProductName : $"{Row.ProductName} ({Row.VariationName})";
     public string Sku => Row.Sku;
-    public string QtyText => $"{Bramemex.Core.Money.Dec.Parse(Row.Qty).ToString("0.###", CultureInfo.InvariantCulture)}{(string.IsNullOrEmpty(Row.Unit) ? "" : " " + Row.Unit)}";
+    public string QtyText => $"{Dec.Parse(Row.Qty).ToString("0.###", CultureInfo.InvariantCulture)}{(string.IsNullOrEmpty(Row.Unit) ? "" : " " + Row.Unit)}";
     /// <summary>
     /// Low and out never overlap: a row at zero or below counts only as out, even when the API also
     /// flags it low.
@@ -78,8 +78,8 @@ public sealed partial class StockViewModel : ViewModelBase
     }
 
     public ObservableCollection<StockRow> Rows { get; } = new();
-    public System.Collections.Generic.IReadOnlyList<string> Filters { get; } = new[] { "All", "Low", "Out of stock" };
-    public System.Collections.Generic.IReadOnlyList<ReasonChoice> Reasons { get; } = new[]
+    public IReadOnlyList<string> Filters { get; } = new[] { "All", "Low", "Out of stock" };
+    public IReadOnlyList<ReasonChoice> Reasons { get; } = new[]
     {
         new ReasonChoice("correction", "Correction"),
         new ReasonChoice("found", "Found / returned to shelf"),
