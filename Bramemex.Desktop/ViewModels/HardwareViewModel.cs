@@ -19,13 +19,13 @@ namespace Bramemex.Desktop.ViewModels;
 /// </summary>
 public sealed partial class HardwareViewModel : ViewModelBase
 {
+  private readonly AppServices _app;
+  private readonly MainWindowViewModel _shell;
+  private readonly ViewModelBase _back;
   /// <summary>
   /// Setting fields directly skips the generated change hooks. Even so, Save checks this flag so
   /// nothing is written or applied while the constructor is filling them.
   /// </summary>
-  private readonly AppServices _app;
-  private readonly MainWindowViewModel _shell;
-  private readonly ViewModelBase _back;
   private readonly bool _loading;
 
   public HardwareViewModel(AppServices app, MainWindowViewModel shell, ViewModelBase back)
@@ -205,7 +205,7 @@ public sealed partial class HardwareViewModel : ViewModelBase
 
     try
     {
-      // drawer: false keeps a test print from also kicking the cash drawer.
+      // openDrawer: false keeps a test print from also kicking the cash drawer.
       var bytes = EscPosReceipt.Render(sample, openDrawer: false, columns: EscPosReceipt.ColumnsFor(paper));
       await printer.PrintAsync(bytes);
       return "Test page printed.";
