@@ -280,7 +280,7 @@ public sealed partial class HistoryViewModel : ViewModelBase
         ReturnError = null;
         try
         {
-            var outcome = new Dictionary<string, object?>
+            var body = new Dictionary<string, object?>
             {
                 ["saleId"] = _returning.Id,
                 ["lines"] = ReturnLines.Where(l => l.Qty > 0).Select(l =>
@@ -297,15 +297,15 @@ public sealed partial class HistoryViewModel : ViewModelBase
             };
             // Warehouse is added only when the sale screen has one, so the server can choose
             // otherwise.
-            if (!string.IsNullOrEmpty(_pos.WarehouseId)) outcome["warehouseId"] = _pos.WarehouseId;
+            if (!string.IsNullOrEmpty(_pos.WarehouseId)) body["warehouseId"] = _pos.WarehouseId;
             if (refund > 0)
-                outcome["refund"] = new Dictionary<string, object?>
+                body["refund"] = new Dictionary<string, object?>
                 {
                     ["methodId"] = cash!.Id,
                     ["amount"] = refund.ToString(CultureInfo.InvariantCulture),
                 };
 
-            var done = await _app.Api.CreateReturnAsync(outcome);
+            var done = await _app.Api.CreateReturnAsync(body);
             // The return is already saved at this point, so the dialog closes even if the slip
             // then fails to print.
             AsksReturn = false;
