@@ -126,7 +126,7 @@ public sealed class PosCart
     /// <summary>
     /// Invariant culture keeps the decimal point a dot on the wire whatever the device locale.
     /// </summary>
-    private static string S(decimal d) => d.ToString(CultureInfo.InvariantCulture);
+    private static string Wire(decimal d) => d.ToString(CultureInfo.InvariantCulture);
 
     /// <summary>Category ancestor chain for the wire (most specific first,
     /// cycle-safe).</summary>
@@ -143,7 +143,7 @@ public sealed class PosCart
     private PricingLine PLine(PosCartLine l, string unitPrice) => new()
     {
         Id = l.Key, VariationId = l.Item.VariationId, ProductId = l.Item.ProductId, BrandId = l.Item.BrandId,
-        CategoryIds = Ancestors(l.Item.CategoryId), Qty = S(l.Qty), UnitPrice = unitPrice
+        CategoryIds = Ancestors(l.Item.CategoryId), Qty = Wire(l.Qty), UnitPrice = unitPrice
     };
 
     public RuleContext Context()
@@ -167,9 +167,9 @@ public sealed class PosCart
     private Discount? LineDiscount(PosCartLine l, RuleContext ctx)
     {
         // A manual line percentage always overrides any automatic discount rule.
-        if (l.DiscountPct > 0m) return new Discount { Type = "percent", Value = S(l.DiscountPct) };
+        if (l.DiscountPct > 0m) return new Discount { Type = "percent", Value = Wire(l.DiscountPct) };
         if (Pricing == null || Pricing.DiscountRules.Count == 0) return null;
-        var rule = PricingEngine.PickRule(Pricing.DiscountRules, ctx, PLine(l, S(l.UnitPrice)));
+        var rule = PricingEngine.PickRule(Pricing.DiscountRules, ctx, PLine(l, Wire(l.UnitPrice)));
         return rule == null ? null : new Discount { Type = rule.Type, Value = rule.Value };
     }
 
@@ -183,10 +183,10 @@ public sealed class PosCart
         RoundOffMethod = _settings.Sales.RoundOffMethod,
         Lines = Lines.Select(l => new CartLineInput
         {
-            Id = l.Key, Qty = S(l.Qty), UnitPrice = S(l.UnitPrice), PriceIncludesTax = l.PriceIncludesTax,
+            Id = l.Key, Qty = Wire(l.Qty), UnitPrice = Wire(l.UnitPrice), PriceIncludesTax = l.PriceIncludesTax,
             TaxRatePct = l.Item.TaxRatePct, TaxId = l.Item.TaxId, Discount = LineDiscount(l, ctx)
         }).ToList(),
-        OrderDiscount = OrderDiscount > 0m ? new Discount { Type = OrderDiscountIsPercent ? "percent" : "fixed", Value = S(OrderDiscount) } : null
+        OrderDiscount = OrderDiscount > 0m ? new Discount { Type = OrderDiscountIsPercent ? "percent" : "fixed", Value = Wire(OrderDiscount) } : null
     };
 
     public CartResult Totals()
@@ -221,12 +221,12 @@ public sealed class PosCart
             Channel = "pos", WarehouseId = warehouseId, CustomerId = customerId,
             Lines = Lines.Select(l => new SaleLineInput
             {
-                VariationId = l.Item.VariationId, Qty = S(l.Qty),
-                Discount = l.DiscountPct > 0m ? new Discount { Type = "percent", Value = S(l.DiscountPct) } : null,
+                VariationId = l.Item.VariationId, Qty = Wire(l.Qty),
+                Discount = l.DiscountPct > 0m ? new Discount { Type = "percent", Value = Wire(l.DiscountPct) } : null,
                 Serials = l.Serials.Count > 0 ? l.Serials.ToList() : null,
                 StaffId = l.Staff?.Id, UnitId = l.Unit?.Id
             }).ToList(),
-            Discount = OrderDiscount > 0m ? new Discount { Type = OrderDiscountIsPercent ? "percent" : "fixed", Value = S(OrderDiscount) } : null,
+            Discount = OrderDiscount > 0m ? new Discount { Type = OrderDiscountIsPercent ? "percent" : "fixed", Value = Wire(OrderDiscount) } : null,
             ExpectedTotal = totals.Total,
             Payments = payments.ToList()
         };

@@ -95,7 +95,7 @@ public static class Documents
         var layout = d.Layout.Config;
         var sale = d.Sale;
         var doc = new EscPosDoc(columns ?? EscPosDoc.ColumnsFor(d.Layout.Paper, fontSize), fontSize);
-        var p = doc.P;
+        var p = doc.EscPos;
         doc.Start();
 
         doc.Align("center").Bold(true).Size(2).Line(d.Business.Name).Size(1).Bold(false);
@@ -225,7 +225,7 @@ public static class Documents
     {
         string M(decimal v) => EscPosDoc.Money(v.ToString(CultureInfo.InvariantCulture));
         var doc = new EscPosDoc(paper, fontSize);
-        var p = doc.P;
+        var p = doc.EscPos;
         doc.Start();
         doc.Align("center").Bold(true).Size(2).Line(businessName).Size(1).Bold(false);
         doc.Rule();
@@ -251,7 +251,7 @@ public static class Documents
                                 int drawerPin = 2)
     {
         var doc = new EscPosDoc(paper, fontSize);
-        var p = doc.P;
+        var p = doc.EscPos;
         doc.Start();
         doc.Align("center").Bold(true).Size(2).Line(businessName).Size(1).Bold(false);
         doc.Rule();
@@ -282,7 +282,7 @@ public static class Documents
     {
         var sale = d.Sale;
         var doc = new EscPosDoc(columns ?? EscPosDoc.ColumnsFor(d.Layout.Paper, fontSize), fontSize);
-        var p = doc.P;
+        var p = doc.EscPos;
         // This slip calls Init directly rather than Start, so no font command is sent, though the
         // column count above follows the font size.
         p.Init();
@@ -331,7 +331,7 @@ public static class Documents
         // fixed layout.
         if (options is not null) return KotWith(k, paper, beep, timeZone, options);
         var doc = new EscPosDoc(columns ?? EscPosDoc.ColumnsFor(paper));
-        var p = doc.P;
+        var p = doc.EscPos;
         p.Init();
         if (beep) p.Beep(2);
 
@@ -388,7 +388,7 @@ public static class Documents
     {
         var s = o.Settings;
         var doc = new EscPosDoc(paper, s.FontSize);
-        var p = doc.P;
+        var p = doc.EscPos;
         doc.Start();
         if (beep) p.Beep(2);
 
@@ -451,7 +451,7 @@ public static class Documents
                                  string? fontSize = null, string timeZone = "Asia/Dhaka")
     {
         var doc = new EscPosDoc(paper, fontSize);
-        var p = doc.P;
+        var p = doc.EscPos;
         doc.Start();
 
         doc.Align("center").Bold(true).Size(2).Line(b.BusinessName).Size(1).Bold(false);
@@ -497,7 +497,7 @@ public static class Documents
         // A set close time is what makes this a Z report; an open session prints as an X report.
         var closed = session.ClosedAt is not null;
         var doc = new EscPosDoc(paper, fontSize);
-        var p = doc.P;
+        var p = doc.EscPos;
         doc.Start();
 
         doc.Align("center").Bold(true).Line(r.BusinessName).Size(2)

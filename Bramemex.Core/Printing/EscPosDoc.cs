@@ -12,7 +12,7 @@ public sealed class EscPosDoc
     private int _baseHeight = 1;
     private readonly string _font = "normal";
 
-    public EscPos P { get; } = new EscPos();
+    public EscPos EscPos { get; } = new EscPos();
     public int Cols { get; }
 
     public EscPosDoc(int cols) => Cols = cols;
@@ -29,15 +29,15 @@ public sealed class EscPosDoc
 
     public EscPosDoc Start()
     {
-        P.Init();
-        if (_font == "small") P.Raw(0x1B, 0x4D, 1);                       // printer's small font
-        else if (_font == "large") { _baseHeight = 2; P.Size(1, 2); }
+        EscPos.Init();
+        if (_font == "small") EscPos.Raw(0x1B, 0x4D, 1);                       // printer's small font
+        else if (_font == "large") { _baseHeight = 2; EscPos.Size(1, 2); }
         return this;
     }
 
-    public EscPosDoc Align(string a) { P.Align(a); return this; }
-    public EscPosDoc Bold(bool on) { P.Bold(on); return this; }
-    public EscPosDoc Size(int scale) { _scale = scale; P.Size(scale, Math.Max(scale, _baseHeight)); return this; }
+    public EscPosDoc Align(string a) { EscPos.Align(a); return this; }
+    public EscPosDoc Bold(bool on) { EscPos.Bold(on); return this; }
+    public EscPosDoc Size(int scale) { _scale = scale; EscPos.Size(scale, Math.Max(scale, _baseHeight)); return this; }
 
     public EscPosDoc Line(string s = "")
     {
@@ -45,11 +45,11 @@ public sealed class EscPosDoc
         // never below 4.
         var cols = Math.Max(4, Cols / _scale);
         foreach (var part in s.Length > 0 ? Wrap(EscPos.ToAscii(s), cols) : new List<string> { "" })
-            P.Line(part);
+            EscPos.Line(part);
         return this;
     }
 
-    public EscPosDoc Rule(char ch = '-') { P.Line(new string(ch, Cols)); return this; }
+    public EscPosDoc Rule(char ch = '-') { EscPos.Line(new string(ch, Cols)); return this; }
 
     /// <summary>
     /// Left text wraps into the space the right text leaves; only the last wrapped line carries the
@@ -63,9 +63,9 @@ public sealed class EscPosDoc
         // Wrap returns nothing for an empty or all-space string; add one empty line so the right
         // text still prints.
         if (lines.Count == 0) lines.Add("");
-        for (var i = 0; i < lines.Count - 1; i++) P.Line(lines[i]);
+        for (var i = 0; i < lines.Count - 1; i++) EscPos.Line(lines[i]);
         var last = lines[lines.Count - 1];
-        P.Line(last + new string(' ', Math.Max(1, Cols - last.Length - r.Length)) + r);
+        EscPos.Line(last + new string(' ', Math.Max(1, Cols - last.Length - r.Length)) + r);
         return this;
     }
 

@@ -29,7 +29,7 @@ public sealed partial class CartLineViewModel : ObservableObject
     public string PriceText => _pos.Money(Line.UnitPrice);
 
     /// <summary>"Unit · Staff" (or just one). Null when neither was filled in.</summary>
-    public string? StaffName =>
+    public string? UnitAndStaff =>
         Line.Unit is not null
             ? Line.Staff is not null ? $"{Line.Unit.Name} · {Line.Staff.Name}" : Line.Unit.Name
             : Line.Staff?.Name;

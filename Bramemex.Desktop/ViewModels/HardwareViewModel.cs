@@ -153,7 +153,7 @@ public sealed partial class HardwareViewModel : ViewModelBase
   private async Task UseForReceiptAsync(FoundPrinter? f)
   {
     if (f is null) return;
-    Copy(f.Target, S.Printer);
+    Copy(f.Target, Settings.Printer);
     Save();
     ReceiptMessage = await TestAsync(_app.Printer(), "Receipt printer");
   }
@@ -162,10 +162,10 @@ public sealed partial class HardwareViewModel : ViewModelBase
   private async Task UseForKitchenAsync(FoundPrinter? f)
   {
     if (f is null) return;
-    Copy(f.Target, S.Kitchen);
+    Copy(f.Target, Settings.Kitchen);
     // The setting is changed before the property. Setting KitchenSame also runs
     // OnKitchenSameChanged, which saves again with the same value.
-    S.Kitchen.SameAsReceipt = false;
+    Settings.Kitchen.SameAsReceipt = false;
     KitchenSame = false;
     Save();
     KitchenMessage = await TestAsync(_app.KitchenPrinter(), "Kitchen printer (KOT)");
@@ -275,9 +275,9 @@ public sealed partial class HardwareViewModel : ViewModelBase
 
     try
     {
-      // This uses the saved baud in S.Scanner, which OnScannerBaudChanged keeps in step with the
+      // This uses the saved baud in Settings.Scanner, which OnScannerBaudChanged keeps in step with the
       // box.
-      var scanner = new SerialScanner(ScannerPort, S.Scanner.Baud);
+      var scanner = new SerialScanner(ScannerPort, Settings.Scanner.Baud);
       scanner.Scanned += code => Dispatcher.UIThread.Post(() => ScanTestText = code);
       scanner.Open();
       _scanTest = scanner;
@@ -317,12 +317,12 @@ public sealed partial class HardwareViewModel : ViewModelBase
 
     // Ports already given to printers, the drawer or the pole display are not probed. Null entries
     // here match no real port name.
-    var taken = new[] { S.Printer.SerialPort, S.Kitchen.SerialPort, S.Drawer.SerialPort, S.CustomerDisplay.PolePort };
+    var taken = new[] { Settings.Printer.SerialPort, Settings.Kitchen.SerialPort, Settings.Drawer.SerialPort, Settings.CustomerDisplay.PolePort };
     foreach (var port in Ports.Where(p => !taken.Contains(p)))
     {
       try
       {
-        var scanner = new SerialScanner(port, S.Scanner.Baud);
+        var scanner = new SerialScanner(port, Settings.Scanner.Baud);
         scanner.Scanned += code => Dispatcher.UIThread.Post(() => OnDetected(port, code));
         scanner.Open();
         // Only ports that opened are kept. The list being empty later means detection has ended.
@@ -385,7 +385,7 @@ public sealed partial class HardwareViewModel : ViewModelBase
     var customer = _app.Customer;
     // Turning it on through the property saves it and applies the display, so the sample has a
     // window to show in.
-    if (!S.CustomerDisplay.Enabled) DisplayOn = true;
+    if (!Settings.CustomerDisplay.Enabled) DisplayOn = true;
     customer.ShowBill([new CustomerLine("Sample item", "2", "৳240"), new CustomerLine("Another item", "1", "৳60")], "৳300", _app.BusinessName);
     // The paid view follows 4 seconds later so both states can be seen.
     DispatcherTimer.RunOnce(() => customer.ShowPaid("৳300", "৳500", "৳200"), TimeSpan.FromSeconds(4));
@@ -406,65 +406,65 @@ public sealed partial class HardwareViewModel : ViewModelBase
 
   // --------- saving ---------
 
-  private LocalSettings S => _app.Settings;
+  private LocalSettings Settings => _app.Settings;
 
   private void Save()
   {
     // This covers any hook that runs while the constructor is still loading values.
     if (_loading) return;
-    S.Save();
+    Settings.Save();
     RefreshLabels();
   }
 
   private void RefreshLabels()
   {
-    ReceiptLabel = PrinterFactory.Describe(S.Printer);
-    KitchenLabel = S.Kitchen.SameAsReceipt ? "Same as the receipt printer" : PrinterFactory.Describe(S.Kitchen);
+    ReceiptLabel = PrinterFactory.Describe(Settings.Printer);
+    KitchenLabel = Settings.Kitchen.SameAsReceipt ? "Same as the receipt printer" : PrinterFactory.Describe(Settings.Kitchen);
   }
 
   /// <summary>
   /// One paper size is stored for both the receipt and the kitchen printer.
   /// </summary>
-  partial void OnPaperChanged(string value) { S.Printer.Paper = value; S.Kitchen.Paper = value; Save(); }
-  partial void OnAutoPrintChanged(bool value) { S.Printer.AutoPrint = value; Save(); }
-  partial void OnKitchenSameChanged(bool value) { S.Kitchen.SameAsReceipt = value; Save(); }
+  partial void OnPaperChanged(string value) { Settings.Printer.Paper = value; Settings.Kitchen.Paper = value; Save(); }
+  partial void OnAutoPrintChanged(bool value) { Settings.Printer.AutoPrint = value; Save(); }
+  partial void OnKitchenSameChanged(bool value) { Settings.Kitchen.SameAsReceipt = value; Save(); }
 
   partial void OnDrawerModeChanged(DeviceChoice? value)
   {
-    S.Drawer.Mode = value!.Key;
+    Settings.Drawer.Mode = value!.Key;
     OnPropertyChanged(nameof(DrawerOnPort));
     Save();
   }
 
-  partial void OnDrawerPortChanged(string? value) { S.Drawer.SerialPort = value; Save(); }
+  partial void OnDrawerPortChanged(string? value) { Settings.Drawer.SerialPort = value; Save(); }
   /// <summary>
   /// Pin "1" is stored as 1. Anything else is stored as 0.
   /// </summary>
-  partial void OnDrawerPinChanged(DeviceChoice? value) { S.Drawer.Pin = value!.Key == "1" ? 1 : 0; Save(); }
-  partial void OnOpenDrawerOnCashChanged(bool value) { S.Printer.OpenDrawer = value; Save(); }
+  partial void OnDrawerPinChanged(DeviceChoice? value) { Settings.Drawer.Pin = value!.Key == "1" ? 1 : 0; Save(); }
+  partial void OnOpenDrawerOnCashChanged(bool value) { Settings.Printer.OpenDrawer = value; Save(); }
 
   partial void OnScannerModeChanged(DeviceChoice? value)
   {
-    S.Scanner.Mode = value!.Key;
+    Settings.Scanner.Mode = value!.Key;
     OnPropertyChanged(nameof(ScannerOnPort));
     Save();
     _app.RestartScanner();
   }
 
-  partial void OnScannerPortChanged(string? value) { S.Scanner.SerialPort = value; Save(); _app.RestartScanner(); }
+  partial void OnScannerPortChanged(string? value) { Settings.Scanner.SerialPort = value; Save(); _app.RestartScanner(); }
   /// <summary>
   /// A blank or non-numeric baud is saved as 9600, but the box keeps what was typed.
   /// </summary>
-  partial void OnScannerBaudChanged(string value) { S.Scanner.Baud = int.TryParse(value, out var b) ? b : 9600; Save(); _app.RestartScanner(); }
+  partial void OnScannerBaudChanged(string value) { Settings.Scanner.Baud = int.TryParse(value, out var b) ? b : 9600; Save(); _app.RestartScanner(); }
   /// <summary>
   /// Customer.Apply runs only after loading, so opening this screen does not move the customer
   /// window.
   /// </summary>
-  partial void OnDisplayOnChanged(bool value) { S.CustomerDisplay.Enabled = value; Save(); if (!_loading) _app.Customer.Apply(); }
-  partial void OnScreenChanged(DeviceChoice? value) { S.CustomerDisplay.Screen = int.TryParse(value!.Key, out var n) ? n : 0; Save(); if (!_loading) _app.Customer.Apply(); }
-  partial void OnWelcomeChanged(string value) { S.CustomerDisplay.Welcome = value; Save(); if (!_loading) _app.Customer.Apply(); }
+  partial void OnDisplayOnChanged(bool value) { Settings.CustomerDisplay.Enabled = value; Save(); if (!_loading) _app.Customer.Apply(); }
+  partial void OnScreenChanged(DeviceChoice? value) { Settings.CustomerDisplay.Screen = int.TryParse(value!.Key, out var n) ? n : 0; Save(); if (!_loading) _app.Customer.Apply(); }
+  partial void OnWelcomeChanged(string value) { Settings.CustomerDisplay.Welcome = value; Save(); if (!_loading) _app.Customer.Apply(); }
   /// <summary>
   /// Blank or whitespace is stored as null, so that port counts as unused.
   /// </summary>
-  partial void OnPolePortChanged(string? value) { S.CustomerDisplay.PolePort = string.IsNullOrWhiteSpace(value) ? null : value; Save(); }
+  partial void OnPolePortChanged(string? value) { Settings.CustomerDisplay.PolePort = string.IsNullOrWhiteSpace(value) ? null : value; Save(); }
 }

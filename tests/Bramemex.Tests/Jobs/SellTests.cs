@@ -106,7 +106,7 @@ public class SellTests
         await Till.Until(() => till.App.Sync!.CachedServiceStaff.Count > 0);
         Code(till, "RICE-1KG");
         pos.PickStaffCommand.Execute(Assert.Single(pos.StaffChoices));
-        Assert.Equal("Bina Das", pos.Lines[0].StaffName);
+        Assert.Equal("Bina Das", pos.Lines[0].UnitAndStaff);
         await Pay(pos);
         Assert.Equal(till.State.Both.Id, LastSale(till).Lines[0].StaffId);
         Code(till, "SOAP");
