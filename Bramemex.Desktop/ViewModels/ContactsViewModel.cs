@@ -277,10 +277,10 @@ public sealed partial class ContactsViewModel : ViewModelBase
         try
         {
             var r = await ContactsApi.RemindAllAsync(_app.Api, false);
-            var kept = new List<string>();
-            if (r.Recent > 0) kept.Add("Left out, reminded in the last 3 days: " + r.Recent + ".");
-            if (r.NoPhone > 0) kept.Add("Left out, no phone number: " + r.NoPhone + ".");
-            RemindLeftOut = string.Join(" ", kept);
+            var leftOut = new List<string>();
+            if (r.Recent > 0) leftOut.Add("Left out, reminded in the last 3 days: " + r.Recent + ".");
+            if (r.NoPhone > 0) leftOut.Add("Left out, no phone number: " + r.NoPhone + ".");
+            RemindLeftOut = string.Join(" ", leftOut);
             if (r.Targets.Count == 0)
             {
                 Say(("No one to remind right now. " + RemindLeftOut).Trim());

@@ -194,7 +194,7 @@ public sealed partial class ExpensesViewModel : ViewModelBase
         // The amount is read with invariant culture, so "12.50" is accepted and a comma-decimal
         // like "12,50" is not; zero or negative amounts are rejected.
         if (!decimal.TryParse(Amount, System.Globalization.NumberStyles.Number,
-            System.Globalization.CultureInfo.InvariantCulture, out decimal total) || total <= 0)
+            System.Globalization.CultureInfo.InvariantCulture, out decimal amount) || amount <= 0)
         {
             return "Enter the amount.";
         }

@@ -69,7 +69,7 @@ public sealed partial class HistoryViewModel : ViewModelBase
             Rows.Add(new HistoryRow
             {
                 // The slip's own number: the till's, else the one the slip printed from the queue id.
-                Number = entry.Number ?? (payload.TryGetProperty("number", out var nn) ? nn.GetString() : null)
+                Number = entry.Number ?? (payload.TryGetProperty("number", out var number) ? number.GetString() : null)
                          ?? "OFFLINE-" + entry.Id[^6..].ToUpperInvariant(),
                 When = Time(entry.CreatedAt),
                 Customer = (payload.TryGetProperty("customerId", out var cid) ? customers.FirstOrDefault(c => c.Id == cid.GetString())?.Name : null) ?? "Walk-in",
@@ -177,14 +177,14 @@ public sealed partial class HistoryViewModel : ViewModelBase
     {
         if (_returning == null) return 0m;
         var value = ReturnValue;
-        // Money not yet paid on what stays kept: amount paid minus the bill's total still held
+        // Money paid beyond what stays kept: amount paid minus the bill's total still held
         // after this return. Example: total 1000, paid 600, nothing returned before, returning 300
         // → 600 - (1000 - 0 - 300) = -100, so no cash back; returning 500 → 600 - 500 = 100 back.
-        var leftToPay = Dec.Parse(_returning.PaidTotal)
+        var paidBeyondKept = Dec.Parse(_returning.PaidTotal)
                         - (Dec.Parse(_returning.Total) - Dec.Parse(_returning.ReturnedTotal) - value);
         // Clamped to between zero and the returned value, then rounded half away from zero to two
         // places so the refund sent and printed is a whole amount in cents.
-        return Math.Round(Math.Max(0m, Math.Min(leftToPay, value)), 2, MidpointRounding.AwayFromZero);
+        return Math.Round(Math.Max(0m, Math.Min(paidBeyondKept, value)), 2, MidpointRounding.AwayFromZero);
     }
 
     private void ReturnChanged()

@@ -13,12 +13,12 @@ namespace Bramemex.Desktop.ViewModels
         public PaymentLine(PaymentItem p, Func<decimal, string> money)
         {
             Item = p;
-            var total = Bramemex.Core.Money.Dec.Parse(p.Amount);
+            var amount = Bramemex.Core.Money.Dec.Parse(p.Amount);
             // Any direction other than "in" is shown as money going out.
             In = p.Direction == "in";
             // Example: an amount of 12.50 going out shows as "−" followed by money(12.50). The
             // minus is a typographic minus, not a hyphen.
-            AmountText = (In ? "+" : "−") + money(total);
+            AmountText = (In ? "+" : "−") + money(amount);
             Void = p.Status == "void";
             // The contact name is preferred; without one, the purpose gives the title, so a
             // payment with no name still reads "Sale" or "Paid".

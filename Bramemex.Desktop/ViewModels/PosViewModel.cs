@@ -1014,15 +1014,15 @@ public sealed partial class PosViewModel : ViewModelBase
     private void UndoClear()
     {
         if (_cart is null || _cleared is null) return;
-        var (lines, customer, disc, recd, refn) = _cleared.Value;
+        var (lines, customer, discount, received, reference) = _cleared.Value;
         _cleared = null;
         CanUndoClear = false;
         Status = null;
         foreach (var l in lines) { _cart.Lines.Add(l); Lines.Add(new CartLineViewModel(this, l)); }
         BillCustomer = customer;
-        OrderDiscountText = disc;
-        Received = recd;
-        Reference = refn;
+        OrderDiscountText = discount;
+        Received = received;
+        Reference = reference;
         Recalc();
     }
 

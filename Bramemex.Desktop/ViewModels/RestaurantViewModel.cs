@@ -214,8 +214,8 @@ public sealed partial class RestaurantViewModel : ViewModelBase
             }
             // A blank, unreadable or non-positive guest count opens the table for one guest. For
             // example, "0" and "abc" both become 1.
-            int seats = int.TryParse(Guests, out int g) ? Math.Max(1, g) : 1;
-            Show(await _app.Api.OpenOrderAsync("dine_in", tile.Table.Id, seats));
+            int guests = int.TryParse(Guests, out int g) ? Math.Max(1, g) : 1;
+            Show(await _app.Api.OpenOrderAsync("dine_in", tile.Table.Id, guests));
             await RefreshAsync();
         }
         catch (Exception e) { Fail(e); }
@@ -395,11 +395,11 @@ public sealed partial class RestaurantViewModel : ViewModelBase
         {
             // A ticket goes to its station's printer only when that printer is known and active.
             // Otherwise it goes to the default kitchen printer.
-            PrinterInfo? d = _printers.FirstOrDefault(p => p.Id == k.PrinterId && p.IsActive);
-            IReceiptPrinter? printer = d?.Host is null
+            PrinterInfo? station = _printers.FirstOrDefault(p => p.Id == k.PrinterId && p.IsActive);
+            IReceiptPrinter? printer = station?.Host is null
                 ? _app.KitchenPrinter()
-                : new NetworkPrinter(d.Host, d.Port ?? 9100);
-            await AppServices.SendAsync(printer, planner.Kot(k, d?.Paper, linePrices));
+                : new NetworkPrinter(station.Host, station.Port ?? 9100);
+            await AppServices.SendAsync(printer, planner.Kot(k, station?.Paper, linePrices));
         }
     }
 

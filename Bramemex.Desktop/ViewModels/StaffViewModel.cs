@@ -419,10 +419,10 @@ public sealed partial class StaffViewModel : ViewModelBase
                     body["isWaiter"] = IsWaiter;
                     body["isServiceStaff"] = IsServiceStaff;
                     body["maxDiscountPct"] = max;
-                    var was = u.Status != "disabled";
+                    var wasActive = u.Status != "disabled";
                     // The status is sent only when it actually changed, which keeps a status other
                     // than "disabled" as it was.
-                    if (Active != was) body["status"] = Active ? "active" : "disabled";
+                    if (Active != wasActive) body["status"] = Active ? "active" : "disabled";
                     // Both lists are sorted before comparing, so the same roles in a different
                     // order count as unchanged and roleIds is left out of the body. Only real
                     // changes are sent.
