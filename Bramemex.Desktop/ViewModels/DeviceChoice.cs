@@ -1,6 +1,6 @@
 namespace Bramemex.Desktop.ViewModels;
 
-/// <summary>A device option with a key and a display label.</summary>
+/// <summary>An option with a key and a display label.</summary>
 public sealed class DeviceChoice
 {
     public DeviceChoice(string key, string label)

@@ -9,7 +9,7 @@ using CommunityToolkit.Mvvm.Input;
 
 namespace Bramemex.Desktop.ViewModels;
 
-/// <summary>One row of the standalone-mode history list.</summary>
+/// <summary>One row of the sales history list.</summary>
 public sealed class HistoryRow
 {
     public string? SaleId { get; set; }

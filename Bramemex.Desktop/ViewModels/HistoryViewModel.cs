@@ -68,7 +68,7 @@ public sealed partial class HistoryViewModel : ViewModelBase
             var total = payload.TryGetProperty("clientTotal", out var t) ? t.GetString() ?? "0" : "0";
             Rows.Add(new HistoryRow
             {
-                // The slip's own number: the till's, else the one the slip printed from the queue id.
+                // The queue entry's number, else the payload's, else one made from the queue id.
                 Number = entry.Number ?? (payload.TryGetProperty("number", out var number) ? number.GetString() : null)
                          ?? "OFFLINE-" + entry.Id[^6..].ToUpperInvariant(),
                 When = Time(entry.CreatedAt),

@@ -33,7 +33,7 @@ public sealed class EmployeeRow
     public bool HasStatus => Status.Length > 0;
 }
 
-/// <summary>One staff member's days across a month's sheet — what drives the grid's cells.</summary>
+/// <summary>One day of a staff member's row on the month's sheet — one cell of the grid.</summary>
 public sealed class AttendanceDay
 {
     /// <summary>

@@ -85,8 +85,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     public async Task StartAsync()
     {
-        // A provision file carried this till to a new tenant, and replaced the vault that
-        // held the old one's secrets. Read it before trying to resume anything.
+        // A provision file, when there is one, stores a new session for this till and may move it
+        // to another tenant. It is read before trying to resume anything.
         var provisioned = _app.ImportProvision();
 
         try
@@ -134,8 +134,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         catch (ApiException e) { Banner = e.Message; }
     }
 
-    /// <summary>A provisioned till has the tenant's secrets but not yet its device unit, which
-    /// is what lets it work without internet. Register the one we already created.</summary>
+    /// <summary>A provisioned till has the tenant's session but is not yet registered as a device,
+    /// which is what lets it work without internet. It registers itself here.</summary>
     private async Task TryRegisterThisPcAsync()
     {
         // A rejected registration does not stop the till from opening; the person is told what to
@@ -157,8 +157,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 _app.Settings.LastUserId = me.User.Id;
                 _app.Settings.Save();
 
-                // A till that was provisioned has already got this queue; a browser profile
-                // that logs in has not.
+                // The offline queue for this shop opens here; OpenSync keeps it when it is
+                // already open.
                 _app.OpenSync(me.Tenant.Id);
 
                 _app.ActorId = me.User.Id;
@@ -335,7 +335,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         if (!Nav.Any(n => n.Key == on))
             Navigate(now.TablesFirst ? "tables" : "sell");
         else if (now.TablesFirst != before.TablesFirst && Page == Pos && Pos.CartIsEmpty)
-            // An empty screen nobody was on: this is the screen the switch is for.
+            // The counter is on screen and empty: the till moves to the home screen the switch names.
             Navigate(now.TablesFirst ? "tables" : "sell");
         else
             // Same screen, opened again so the list underneath it reloads with the new profile.

@@ -109,7 +109,7 @@ public sealed partial class PosViewModel : ViewModelBase
                 _ = RefreshServiceStaffAsync();
                 _ = RefreshUnitsAsync();
 
-                // The deposit this till sells from: the one it used last, else the branch's
+                // The warehouse this till sells from: the one it used last, else the branch's
                 // default warehouse, else the first there is.
                 var list = await _app.Api.WarehousesAsync(_app.Api.BranchId);
                 // The remembered warehouse is kept only if this branch still lists it.
@@ -292,9 +292,9 @@ public sealed partial class PosViewModel : ViewModelBase
             }
             catch (ApiException) { /* a stale price is a warning on the report, not a reason to stop the till */ }
 
-            // Service staff changes day to day and a stale list would hide a new hire. The
-            // till numbers are taken here too, but only for a till that has signed itself in;
-            // a browser at the counter has no device to number under.
+            // The offline PIN roster changes day to day and a stale one would leave out a new
+            // hire. The till numbers are taken here too, but only on a PC registered as a
+            // device; without one there is no device to number under.
             if (_app.Settings.DeviceId is not null)
             {
                 try

@@ -50,8 +50,8 @@ public sealed class RoleRow
         + " · " + Role.Permissions.Count + " permissions" + (Role.IsSystem ? " · built in" : "");
 }
 
-/// <summary>One checkbox in the role editor: a plain permission or an ability that
-/// carries a value.</summary>
+/// <summary>One checkbox in the person editor: a role or a branch, with a hint when it
+/// cannot be given.</summary>
 public sealed partial class Choice : ObservableObject
 {
     public Choice(string id, string name, bool enabled, string? hint = null)

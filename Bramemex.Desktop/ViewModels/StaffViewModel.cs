@@ -58,7 +58,7 @@ public sealed partial class StaffViewModel : ViewModelBase
     /// <summary>The people, narrowed by the search box and paged 100 at a time.</summary>
     public ObservableCollection<StaffRow> People { get; } = new();
 
-    /// <summary>All the roles, where only who has each one on shows, so changing a role changes them for everyone.</summary>
+    /// <summary>All the roles. A role is a template, so changing one changes it for everyone who has it.</summary>
     public ObservableCollection<RoleRow> RoleRows { get; } = new();
 
     /// <summary>What the open person (or the new one) is given.</summary>

@@ -12,7 +12,7 @@ public sealed partial class UpdateRequiredViewModel : ViewModelBase
     private readonly AppServices _app;
     /// <summary>
     /// Ticks once a second; the handler below counts _seconds down and restarts at zero, so the
-    /// screen restarts ten seconds after the update is ready.
+    /// program restarts ten seconds after the update is ready.
     /// </summary>
     private readonly DispatcherTimer _countdown = new() { Interval = TimeSpan.FromSeconds(1) };
     private int _seconds = 10;
