@@ -232,7 +232,7 @@ public sealed partial class ExpensesViewModel : ViewModelBase
             {
                 description = string.IsNullOrWhiteSpace(Description) ? null : Description.Trim(),
                 items = new[] { new { categoryId = category.Id, description = string.IsNullOrWhiteSpace(Description) ? null : Description.Trim(), amount } },
-                payments = Paid ? new object[] { new { methodId = Method.Id, amount } } : System.Array.Empty<object>(),
+                payments = Paid ? new object[] { new { methodId = Method.Id, amount } } : Array.Empty<object>(),
             });
             _shell.ShowToast(created.Number + " saved — " + _money(Dec.Parse(created.Total)) + (Paid ? " paid." : " due."));
             PanelOpen = false;

@@ -39,12 +39,12 @@ namespace Bramemex.Desktop.ViewModels
         public bool Counted => In && !Void;
         public bool Void { get; }
 
-        public static string Purpose(string purpose, bool into) => purpose switch
+        public static string Purpose(string purpose, bool incoming) => purpose switch
         {
             "sale" => "Sale",
             "purchase" => "Purchase",
             "expense" => "Expense",
-            _ => into ? "Received" : "Paid",
+            _ => incoming ? "Received" : "Paid",
         };
     }
 
