@@ -58,7 +58,7 @@ public sealed partial class StaffViewModel : ViewModelBase
     /// <summary>The people, narrowed by the search box and paged 100 at a time.</summary>
     public ObservableCollection<StaffRow> People { get; } = new();
 
-    /// <summary>All the roles, where only who has each one on shows, so changing a role changes them for everyone.</summary>
+    /// <summary>All the roles. A role is a template, so changing one changes it for everyone who has it.</summary>
     public ObservableCollection<RoleRow> RoleRows { get; } = new();
 
     /// <summary>What the open person (or the new one) is given.</summary>
@@ -419,10 +419,10 @@ public sealed partial class StaffViewModel : ViewModelBase
                     body["isWaiter"] = IsWaiter;
                     body["isServiceStaff"] = IsServiceStaff;
                     body["maxDiscountPct"] = max;
-                    var was = u.Status != "disabled";
+                    var wasActive = u.Status != "disabled";
                     // The status is sent only when it actually changed, which keeps a status other
                     // than "disabled" as it was.
-                    if (Active != was) body["status"] = Active ? "active" : "disabled";
+                    if (Active != wasActive) body["status"] = Active ? "active" : "disabled";
                     // Both lists are sorted before comparing, so the same roles in a different
                     // order count as unchanged and roleIds is left out of the body. Only real
                     // changes are sent.
