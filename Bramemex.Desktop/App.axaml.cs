@@ -420,9 +420,9 @@ public partial class App : Application
                 new Setter(Avalonia.Controls.Presenters.ContentPresenter.ForegroundProperty, new DynamicResourceExtension("OnBrand"))
             }
         });
-        // Needed because the TextBlock base style, and possibly an Icon style, set foreground on
-        // the element itself. Without these descendant rules, text and icons inside a primary
-        // button would keep Text on the Brand fill instead of OnBrand.
+        // Needed because the TextBlock base style sets foreground on the element itself, and an
+        // Icon's Foreground is its own property (grey unless set), not the button's. Without these
+        // descendant rules, text and icons inside a primary button would not turn OnBrand.
         Styles.Add(new Style(x => x.OfType<Button>().Class("primary").Descendant().OfType<Controls.Icon>())
         {
             Setters = { new Setter(Controls.Icon.ForegroundProperty, new DynamicResourceExtension("OnBrand")) }
@@ -562,8 +562,8 @@ public partial class App : Application
                 new Setter(Avalonia.Controls.Presenters.ContentPresenter.ForegroundProperty, new DynamicResourceExtension("BrandText"))
             }
         });
-        // Can be combined with any variant, for example "primary lg". It raises only the minimum
-        // height, so an explicit Height, as set by "icon" or "step", still takes priority.
+        // Can be combined with any variant, for example "primary lg": a taller minimum height,
+        // larger text and rounder corners.
         Styles.Add(new Style(x => x.OfType<Button>().Class("lg"))
         {
             Setters =
