@@ -93,8 +93,7 @@ public partial class MoneyView : UserControl
             {
                 new StackPanel
                 {
-                    // Spacing of 2 together with a margin of 6 by 4 keeps each row compact inside
-                    // the wrapping lines panel, where several rows can share one line.
+                    // Spacing of 2 together with a margin of 6 by 4 keeps each payment row compact.
                     Spacing = 2,
                     Children =
                     {

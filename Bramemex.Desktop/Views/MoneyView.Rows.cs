@@ -60,8 +60,7 @@ public partial class MoneyView : UserControl
         };
         amount.Bind(TextBlock.TextProperty, new Binding("AmountText"));
         amount.Classes.Add("money");
-        // The "success" class is on only while Received is true and is removed again when it
-        // turns false, so restyling follows the item.
+        // A received cheque's amount shows in the success colour.
         amount.BindClass("success", new Binding("Received"), null);
         amountPanel.Children.Add(amount);
 
@@ -71,8 +70,8 @@ public partial class MoneyView : UserControl
         };
         status.Bind(TextBlock.TextProperty, new Binding("StatusText"));
         status.Classes.Add("caption");
-        // Both classes can be on at once if a cheque is due now and bounced; which colour wins
-        // then depends on the order of the styles.
+        // Brand for a received cheque due to be deposited, danger for a bounced one; DueNow needs
+        // a pending cheque, so the two never apply together.
         status.BindClass("brand", new Binding("DueNow"), null);
         status.BindClass("danger", new Binding("Bounced"), null);
         amountPanel.Children.Add(status);
