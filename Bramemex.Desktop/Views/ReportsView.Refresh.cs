@@ -6,7 +6,7 @@ namespace Bramemex.Desktop.Views;
 
 public partial class ReportsView : UserControl
 {
-    private void OnGenerateClick(object? sender, RoutedEventArgs e)
+    private void OnRefreshClick(object? sender, RoutedEventArgs e)
     {
         // Clicks do nothing until DataContext is a ReportsViewModel; the run isn't awaited here.
         if (DataContext is ReportsViewModel vm)
