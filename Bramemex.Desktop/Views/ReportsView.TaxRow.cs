@@ -53,24 +53,24 @@ namespace Bramemex.Desktop.Views
                 rate.Classes.Add("muted");
                 grid.Children.Add(rate);
 
-                var amount = new TextBlock
+                var taxable = new TextBlock
                 {
                     HorizontalAlignment = HorizontalAlignment.Right
                 };
-                Grid.SetColumn(amount, 2);
-                amount.Bind(TextBlock.TextProperty, new Binding("Taxable"));
-                amount.Classes.Add("money");
-                grid.Children.Add(amount);
+                Grid.SetColumn(taxable, 2);
+                taxable.Bind(TextBlock.TextProperty, new Binding("Taxable"));
+                taxable.Classes.Add("money");
+                grid.Children.Add(taxable);
 
-                var total = new TextBlock
+                var tax = new TextBlock
                 {
                     FontWeight = FontWeight.SemiBold,
                     HorizontalAlignment = HorizontalAlignment.Right
                 };
-                Grid.SetColumn(total, 3);
-                total.Bind(TextBlock.TextProperty, new Binding("Tax"));
-                total.Classes.Add("money");
-                grid.Children.Add(total);
+                Grid.SetColumn(tax, 3);
+                tax.Bind(TextBlock.TextProperty, new Binding("Tax"));
+                tax.Classes.Add("money");
+                grid.Children.Add(tax);
 
                 border.Child = grid;
                 return border;
