@@ -1,5 +1,4 @@
 using System;
-using System.ComponentModel;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
@@ -32,7 +31,7 @@ public partial class ContactsView : UserControl
         // The name scope is filled by nothing here; it is attached to the root view only after
         // EndInit so the view ends up with a completed, empty scope.
         var nameScope = new NameScope();
-        ((ISupportInitialize)rootView).BeginInit();
+        rootView.BeginInit();
 
         // The second column is Auto so it collapses to nothing while the detail card is hidden,
         // giving the list the full width.
@@ -177,24 +176,24 @@ public partial class ContactsView : UserControl
         searchIcon.Bind(Icon.ForegroundProperty, new DynamicResourceExtension("Subtle"));
         searchRow.Children.Add(new Panel { Children = { searchBox, searchIcon } });
 
-        // Load error notice.
-        var errorText = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        errorText.Bind(TextBlock.TextProperty, new Binding("Message"));
+        // Message notice: a plain message, or an error in the danger style.
+        var messageText = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        messageText.Bind(TextBlock.TextProperty, new Binding("Message"));
         // The danger class is toggled on both the text and its border, so both pick up error
         // styling only while MessageIsError is true.
-        errorText.BindClass("danger", new Binding("MessageIsError"), null);
-        var errorNotice = new Border
+        messageText.BindClass("danger", new Binding("MessageIsError"), null);
+        var messageNotice = new Border
         {
             Classes = { "notice" },
             Margin = new Thickness(0, 0, 0, 12),
-            Child = errorText,
+            Child = messageText,
         };
-        DockPanel.SetDock(errorNotice, Dock.Top);
-        errorNotice.BindClass("danger", new Binding("MessageIsError"), null);
+        DockPanel.SetDock(messageNotice, Dock.Top);
+        messageNotice.BindClass("danger", new Binding("MessageIsError"), null);
         // The notice shows whenever Message is non-null, so an empty string still shows an empty
         // notice box.
-        errorNotice.Bind(Visual.IsVisibleProperty, new Binding("Message") { Converter = ObjectConverters.IsNotNull });
-        listPane.Children.Add(errorNotice);
+        messageNotice.Bind(Visual.IsVisibleProperty, new Binding("Message") { Converter = ObjectConverters.IsNotNull });
+        listPane.Children.Add(messageNotice);
 
         // Contact list.
         var emptyText = new TextBlock
@@ -668,7 +667,7 @@ public partial class ContactsView : UserControl
         remindList.Bind(Visual.IsVisibleProperty, new Binding("AsksRemindList"));
         rootGrid.Children.Add(remindList);
 
-        ((ISupportInitialize)rootView).EndInit();
+        rootView.EndInit();
         // The name scope is attached after EndInit and completed afterwards, so no names can be
         // registered in it later.
         NameScope.SetNameScope(rootView, nameScope);
