@@ -46,7 +46,7 @@ namespace Bramemex.Desktop
         private static ResourceDictionary CreatePalette()
         {
             var palette = new ResourceDictionary();
-            AddAppResources(palette);
+            AddPaletteResources(palette);
             return palette;
         }
 
@@ -64,7 +64,7 @@ namespace Bramemex.Desktop
         public static IBrush ThemeBrush(ThemeVariant variant, string key) =>
             (IBrush)((ResourceDictionary)Palette.ThemeDictionaries[variant])[PaletteNames.GetValueOrDefault(key, key) + "Brush"]!;
 
-        internal static void AddAppResources(IResourceDictionary resources)
+        internal static void AddPaletteResources(IResourceDictionary resources)
         {
             // Colours are packed as 0xAARRGGBB, so the leading FF byte makes a brush fully opaque,
             // e.g. 0xFFF6F7F9 is opaque with red F6, green F7 and blue F9.
