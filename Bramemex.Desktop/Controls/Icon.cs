@@ -6,7 +6,7 @@ namespace Bramemex.Desktop.Controls;
 
 /// <summary>
 /// Draws one of App's icon geometries (24-unit grid) scaled into its bounds, filled with
-/// <see cref="Foreground"/>, and outlined when <see cref="StrokeThickness"/> is set.
+/// <see cref="Foreground"/>, or outlined instead when <see cref="StrokeThickness"/> is set.
 /// </summary>
 public sealed class Icon : Control
 {
