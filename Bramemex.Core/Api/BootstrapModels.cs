@@ -45,7 +45,7 @@ public sealed class Maintenance
     public string Message { get; set; } = "";
 }
 
-/// <summary>GET /me tenant choice.</summary>
+/// <summary>GET /auth/me tenant choice.</summary>
 public sealed class TenantChoice
 {
     public string Id { get; set; } = "";
@@ -55,7 +55,7 @@ public sealed class TenantChoice
     public string? BusinessType { get; set; }
 }
 
-/// <summary>GET /me subscription.</summary>
+/// <summary>GET /auth/me subscription.</summary>
 public sealed class MeSubscription
 {
     public string PlanName { get; set; } = "";
@@ -65,7 +65,7 @@ public sealed class MeSubscription
     public string AccessMode { get; set; } = "full";
 }
 
-/// <summary>GET /me user.</summary>
+/// <summary>GET /auth/me user.</summary>
 public sealed class MeUser
 {
     public string Id { get; set; } = "";
@@ -79,7 +79,7 @@ public sealed class MeUser
     public bool IsOwner { get; set; }
 }
 
-/// <summary>GET /me branch.</summary>
+/// <summary>GET /auth/me branch.</summary>
 public sealed class MeBranch
 {
     public string Id { get; set; } = "";

@@ -7,8 +7,7 @@ public sealed class PaymentAllocation
     public string DocType { get; set; } = "";
     public string DocId { get; set; } = "";
     /// <summary>
-    /// Money is carried as decimal strings throughout these contracts, so no binary rounding enters
-    /// the figures.
+    /// Money is carried as a decimal string, so no binary rounding enters the figure.
     /// </summary>
     public string Amount { get; set; } = "0";
 }
@@ -79,7 +78,7 @@ public sealed class BalanceSheetInfo
     public string TotalLiabilities { get; set; } = "0";
     public string TotalEquity { get; set; } = "0";
     /// <summary>
-    /// Profit not yet closed into equity, shown apart from TotalEquity when Balanced is checked.
+    /// Profit not yet closed into equity; TotalEquity, and so Balanced, already counts it.
     /// </summary>
     public string CurrentProfit { get; set; } = "0";
     /// <summary>

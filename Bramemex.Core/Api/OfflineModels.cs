@@ -19,7 +19,7 @@ public sealed class NumberBlock
     public int Digits { get; set; }
 }
 
-/// <summary>GET /auth/offline-pin — verifier only, never the raw PIN</summary>
+/// <summary>A till PIN's verifier, as the offline roster carries it — never the raw PIN</summary>
 public sealed class OfflinePinVerifier
 {
     public string Alg { get; set; } = "pbkdf2-sha256";

@@ -6,9 +6,6 @@ namespace Bramemex.Core.Api;
 /// <summary>Compact product row for the products list.</summary>
 public sealed class ProductListItem
 {
-    /// <summary>
-    /// Prices are decimal strings, matching the other financial fields.
-    /// </summary>
     public string Id { get; set; } = "";
     /// <summary>"single" | "variable".</summary>
     public string Type { get; set; } = "single";
@@ -21,6 +18,9 @@ public sealed class ProductListItem
     public string? TaxId { get; set; }
     /// <summary>Selling price range across active variations (inc tax).</summary>
     public string MinPriceIncTax { get; set; } = "0";
+    /// <summary>
+    /// Prices are decimal strings, matching the other financial fields.
+    /// </summary>
     public string MaxPriceIncTax { get; set; } = "0";
     public bool ManageStock { get; set; }
     public bool IsActive { get; set; } = true;

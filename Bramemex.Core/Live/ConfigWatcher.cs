@@ -119,7 +119,7 @@ namespace Bramemex.Core.Live
             {
                 // A failed read keeps the old Current and swallows the error, leaving the poll to
                 // try again.
-                return changed; // a failed read leaves things as they are
+                return changed;
             }
             finally
             {

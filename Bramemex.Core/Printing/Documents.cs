@@ -571,7 +571,7 @@ public sealed class PreBillDoc
     public string OrderNumber { get; set; } = "";
     public string? WaiterName { get; set; }
     public List<PreBillLine> Lines { get; set; } = [];
-    /// <summary>Exact decimal strings, like every other amount in this file.</summary>
+    /// <summary>Exact decimal strings, like every other amount on the slips.</summary>
     public string Subtotal { get; set; } = "0";
     public string ServiceCharge { get; set; } = "0";
     public string Tax { get; set; } = "0";

@@ -87,9 +87,9 @@ public sealed class KotPrint
     public bool PrintCancelTickets { get; set; } = true;
 }
 
+/// <summary>Non-fiscal — this is the "please pay me" slip, not a second tax invoice.</summary>
 public sealed class PreBillPrint
 {
-    /// <summary>Non-fiscal — this is the "please pay me" slip, not a second tax invoice.</summary>
     public int Copies { get; set; } = 1;
     public string Header { get; set; } = "";
     public string Footer { get; set; } = "Please pay at the counter. Thank you!";

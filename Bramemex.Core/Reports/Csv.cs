@@ -38,8 +38,8 @@ public static class Csv
     private static string Cell(string? v)
     {
         v ??= "";
-        // The number check uses the invariant culture, so "-5" and "-1,000.50" stay numbers while
-        // "-5,5" is escaped with a quote.
+        // The number check uses the invariant culture with its thousands separator, so "-5",
+        // "-1,000.50" and even "-5,5" (read as -55) stay numbers, while "-x" is escaped with a quote.
         if (v.Length > 0 && "=+-@".IndexOf(v[0]) >= 0 && !decimal.TryParse(v, NumberStyles.Number,
                 CultureInfo.InvariantCulture, out _))
         {

@@ -4,7 +4,7 @@ using System.Globalization;
 
 /// <summary>
 /// Pure arithmetic behind the reports screen's little extras — kept in Core so the
-/// percentages and bar heights are unit-tested, not eyeballed on a phone.
+/// percentages and bar heights can be unit-tested, not eyeballed on screen.
 /// </summary>
 public static class ReportMath
 {

@@ -19,7 +19,7 @@ public static class ReportPeriod
     };
 
     /// <summary>
-    /// What <c>Preset</c> means as dates, as of <paramref name="today"/>. Returned as
+    /// What <paramref name="preset"/> means as dates, as of <paramref name="today"/>. Returned as
     /// ISO date strings so this never bakes in a timezone.
     /// </summary>
     /// <param name="weekStart">
