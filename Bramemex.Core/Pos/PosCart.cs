@@ -70,10 +70,10 @@ public sealed class PosCart
     /// base-unit price by its `multiplier`, rounded to 4 dp.</summary>
     public decimal PriceFor(PosItem item, UnitItem? unit)
     {
-        var unitP = PriceFor(item);
+        var baseUnitPrice = PriceFor(item);
         // A missing multiplier means 1; e.g. base 12.5 with multiplier 12 gives 150.0000 for the
         // sale unit.
-        return unit != null ? Round4(unitP * Dec.Parse(unit.BaseMultiplier ?? "1")) : unitP;
+        return unit != null ? Round4(baseUnitPrice * Dec.Parse(unit.BaseMultiplier ?? "1")) : baseUnitPrice;
     }
 
     /// <summary>Base-unit price for a variation, under the sale's price group.
@@ -266,14 +266,14 @@ public sealed class PosCart
         var general = _settings.General;
         // Without a VAT registration number, a typed tax number's own label
         // names box 1.
-        var useBin = string.IsNullOrWhiteSpace(general.VatRegNo)
+        var useTaxNumber = string.IsNullOrWhiteSpace(general.VatRegNo)
             && !string.IsNullOrWhiteSpace(_settings.Tax.TaxNumber1);
         return new PrintableInvoice
         {
             Business = new PrintBusiness
             {
                 Name = general.BusinessName,
-                VatRegLabel = useBin ? _settings.Tax.TaxNumber1Label ?? "BIN" : "BIN",
+                VatRegLabel = useTaxNumber ? _settings.Tax.TaxNumber1Label ?? "BIN" : "BIN",
                 VatRegNo = _settings.Bin(),
                 Address = general.Address ?? "",
                 Phone = general.Phone ?? "",

@@ -6,7 +6,7 @@ public sealed class EscPos
 {
     private const byte Esc = 0x1B;
     private const byte Gs = 0x1D;
-    private readonly List<byte> _b = new();
+    private readonly List<byte> _bytes = new();
 
     private static readonly Dictionary<string, string> Replace = new()
     {
@@ -56,7 +56,7 @@ public sealed class EscPos
     public EscPos Raw(params int[] bytes)
     {
         // Values are masked to the low byte, so 256 writes 0 and -1 writes 0xFF.
-        foreach (var v in bytes) _b.Add((byte)(v & 0xFF));
+        foreach (var v in bytes) _bytes.Add((byte)(v & 0xFF));
         return this;
     }
 
@@ -82,7 +82,7 @@ public sealed class EscPos
     public EscPos Text(string s)
     {
         var ascii = ToAscii(s);
-        foreach (var c in ascii) _b.Add((byte)c);
+        foreach (var c in ascii) _bytes.Add((byte)c);
         return this;
     }
 
@@ -104,7 +104,7 @@ public sealed class EscPos
         // Any letter other than H, Q or L falls back to level M.
         Raw(Gs, 0x28, 0x6B, 3, 0, 49, 69, ecc == 'H' ? 51 : ecc == 'Q' ? 50 : ecc == 'L' ? 48 : 49);
         Raw(Gs, 0x28, 0x6B, len & 0xFF, (len >> 8) & 0xFF, 49, 80, 48);
-        _b.AddRange(bytes);
+        _bytes.AddRange(bytes);
         return Raw(Gs, 0x28, 0x6B, 3, 0, 49, 81, 48);                              // print it
     }
 
@@ -118,5 +118,5 @@ public sealed class EscPos
     /// </summary>
     public EscPos Beep(int times = 2) => Raw(Esc, 0x42, Math.Min(9, Math.Max(1, times)), 3);
 
-    public byte[] Bytes() => _b.ToArray();
+    public byte[] Bytes() => _bytes.ToArray();
 }
