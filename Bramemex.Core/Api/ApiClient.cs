@@ -8,6 +8,7 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using Bramemex.Core.Pos;
 
 namespace Bramemex.Core.Api;
 
@@ -63,7 +64,7 @@ public sealed class ApiClient : IDisposable
         _tokens = tokens;
         // The handler is shared by both clients, which are built with disposeHandler: false, so
         // Dispose releases it once itself.
-        _handler = handler ?? new HttpClientHandler { AutomaticDecompression = System.Net.DecompressionMethods.Deflate | System.Net.DecompressionMethods.GZip };
+        _handler = handler ?? new HttpClientHandler { AutomaticDecompression = DecompressionMethods.Deflate | DecompressionMethods.GZip };
         var root = baseUrl.ToString();
         var url = new Uri(root.EndsWith("/") ? root : root + "/");
         _http = new HttpClient(_handler, disposeHandler: false) { BaseAddress = url, Timeout = TimeSpan.FromSeconds(30) };
@@ -327,9 +328,9 @@ public sealed class ApiClient : IDisposable
     public Task<List<PrinterInfo>> PrintersAsync(CancellationToken ct = default) =>
         GetAsync<List<PrinterInfo>>("printers", ct);
 
-    public async Task<Bramemex.Core.Pos.PricingRules?> PricingAsync(CancellationToken ct = default)
+    public async Task<PricingRules?> PricingAsync(CancellationToken ct = default)
     {
-        var p = await GetAsync<Bramemex.Core.Pos.PricingRules>("pricing/active", ct).ConfigureAwait(false);
+        var p = await GetAsync<PricingRules>("pricing/active", ct).ConfigureAwait(false);
         var cats = await GetAsync<List<CategoryItem>>("categories", ct).ConfigureAwait(false);
         // Maps each category id to its parent id; ToDictionary throws if the list holds the same
         // id twice.

@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace Bramemex.Core.Api;
 
 /// <summary>One reserved serial number range.</summary>

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net.Http;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -98,10 +97,10 @@ namespace Bramemex.Core.Live
         }
 
         /// <summary>Whole-transcript convenience, for tests.</summary>
-        public static System.Collections.Generic.List<ServerEvent> ParseAll(string text)
+        public static List<ServerEvent> ParseAll(string text)
         {
             var p = new SseParser();
-            var list = new System.Collections.Generic.List<ServerEvent>();
+            var list = new List<ServerEvent>();
             // Only CRLF and LF line endings are handled here.
             foreach (var raw in text.Replace("\r\n", "\n").Split('\n'))
             {

@@ -43,7 +43,7 @@ public sealed class PosCart
             foreach (var l in Lines) l.UnitPrice = PriceFor(l.Item, l.Unit);
         }
     }
-    public System.Func<DateTimeOffset> Now { get; set; } = () => DateTimeOffset.UtcNow;
+    public Func<DateTimeOffset> Now { get; set; } = () => DateTimeOffset.UtcNow;
 
     public ObservableCollection<PosCartLine> Lines { get; } = new();
     public decimal OrderDiscount { get; set; }
