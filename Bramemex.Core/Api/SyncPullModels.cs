@@ -34,6 +34,6 @@ public sealed class SyncPull
     /// </summary>
     public SyncDeleted Deleted { get; set; } = new();
 
-    /// <summary>True when the payment methods changed; the caller refetches them.</summary>
+    /// <summary>True when the payment methods changed since the cursor.</summary>
     public bool PaymentMethodsChanged { get; set; }
 }

@@ -48,7 +48,7 @@ public sealed class PosCart
     public ObservableCollection<PosCartLine> Lines { get; } = new();
     public decimal OrderDiscount { get; set; }
     public bool OrderDiscountIsPercent { get; set; }
-    /// <summary>Promotions that applied to the last Totals() call (bill shows them; usage recorded at Complete).</summary>
+    /// <summary>Promotions that applied to the last Totals() call.</summary>
     public List<PromotionDiscount> AppliedPromotions { get; private set; } = new();
 
     /// <summary>The effective price GROUP for this sale: an assigned
