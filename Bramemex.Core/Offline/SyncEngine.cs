@@ -290,10 +290,9 @@ namespace Bramemex.Core.Offline
         {
             // Sale id and command id are both time-ordered, so later sales sort after earlier
             // ones.
-            var sid = NewId(now);
             var snap = new OfflineSale
             {
-                SaleId = sid,
+                SaleId = NewId(now),
                 Number = Store.TakeNumber(),
                 ClientTotal = clientTotal,
                 DocType = sale.DocType,
