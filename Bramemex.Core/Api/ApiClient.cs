@@ -100,11 +100,11 @@ public sealed class ApiClient : IDisposable
 
     public async Task<LoginResponse> LoginAsync(LoginRequest req, CancellationToken ct = default)
     {
-        var session = await SendAsync<LoginResponse>(HttpMethod.Post, "auth/login", req, auth: false, ct).ConfigureAwait(false);
+        var response = await SendAsync<LoginResponse>(HttpMethod.Post, "auth/login", req, auth: false, ct).ConfigureAwait(false);
         // Only a response of kind "session" carries tokens; other kinds are returned to the caller
         // untouched.
-        if (session.Kind == "session") Accept(session);
-        return session;
+        if (response.Kind == "session") Accept(response);
+        return response;
     }
 
     /// <summary>Startup: if there is a saved session, try to revive it. Returns false when the user must log in.</summary>

@@ -146,9 +146,9 @@ public static class Documents
         foreach (var l in sale.Lines)
         {
             doc.Line(string.IsNullOrEmpty(l.VariationName) ? l.ProductName : $"{l.ProductName} ({l.VariationName})");
-            var qty = $"  {EscPosDoc.Qty(l.Qty)}" + (layout.ShowUnit ? $" {l.UnitName}" : "") + $" x {EscPosDoc.Money(l.UnitPriceIncTax)}";
-            if (layout.ShowDiscount && Positive(l.DiscountPerUnit)) qty += $" (-{EscPosDoc.Money(l.DiscountPerUnit)})";
-            doc.Pair(qty, EscPosDoc.Money(l.LineTotal));
+            var qtyAndPrice = $"  {EscPosDoc.Qty(l.Qty)}" + (layout.ShowUnit ? $" {l.UnitName}" : "") + $" x {EscPosDoc.Money(l.UnitPriceIncTax)}";
+            if (layout.ShowDiscount && Positive(l.DiscountPerUnit)) qtyAndPrice += $" (-{EscPosDoc.Money(l.DiscountPerUnit)})";
+            doc.Pair(qtyAndPrice, EscPosDoc.Money(l.LineTotal));
             if (!string.IsNullOrEmpty(l.Note))
                 foreach (var line in EscPosDoc.Wrap(l.Note!, doc.Cols - 4)) doc.Line($"    {line}");
         }
