@@ -146,9 +146,9 @@ public static class Documents
         foreach (var l in sale.Lines)
         {
             doc.Line(string.IsNullOrEmpty(l.VariationName) ? l.ProductName : $"{l.ProductName} ({l.VariationName})");
-            var qty = $"  {EscPosDoc.Qty(l.Qty)}" + (layout.ShowUnit ? $" {l.UnitName}" : "") + $" x {EscPosDoc.Money(l.UnitPriceIncTax)}";
-            if (layout.ShowDiscount && Positive(l.DiscountPerUnit)) qty += $" (-{EscPosDoc.Money(l.DiscountPerUnit)})";
-            doc.Pair(qty, EscPosDoc.Money(l.LineTotal));
+            var qtyAndPrice = $"  {EscPosDoc.Qty(l.Qty)}" + (layout.ShowUnit ? $" {l.UnitName}" : "") + $" x {EscPosDoc.Money(l.UnitPriceIncTax)}";
+            if (layout.ShowDiscount && Positive(l.DiscountPerUnit)) qtyAndPrice += $" (-{EscPosDoc.Money(l.DiscountPerUnit)})";
+            doc.Pair(qtyAndPrice, EscPosDoc.Money(l.LineTotal));
             if (!string.IsNullOrEmpty(l.Note))
                 foreach (var line in EscPosDoc.Wrap(l.Note!, doc.Cols - 4)) doc.Line($"    {line}");
         }
@@ -571,7 +571,7 @@ public sealed class PreBillDoc
     public string OrderNumber { get; set; } = "";
     public string? WaiterName { get; set; }
     public List<PreBillLine> Lines { get; set; } = [];
-    /// <summary>Exact decimal strings, like every other amount in this file.</summary>
+    /// <summary>Exact decimal strings, like every other amount on the slips.</summary>
     public string Subtotal { get; set; } = "0";
     public string ServiceCharge { get; set; } = "0";
     public string Tax { get; set; } = "0";
