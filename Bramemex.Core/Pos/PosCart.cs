@@ -140,7 +140,7 @@ public sealed class PosCart
         return chain;
     }
 
-    private PricingLine PLine(PosCartLine l, string unitPrice) => new()
+    private PricingLine ToPricingLine(PosCartLine l, string unitPrice) => new()
     {
         Id = l.Key, VariationId = l.Item.VariationId, ProductId = l.Item.ProductId, BrandId = l.Item.BrandId,
         CategoryIds = Ancestors(l.Item.CategoryId), Qty = Wire(l.Qty), UnitPrice = unitPrice
@@ -169,7 +169,7 @@ public sealed class PosCart
         // A manual line percentage always overrides any automatic discount rule.
         if (l.DiscountPct > 0m) return new Discount { Type = "percent", Value = Wire(l.DiscountPct) };
         if (Pricing == null || Pricing.DiscountRules.Count == 0) return null;
-        var rule = PricingEngine.PickRule(Pricing.DiscountRules, ctx, PLine(l, Wire(l.UnitPrice)));
+        var rule = PricingEngine.PickRule(Pricing.DiscountRules, ctx, ToPricingLine(l, Wire(l.UnitPrice)));
         return rule == null ? null : new Discount { Type = rule.Type, Value = rule.Value };
     }
 
@@ -203,7 +203,7 @@ public sealed class PosCart
         if (Pricing == null || Pricing.Promotions.Count == 0 || Lines.Count == 0) return first;
         // Basis: the line's incl-tax unit price from the first pass; the
         // promotions are then added as extra discounts for a second pass.
-        var lines = Lines.Select((l, i) => PLine(l, first.Lines[i].UnitPriceIncTax)).ToList();
+        var lines = Lines.Select((l, i) => ToPricingLine(l, first.Lines[i].UnitPriceIncTax)).ToList();
         var promo = PricingEngine.EvaluatePromotions(Pricing.Promotions, lines, ctx, _settings.General.CurrencyPrecision);
         AppliedPromotions = promo.Discounts;
         if (promo.Discounts.Count == 0) return first;
